@@ -1,0 +1,23 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+{
+    /// <summary>
+    /// Represents the response of a search for column folder node in the Live Design application
+    /// </summary>
+    public class ColumnFolderNodeSearchResponse
+    {
+        /// <summary>
+        /// Gets/Sets the column folder node list found
+        /// </summary>
+        [JsonProperty("results")]
+        public List<ColumnFolderNode> Results { get; set; }
+
+        /// <summary>
+        /// Gets/Sets statistics for the nodes found
+        /// </summary>
+        [JsonProperty("stats")]
+        public ColumnFolderNodeSearchResponseStatistics Statistics { get; set; }
+    }
+}

@@ -1,0 +1,78 @@
+using System.ComponentModel;
+
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
+{
+    /// <summary>
+    /// The text is the platform code. CompoundAttribute and Database both map to "database", and
+    /// Scaffold and ScaffoldAttribute both map to "scaffold", so reading a code back cannot tell
+    /// those pairs apart.
+    /// </summary>
+    public enum AddableColumnType
+    {
+        [Description("assay")]
+        Assay,
+
+        [Description("assay_do_not_aggregate")]
+        AssayDoNotAggregate,
+
+        [Description("assay_limited")]
+        AssayLimited,
+
+        [Description("assay_limited_do_not_aggregate")]
+        AssayLimitedDoNotAggregate,
+
+        [Description("database")]
+        CompoundAttribute,
+
+        [Description("compound")]
+        CompoundStructure,
+
+        [Description("database")]
+        Database,
+
+        [Description("enumeration")]
+        Enumeration,
+
+        [Description("formula")]
+        Formula,
+
+        [Description("freeform")]
+        Freeform,
+
+        [Description("id")]
+        Id,
+
+        [Description("ligand_designer")]
+        LigandDesigner,
+
+        [Description("model")]
+        Model,
+
+        [Description("mpo")]
+        Mpo,
+
+        [Description("mpo_desirability_score")]
+        MpoDesirabilityScore,
+
+        [Description("oled_recipe")]
+        OledRecipe,
+
+        [Description("rationale")]
+        Rationale,
+
+        [Description("r_group")]
+        RGroup,
+
+        [Description("scaffold")]
+        Scaffold,
+
+        [Description("scaffold")]
+        ScaffoldAttribute,
+
+        [Description("similarity_score")]
+        SimilarityScore,
+
+        [Description("substructure")]
+        Substructure
+    }
+}

@@ -1,0 +1,52 @@
+using System.ComponentModel;
+
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
+{
+    /// <summary>
+    /// ThreeD maps to "3D" because an identifier cannot start with a digit.
+    /// </summary>
+    public enum LiveDesignValueType
+    {
+        [Description("animation")]
+        Animation, 
+
+        [Description("attachment")]
+        Attachment, 
+
+        [Description("boolean")]
+        Boolean,
+
+        [Description("date")]
+        Date,
+
+        [Description("datetime")]
+        DateTime,
+
+        [Description("float")]
+        Float,
+
+        [Description("image")]
+        Image,
+
+        [Description("integer")]
+        Integer,
+
+        [Description("molecule")]
+        Molecule, 
+
+        [Description("pdb_data")]
+        PdbData, 
+
+        [Description("rationale")]
+        Rationale, 
+
+        [Description("string")]
+        String, 
+
+        [Description("3D")]
+        ThreeD, 
+
+        [Description("variable")]
+        Variable
+    }
+}

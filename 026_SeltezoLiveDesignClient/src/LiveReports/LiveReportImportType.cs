@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace Seltezo.LiveDesign.Client.LiveReports;
+
+/// <summary>
+/// Both codes match the member names.
+/// </summary>
+public enum LiveReportImportType
+{
+    [Description("SDF")]
+    SDF,
+    [Description("CSV")]
+    CSV,
+}
