@@ -13,4 +13,6 @@ public class IdeationSbdfReaderInputArgDto : Seltezo.MoleculeConverter.Common.In
         // Starts empty rather than null, so no extra characters are escaped until some are added.
         ExtraCharactersToEscape = new List<char>();
     }
+
+    public List<char> ExtraCharactersToEscape { get; set; }
 }

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
-using Seltezo.LiveDesign.Client.LiveDesignColumn;
+using Seltezo.LiveDesign.Client.Utils;
 
-namespace Seltezo.LiveDesign.Client
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Column description from the server. Enum fields use their description strings, and the
@@ -9,12 +9,22 @@ namespace Seltezo.LiveDesign.Client
     /// </summary>
     public class LiveDesignColumnMetaData
     {
+        /// <summary>
+        /// Not sent by the server: the column id is the key of the metadata dictionary and is
+        /// copied here by the client.
+        /// </summary>
+        [JsonIgnore]
+        public int? Id { get; set; }
+
         [JsonProperty("column_type")]
         [JsonConverter(typeof(LiveDesignEnumConverter<AddableColumnType>))]
         public AddableColumnType ColumnType { get; set; }
         
         [JsonProperty("name")]
         public string Name { get; set; }
+
+        [JsonProperty("units")]
+        public string Units { get; set; }
         
         [JsonProperty("supplementary")]
         public bool Supplementary { get; set; }
@@ -58,7 +68,7 @@ namespace Seltezo.LiveDesign.Client
         /// member.
         /// </summary>
         [JsonProperty("assay_default_aggregation_type")]
-        [JsonConverter(typeof(LiveDesignEnumConverter<CellAggregationType>))]
+        [JsonConverter(typeof(LiveDesignNullableEnumConverter<CellAggregationType>))]
         public CellAggregationType? CellAggregationType { get; set; }
         
         [JsonProperty("intra_cell_row_key")]

@@ -408,15 +408,15 @@ namespace Seltezo.LiveDesign.Client
                 // reportId must be an integer string; otherwise int.Parse throws before the report
                 // is changed.
                 var reportIdAsInt = int.Parse(reportId);
-                var entityIdColumn = await GetIdColumnForLiveReport(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
-                var columnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                var entityIdColumn = await GetIdColumnForLiveReport(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
+                var columnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                 // The entity id column is excluded here because it is shown and re-hidden
                 // separately, whatever exportAllHiddenColumns is.
                 var hiddenColumns = columnDescriptors.Where(cd => cd.Hidden && cd.AddableColumnId != entityIdColumn.Key.ToString()).ToList();
                 // First throws when no descriptor matches the id column, again before any
                 // server-side change.
                 var entityIdColumnDescriptor = columnDescriptors.First(d => d.AddableColumnId == entityIdColumn.Key.ToString());
-                var metadata = await GetLiveReportMetadata(int.Parse(reportId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                var metadata = await GetLiveReportMetadata(int.Parse(reportId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
 
                 // The hidden rows and the filter flag are copied before the metadata object is
                 // modified. The finally block restores them from these copies.
@@ -427,13 +427,13 @@ namespace Seltezo.LiveDesign.Client
                 {
                     if (entityIdColumnDescriptor.Hidden)
                     {
-                        await ShowColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        await ShowColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                     }
                     if (exportAllHiddenColumns)
                     {
                         foreach (var hiddenColumn in hiddenColumns)
                         {
-                            await ShowColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                            await ShowColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                         }
                     }
                     if (exportAllHiddenRows)
@@ -442,16 +442,16 @@ namespace Seltezo.LiveDesign.Client
                         metadata.DisableFilters = true;
                         // An empty hidden-row list together with disabled filters makes every row
                         // part of the export.
-                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, cancellationToken: timeoutToken).ConfigureAwait(false);
                     }
 
                     if (exportAllHiddenRows || exportAllHiddenColumns)
                     {
-                        await RefreshLiveReport(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        await RefreshLiveReport(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
 
                         // Wait until report is refreshed and ready for export
-                        var updatedMetadata = await GetLiveReportMetadata(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
-                        var updatedColumnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        var updatedMetadata = await GetLiveReportMetadata(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
+                        var updatedColumnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
 
                         int attempt = 0;
                         // Both flags are passed by ref, so this check can change them. The restore
@@ -466,8 +466,8 @@ namespace Seltezo.LiveDesign.Client
                             // polling before MaxPollingAttempts is reached.
                             await Task.Delay(UpdateLiveReportTimeoutInMs, timeoutToken).ConfigureAwait(false);
 
-                            updatedMetadata = await GetLiveReportMetadata(int.Parse(reportId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
-                            updatedColumnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                            updatedMetadata = await GetLiveReportMetadata(int.Parse(reportId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
+                            updatedColumnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
 
                             // The counter is raised after a re-read, so at most MaxPollingAttempts
                             // delays and re-reads occur before the TimeoutException.
@@ -479,7 +479,7 @@ namespace Seltezo.LiveDesign.Client
                     }
 
                     Logger.Debug($"Exporting LiveReport {reportId} on Server {liveDesignServerUrl} using REST");
-                    await ExportLiveDesignReportUsingRest(reportId, filePath, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, "SDF", timeoutToken: timeoutToken).ConfigureAwait(false);
+                    await ExportLiveDesignReportUsingRest(reportId, filePath, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, "SDF", cancellationToken: timeoutToken).ConfigureAwait(false);
                     // The REST export is not trusted to have written the file, so its presence on
                     // disk decides between success and an exception.
                     if (File.Exists(filePath))
@@ -502,13 +502,13 @@ namespace Seltezo.LiveDesign.Client
                         // The restore calls use the same timeoutToken. If that token has already
                         // been cancelled, these calls can fail and leave the report in its
                         // revealed state.
-                        await HideColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        await HideColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                     }
                     if (exportAllHiddenColumns)
                     {
                         foreach (var hiddenColumn in hiddenColumns)
                         {
-                            await HideColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, timeoutToken: timeoutToken).ConfigureAwait(false);
+                            await HideColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                         }
                     }
                     if (exportAllHiddenRows)
@@ -517,7 +517,7 @@ namespace Seltezo.LiveDesign.Client
                         // only the rows and the filter flag put back.
                         metadata.HiddenRows = hiddenRows;
                         metadata.DisableFilters = previousDisableFilter;
-                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, timeoutToken: timeoutToken).ConfigureAwait(false);
+                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, cancellationToken: timeoutToken).ConfigureAwait(false);
                     }
                 }
             }
@@ -525,6 +525,37 @@ namespace Seltezo.LiveDesign.Client
             {
                 timeoutCts?.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The report is ready for export once the server shows what was asked for: no hidden
+        /// column when hidden columns are exported; no hidden row, filters disabled and every row
+        /// visible when hidden rows are. The flags are left as they are, so the restore reverts
+        /// every change made.
+        /// </summary>
+        protected virtual bool IsLiveReportReadyForExport(LiveReport metadata, List<LiveDesignColumnDescriptor> columnDescriptors, ref bool exportAllHiddenColumns, ref bool exportAllHiddenRows)
+        {
+            if (exportAllHiddenColumns && columnDescriptors.Any(cd => cd.Hidden))
+            {
+                return false;
+            }
+
+            if (exportAllHiddenRows)
+            {
+                if ((metadata.HiddenRows != null && metadata.HiddenRows.Any()) || !metadata.DisableFilters)
+                {
+                    return false;
+                }
+
+                // The row counts show whether the refresh has been applied, not only stored.
+                var statistics = metadata.Metadata?.Statistics;
+                if (statistics != null && statistics.VisibleRows < statistics.TotalRows)
+                {
+                    return false;
+                }
+            }
+
+            return true;
         }
 
         /// <summary>

@@ -14,7 +14,6 @@ using log4net;
 using Newtonsoft.Json;
 using Seltezo.LiveDesign.Client.Directory;
 using Seltezo.LiveDesign.Client.Utils;
-using Seltezo.LiveDesign.Client.ErrorMessageHandling;
 using System.Web;
 
 namespace Seltezo.LiveDesign.Client

@@ -594,7 +594,7 @@ namespace Seltezo.LiveDesign.Client
             try
             {
                 // Create the new directory
-                Directory.CreateDirectory(newFolderPath);
+                System.IO.Directory.CreateDirectory(newFolderPath);
                 // The creation is logged at Error level, so it appears even when lower levels are
                 // filtered out.
                 Logger.Error($"Directory created at: {newFolderPath}");

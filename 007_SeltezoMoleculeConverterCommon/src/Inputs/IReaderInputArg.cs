@@ -14,4 +14,9 @@ namespace Seltezo.MoleculeConverter.Common.Inputs
 		string MoleculeColumnName { get; set; }
 	}
 
+	public interface ISdfReaderInputArg : IReaderInputArg
+	{
+		string SdfFilePath { get; set; }
+	}
+
 }

@@ -54,7 +54,33 @@ namespace Seltezo.Framework.NamedPipe
 			// Only one server stream with this name can exist. Message mode lets the loop use
 			// IsMessageComplete to find where each request ends.
 			_pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
-				PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+				TransmissionMode, PipeOptions.Asynchronous);
+		}
+
+		/// <summary>
+		/// Message mode exists on Windows only; elsewhere a request ends where its JSON object closes.
+		/// </summary>
+		private static readonly PipeTransmissionMode TransmissionMode =
+			Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
+
+		private bool IsRequestComplete(List<byte> buff)
+		{
+			if (TransmissionMode == PipeTransmissionMode.Message)
+			{
+				return _pipeServer.IsMessageComplete;
+			}
+
+			int depth = 0;
+			bool inString = false, escaped = false;
+			foreach (byte b in buff)
+			{
+				if (escaped) escaped = false;
+				else if (inString && b == '\\') escaped = true;
+				else if (b == '"') inString = !inString;
+				else if (!inString && b == '{') depth++;
+				else if (!inString && b == '}') depth--;
+			}
+			return depth == 0;
 		}
 
 		/// <summary>
@@ -91,7 +117,7 @@ namespace Seltezo.Framework.NamedPipe
 						{
 							List<byte> buff = new List<byte> { (byte)read };
 
-							while (!_pipeServer.IsMessageComplete)
+							while (!IsRequestComplete(buff))
 							{
 								// Reading byte by byte
 								buff.Add((byte)_pipeServer.ReadByte());

@@ -1,7 +1,8 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using Seltezo.LiveDesign.Client.Utils;
 
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represents a Column folder node defines the properties to create a node in Live Design
@@ -137,5 +138,34 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// </summary>
         [JsonProperty("children")]
         public List<ColumnFolderNode> Children { get; set; }
+
+        /// <summary>
+        /// Search this node and then its children, depth first, for the first node matching the predicate
+        /// </summary>
+        /// <param name="predicate">The condition the node must meet</param>
+        /// <returns>The first matching node or null if none matches</returns>
+        public ColumnFolderNode SearchColumnFolderNode(Func<ColumnFolderNode, bool> predicate)
+        {
+            if (predicate(this))
+            {
+                return this;
+            }
+
+            if (this.Children == null)
+            {
+                return null;
+            }
+
+            foreach (ColumnFolderNode child in this.Children)
+            {
+                ColumnFolderNode found = child.SearchColumnFolderNode(predicate);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
     }
 }

@@ -1,7 +1,8 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using Seltezo.LiveDesign.Client.Utils;
 
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represents the request to search for a Column folder node in Live Design
@@ -83,5 +84,19 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// </summary>
         [JsonProperty("full_text_search")]
         public string FullTextSearch { get; set; }
+
+        /// <summary>
+        /// Gets/Sets the id of the node the next page starts from; left out of the JSON on the first page
+        /// </summary>
+        [JsonProperty("next_start_node_id", NullValueHandling = NullValueHandling.Ignore)]
+        public string NextStartNodeId { get; set; }
+
+        /// <summary>
+        /// Create a copy of the request. The type sets are shared with the original.
+        /// </summary>
+        public ColumnFolderNodeSearchRequest Clone()
+        {
+            return (ColumnFolderNodeSearchRequest)this.MemberwiseClone();
+        }
     }
 }

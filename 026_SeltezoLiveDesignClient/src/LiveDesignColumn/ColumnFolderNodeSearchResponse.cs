@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represents the response of a search for column folder node in the Live Design application
@@ -19,5 +19,11 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// </summary>
         [JsonProperty("stats")]
         public ColumnFolderNodeSearchResponseStatistics Statistics { get; set; }
+
+        /// <summary>
+        /// Gets/Sets the id of the node the next page starts from; empty on the last page
+        /// </summary>
+        [JsonProperty("next_start_node_id")]
+        public string NextStartNodeId { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represents statistics about the result of a search for a Column folder node

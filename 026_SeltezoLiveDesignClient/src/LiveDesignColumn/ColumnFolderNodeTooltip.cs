@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represent information about the node used to displae a tool tip

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 
-namespace Seltezo.LiveDesign.Client.LiveDesignColumn
+namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
     /// Represent a set of utility methods to deal with enum
@@ -40,7 +40,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// <typeparam name="T">The type of enum</typeparam>
         /// <param name="description">The description attribute value</param>
         /// <returns>the enum value or the default value of the enum if it does not exit</returns>
-        public static T GetEnumFromDescription<T>(string description) where T : Enum
+        public static T GetEnumFromDescription<T>(this string description) where T : Enum
         {
             Type type = typeof(T);
             Dictionary<string, T> descriptionToEmum = new Dictionary<string, T>();

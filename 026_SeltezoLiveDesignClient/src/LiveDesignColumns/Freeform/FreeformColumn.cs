@@ -100,7 +100,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns.Freeform
         /// </summary>
         public bool IsFreeformTagsColumn()
         {
-            return Type == FreeformColumnDataType.TEXT && !MultipleValuesAllowed && Picklist;
+            return Type == FreeformColumnDataType.COLUMN_TEXT && !MultipleValuesAllowed && Picklist;
         }
     }
 }

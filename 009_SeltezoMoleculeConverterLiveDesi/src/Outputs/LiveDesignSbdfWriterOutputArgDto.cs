@@ -1,4 +1,6 @@
-namespace Seltezo.MoleculeConverter.Common.Outputs
+using Seltezo.MoleculeConverter.Common.Outputs;
+
+namespace Seltezo.MoleculeConverter.LiveDesign.Common
 {
     /// <summary>
     /// Marked serializable so the settings object can be stored or passed whole; every public
@@ -57,6 +59,11 @@ namespace Seltezo.MoleculeConverter.Common.Outputs
         public string LiveDesignPassword { get; set; }
 
         /// <summary>
+        /// API token, used instead of the session id and login/password when set
+        /// </summary>
+        public string LiveDesignApiToken { get; set; }
+
+        /// <summary>
         /// When the molecule is written into the output the freeform tags are not written into the output
         /// </summary>
         public bool ExcludeFreeformTags { get; set; }
@@ -72,5 +79,10 @@ namespace Seltezo.MoleculeConverter.Common.Outputs
         /// Else, the reader will return only the columns matching the current session's pageLayout
         /// </summary>
         public bool ExportAllColumns { get; set; }
+
+        /// <summary>
+        /// IF true, the R-group SMILES of the report are repaired before they are written
+        /// </summary>
+        public bool SanitizeRGroupSmiles { get; set; }
     }
 }

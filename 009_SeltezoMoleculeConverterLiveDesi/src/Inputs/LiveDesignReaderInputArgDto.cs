@@ -1,6 +1,7 @@
 using System.Collections.Generic;
+using Seltezo.MoleculeConverter.Common.Inputs;
 
-namespace Seltezo.MoleculeConverter.Common.Inputs
+namespace Seltezo.MoleculeConverter.LiveDesign.Common
 {
     /// <summary>
     /// Serializable like the writer settings; the password travels with the object wherever it is
@@ -47,6 +48,11 @@ namespace Seltezo.MoleculeConverter.Common.Inputs
         /// Either use (SessionId) OR (login/password)
         /// </summary>
         public string LiveDesignPassword { get; set; }
+
+        /// <summary>
+        /// API token, used instead of the session id and login/password when set
+        /// </summary>
+        public string LiveDesignApiToken { get; set; }
         
         /// <summary>
         /// Define the timeout (in seconds)
