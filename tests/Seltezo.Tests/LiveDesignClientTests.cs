@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using LiveDesignStandIn;
+using Seltezo.LiveDesign.Client;
+using Seltezo.LiveDesign.Client.LiveDesignColumns.Freeform;
+using Xunit;
+
+namespace Seltezo.Tests
+{
+    /// <summary>
+    /// The 026 client's jobs against the LiveDesign stand-in, started on a free port over a copy of
+    /// stubs/LiveDesignServer/SampleData.
+    /// </summary>
+    public class LiveDesignClientTests : IDisposable
+    {
+        private const string Login = "demo";
+        private const string Password = "demo-password";
+        private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "ld-" + Guid.NewGuid().ToString("N"));
+        private readonly LiveDesignServer _server;
+        private readonly string _url;
+        private readonly LiveDesignModel _model = new LiveDesignModel("");
+
+        public LiveDesignClientTests()
+        {
+            string sample = AppDomain.CurrentDomain.BaseDirectory;
+            while (!System.IO.Directory.Exists(Path.Combine(sample, "stubs", "LiveDesignServer", "SampleData")))
+            {
+                sample = Path.GetDirectoryName(sample.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            sample = Path.Combine(sample, "stubs", "LiveDesignServer", "SampleData");
+            foreach (string file in System.IO.Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(_dataFolder, file.Substring(sample.Length + 1));
+                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = LiveDesignServer.Start(port, _dataFolder);
+            _url = "http://127.0.0.1:" + port + "/";
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+            System.IO.Directory.Delete(_dataFolder, true);
+        }
+
+        [Fact]
+        public async Task SignInChecksThePassword()
+        {
+            Assert.True(await _model.CheckConnection(_url, Login, Password, "", ""));
+            Assert.Equal(Login, (await _model.GetLiveDesignCurrentUser(_url, Login, Password, "", "")).Username);
+
+            await Assert.ThrowsAsync<HttpRequestException>(() => new LiveDesignModel("").CheckConnection(_url, Login, "wrong", "", ""));
+        }
+
+        [Fact]
+        public async Task ListsProjectsWithTheirFoldersAndLiveReports()
+        {
+            var projects = await _model.GetLiveReports(_url, Login, Password, "", "");
+
+            Assert.Equal(new[] { 1, 2 }, projects.Keys.OrderBy(k => k));
+            Assert.Equal("Potency", projects[1].Folders.Single().Name);
+            Assert.Equal(100, projects[1].Folders.Single().LiveReports.Single().Id);
+            Assert.Equal(101, projects[1].LiveReports.Single().Id);
+            Assert.Equal("MIC screen", projects[2].LiveReports.Single().Title);
+        }
+
+        [Fact]
+        public async Task ReadsLiveReportMetadata()
+        {
+            var report = await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "");
+            var idColumn = await _model.GetIdColumnForLiveReport(100, _url, Login, Password, "", "");
+
+            Assert.Equal("Kinase potency", report.Title);
+            Assert.Equal(new[] { 1, 2, 3, 6 }, report.Metadata.Columns.Keys.OrderBy(k => k));
+            Assert.Equal(3, report.Metadata.Statistics.TotalRows);
+            Assert.Equal(1, idColumn.Key);
+            Assert.Equal("IC50 [nM]", _model.GetExportedColumnName(report.Metadata.Columns[3], (await _model.GetLiveReportColumnDescriptors(100, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "3")));
+        }
+
+        [Fact]
+        public async Task ExportsHiddenRowsAndTheHiddenIdColumnToSdfThenHidesThemAgain()
+        {
+            string sdf = Path.Combine(_dataFolder, "export.sdf");
+
+            await _model.ExportLiveDesignReport("200", sdf, _url, Login, Password, "", "", exportAllHiddenRows: true);
+
+            string[] records = File.ReadAllText(sdf).Split(new[] { "$$$$\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { "CPD-3", "CPD-4" }, records.Select(r => r.Substring(0, r.IndexOf('\n'))));
+            // Acetanilide has 10 heavy atoms and pyridine 6: the counts line of each molfile.
+            Assert.Equal(new[] { " 10 10", "  6  6" }, records.Select(r => r.Split('\n')[3].Substring(0, 6)));
+            Assert.Contains("> <ID>\nCPD-4\n", records[1]);
+            Assert.Contains("> <MIC [ug/mL]>\n64\n", records[1]);
+            var report = await _model.GetLiveReportMetadata(200, _url, Login, Password, "", "");
+            Assert.Equal(new[] { "CPD-4" }, report.HiddenRows);
+            Assert.True((await _model.GetLiveReportColumnDescriptors(200, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "1").Hidden);
+        }
+
+        [Fact]
+        public async Task AddsThenRemovesAColumn()
+        {
+            await _model.AddColumnToLiveReport(100, 5, _url, Login, Password, "", "");
+            Assert.True((await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "")).Metadata.Columns.ContainsKey(5));
+
+            await _model.RemoveColumnFromLiveReport(100, 5, _url, Login, Password, "", "");
+            Assert.False((await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "")).Metadata.Columns.ContainsKey(5));
+        }
+
+        [Fact]
+        public async Task CreatesAndUpdatesAFreeformColumnAndSetsItsValues()
+        {
+            var column = await _model.CreateOrUpdateFreeformColumn(new FreeformColumn { Name = "Priority", Type = FreeformColumnDataType.COLUMN_TEXT, ProjectId = "1", LiveReportId = "100" }, _url, Login, Password, "", "");
+            column.Name = "Chemist priority";
+            column = await _model.CreateOrUpdateFreeformColumn(column, _url, Login, Password, "", "");
+            int columnId = int.Parse(column.Id);
+
+            await _model.SetFreeformColumnValuesForLiveReport(columnId, 1, 100, new List<Observation>
+            {
+                new Observation { EntityId = "CPD-1", Value = "high" },
+                new Observation { EntityId = "CPD-2", Value = "low" },
+                new Observation { EntityId = "CPD-3", Value = "high" }
+            }, _url, Login, Password, "", "");
+
+            Assert.Equal("Chemist priority", column.Name);
+            Assert.Equal("Chemist priority", (await _model.GetFreeformColumnsForLiveReport(1, 100, _url, Login, Password, "", "")).Single(c => c.Id == column.Id).Name);
+            var values = await _model.GetFreeformColumnValuesForLiveReport(columnId, 1, 100, _url, Login, Password, "", "");
+            Assert.Equal(new[] { "CPD-1:high", "CPD-2:low", "CPD-3:high" }, values.Select(o => o.EntityId + ":" + o.Value).OrderBy(v => v));
+        }
+    }
+}
