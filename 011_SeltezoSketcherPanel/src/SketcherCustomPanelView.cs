@@ -134,7 +134,7 @@ namespace Seltezo.Sketcher.Panel
                     LogError("Data function preferences not found, error in installation contact your administrator.");
 
                 SketcherPreference l_preference = l_preferenceManager.GetPreference<SketcherPreference>();
-                l_preferenceData = new SketcherPreference.Data(l_preference, l_application, isDesktop: true);
+                l_preferenceData = new SketcherPreference.Data(l_preference, l_application, p_isAttached: true);
             });
 
             return l_preferenceData;

@@ -1,4 +1,3 @@
-using ClientAutomationCommon.Core;
 using Seltezo.Sketcher.Panel.Util;
 using log4net;
 using Spotfire.Dxp.Application;

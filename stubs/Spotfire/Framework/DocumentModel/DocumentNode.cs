@@ -1,0 +1,60 @@
+// Stands in for the host API: a node of the document tree. Its services are those of the
+// application that holds its document, or, while a factory creates it, of that application.
+using System;
+using System.Runtime.Serialization;
+using Spotfire.Dxp.Application;
+
+namespace Spotfire.Dxp.Framework.DocumentModel
+{
+    [Serializable]
+    public abstract class DocumentNode
+    {
+        [ThreadStatic]
+        internal static IServiceProvider Creating;
+
+        [NonSerialized]
+        internal DocumentNode Parent;
+
+        protected DocumentNode()
+        {
+        }
+
+        protected DocumentNode(SerializationInfo info, StreamingContext context)
+        {
+        }
+
+        public DocumentNodeContext Context
+        {
+            get { return new DocumentNodeContext(this); }
+        }
+
+        public T GetService<T>() where T : class
+        {
+            IServiceProvider services = (IServiceProvider)Context.GetAncestor<Document>()?.Application ?? Creating;
+            return services?.GetService(typeof(T)) as T;
+        }
+    }
+
+    public sealed class DocumentNodeContext
+    {
+        private readonly DocumentNode m_node;
+
+        internal DocumentNodeContext(DocumentNode node)
+        {
+            m_node = node;
+        }
+
+        /// <summary>
+        /// The nearest node of type T from this node up, the node itself included.
+        /// </summary>
+        public T GetAncestor<T>() where T : DocumentNode
+        {
+            for (DocumentNode node = m_node; node != null; node = node.Parent)
+            {
+                if (node is T found)
+                    return found;
+            }
+            return null;
+        }
+    }
+}

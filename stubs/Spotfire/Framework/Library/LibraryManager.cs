@@ -1,0 +1,87 @@
+// Stands in for the host API: the library is a folder on disk. Folders are folders, analyses are
+// "*.dxp" files (the stand-in's document files); an item's path is its place below the folder and
+// its id is computed from that path.
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Spotfire.Dxp.Framework.Library
+{
+    public enum LibraryItemType
+    {
+        Folder,
+        Analysis
+    }
+
+    public sealed class LibraryItem
+    {
+        internal LibraryItem(string path, LibraryItemType itemType, string file)
+        {
+            Path = path;
+            ItemType = itemType;
+            File = file;
+            using (MD5 md5 = MD5.Create())
+                Id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(path.ToLowerInvariant())));
+        }
+
+        public Guid Id { get; }
+        public string Path { get; }
+        public LibraryItemType ItemType { get; }
+        public string Title
+        {
+            get { return System.IO.Path.GetFileName(Path); }
+        }
+
+        internal string File { get; }
+    }
+
+    public sealed class LibraryManager
+    {
+        private readonly string m_root;
+
+        internal LibraryManager(string root)
+        {
+            m_root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+        }
+
+        public bool TryGetItem(Guid id, out LibraryItem item)
+        {
+            item = null;
+            if (Directory.Exists(m_root))
+            {
+                foreach (string entry in Directory.EnumerateFileSystemEntries(m_root, "*", SearchOption.AllDirectories))
+                {
+                    LibraryItem candidate = ItemFor(entry);
+                    if (candidate != null && candidate.Id == id)
+                    {
+                        item = candidate;
+                        break;
+                    }
+                }
+            }
+            return item != null;
+        }
+
+        public bool TryGetItem(string path, LibraryItemType itemType, out LibraryItem item)
+        {
+            string file = Path.Combine(m_root, path.Trim('/').Replace('/', Path.DirectorySeparatorChar));
+            if (itemType == LibraryItemType.Analysis)
+                file += ".dxp";
+            item = ItemFor(file);
+            if (item != null && item.ItemType != itemType)
+                item = null;
+            return item != null;
+        }
+
+        private LibraryItem ItemFor(string entry)
+        {
+            string relative = entry.Substring(m_root.Length).Replace(Path.DirectorySeparatorChar, '/').Trim('/');
+            if (Directory.Exists(entry))
+                return new LibraryItem("/" + relative, LibraryItemType.Folder, entry);
+            if (File.Exists(entry) && entry.EndsWith(".dxp", StringComparison.OrdinalIgnoreCase))
+                return new LibraryItem("/" + relative.Substring(0, relative.Length - 4), LibraryItemType.Analysis, entry);
+            return null;
+        }
+    }
+}

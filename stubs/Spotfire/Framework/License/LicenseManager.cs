@@ -1,0 +1,23 @@
+// Stands in for the host API: licensed functions. The licence manager grants none of them.
+namespace Spotfire.Dxp.Framework.License
+{
+    public sealed class LicensedFunction
+    {
+        internal LicensedFunction(string product, string feature)
+        {
+            Product = product;
+            Feature = feature;
+        }
+
+        internal string Product { get; }
+        internal string Feature { get; }
+    }
+
+    public sealed class LicenseManager
+    {
+        public bool IsEnabled(LicensedFunction licensedFunction)
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,310 @@
+// Stands in for the host program: loads add-ins, calls their Register* methods, raises the
+// application events, runs commands and serves panel views on 127.0.0.1.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Spotfire.Dxp.Application;
+using Spotfire.Dxp.Application.Extension;
+using Spotfire.Dxp.Data;
+using Spotfire.Dxp.Framework.License;
+using Spotfire.Dxp.Framework.Preferences;
+
+namespace SpotfireHost
+{
+    public sealed class HostRunner : IDisposable
+    {
+        private readonly ExtensionRegistry m_registry = new ExtensionRegistry();
+        private readonly TextWriter m_out;
+        private readonly int m_port;
+        private readonly Dictionary<CustomPanel, CustomPanelView> m_views = new Dictionary<CustomPanel, CustomPanelView>();
+        private HttpListener m_listener;
+
+        public HostRunner(IEnumerable<Assembly> assemblies, string preferencesFile, string libraryFolder, int port, TextWriter output)
+        {
+            m_out = output;
+            m_port = port;
+            foreach (Assembly assembly in assemblies)
+            {
+                foreach (Type type in LoadableTypes(assembly))
+                {
+                    if (typeof(AddIn).IsAssignableFrom(type) && !type.IsAbstract)
+                        ((AddIn)Activator.CreateInstance(type)).Register(m_registry);
+                }
+            }
+            Application = new AnalysisApplication(m_registry, preferencesFile, libraryFolder);
+            foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
+                handler.RaiseApplicationInstanceCreated(Application);
+        }
+
+        public AnalysisApplication Application { get; }
+
+        /// <summary>
+        /// http://127.0.0.1:port/ once Serve has run.
+        /// </summary>
+        public string BaseUrl { get; private set; }
+
+        public void Execute(string line)
+        {
+            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+                return;
+            try
+            {
+                switch (words[0])
+                {
+                    case "list": List(); break;
+                    case "tool": RunTool(Rest(words, 1)); break;
+                    case "panel": AddPanel(words[1]); break;
+                    case "property": Property(words[1], words.Length > 2 ? Rest(words, 2) : null); break;
+                    case "pref": Pref(words[1], words[2], Rest(words, 3)); break;
+                    case "serve": Serve(); break;
+                    default: m_out.WriteLine("unknown command: " + words[0]); break;
+                }
+            }
+            catch (Exception ex)
+            {
+                m_out.WriteLine("error: " + (ex.InnerException ?? ex).Message);
+            }
+        }
+
+        private static string Rest(string[] words, int from)
+        {
+            return string.Join(" ", words.Skip(from));
+        }
+
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null);
+            }
+        }
+
+        private void List()
+        {
+            foreach (ITool tool in m_registry.Tools.Tools)
+                m_out.WriteLine("tool: " + tool.MenuText + " (on " + tool.ContextType.Name + (tool.LicensedFunction == null ? "" : ", licensed function " + tool.LicensedFunction.Feature) + ")");
+            foreach (IPanelFactory factory in m_registry.Panels.Factories)
+                m_out.WriteLine("panel: " + factory.TypeIdentifier.Name + " \"" + factory.TypeIdentifier.DisplayName + "\"");
+            foreach (KeyValuePair<Tuple<Type, Type>, Type> view in m_registry.Views.Views)
+                m_out.WriteLine("view: " + view.Value.FullName + " (" + view.Key.Item1.Name + " of " + view.Key.Item2.Name + ")");
+            PreferenceManager preferences = Application.GetService<PreferenceManager>();
+            foreach (Type type in m_registry.Preferences.Types)
+            {
+                CustomPreference preference = preferences.GetPreference(type);
+                m_out.WriteLine("preference: " + preference.Category + " " + preference.SubCategory + ": "
+                    + string.Join(", ", preference.Properties.Select(p => p.Name + "=" + p.ObjectValue)));
+            }
+            foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
+                m_out.WriteLine("event handler: " + handler.GetType().FullName);
+        }
+
+        private void RunTool(string name)
+        {
+            ITool tool = m_registry.Tools.Tools.FirstOrDefault(t => t.MenuText == name);
+            if (tool == null)
+            {
+                m_out.WriteLine("no tool " + name);
+                return;
+            }
+            if (tool.LicensedFunction != null && !Application.GetService<LicenseManager>().IsEnabled(tool.LicensedFunction))
+            {
+                m_out.WriteLine("tool " + name + " refused: licensed function " + tool.LicensedFunction.Feature + " is not granted");
+                return;
+            }
+            if (tool.ContextType != typeof(AnalysisApplication))
+            {
+                m_out.WriteLine("tool " + name + " runs on " + tool.ContextType.Name + ", which this runner does not give yet");
+                return;
+            }
+            foreach (object prompt in tool.Run(Application))
+                m_out.WriteLine("prompt: " + prompt.GetType().FullName);
+            m_out.WriteLine("tool " + name + " done");
+        }
+
+        private void AddPanel(string typeId)
+        {
+            IPanelFactory factory = m_registry.Panels.Factories.FirstOrDefault(f => f.TypeIdentifier.Name == typeId);
+            if (factory == null)
+            {
+                m_out.WriteLine("no panel " + typeId);
+                return;
+            }
+            if (Application.Document == null)
+                Application.OpenNew();
+            PanelCollection panels = Application.Document.ActivePageReference.Panels;
+            CustomPanel panel = panels.FirstOrDefault(p => p.GetType() == factory.PanelType) ?? panels.AddNew(factory);
+            panel.Visible = true;
+            m_out.WriteLine("panel " + typeId + (BaseUrl == null ? "" : " at " + BaseUrl + typeId + "/"));
+        }
+
+        private void Property(string name, string value)
+        {
+            if (Application.Document == null)
+            {
+                m_out.WriteLine("no document");
+                return;
+            }
+            DataPropertyRegistry properties = Application.Document.Data.Properties;
+            DataProperty property;
+            if (value != null)
+            {
+                if (properties.TryGetProperty(DataPropertyClass.Document, name, out property))
+                    property.Value = value;
+                else
+                    properties.AddProperty(DataPropertyClass.Document, DataProperty.CreateCustomPrototype(name, value, DataType.String, DataProperty.DefaultAttributes));
+            }
+            m_out.WriteLine(properties.TryGetProperty(DataPropertyClass.Document, name, out property) ? name + " = " + property.Value : name + " is not a document property");
+        }
+
+        private void Pref(string category, string name, string value)
+        {
+            PreferenceManager preferences = Application.GetService<PreferenceManager>();
+            foreach (Type type in m_registry.Preferences.Types)
+            {
+                CustomPreference preference = preferences.GetPreference(type);
+                PreferenceProperty property = preference.Properties.FirstOrDefault(p => p.Name == name);
+                if (preference.Category == category && property != null)
+                {
+                    property.ObjectValue = new JValue(value).ToObject(property.ValueType);
+                    preference.Save();
+                    m_out.WriteLine(category + " " + name + " = " + property.ObjectValue);
+                    return;
+                }
+            }
+            m_out.WriteLine("no preference " + category + " " + name);
+        }
+
+        /// <summary>
+        /// Serves each panel on the active page at BaseUrl + type id + "/": GET for its resources,
+        /// POST ".../read/METHOD" and ".../modify/METHOD" with the arguments as the body.
+        /// </summary>
+        public void Serve()
+        {
+            if (m_listener != null)
+                return;
+            int port = m_port;
+            if (port == 0)
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+            m_listener = new HttpListener();
+            m_listener.Prefixes.Add(BaseUrl);
+            m_listener.Start();
+            new Thread(Listen) { IsBackground = true }.Start();
+            m_out.WriteLine("serving on " + BaseUrl);
+            foreach (CustomPanel panel in Application.Document?.ActivePageReference.Panels ?? Enumerable.Empty<CustomPanel>())
+                m_out.WriteLine("panel at " + BaseUrl + m_registry.Panels.Factories.First(f => f.PanelType == panel.GetType()).TypeIdentifier.Name + "/");
+        }
+
+        private void Listen()
+        {
+            while (m_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = m_listener.GetContext();
+                }
+                catch (HttpListenerException)
+                {
+                    return;
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                Handle(context);
+            }
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            int status = 200;
+            string contentType = "application/json";
+            byte[] body;
+            try
+            {
+                string[] parts = context.Request.Url.AbsolutePath.TrimStart('/').Split(new[] { '/' }, 2);
+                string rest = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : "";
+                CustomPanelView view = ViewFor(Uri.UnescapeDataString(parts[0]));
+                string[] call = rest.Split('/');
+                if (view == null)
+                {
+                    status = 404;
+                    body = Encoding.UTF8.GetBytes("no panel " + parts[0] + " on the active page");
+                }
+                else if (context.Request.HttpMethod == "POST" && call.Length == 2 && (call[0] == "read" || call[0] == "modify"))
+                {
+                    string args = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    string result = null;
+                    if (call[0] == "read")
+                        result = view.Read(call[1], args);
+                    else
+                        view.Modify(call[1], args);
+                    body = Encoding.UTF8.GetBytes(result ?? "");
+                }
+                else
+                {
+                    HttpContent content = view.GetResource(rest, context.Request.QueryString);
+                    contentType = content.ContentType;
+                    body = content.Content;
+                }
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                body = Encoding.UTF8.GetBytes(ex.Message);
+            }
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = contentType;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                m_out.WriteLine("reply not sent: " + ex.Message);
+            }
+        }
+
+        private CustomPanelView ViewFor(string typeId)
+        {
+            IPanelFactory factory = m_registry.Panels.Factories.FirstOrDefault(f => f.TypeIdentifier.Name == typeId);
+            CustomPanel panel = factory == null ? null : Application.Document?.ActivePageReference.Panels.FirstOrDefault(p => p.GetType() == factory.PanelType);
+            if (panel == null)
+                return null;
+            lock (m_views)
+            {
+                CustomPanelView view;
+                if (!m_views.TryGetValue(panel, out view))
+                {
+                    Type viewType = m_registry.Views.Views[Tuple.Create(typeof(CustomPanelView), panel.GetType())];
+                    m_views[panel] = view = (CustomPanelView)Activator.CreateInstance(viewType, panel);
+                }
+                return view;
+            }
+        }
+
+        public void Dispose()
+        {
+            m_listener?.Close();
+        }
+    }
+}

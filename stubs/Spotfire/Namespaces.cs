@@ -1,0 +1,5 @@
+// Stands in for host API namespaces that the parts import but take no type from yet; each holds
+// only this marker so that the imports resolve.
+namespace Spotfire.Dxp.Application.Filters { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Application.Panels { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework.Services { internal static class NamespaceMarker { } }
