@@ -217,7 +217,7 @@ namespace Seltezo.MoleculeConverter.Client
 					Logger.Info(e.Message);
 					break;
 
-				case LogMessageLevel.Warn:
+				case LogMessageLevel.Warning:
 					Logger.Warn(e.Message);
 					break;
 

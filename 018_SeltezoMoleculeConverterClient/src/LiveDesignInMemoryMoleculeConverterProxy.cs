@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Seltezo.MoleculeConverter.Common;
 using Seltezo.MoleculeConverter.Common.Inputs;
 using Seltezo.MoleculeConverter.Common.Outputs;
+using Seltezo.MoleculeConverter.LiveDesign.Common;
 using log4net;
 
 namespace Seltezo.MoleculeConverter.Client
@@ -118,7 +119,7 @@ namespace Seltezo.MoleculeConverter.Client
         {
             switch (e.LogLevel)
             {
-                case LogMessageLevel.Information:
+                case LogMessageLevel.Info:
                     Logger.Info(e.Message);
                     break;
                 case LogMessageLevel.Warning:

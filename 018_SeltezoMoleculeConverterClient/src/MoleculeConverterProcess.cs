@@ -83,7 +83,7 @@ namespace Seltezo.MoleculeConverter.Client
                         var notifier = _isDebug ? "Console" : "PassThrough";
                         // The JSON is string-escaped so its quotes survive inside the
                         // double-quoted -w argument.
-                        var startInfo = new ProcessStartInfo(path + "\\Seltezo.MoleculeConverter.exe", "-i \"" + Input.ReaderType + "\" -o \"" + Output.WriterType + "\" -w \"" + HttpUtility.JavaScriptStringEncode(JsonConvert.SerializeObject(workerArgs)) + "\" -n \"" + notifier + "\"")
+                        var startInfo = new ProcessStartInfo(Path.Combine(path, "Seltezo.MoleculeConverter.exe"), "-i \"" + Input.ReaderType + "\" -o \"" + Output.WriterType + "\" -w \"" + HttpUtility.JavaScriptStringEncode(JsonConvert.SerializeObject(workerArgs)) + "\" -n \"" + notifier + "\"")
                         {
                             // Outside debug, stdout and stderr are redirected so they can be read
                             // if the worker dies at once. UseShellExecute must be false for

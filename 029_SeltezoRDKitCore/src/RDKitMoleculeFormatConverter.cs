@@ -1,4 +1,5 @@
 using System;
+using GraphMolWrap;
 using Seltezo.RDKit.Common;
 using Seltezo.Framework.Workers.Isolated;
 
@@ -13,6 +14,13 @@ namespace Seltezo.RDKit.Core
         private bool _disposed;
 
         public ICustomLogger Logger { get; set; }
+
+        public string FromMolToHelm(string moleculeInMolfileFormat)
+        {
+            RWMol molecule = RWMol.MolFromMolBlock(moleculeInMolfileFormat);
+
+            return molecule.MolToHELM();
+        }
 
         public void Dispose()
         {

@@ -21,13 +21,25 @@ namespace Seltezo.Tests
     {
         private const string Login = "demo";
         private const string Password = "demo-password";
-        private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "ld-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dataFolder;
         private readonly LiveDesignServer _server;
         private readonly string _url;
         private readonly LiveDesignModel _model = new LiveDesignModel("");
 
         public LiveDesignClientTests()
         {
+            _dataFolder = CopySampleData();
+            int port = FreePort();
+            _server = LiveDesignServer.Start(port, _dataFolder);
+            _url = "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>
+        /// A temporary copy of stubs/LiveDesignServer/SampleData, which the stand-in writes to.
+        /// </summary>
+        public static string CopySampleData()
+        {
+            string dataFolder = Path.Combine(Path.GetTempPath(), "ld-" + Guid.NewGuid().ToString("N"));
             string sample = AppDomain.CurrentDomain.BaseDirectory;
             while (!System.IO.Directory.Exists(Path.Combine(sample, "stubs", "LiveDesignServer", "SampleData")))
             {
@@ -36,16 +48,20 @@ namespace Seltezo.Tests
             sample = Path.Combine(sample, "stubs", "LiveDesignServer", "SampleData");
             foreach (string file in System.IO.Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
             {
-                string copy = Path.Combine(_dataFolder, file.Substring(sample.Length + 1));
+                string copy = Path.Combine(dataFolder, file.Substring(sample.Length + 1));
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
+            return dataFolder;
+        }
+
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _server = LiveDesignServer.Start(port, _dataFolder);
-            _url = "http://127.0.0.1:" + port + "/";
+            return port;
         }
 
         public void Dispose()
@@ -82,7 +98,7 @@ namespace Seltezo.Tests
             var idColumn = await _model.GetIdColumnForLiveReport(100, _url, Login, Password, "", "");
 
             Assert.Equal("Kinase potency", report.Title);
-            Assert.Equal(new[] { 1, 2, 3, 6 }, report.Metadata.Columns.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { 1, 2, 3, 6, 7 }, report.Metadata.Columns.Keys.OrderBy(k => k));
             Assert.Equal(3, report.Metadata.Statistics.TotalRows);
             Assert.Equal(1, idColumn.Key);
             Assert.Equal("IC50 [nM]", _model.GetExportedColumnName(report.Metadata.Columns[3], (await _model.GetLiveReportColumnDescriptors(100, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "3")));

@@ -104,12 +104,12 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 						reportId: inputArgs.LiveReportId.ToString(),
 						filePath: exportSdfFilePath,
 						liveDesignServerUrl: inputArgs.LiveDesignServerUrl,
-						liveDesignLogin: inputArgs.LiveDesignLogin,
-						liveDesignPassword: inputArgs.LiveDesignPassword,
-						liveDesignSessionId: inputArgs.LiveDesignSessionId,
-						liveDesignApiToken: inputArgs.LiveDesignApiToken,
-						exportAllColumns: inputArgs.ExportAllColumns,
-						exportAllRows: inputArgs.ExportAllRows,
+						login: inputArgs.LiveDesignLogin,
+						password: inputArgs.LiveDesignPassword,
+						jSessionId: inputArgs.LiveDesignSessionId,
+						apiToken: inputArgs.LiveDesignApiToken,
+						exportAllHiddenColumns: inputArgs.ExportAllColumns,
+						exportAllHiddenRows: inputArgs.ExportAllRows,
 						exportTimeOut: inputArgs.ExportTimeOut,
 						default(CancellationToken));
 

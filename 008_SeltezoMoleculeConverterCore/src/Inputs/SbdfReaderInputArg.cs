@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Seltezo.MoleculeConverter.Common;
-using Seltezo.MoleculeConverter.Common.Interfaces;
 using Seltezo.MoleculeConverter.Common.Inputs;
 
 using Spotfire.Dxp.Data.Formats.Sbdf;

@@ -16,7 +16,6 @@ using Seltezo.MoleculeConverter.Common;
 using Seltezo.MoleculeConverter.Common.Outputs;
 using Seltezo.MoleculeConverter.Common.Utils;
 using Seltezo.MoleculeConverter.Core.Factories;
-using Seltezo.MoleculeConverter.Core.Notification;
 using Seltezo.MoleculeConverter.Core.Outputs.ColumnGenerators;
 using GraphMolWrap;
 using JetBrains.Annotations;

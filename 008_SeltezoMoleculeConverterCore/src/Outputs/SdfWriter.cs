@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Seltezo.MoleculeConverter.Common;
+using Seltezo.MoleculeConverter.Common.Outputs;
 using Seltezo.MoleculeConverter.Common.Utils;
 using GraphMolWrap;
 using Newtonsoft.Json;

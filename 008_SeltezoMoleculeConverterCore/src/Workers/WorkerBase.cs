@@ -1,11 +1,8 @@
 using Seltezo.MoleculeConverter.Common.Inputs;
 using Seltezo.MoleculeConverter.Common.Outputs;
-using Seltezo.MoleculeConverter.Common.Parameters;
 using Seltezo.MoleculeConverter.Common.Workers;
 using Seltezo.MoleculeConverter.Core.Inputs;
-using Seltezo.MoleculeConverter.Core.Model;
 using Seltezo.MoleculeConverter.Core.Outputs;
-using Seltezo.MoleculeConverter.Utils;
 using Newtonsoft.Json;
 using System;
 using System.IO;

@@ -310,7 +310,7 @@ namespace Seltezo.Framework.NamedPipe
 		/// Disconnect and [optional] stop server
 		/// </summary>
 		/// <param name="stopServer"></param>
-		public async Task Disconnect(bool stopServer)
+		public async Task Disconnect(bool stopServer = false)
 		{
 			// The server acknowledges EXIT and then stops itself.
 			if (stopServer)

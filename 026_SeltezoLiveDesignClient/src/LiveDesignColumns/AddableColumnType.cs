@@ -73,6 +73,46 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
         SimilarityScore,
 
         [Description("substructure")]
-        Substructure
+        Substructure,
+
+        // The names the molecule converter's LiveDesign writer uses for report columns
+        [Description("fixed")]
+        FIXED,
+
+        [Description("flexible")]
+        FLEXIBLE,
+
+        [Description("combo")]
+        COMBO,
+
+        [Description("model_attachment")]
+        MODEL_ATTACHMENT,
+
+        [Description("compound_product_uploaded_image")]
+        COMPOUND_PRODUCT_UPLOADED_IMAGE,
+
+        [Description("text_to_image_rendering")]
+        TEXT_TO_IMAGE_RENDERING,
+
+        [Description("basic_structure_rendering")]
+        BASIC_STRUCTURE_RENDERING,
+
+        [Description("molecule_diff_rendering")]
+        MOLECULE_DIFF_RENDERING,
+
+        [Description("id")]
+        ENTITY_ID = Id,
+
+        [Description("compound")]
+        INTERNAL_ID = CompoundStructure,
+
+        [Description("r_group")]
+        R_GROUP = RGroup,
+
+        [Description("freeform")]
+        FREEFORM = Freeform,
+
+        [Description("formula")]
+        FORMULA_DOUBLE = Formula
     }
 }

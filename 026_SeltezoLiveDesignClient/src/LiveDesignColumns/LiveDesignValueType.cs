@@ -47,6 +47,37 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
         ThreeD, 
 
         [Description("variable")]
-        Variable
+        Variable,
+
+        // The names the molecule converter's LiveDesign writer uses for report columns
+        [Description("boolean")]
+        BOOLEAN = Boolean,
+
+        [Description("date")]
+        LOCALDATETIME = Date,
+
+        [Description("datetime")]
+        DATETIME = DateTime,
+
+        [Description("float")]
+        DOUBLE = Float,
+
+        [Description("integer")]
+        INTEGER = Integer,
+
+        [Description("string")]
+        STRING = String,
+
+        [Description("molecule")]
+        INLINE_MOLECULE = Molecule,
+
+        [Description("image")]
+        XML_IMAGE = Image,
+
+        [Description("image")]
+        XML_IMAGE_SPOTFIRE_TYPE = Image,
+
+        [Description("3D")]
+        THREED_SPOTFIRE_TYPE = ThreeD
     }
 }

@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using Seltezo.MoleculeConverter.Client;
+using Seltezo.MoleculeConverter.Common.Inputs;
+using Seltezo.MoleculeConverter.Common.Outputs;
+using Seltezo.MoleculeConverter.LiveDesign.Common;
+using Spotfire.Dxp.Data.Formats.Sbdf;
+using Xunit;
+
+namespace Seltezo.Tests
+{
+    /// <summary>
+    /// J1 and J2: the converter program, run from its command line and driven over named pipes.
+    /// </summary>
+    public class MoleculeConverterTests : IDisposable
+    {
+        private static readonly string ConverterFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Seltezo.MoleculeConverter");
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "conv-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_sdf;
+
+        public MoleculeConverterTests()
+        {
+            Directory.CreateDirectory(m_dir);
+            m_sdf = Path.Combine(m_dir, "two.sdf");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "two.sdf"), m_sdf);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        private string RunConverter(object input, object output)
+        {
+            File.WriteAllText(Path.Combine(m_dir, "i.json"), JsonConvert.SerializeObject(input));
+            File.WriteAllText(Path.Combine(m_dir, "o.json"), JsonConvert.SerializeObject(output));
+            var start = new ProcessStartInfo("mono", Path.Combine(ConverterFolder, "Seltezo.MoleculeConverter.exe") + " -i i.json -o o.json")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = m_dir
+            };
+            using (var process = Process.Start(start))
+            {
+                string printed = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return printed;
+            }
+        }
+
+        private static SbdfTableMetadata ReadSbdf(string file, out object[] values)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(file)))
+            {
+                SbdfFileHeader.Read(reader);
+                var table = SbdfTableMetadata.Read(reader);
+                var tableReader = new SbdfTableReader(reader, table);
+                var all = new System.Collections.Generic.List<object>();
+                object value;
+                while ((value = tableReader.ReadValue()) != null) all.Add(value);
+                values = all.ToArray();
+                return table;
+            }
+        }
+
+        [Fact]
+        public void ConvertsSdfToSbdfWithGeneratedColumnsAndBack()
+        {
+            string sbdf = Path.Combine(m_dir, "two.sbdf"), back = Path.Combine(m_dir, "back.sdf");
+            RunConverter(new SdfReaderInputArgDto { SdfFilePath = m_sdf },
+                new SbdfWriterOutputArgDto { SbdfFilePath = sbdf, FromSdf = true, GenerateSmiles = true, GenerateInChi = true, GeneratePng = true, GenerateMolFile = true });
+
+            var table = ReadSbdf(sbdf, out object[] values);
+            var contentTypes = table.Columns.Select(c => c.TryGetProperty("ContentType", out string type) ? type : null).ToList();
+            Assert.Contains("chemical/x-mdl-molfile", contentTypes);
+            Assert.Contains("image/png", contentTypes);
+            Assert.Contains("CCO", values);
+            Assert.Contains("c1ccccc1", values);
+            Assert.Contains("InChI=1S/C6H6/c1-2-4-6-5-3-1/h1-6H", values);
+            Assert.Contains("benzene", values);
+
+            string molColumn = table.Columns.First(c => c.TryGetProperty("ContentType", out string type) && type == "chemical/x-mdl-molfile").Name;
+            RunConverter(new SbdfReaderInputArgDto { SbdfFilePath = sbdf, MoleculeColumnName = molColumn },
+                new SdfWriterOutputArgDto { SdfFilePath = back, UseV2000 = true });
+            string sdf = File.ReadAllText(back);
+            Assert.Equal(2, sdf.Split(new[] { "$$$$" }, StringSplitOptions.RemoveEmptyEntries).Count(s => s.Contains("M  END")));
+            Assert.Contains("ethanol", sdf);
+        }
+
+        [Fact]
+        public void ConvertsLiveReportToTypedSbdf()
+        {
+            string data = LiveDesignClientTests.CopySampleData();
+            int port = LiveDesignClientTests.FreePort();
+            var server = LiveDesignStandIn.LiveDesignServer.Start(port, data);
+            try
+            {
+                string sbdf = Path.Combine(m_dir, "report.sbdf");
+                var connection = new LiveDesignReaderInputArgDto { LiveDesignServerUrl = "http://127.0.0.1:" + port, LiveReportId = 100, LiveDesignLogin = "demo", LiveDesignPassword = "demo-password", ExportTimeOut = 60000 };
+                RunConverter(connection, new LiveDesignSbdfWriterOutputArgDto { SbdfFilePath = sbdf, LiveDesignServerUrl = connection.LiveDesignServerUrl, LiveReportId = 100, ProjectId = 1, LiveDesignLogin = "demo", LiveDesignPassword = "demo-password" });
+
+                var table = ReadSbdf(sbdf, out object[] values);
+                Assert.True(table.TryGetProperty("OriginatedFromLiveDesign", out bool fromLiveDesign) && fromLiveDesign);
+                Assert.Contains(table.Columns, c => c.DataType == SbdfValueType.Double);
+                Assert.Contains(table.Columns, c => c.TryGetProperty("ContentType", out string type) && type == "image/seltezo-livedesign-url");
+                Assert.Contains(values, v => v is string url && url.StartsWith("http://127.0.0.1:" + port + "/livedesign/api/"));
+            }
+            finally
+            {
+                server.Stop();
+                Directory.Delete(data, true);
+            }
+        }
+
+        [Fact]
+        public void ConverterErrorPaths()
+        {
+            string missing = RunConverter(new SdfReaderInputArgDto { SdfFilePath = Path.Combine(m_dir, "none.sdf") },
+                new SdfWriterOutputArgDto { SdfFilePath = Path.Combine(m_dir, "out.sdf") });
+            Assert.False(File.Exists(Path.Combine(m_dir, "out.sdf")));
+            Assert.Contains("none.sdf", missing);
+
+            RunConverter(new SdfReaderInputArgDto { ReaderType = "NoSuchReader", SdfFilePath = m_sdf },
+                new SdfWriterOutputArgDto { SdfFilePath = Path.Combine(m_dir, "out.sdf") });
+            Assert.False(File.Exists(Path.Combine(m_dir, "out.sdf")));
+        }
+
+        [Fact]
+        public void ProcessReadsAndWritesOverNamedPipes()
+        {
+            string output = Path.Combine(m_dir, "piped.sdf");
+            using (var process = new MoleculeConverterProcess(new SdfReaderInputArgDto { SdfFilePath = m_sdf },
+                       new SdfWriterOutputArgDto { SdfFilePath = output }))
+            {
+                Assert.Throws<TimeoutException>(() => process.ReadMoleculesSync(1));
+            }
+            using (var process = new MoleculeConverterProcess(new SdfReaderInputArgDto { SdfFilePath = m_sdf },
+                       new SdfWriterOutputArgDto { SdfFilePath = output, UseV2000 = true }))
+            {
+                process.Start().Wait();
+                var read = process.ReadMoleculesSync(60000);
+                Assert.True(read.IsOk, read.ErrorMessage);
+                var written = process.WriteMoleculesSync(60000);
+                Assert.True(written.IsOk, written.ErrorMessage);
+                Assert.Equal(2, written.NumberOfMoleculesWritten);
+            }
+            Assert.Contains("benzene", File.ReadAllText(output));
+        }
+    }
+}
