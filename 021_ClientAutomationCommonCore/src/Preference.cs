@@ -4,7 +4,7 @@ using System.Reflection;
 using Spotfire.Dxp.Framework.Persistence;
 using Spotfire.Dxp.Application.Extension;
 using Spotfire.Dxp.Framework.Preferences;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 
 namespace ClientAutomationCommon.Core
 {

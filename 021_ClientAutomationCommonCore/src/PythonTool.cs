@@ -31,7 +31,7 @@ namespace ClientAutomationCommon.Core
         private static readonly string DICTIONARY_PARAM_KEY = "jsonParam";
         private static readonly string DICTIONARY_OUTPUT_KEY = "output";
 
-        public static void RegisterTool(ToolRegistrar registrar)
+        public static void RegisterTool(Spotfire.Dxp.Application.Extension.AddIn.ToolRegistrar registrar)
         {
             try
             {

@@ -60,7 +60,25 @@ namespace Spotfire.Dxp.Application
 
         public void OpenNew()
         {
+            m_documentFile = null;
             SetDocument(new Document(this));
+        }
+
+        private string m_documentFile;
+
+        /// <summary>
+        /// Writes the document properties back to the library analysis the document was opened from.
+        /// </summary>
+        public void Save()
+        {
+            if (m_documentFile == null)
+                throw new InvalidOperationException("The document has never been saved to the library.");
+            var json = new JObject();
+            foreach (DataProperty property in Document.Data.Properties.GetProperties(DataPropertyClass.Document))
+            {
+                json[property.Name] = property.Value?.ToString();
+            }
+            File.WriteAllText(m_documentFile, json.ToString());
         }
 
         /// <summary>
@@ -75,6 +93,7 @@ namespace Spotfire.Dxp.Application
                 document.Data.Properties.AddProperty(DataPropertyClass.Document,
                     DataProperty.CreateCustomPrototype(property.Name, (string)property.Value, DataType.String, DataProperty.DefaultAttributes));
             }
+            m_documentFile = item.File;
             SetDocument(document);
         }
 

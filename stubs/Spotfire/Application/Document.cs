@@ -18,7 +18,10 @@ namespace Spotfire.Dxp.Application
         {
             Application = application;
             ActivePageReference = new Page { Parent = this };
+            ScriptManager = new Scripting.ScriptManager(this);
         }
+
+        public Scripting.ScriptManager ScriptManager { get; }
 
         internal AnalysisApplication Application { get; }
 

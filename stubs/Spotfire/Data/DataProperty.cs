@@ -4,18 +4,6 @@ using System.Collections.Generic;
 
 namespace Spotfire.Dxp.Data
 {
-    public sealed class DataType
-    {
-        public static readonly DataType String = new DataType("String");
-
-        private DataType(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-    }
-
     public sealed class DataPropertyClass
     {
         public static readonly DataPropertyClass Document = new DataPropertyClass();
@@ -30,7 +18,9 @@ namespace Spotfire.Dxp.Data
     {
         IsVisible = 1,
         IsEditable = 2,
-        IsPersistent = 4
+        IsPersistent = 4,
+        IsPrivate = 8,
+        HasDefaultValue = 16
     }
 
     public sealed class DataProperty
@@ -49,6 +39,11 @@ namespace Spotfire.Dxp.Data
         public static DataProperty CreateCustomPrototype(string name, object value, DataType dataType, DataPropertyAttributes attributes)
         {
             return new DataProperty(name, value, dataType, attributes);
+        }
+
+        public static DataProperty CreateCustomPrototype(string name, DataType dataType, DataPropertyAttributes attributes)
+        {
+            return new DataProperty(name, null, dataType, attributes);
         }
 
         public string Name { get; }
@@ -109,5 +104,7 @@ namespace Spotfire.Dxp.Data
     public sealed class DataManager
     {
         public DataPropertyRegistry Properties { get; } = new DataPropertyRegistry();
+
+        public DataTableCollection Tables { get; } = new DataTableCollection();
     }
 }

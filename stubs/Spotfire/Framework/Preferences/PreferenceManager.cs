@@ -11,12 +11,17 @@ namespace Spotfire.Dxp.Framework.Preferences
 {
     public enum PreferencePersistenceScope
     {
-        User
+        User,
+        Local,
+        UserData
     }
 
     public enum PreferenceUsage
     {
-        Default
+        Default,
+        AdminstratorVisible,
+        Normal,
+        UserAccess
     }
 
     public abstract class PreferenceProperty
