@@ -1,5 +1,6 @@
 using log4net;
 using Newtonsoft.Json;
+using Seltezo.DataSource.LiveDesign.Models;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Data;
 using Spotfire.Dxp.Framework.Services;
@@ -7,7 +8,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-namespace Seltezo.DataSource.LiveDesign
+namespace Seltezo.DataSource.LiveDesign.Utils
 {
     /// <summary>
     /// Extension methods that keep this connector's settings in document properties: the connection
@@ -133,17 +134,56 @@ namespace Seltezo.DataSource.LiveDesign
         /// initialValue is used only when the property is created. An existing property keeps its
         /// current value and is returned unchanged.
         /// </summary>
-        public static DataProperty GetOrCreateDataProperty(this Document document, string propertyName, DataType propertyType, object initialValue = null, DataPropertyClass propertyClass = DataPropertyClass.Document)
+        public static DataProperty GetOrCreateDataProperty(this Document document, string propertyName, DataType propertyType, object initialValue = null, DataPropertyClass propertyClass = DataPropertyClass.Document,
+            DataPropertyAttributes? attributes = null, string description = "")
         {
             if (!document.HasProperty(propertyName, propertyClass))
             {
                 Logger.Debug("Create property " + propertyName + " for document");
-                DataProperty prop = DataProperty.CreateCustomPrototype(propertyName, propertyType, DataProperty.DefaultAttributes);
+                DataProperty prop = DataProperty.CreateCustomPrototype(propertyName, propertyType, attributes ?? DataProperty.DefaultAttributes);
                 if (initialValue != null)
                     prop.Value = initialValue;
                 document.Data.Properties.AddProperty(propertyClass, prop);
             }
             return document.Data.Properties.GetProperty(propertyClass, propertyName);
+        }
+
+        /// <summary>
+        /// The connector's document properties: connection string, execution context and the
+        /// image-import choices, these starting from the current defaults.
+        /// </summary>
+        public static void CreateLiveDesignConnectorDocumentProperties(this Document document)
+        {
+            ImageImportOptions defaults = LiveDesignDataSourceContext.GetDefaultImageImportOptions(document.GetService<AnalysisApplication>());
+            document.GetOrCreateDataProperty(SeltezoLiveDesignConnectionDocumentPropertyName, DataType.String, string.Empty);
+            document.CreateLiveDesignDataSourceExecutionContextProperty();
+            document.GetOrCreateDataProperty(SeltezoLiveDesignImportMolFilePropertyName, DataType.Boolean, defaults.ImportMolFile);
+            document.GetOrCreateDataProperty(SeltezoLiveDesignImportInChiPropertyName, DataType.Boolean, defaults.ImportInChi);
+            document.GetOrCreateDataProperty(SeltezoLiveDesignImportSmilesPropertyName, DataType.Boolean, defaults.ImportSmiles);
+            document.GetOrCreateDataProperty(SeltezoLiveDesignImportPNGPropertyName, DataType.Boolean, defaults.ImportPNG);
+            document.GetOrCreateDataProperty(SeltezoLiveDesignImportLiveReportImagePropertyName, DataType.Boolean, defaults.ImportLiveReportImage);
+        }
+
+        /// <summary>
+        /// The LiveDesign source of the document's LiveReport table (one of the tables the connector
+        /// imports reports into).
+        /// </summary>
+        public static bool TryGetLiveReportDataSourceForTemplate(this Document document, AnalysisApplication application, out LiveDesignDataSource dataSource)
+        {
+            var possibleTables = application.GetPossibleDataTables();
+            dataSource = document.Data.Tables.Where(t => possibleTables.Contains(t.Name))
+                .Select(t => t.GetLiveDesignDataSource()).FirstOrDefault(d => d != null);
+            return dataSource != null;
+        }
+
+        /// <summary>
+        /// A template is a document holding a LiveReport table; its id is the LiveReport's.
+        /// </summary>
+        public static bool IsLiveDesignTemplate(this Document document, out int templateId)
+        {
+            templateId = 0;
+            return document.TryGetLiveReportDataSourceForTemplate(document.GetService<AnalysisApplication>(), out var dataSource)
+                && int.TryParse(dataSource.LiveDesignReport, out templateId);
         }
 
         public static void SetDataTableProperty(this Document document, DataTable table, string propertyName, DataType propertyType, object value)

@@ -1,5 +1,4 @@
 using System;
-using Spotfire.Dxp.Application.Extension.AddIn;
 using Seltezo.DataSource.LiveDesign.Connector;
 using Seltezo.DataSource.LiveDesign.Images;
 using Seltezo.DataSource.LiveDesign.ThreedViewer;

@@ -14,7 +14,6 @@ using log4net;
 using GraphMolWrap;
 using ProgressEventArgs=Seltezo.MoleculeConverter.Common.ProgressEventArg;
 using System.Collections.Concurrent;
-using MoleculeConverter.Common;
 using Seltezo.Ideation.MoleculeConverter.Common;
 using Seltezo.MoleculeConverter.Core;
 

@@ -13,11 +13,11 @@ namespace ClientAutomationCommon.Core
     {
         private static ILog m_logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private PreferenceProperty<string> _licenseKey;
+        protected PreferenceProperty<string> _licenseKey;
 
         private PreferenceProperty<string> _baseURL;
 
-        private PreferenceProperty<string> _expirationPeriod;
+        protected PreferenceProperty<string> _expirationPeriod;
 
         private PreferenceProperty<string> _startPage;
 
@@ -26,6 +26,8 @@ namespace ClientAutomationCommon.Core
         private PreferenceProperty<bool> _debugMode;
 
         private readonly PreferenceProperty<bool> _useWebViewFeature;
+
+        private readonly PreferenceProperty<string> _tempFolder;
 
         public static void RegisterPreference(PreferenceRegistrar registrar)
         {
@@ -48,6 +50,14 @@ namespace ClientAutomationCommon.Core
             _startPage = AddPreference<string>(new PreferenceProperty<string>("StartPageName", "1.0", PreferencePersistenceScope.User, PreferenceUsage.AdminstratorVisible));
             _startDoc = AddPreference<string>(new PreferenceProperty<string>("StartDocumentPath", "1.0", PreferencePersistenceScope.User, PreferenceUsage.AdminstratorVisible));
             _useWebViewFeature = AddPreference<bool>(new PreferenceProperty<bool>("UseWebViewFeature", "1.0", PreferencePersistenceScope.User, PreferenceUsage.AdminstratorVisible, false));
+            _tempFolder = AddPreference<string>(new PreferenceProperty<string>("TempFolder", "1.0", PreferencePersistenceScope.User, PreferenceUsage.AdminstratorVisible));
+        }
+
+        public Preference(string baseURL, string licensekey, string expirationperiod) : this()
+        {
+            _baseURL.Value = baseURL;
+            _licenseKey.Value = licensekey;
+            _expirationPeriod.Value = expirationperiod;
         }
 
         public Preference(string baseURL, string licensekey, string expirationperiod, string startpage, string startdoc, bool useWebViewFeature = false, bool debugMode = false) : this()
@@ -128,6 +138,11 @@ namespace ClientAutomationCommon.Core
             }
         }
 
+
+        public string TempFolder
+        {
+            get { return _tempFolder.Value; }
+        }
 
         public bool UseWebViewFeature
         {

@@ -2,4 +2,9 @@
 // only this marker so that the imports resolve.
 namespace Spotfire.Dxp.Application.Filters { internal static class NamespaceMarker { } }
 namespace Spotfire.Dxp.Application.Panels { internal static class NamespaceMarker { } }
-namespace Spotfire.Dxp.Framework.Services { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework.InformationModel { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework.Settings { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework.ApplicationModel.Settings { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Data.Import.Excel { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Data.Import.Text { internal static class NamespaceMarker { } }

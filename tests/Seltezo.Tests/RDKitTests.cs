@@ -57,7 +57,7 @@ M  END
             return new ConverterOption { ImageSize = new ImageSize { Width = 240, Height = 160 } };
         }
 
-        private static int CountPixels(Bitmap image, Func<Color, bool> match)
+        internal static int CountPixels(Bitmap image, Func<Color, bool> match)
         {
             int count = 0;
             for (int x = 0; x < image.Width; x++)

@@ -7,28 +7,15 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Seltezo.DataSource.LiveDesign.Compare;
-using Seltezo.DataSource.LiveDesign.Connector.Command;
 using Seltezo.DataSource.LiveDesign.Connector.Data;
-using Seltezo.DataSource.LiveDesign.Connector.Properties;
-using Seltezo.DataSource.LiveDesign.Connector.Settings;
-using Seltezo.DataSource.LiveDesign.Constants;
 using Seltezo.DataSource.LiveDesign.Models;
 using Seltezo.DataSource.LiveDesign.Preferences;
 using Seltezo.DataSource.LiveDesign.Utils;
-using Seltezo.Framework.Helpers;
 using Seltezo.LiveDesign.Client;
 using Seltezo.LiveDesign.Client.Authentication;
 using Seltezo.LiveDesign.Client.Directory;
 using Seltezo.LiveDesign.Client.LiveDesignColumns;
-using Seltezo.LiveDesign.Client.LiveDesignFolders;
-using Seltezo.LiveDesign.Client.LiveDesignProjects;
 using Seltezo.LiveDesign.Client.LiveReportDetails;
-using Seltezo.LiveDesign.Common.Exceptions;
-using Seltezo.LiveDesign.Common.Model;
-using Seltezo.MoleculeConverter.Common.Model;
-using Seltezo.MoleculeConverter.LiveDesign.Common.Model;
-using Seltezo.MoleculeConverter.LiveDesign.Common.Utils;
 using log4net;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
@@ -40,7 +27,6 @@ using Spotfire.Dxp.Framework.Library;
 using Spotfire.Dxp.Framework.Persistence;
 using Spotfire.Dxp.Framework.Services;
 using Spotfire.Dxp.Framework.Settings;
-using NotificationLevel = Spotfire.Dxp.Application.Notification.NotificationLevel;
 
 #endregion
 

@@ -137,7 +137,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             };
 
             LiveDesignDataSourcePreferences preferences = this.GetPreferences();
-            string password = this.GetPassword(loginInfo);
+            string password = GetPassword(loginInfo);
             string apiToken = GetApiToken(loginInfo);
 
             // The model is only used to check connections and read the user here, so no consumer
@@ -283,9 +283,9 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 // The full hierarchy is fetched once, including empty folders, and then filtered
                 // in memory.
                 SpotfireFolder fullHierarchy = GetLiveDesignTemplates(
-                    showEmptyFolders: true,
-                    useSearchPath: false,
-                    includeTemplateIds: false);
+                    getNamesFromLiveDesign: true,
+                    warningOnNamesNotFound: false,
+                    forceRefresh: false);
                 long hierarchyMs = hierarchySw.ElapsedMilliseconds;
 
                 // Only the root's own properties are copied. Its children come solely from the
@@ -663,7 +663,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
         {
             var app = this.GetService<AnalysisApplication>();
             var progressService = this.GetService<ProgressService>();
-            var password = this.GetPassword(request.LoginInfo);
+            var password = GetPassword(request.LoginInfo);
             var apiToken = GetApiToken(request.LoginInfo);
             try
             {

@@ -7,7 +7,6 @@ using Seltezo.LiveDesign.Client;
 using Seltezo.LiveDesign.Client.Directory;
 using Seltezo.LiveDesign.Client.LiveDesignColumns;
 using Seltezo.LiveDesign.Client.LiveDesignColumns.Freeform;
-using Seltezo.LiveDesign.Client.LiveDesignColumns.LiveDesignColumns;
 using Seltezo.LiveDesign.Client.LiveReportDetails;
 using Seltezo.DataSource.LiveDesign.Preferences;
 using Seltezo.DataSource.LiveDesign.Utils;
@@ -76,8 +75,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AnalysisApplication app = this.GetService<AnalysisApplication>();
             ApplicationThread thread = this.GetService<ApplicationThread>();
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
-            string password = this.GetPassword(request.LoginInput);
-            string apiToken = this.GetApiToken(request.LoginInput);
+            string password = GetPassword(request.LoginInput);
+            string apiToken = GetApiToken(request.LoginInput);
             LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
 
             try
@@ -172,8 +171,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AnalysisApplication app = this.GetService<AnalysisApplication>();
             ApplicationThread thread = this.GetService<ApplicationThread>();
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
-            string password = this.GetPassword(request.LoginInput);
-            string apiToken = this.GetApiToken(request.LoginInput);
+            string password = GetPassword(request.LoginInput);
+            string apiToken = GetApiToken(request.LoginInput);
             LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
 
             try
@@ -234,8 +233,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AnalysisApplication app = this.GetService<AnalysisApplication>();
             ApplicationThread thread = this.GetService<ApplicationThread>();
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
-            string password = this.GetPassword(request.LoginInput);
-            string apiToken = this.GetApiToken(request.LoginInput);
+            string password = GetPassword(request.LoginInput);
+            string apiToken = GetApiToken(request.LoginInput);
             LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
 
             try
@@ -296,8 +295,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             ApplicationThread thread = this.GetService<ApplicationThread>();
             List<TagsCollection> toReturn = new List<TagsCollection>();
             LiveDesignModel model = new LiveDesignModel(string.Empty);
-            string password = this.GetPassword(request.LoginInput);
-            string apiToken = this.GetApiToken(request.LoginInput);
+            string password = GetPassword(request.LoginInput);
+            string apiToken = GetApiToken(request.LoginInput);
 
             // All work runs inside Invoke on the application thread, because the document's tables
             // are read here. Server calls are sent back out through GetValueFromWorkerThread.
@@ -353,8 +352,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                             () => model.GetColumnFolderNodes(
                                     new ColumnFolderNodeSearchRequest()
                                     {
-                                        AddableColumnTypes = { AddableColumnType.Custom },
-                                        DisplayColumnTypes = { DisplayColumnType.ResultProperties },
+                                        AddableColumnTypes = { AddableColumnType.Freeform },
+                                        DisplayColumnTypes = { DisplayColumnType.Freeform },
                                         ExcludeAddAll = true,
                                         ExcludeCreate = true,
                                         ExcludeParameterizableModels = true,
@@ -375,8 +374,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                             () => model.GetColumnFolderNodes(
                                 new ColumnFolderNodeSearchRequest()
                                 {
-                                    AddableColumnTypes = { AddableColumnType.Custom },
-                                    DisplayColumnTypes = { DisplayColumnType.ResultProperties },
+                                    AddableColumnTypes = { AddableColumnType.Freeform },
+                                    DisplayColumnTypes = { DisplayColumnType.Freeform },
                                     ExcludeAddAll = true,
                                     ExcludeCreate = true,
                                     ExcludeParameterizableModels = true,
@@ -515,8 +514,8 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AnalysisApplication app = this.GetService<AnalysisApplication>();
             ProgressService progress = this.GetService<ProgressService>();
             
-            string password = this.GetPassword(request.LoginInput);
-            string apiToken = this.GetApiToken(request.LoginInput);
+            string password = GetPassword(request.LoginInput);
+            string apiToken = GetApiToken(request.LoginInput);
             LiveDesignModel model = new LiveDesignModel(string.Empty);
 
             bool result = false;
@@ -602,10 +601,10 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     collectionsToBeAddedToDisplay.Add(tagsCollection);
                                     columnFolderNodesForTagAdding.Add(new ColumnFolderNode()
                                     {
-                                        Id = freeformColumn.GridColumnId,
+                                        Id = freeformColumn.ColumnId,
                                         AddableColumnsIds = new List<string>() { freeformColumn.AddableColumnId },
-                                        DisplayColumnId = freeformColumn.DisplayColumnId,
-                                        ParentFolderNodeId = string.IsNullOrEmpty(request.ColumnFolderName) ? string.Empty : GetColumnFolder(new SearchColumnFolderRequest()
+                                        DisplayColumnId = freeformColumn.Id,
+                                        ParentId = string.IsNullOrEmpty(request.ColumnFolderName) ? string.Empty : GetColumnFolder(new SearchColumnFolderRequest()
                                         {
                                             Console = "jsonExecutableDefault",
                                             Type = null,
@@ -630,13 +629,13 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     () => model.GetColumnFolderNodes(
                                         new ColumnFolderNodeSearchRequest()
                                         {
-                                            AddableColumnTypes = { AddableColumnType.Custom },
-                                            DisplayColumnTypes = { DisplayColumnType.ResultProperties },
+                                            AddableColumnTypes = { AddableColumnType.Freeform },
+                                            DisplayColumnTypes = { DisplayColumnType.Freeform },
                                             ExcludeAddAll = true,
                                             ExcludeCreate = true,
                                             ExcludeParameterizableModels = true,
                                             ExcludeClusteringModels = true,
-                                            Search = tagsCollection.FreeformColumnId
+                                            FullTextSearch = tagsCollection.FreeformColumnId
                                         },
                                         request.LoginInput.ServerUrl,
                                         metadata.ProjectId,
@@ -654,7 +653,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     columnFolderNodesForTagAdding.Add(new ColumnFolderNode()
                                     {
                                         AddableColumnsIds = new List<string>() { tagsCollection.FreeformColumnId },
-                                        ParentFolderNodeId = parentColumnFolderNode.Id
+                                        ParentId = parentColumnFolderNode.Id
                                     });
                                 }
                                 else
@@ -674,7 +673,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     columnFolderNodesForTagAdding.Add(new ColumnFolderNode()
                                     {
                                         AddableColumnsIds = new List<string>() { tagsCollection.FreeformColumnId },
-                                        ParentFolderNodeId = columnFolder?.Id ?? string.Empty
+                                        ParentId = columnFolder?.Id ?? string.Empty
                                     });
                                 }
                             }
@@ -687,13 +686,13 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     () => model.GetColumnFolderNodes(
                                         new ColumnFolderNodeSearchRequest()
                                         {
-                                            AddableColumnTypes = { AddableColumnType.Custom },
-                                            DisplayColumnTypes = { DisplayColumnType.ResultProperties },
+                                            AddableColumnTypes = { AddableColumnType.Freeform },
+                                            DisplayColumnTypes = { DisplayColumnType.Freeform },
                                             ExcludeAddAll = true,
                                             ExcludeCreate = true,
                                             ExcludeParameterizableModels = true,
                                             ExcludeClusteringModels = true,
-                                            Search = tagsCollection.FreeformColumnId
+                                            FullTextSearch = tagsCollection.FreeformColumnId
                                         },
                                         request.LoginInput.ServerUrl,
                                         0,
@@ -710,13 +709,13 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                         () => model.GetColumnFolderNodes(
                                             new ColumnFolderNodeSearchRequest()
                                             {
-                                                AddableColumnTypes = { AddableColumnType.Custom },
-                                                DisplayColumnTypes = { DisplayColumnType.ResultProperties },
+                                                AddableColumnTypes = { AddableColumnType.Freeform },
+                                                DisplayColumnTypes = { DisplayColumnType.Freeform },
                                                 ExcludeAddAll = true,
                                                 ExcludeCreate = true,
                                                 ExcludeParameterizableModels = true,
                                                 ExcludeClusteringModels = true,
-                                                Search = tagsCollection.FreeformColumnId
+                                                FullTextSearch = tagsCollection.FreeformColumnId
                                             },
                                             request.LoginInput.ServerUrl,
                                             metadata.ProjectId,
@@ -736,7 +735,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     columnFolderNodesForTagRemoving.Add(new ColumnFolderNode()
                                     {
                                         AddableColumnsIds = new List<string>() { tagsCollection.FreeformColumnId },
-                                        ParentFolderNodeId = parentColumnFolderNode.Id
+                                        ParentId = parentColumnFolderNode.Id
                                     });
                                 }
                                 else
@@ -748,7 +747,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     // No need to register back a specific column folder node for removal; we need to create a new Freeform Column which will go to a fresh column folder node
                                     newColumnFolderNodes.Add(new ColumnFolderNode()
                                     {
-                                        ParentFolderNodeId = string.IsNullOrEmpty(request.ColumnFolderName) ? string.Empty : GetColumnFolder(new SearchColumnFolderRequest()
+                                        ParentId = string.IsNullOrEmpty(request.ColumnFolderName) ? string.Empty : GetColumnFolder(new SearchColumnFolderRequest()
                                         {
                                             Console = "jsonExecutableDefault",
                                             Type = null,
@@ -804,10 +803,10 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                 ColumnFolderNode correspondingColumnFolderNode = newColumnFolderNodes[i];
                                 columnFolderNodesForTagAdding.Add(new ColumnFolderNode()
                                 {
-                                    Id = correspondingColumnDescriptor.GridColumnId,
+                                    Id = correspondingColumnDescriptor.ColumnId,
                                     AddableColumnsIds = new List<string>() { correspondingColumnDescriptor.AddableColumnId },
-                                    DisplayColumnId = correspondingColumnDescriptor.DisplayColumnId,
-                                    ParentFolderNodeId = correspondingColumnFolderNode.ParentFolderNodeId
+                                    DisplayColumnId = correspondingColumnDescriptor.Id,
+                                    ParentId = correspondingColumnFolderNode.ParentId
                                 });
                             }
                         }

@@ -1,13 +1,9 @@
-using Seltezo.DataSource.LiveDesign.Configuration;
 using Seltezo.DataSource.LiveDesign.Connector.Data;
 using Seltezo.DataSource.LiveDesign.Models;
 using Seltezo.DataSource.LiveDesign.Preferences;
-using Seltezo.DataSource.LiveDesign.Services.Connector;
-using Seltezo.DataSource.LiveDesign.Services.Model;
 using Seltezo.DataSource.LiveDesign.ThreedViewer;
 using Seltezo.DataSource.LiveDesign.Utils;
 using Seltezo.LiveDesign.Client;
-using Seltezo.LiveDesign.Client.Session.DTO.Settings;
 using log4net;
 using Newtonsoft.Json;
 using Spotfire.Dxp.Application;
@@ -30,7 +26,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Seltezo.MoleculeConverter.LiveDesign.Client;
 using Newtonsoft.Json.Linq;
 using Spotfire.Dxp.Framework.ApplicationModel.Settings;
 
@@ -479,7 +474,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                             var editHandlerModel =
                                                 CreateImportLiveDesignReportModel(editLiveDesignDataTableRequest,
                                                     preferences, app);
-                                            if (app.ImportLiveDesignReport(editHandlerModel, overWriteExisting: true))
+                                            if (app.ImportLiveDesignReport(editHandlerModel))
                                             {
                                                 needToFetch = true;
                                             }

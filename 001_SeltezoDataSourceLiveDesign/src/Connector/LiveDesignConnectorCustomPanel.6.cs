@@ -1,5 +1,7 @@
 using Seltezo.DataSource.LiveDesign.Connector.Data;
+#if LEGACY_PANEL_STATICS
 using Seltezo.DataSource.LiveDesign.Connector.UI;
+#endif
 using Seltezo.DataSource.LiveDesign.Library;
 using Seltezo.DataSource.LiveDesign.Utils;
 using Seltezo.LiveDesign.Client;
@@ -17,8 +19,10 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+#if LEGACY_PANEL_STATICS
 using SeltezoCommonUtils.IO;
 using SeltezoCommonUtils.IO.DataSource;
+#endif
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
 using Spotfire.Dxp.Data;
@@ -27,8 +31,6 @@ using Spotfire.Dxp.Framework.Persistence;
 
 namespace Seltezo.DataSource.LiveDesign.Connector
 {
-    [Serializable]
-    [PersistenceVersion(1, 0)]
     public partial class LiveDesignConnectorCustomPanel : CustomPanel
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(LiveDesignConnectorCustomPanel));
@@ -62,6 +64,9 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             }
         }
 
+#if LEGACY_PANEL_STATICS
+        // Static helpers of an older panel version (persistent panel data, long-operation dialog, clipboard and
+        // workspace push); nothing calls them and the types they use belong to that version: left out of the build.
         private static bool DoLogin(AnalysisApplication app, LiveDesignConnectorCustomPanelPersistentData panelData,
             string password, string apiToken, out LiveDesignLoginResult loginResult)
         {
@@ -801,5 +806,6 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 (useSubFolders == SubFolderCreationPreference.CreateSubFoldersWhenExporting)
             ).ShowDialog();
         }
+#endif
     }
 }

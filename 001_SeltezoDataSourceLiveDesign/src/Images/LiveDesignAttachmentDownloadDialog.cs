@@ -25,8 +25,8 @@ namespace Seltezo.DataSource.LiveDesign.Images
             _model = model;
             this.lblDownload.Text = "Downloading " + _model.FileName + "...";
             // 70 px matches the 70x70 bitmap that OnTick renders.
-            _svgDocument.Width = new SvgUnit(svgUnitType: SvgUnitType.Pixel, value: 70);
-            _svgDocument.Height = new SvgUnit(svgUnitType: SvgUnitType.Pixel, value: 70);
+            _svgDocument.Width = new SvgUnit(SvgUnitType.Pixel, 70);
+            _svgDocument.Height = new SvgUnit(SvgUnitType.Pixel, 70);
 
             // Saving starts on Shown, so the spinner form is already visible behind the save
             // dialog.

@@ -94,7 +94,7 @@ namespace Seltezo.DataSource.LiveDesign.Images
 									// format when the response content type does not.
 									RenderImageUrl(args, result, attachmentUrl, sessionId, apiToken, emptyBitmap, attachmentMetadata.FileName);
 								}
-								else if (attachmentMetadata.FileType == AttachmentType.Other)
+								else if (attachmentMetadata.FileType == AttachmentType.Attachment)
 								{
 									SetDefaultDownloadImage(args, result);
 									string tooltipMessage = GetTooltipMessage(attachmentMetadata, attachmentUrl);
@@ -276,7 +276,7 @@ namespace Seltezo.DataSource.LiveDesign.Images
 			// The 360000 ms timeout is much longer than the metadata call, and the call blocks the
 			// render thread.
 			var response = model.GetAsync(imageUrl, string.Empty, string.Empty, sessionId, apiToken,
-				timeout: 360000, cancellationToken: CancellationToken.None).Result;
+				timeOutInMs: 360000, cancellationToken: CancellationToken.None).Result;
 
 			var attachmentFileNameExtension = string.IsNullOrWhiteSpace(attachmentMetadataFileName) ? null : Path.GetExtension(attachmentMetadataFileName);
 			if (response.IsSuccessStatusCode)

@@ -13,6 +13,7 @@ using Seltezo.MoleculeConverter.Common.Inputs;
 using Seltezo.MoleculeConverter.Common.Outputs;
 using Seltezo.MoleculeConverter.Contracts.Streaming;
 using Seltezo.MoleculeConverter.LiveDesign.Common;
+using DomainAssemblyResolver = Seltezo.DataSource.LiveDesign.Utils.DomainAssemblyResolver;
 
 namespace Seltezo.DataSource.LiveDesign.MoleculeConverters
 {

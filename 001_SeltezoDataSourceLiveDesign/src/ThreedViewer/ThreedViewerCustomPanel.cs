@@ -21,7 +21,6 @@ using Spotfire.Dxp.Framework.Persistence;
 using Seltezo.DataSource.LiveDesign.Connector;
 using Seltezo.DataSource.LiveDesign.Utils;
 using Seltezo.DataSource.LiveDesign.ThreedViewer.Events;
-using Seltezo.DataSource.LiveDesign.Webview.Events;
 using Seltezo.DataSource.LiveDesign.ThreedViewer.Data;
 using Seltezo.DataSource.LiveDesign.Preferences;
 using Seltezo.RdkitWrapper;
@@ -181,7 +180,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
             var userContext = app.GetService<UserContext>();
             string currentUsername = userContext.Username;
 
-            AnalysisDocument doc = app.Document;
+            Document doc = app.Document;
 
             var ldDataSource = ((Spotfire.Dxp.Application.Visuals.Visualization)tablePlotCellContext.TablePlot).Data.DataTableReference.GetLiveDesignDataSource();
 

@@ -37,9 +37,9 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             {
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 var ds = new LiveDesignDataSource(importModel.LiveDesignServerUrl, importModel.ReportId,
-                    importModel.Login, importModel.Password, importModel.JSessionId, importModel.ApiToken, chemistryColumns: false,
-                    rGroupColumns: false, exportAllColumns: false, exportAllRows: false, generateCompoundId: false,
-                    generateMolFile: false, generateInChi: false, generateSmiles: false, refresh: true)
+                    importModel.Login, importModel.Password, importModel.JSessionId, importModel.ApiToken,
+                    exportAllColumns: false, exportAllRows: false,
+                    generateMolFile: false, generateInChi: false, generateSmiles: false)
                 {
                     GenerateMolFile = importModel.GenerateMolFile,
                     GenerateInChi = importModel.GenerateInChi,

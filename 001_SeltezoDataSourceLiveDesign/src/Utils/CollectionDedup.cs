@@ -14,7 +14,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         /// items are never deduplicated and always kept.
         /// </summary>
         public static List<T>DistinctByIdKeepingOrder<T>(
-            IEnumerable<T> items,
+            this IEnumerable<T> items,
             Func<T, int> idSelector)
         {
             var result = new List<T>();
@@ -40,7 +40,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         /// Returns true only if at least one element was removed; a null list returns false.
         /// </summary>
         public static bool RemoveDuplicatesByIdInPlace<T>(
-            IList<T> list,
+            this IList<T> list,
             Func<T, int> idSelector)
         {
             if (list == null)

@@ -108,7 +108,7 @@ namespace Seltezo.Ideation.MoleculeConverters
                 case LogMessageLevel.Info:
                     Logger.Info(e.Message);
                     break;
-                case LogMessageLevel.Warn:
+                case LogMessageLevel.Warning:
                     Logger.Warn(e.Message);
                     break;
                 case LogMessageLevel.Error:

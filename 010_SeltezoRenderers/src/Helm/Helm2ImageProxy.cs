@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Xml;
 using Seltezo.Renderers.Utils;
-using Microsoft.AspNetCore.Http;
 using Svg;
 using Svg.Transforms;
 

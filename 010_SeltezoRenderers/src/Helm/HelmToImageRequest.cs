@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using System;
 
 namespace Seltezo.Renderers.Helm

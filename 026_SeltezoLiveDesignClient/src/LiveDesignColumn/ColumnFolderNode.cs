@@ -33,6 +33,9 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
         [JsonProperty("folder_id")]
         public string FolderId { get; set; }
 
+        [JsonProperty("display_column_id")]
+        public string DisplayColumnId { get; set; }
+
         /// <summary>
         /// Gets/Sets the parent id of the node
         /// </summary>

@@ -23,7 +23,21 @@ namespace Spotfire.Dxp.Application
     {
     }
 
-    public sealed class AnalysisApplication : IServiceProvider
+    public sealed class ClosingEventArgs<T> : EventArgs
+    {
+        internal ClosingEventArgs(T closing)
+        {
+            Closing = closing;
+        }
+
+        public T Closing { get; }
+    }
+
+    public sealed class AnalysisApplicationExitingEventArgs : EventArgs
+    {
+    }
+
+    public sealed partial class AnalysisApplication : IServiceProvider
     {
         private readonly Dictionary<Type, object> m_services = new Dictionary<Type, object>();
 
@@ -34,7 +48,9 @@ namespace Spotfire.Dxp.Application
             m_services[typeof(ApplicationThread)] = new ApplicationThread();
             m_services[typeof(NotificationService)] = new NotificationService();
             m_services[typeof(ProgressService)] = new ProgressService();
+            m_services[typeof(ConnectivityService)] = new ConnectivityService();
             m_services[typeof(UserContext)] = new UserContext();
+            m_services[typeof(PromptService)] = new PromptService(registry);
             m_services[typeof(LicenseManager)] = new LicenseManager();
             m_services[typeof(PreferenceManager)] = new PreferenceManager(registry.Preferences.Types, preferencesFile);
             m_services[typeof(LibraryManager)] = new LibraryManager(libraryFolder);
@@ -44,7 +60,31 @@ namespace Spotfire.Dxp.Application
 
         public Document Document { get; private set; }
 
+        public Spotfire.Dxp.Data.Export.DataWriter CreateDataWriter(Spotfire.Dxp.Data.Export.DataWriterTypeIdentifier typeIdentifier)
+        {
+            return typeIdentifier.Create();
+        }
+
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+
+        public event EventHandler<ClosingEventArgs<Document>> DocumentClosing;
+
+        public event EventHandler<AnalysisApplicationExitingEventArgs> Exiting;
+
+        public Spotfire.Dxp.Data.DataOperations.ImportContext ImportContext
+        {
+            get { return new Spotfire.Dxp.Data.DataOperations.ImportContext(this); }
+        }
+
+        /// <summary>
+        /// Raised by the host runner when it ends.
+        /// </summary>
+        internal void Exit()
+        {
+            if (Document != null)
+                DocumentClosing?.Invoke(this, new ClosingEventArgs<Document>(Document));
+            Exiting?.Invoke(this, new AnalysisApplicationExitingEventArgs());
+        }
 
         public object GetService(Type serviceType)
         {
@@ -61,10 +101,17 @@ namespace Spotfire.Dxp.Application
         public void OpenNew()
         {
             m_documentFile = null;
+            m_libraryItem = null;
             SetDocument(new Document(this));
         }
 
         private string m_documentFile;
+        private LibraryItem m_libraryItem;
+
+        public DocumentMetadata DocumentMetadata
+        {
+            get { return Document == null ? null : new DocumentMetadata(m_libraryItem); }
+        }
 
         /// <summary>
         /// Writes the document properties back to the library analysis the document was opened from.
@@ -94,11 +141,14 @@ namespace Spotfire.Dxp.Application
                     DataProperty.CreateCustomPrototype(property.Name, (string)property.Value, DataType.String, DataProperty.DefaultAttributes));
             }
             m_documentFile = item.File;
+            m_libraryItem = item;
             SetDocument(document);
         }
 
         private void SetDocument(Document document)
         {
+            if (Document != null)
+                DocumentClosing?.Invoke(this, new ClosingEventArgs<Document>(Document));
             Document = document;
             DocumentChanged?.Invoke(this, new DocumentChangedEventArgs());
         }

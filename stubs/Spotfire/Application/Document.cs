@@ -10,18 +10,29 @@ using Spotfire.Dxp.Framework.Styles;
 
 namespace Spotfire.Dxp.Application
 {
-    public sealed class Document : DocumentNode
+    public sealed partial class Document : DocumentNode
     {
         private readonly StyleProperties m_visualContentStyle = new StyleProperties("#FFFFFF", "#333333", "Arial, sans-serif", "12px");
 
         internal Document(AnalysisApplication application)
         {
             Application = application;
-            ActivePageReference = new Page { Parent = this };
+            ActivePageReference = new Page();
+            Pages = new PageCollection { Parent = this };
+            Pages.AddItem(ActivePageReference);
+            Data.Parent = this;
             ScriptManager = new Scripting.ScriptManager(this);
         }
 
         public Scripting.ScriptManager ScriptManager { get; }
+
+        /// <summary>
+        /// Whether the document is the one the application has open.
+        /// </summary>
+        public bool IsAttached
+        {
+            get { return Application.Document == this; }
+        }
 
         internal AnalysisApplication Application { get; }
 
@@ -29,9 +40,27 @@ namespace Spotfire.Dxp.Application
 
         public Page ActivePageReference { get; }
 
+        /// <summary>
+        /// The stand-in's document has one page, the active one.
+        /// </summary>
+        public PageCollection Pages { get; }
+
         public StyleProperties GetStyle(StyleElement element)
         {
             return m_visualContentStyle;
+        }
+    }
+
+    public sealed class PageCollection : DocumentNodeListBase<Page>
+    {
+        internal PageCollection()
+        {
+        }
+
+        public bool TryGetPage(Guid id, out Page page)
+        {
+            page = this.FirstOrDefault(p => p.Id == id);
+            return page != null;
         }
     }
 
@@ -39,16 +68,22 @@ namespace Spotfire.Dxp.Application
     {
         internal Page()
         {
-            Panels = new PanelCollection(this);
+            Panels = new PanelCollection(this) { Parent = this };
+            Visuals.Parent = this;
         }
 
+        public Guid Id { get; } = Guid.NewGuid();
+
+        public string Title { get; set; } = "Page";
+
         public PanelCollection Panels { get; }
+
+        public Visuals.VisualCollection Visuals { get; } = new Visuals.VisualCollection();
     }
 
-    public sealed class PanelCollection : IEnumerable<CustomPanel>
+    public sealed class PanelCollection : DocumentNodeListBase<CustomPanel>
     {
         private readonly Page m_page;
-        private readonly List<CustomPanel> m_panels = new List<CustomPanel>();
 
         internal PanelCollection(Page page)
         {
@@ -57,8 +92,20 @@ namespace Spotfire.Dxp.Application
 
         public bool TryGetPanel<T>(out T panel) where T : CustomPanel
         {
-            panel = m_panels.OfType<T>().FirstOrDefault();
+            panel = this.OfType<T>().FirstOrDefault();
             return panel != null;
+        }
+
+        public bool TryGetPanel(TypeIdentifier typeId, out Panel panel)
+        {
+            panel = this.FirstOrDefault(p => p.TypeId == typeId);
+            return panel != null;
+        }
+
+        public Panel AddNew(TypeIdentifier typeId)
+        {
+            AnalysisApplication application = m_page.Context.GetAncestor<Document>().Application;
+            return AddNew(application.Registry.Panels.Factories.First(f => f.TypeIdentifier == typeId));
         }
 
         public T AddNew<T>() where T : CustomPanel
@@ -86,19 +133,10 @@ namespace Spotfire.Dxp.Application
             {
                 DocumentNode.Creating = null;
             }
-            panel.Parent = m_page;
-            m_panels.Add(panel);
+            panel.TypeId = factory.TypeIdentifier;
+            AddItem(panel);
+            panel.DeclareInternalEventHandlers();
             return panel;
-        }
-
-        public IEnumerator<CustomPanel> GetEnumerator()
-        {
-            return m_panels.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

@@ -10,6 +10,11 @@ namespace Spotfire.Dxp.Application
 
         internal string[] Path { get; }
 
+        /// <summary>
+        /// The Tools menu.
+        /// </summary>
+        public static readonly MenuCategory Default = new MenuCategory(new[] { "Tools" });
+
         public static MenuCategory CreateCustom(params string[] path)
         {
             return new MenuCategory(path);

@@ -4,13 +4,15 @@ using System.Collections.Generic;
 
 namespace Spotfire.Dxp.Data
 {
-    public sealed class DataPropertyClass
+    /// <summary>
+    /// What a property belongs to; callers name it as a default parameter value, so it is an enum.
+    /// </summary>
+    public enum DataPropertyClass
     {
-        public static readonly DataPropertyClass Document = new DataPropertyClass();
-
-        private DataPropertyClass()
-        {
-        }
+        Document,
+        Table,
+        DataTable = Table,
+        Column
     }
 
     [Flags]
@@ -20,7 +22,9 @@ namespace Spotfire.Dxp.Data
         IsEditable = 2,
         IsPersistent = 4,
         IsPrivate = 8,
-        HasDefaultValue = 16
+        HasDefaultValue = 16,
+        IsPropagated = 32,
+        IsXMetadata = 64
     }
 
     public sealed class DataProperty
@@ -101,10 +105,31 @@ namespace Spotfire.Dxp.Data
         }
     }
 
-    public sealed class DataManager
+    public sealed class DataManager : Spotfire.Dxp.Framework.DocumentModel.DocumentNode, IServiceProvider
     {
+        internal DataManager()
+        {
+            Tables.Parent = this;
+            DataFunctions.Parent = this;
+        }
+
         public DataPropertyRegistry Properties { get; } = new DataPropertyRegistry();
 
         public DataTableCollection Tables { get; } = new DataTableCollection();
+
+        public DataFunctions.DataFunctionCollection DataFunctions { get; } = new DataFunctions.DataFunctionCollection();
+
+        /// <summary>
+        /// The services of the application that holds the document.
+        /// </summary>
+        object IServiceProvider.GetService(Type serviceType)
+        {
+            return Context.GetAncestor<Spotfire.Dxp.Application.Document>()?.Application.GetService(serviceType);
+        }
+
+        public Export.DataWriter CreateDataWriter(Export.DataWriterTypeIdentifier typeIdentifier)
+        {
+            return typeIdentifier.Create();
+        }
     }
 }

@@ -18,7 +18,7 @@ using Spotfire.Dxp.Framework.Preferences;
 
 namespace SpotfireHost
 {
-    public sealed class HostRunner : IDisposable
+    public sealed partial class HostRunner : IDisposable
     {
         private readonly ExtensionRegistry m_registry = new ExtensionRegistry();
         private readonly TextWriter m_out;
@@ -30,15 +30,22 @@ namespace SpotfireHost
         {
             m_out = output;
             m_port = port;
+            List<AddIn> addIns = new List<AddIn>();
             foreach (Assembly assembly in assemblies)
             {
                 foreach (Type type in LoadableTypes(assembly))
                 {
                     if (typeof(AddIn).IsAssignableFrom(type) && !type.IsAbstract)
-                        ((AddIn)Activator.CreateInstance(type)).Register(m_registry);
+                    {
+                        AddIn addIn = (AddIn)Activator.CreateInstance(type);
+                        addIn.Register(m_registry);
+                        addIns.Add(addIn);
+                    }
                 }
             }
             Application = new AnalysisApplication(m_registry, preferencesFile, libraryFolder);
+            foreach (AddIn addIn in addIns)
+                addIn.RaiseAnalysisServicesRegistered(new ServiceProvider(Application));
             foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
                 handler.RaiseApplicationInstanceCreated(Application);
         }
@@ -52,7 +59,7 @@ namespace SpotfireHost
 
         public void Execute(string line)
         {
-            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = Words(line);
             if (words.Length == 0)
                 return;
             try
@@ -65,6 +72,11 @@ namespace SpotfireHost
                     case "property": Property(words[1], words.Length > 2 ? Rest(words, 2) : null); break;
                     case "pref": Pref(words[1], words[2], Rest(words, 3)); break;
                     case "serve": Serve(); break;
+                    case "open-data": OpenData(words[1], words.Length > 2 ? words[2] : null); break;
+                    case "table": PrintTable(words[1]); break;
+                    case "render": Render(words[1], words[2], words[3], words[4]); break;
+                    case "renderer-settings": EditRendererSettings(words[1]); break;
+                    case "add-data": AddData(words[1], words.Length > 2 ? words[2] : null); break;
                     default: m_out.WriteLine("unknown command: " + words[0]); break;
                 }
             }
@@ -108,6 +120,8 @@ namespace SpotfireHost
             }
             foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
                 m_out.WriteLine("event handler: " + handler.GetType().FullName);
+            foreach (IValueRendererFactory factory in m_registry.ValueRenderers.Factories)
+                m_out.WriteLine("value renderer: " + factory.TypeIdentifier.Name + " \"" + factory.TypeIdentifier.DisplayName + "\"");
         }
 
         private void RunTool(string name)
@@ -203,6 +217,7 @@ namespace SpotfireHost
                 probe.Stop();
             }
             BaseUrl = "http://127.0.0.1:" + port + "/";
+            Application.GetService<Spotfire.Dxp.Framework.ApplicationModel.ConnectivityService>().ServerPublicUri = new Uri(BaseUrl);
             m_listener = new HttpListener();
             m_listener.Prefixes.Add(BaseUrl);
             m_listener.Start();

@@ -2,3 +2,5 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("SpotfireHost")]
+// The tests attach a licensed panel to the page the way the host does once its licence check has passed.
+[assembly: InternalsVisibleTo("Seltezo.Tests")]

@@ -11,6 +11,12 @@ namespace Seltezo.DataSource.LiveDesign.Connector.Data
         [JsonProperty("loginInput")]
         public LiveDesignLoginInput LoginInput { get; set; }
 
+        [JsonProperty("liveReportId")]
+        public string LiveReportId { get; set; }
+
+        [JsonProperty("columnFolderName")]
+        public string ColumnFolderName { get; set; }
+
         /// <summary>
         /// The list is initialised empty, so an unset list serialises as an empty array rather than
         /// null.

@@ -11,7 +11,7 @@ using Spotfire.Dxp.Framework.License;
 namespace Spotfire.Dxp.Application.Extension
 {
     [Serializable]
-    public abstract class CustomPanel : DocumentNode
+    public abstract class CustomPanel : Panel
     {
         protected CustomPanel()
         {
@@ -21,8 +21,6 @@ namespace Spotfire.Dxp.Application.Extension
             : base(info, context)
         {
         }
-
-        public bool Visible { get; set; }
     }
 
     internal interface IPanelFactory
@@ -72,6 +70,23 @@ namespace Spotfire.Dxp.Application.Extension
     /// </summary>
     public abstract class CustomPanelView
     {
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        /// <summary>
+        /// Events the page has not fetched yet, as (handler name, JSON argument).
+        /// </summary>
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<System.Tuple<string, string>> ClientEvents = new System.Collections.Concurrent.ConcurrentQueue<System.Tuple<string, string>>();
+
+        /// <summary>
+        /// Asks the page to run its handler of that name.
+        /// </summary>
+        protected void InvokeClientEventHandler(string name, string argument)
+        {
+            ClientEvents.Enqueue(System.Tuple.Create(name, argument));
+        }
+
         internal abstract HttpContent GetResource(string path, NameValueCollection query);
         internal abstract string Read(string method, string args);
         internal abstract void Modify(string method, string args);

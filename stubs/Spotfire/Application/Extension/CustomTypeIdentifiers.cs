@@ -1,16 +1,12 @@
 // Stands in for the host API: type identifiers of registered extensions.
 namespace Spotfire.Dxp.Application.Extension
 {
-    public sealed class CustomTypeIdentifier
+    public sealed class CustomTypeIdentifier : Spotfire.Dxp.Framework.DocumentModel.TypeIdentifier
     {
         internal CustomTypeIdentifier(string name, string displayName)
+            : base(name, displayName)
         {
-            Name = name;
-            DisplayName = displayName;
         }
-
-        internal string Name { get; }
-        internal string DisplayName { get; }
     }
 
     public abstract class CustomTypeIdentifiers

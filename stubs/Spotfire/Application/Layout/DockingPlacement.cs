@@ -3,18 +3,29 @@ namespace Spotfire.Dxp.Application.Layout
 {
     public enum PanelRegion
     {
-        Right
+        Right,
+        Left,
+        TopLeft
     }
 
     public enum PanelState
     {
-        Docked
+        Docked,
+        Popover
     }
 
     public sealed class DockingPlacement
     {
         public DockingPlacement(PanelRegion region, int position)
         {
+            Region = region;
+        }
+
+        public PanelRegion Region { get; }
+
+        public bool IsDocked
+        {
+            get { return true; }
         }
     }
 }

@@ -19,5 +19,13 @@ namespace Spotfire.Dxp.Framework.ApplicationModel
         {
             Invoke(invocation);
         }
+
+        /// <summary>
+        /// Runs the work on a background thread of its own.
+        /// </summary>
+        public void ExecuteOnWorkerThread(string name, System.Action work)
+        {
+            new System.Threading.Thread(() => work()) { Name = name, IsBackground = true }.Start();
+        }
     }
 }

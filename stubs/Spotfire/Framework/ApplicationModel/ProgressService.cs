@@ -14,6 +14,11 @@ namespace Spotfire.Dxp.Framework.ApplicationModel
             Console.WriteLine("[progress] " + title + ": " + description);
             operation();
         }
+
+        public void Update(string description, int done, int total, bool canCancel)
+        {
+            Console.WriteLine("[progress] " + description + " (" + done + "/" + total + ")");
+        }
     }
 
     public sealed class Progress
@@ -23,11 +28,26 @@ namespace Spotfire.Dxp.Framework.ApplicationModel
             Console.WriteLine("[progress] " + title);
         }
 
+        public void ExecuteSubtask(string title, int total, string format, ProgressOperation operation)
+        {
+            Console.WriteLine("[progress] " + title);
+            operation();
+        }
+
         public void CheckCancel()
         {
         }
 
         public void TryReportProgress()
+        {
+        }
+
+        public void BeginSubtask(string title, int total, string format)
+        {
+            Console.WriteLine("[progress] " + title);
+        }
+
+        public void TryReportProgress(int increment)
         {
         }
     }

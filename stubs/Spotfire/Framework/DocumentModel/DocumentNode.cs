@@ -7,7 +7,7 @@ using Spotfire.Dxp.Application;
 namespace Spotfire.Dxp.Framework.DocumentModel
 {
     [Serializable]
-    public abstract class DocumentNode
+    public abstract partial class DocumentNode
     {
         [ThreadStatic]
         internal static IServiceProvider Creating;
@@ -42,6 +42,11 @@ namespace Spotfire.Dxp.Framework.DocumentModel
         internal DocumentNodeContext(DocumentNode node)
         {
             m_node = node;
+        }
+
+        public T GetService<T>() where T : class
+        {
+            return m_node.GetService<T>();
         }
 
         /// <summary>

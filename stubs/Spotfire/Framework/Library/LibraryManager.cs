@@ -8,13 +8,22 @@ using System.Text;
 
 namespace Spotfire.Dxp.Framework.Library
 {
+    /// <summary>
+    /// What a lookup fills in; the stand-in's items always hold their path and properties.
+    /// </summary>
+    public enum LibraryItemRetrievalOption
+    {
+        IncludePath,
+        IncludeProperties
+    }
+
     public enum LibraryItemType
     {
         Folder,
         Analysis
     }
 
-    public sealed class LibraryItem
+    public sealed partial class LibraryItem
     {
         internal LibraryItem(string path, LibraryItemType itemType, string file)
         {
@@ -36,7 +45,7 @@ namespace Spotfire.Dxp.Framework.Library
         internal string File { get; }
     }
 
-    public sealed class LibraryManager
+    public sealed partial class LibraryManager
     {
         private readonly string m_root;
 
@@ -45,7 +54,7 @@ namespace Spotfire.Dxp.Framework.Library
             m_root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         }
 
-        public bool TryGetItem(Guid id, out LibraryItem item)
+        public bool TryGetItem(Guid id, out LibraryItem item, params LibraryItemRetrievalOption[] options)
         {
             item = null;
             if (Directory.Exists(m_root))
@@ -63,7 +72,7 @@ namespace Spotfire.Dxp.Framework.Library
             return item != null;
         }
 
-        public bool TryGetItem(string path, LibraryItemType itemType, out LibraryItem item)
+        public bool TryGetItem(string path, LibraryItemType itemType, out LibraryItem item, params LibraryItemRetrievalOption[] options)
         {
             string file = Path.Combine(m_root, path.Trim('/').Replace('/', Path.DirectorySeparatorChar));
             if (itemType == LibraryItemType.Analysis)

@@ -11,6 +11,16 @@ namespace Spotfire.Dxp.Framework.License
 
         internal string Product { get; }
         internal string Feature { get; }
+
+        public string Name
+        {
+            get { return Feature; }
+        }
+
+        public string Id
+        {
+            get { return Product + "." + Feature; }
+        }
     }
 
     public sealed class LicenseManager

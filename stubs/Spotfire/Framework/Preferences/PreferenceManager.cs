@@ -13,7 +13,8 @@ namespace Spotfire.Dxp.Framework.Preferences
     {
         User,
         Local,
-        UserData
+        UserData,
+        Server
     }
 
     public enum PreferenceUsage
@@ -21,10 +22,21 @@ namespace Spotfire.Dxp.Framework.Preferences
         Default,
         AdminstratorVisible,
         Normal,
-        UserAccess
+        UserAccess,
+        SingleUser,
+        UserGroup,
+        CreateDynamicDataConnections,
+        SUBSCRIBE
     }
 
-    public abstract class PreferenceProperty
+    public abstract class PreferencePropertyBase
+    {
+        internal PreferencePropertyBase()
+        {
+        }
+    }
+
+    public abstract class PreferenceProperty : PreferencePropertyBase
     {
         internal PreferenceProperty(string name)
         {
@@ -62,6 +74,7 @@ namespace Spotfire.Dxp.Framework.Preferences
     {
         private readonly ICollection<Type> m_registered;
         private readonly string m_file;
+        private readonly Dictionary<Type, CustomPreference> m_preferences = new Dictionary<Type, CustomPreference>();
 
         internal PreferenceManager(ICollection<Type> registered, string file)
         {
@@ -79,10 +92,24 @@ namespace Spotfire.Dxp.Framework.Preferences
             return (T)GetPreference(typeof(T));
         }
 
+        /// <summary>
+        /// One preference object per type, read from the file the first time it is asked for.
+        /// </summary>
         internal CustomPreference GetPreference(Type type)
         {
             if (!m_registered.Contains(type))
                 throw new InvalidOperationException("Preference " + type.FullName + " is not registered.");
+            CustomPreference preference;
+            lock (m_preferences)
+            {
+                if (!m_preferences.TryGetValue(type, out preference))
+                    m_preferences[type] = preference = Read(type);
+            }
+            return preference;
+        }
+
+        private CustomPreference Read(Type type)
+        {
             CustomPreference preference = (CustomPreference)Activator.CreateInstance(type);
             preference.Manager = this;
             JObject stored = Load()[Key(preference)] as JObject;

@@ -62,6 +62,19 @@ namespace Spotfire.Dxp.Data.Formats.Sbdf
             return value;
         }
 
+        /// <summary>
+        /// The values left, row after row.
+        /// </summary>
+        public System.Collections.Generic.IEnumerable<object> Values
+        {
+            get
+            {
+                object value;
+                while ((value = ReadValue()) != null)
+                    yield return value;
+            }
+        }
+
         public void Dispose()
         {
         }

@@ -41,6 +41,11 @@ namespace Spotfire.Dxp.Data.Formats.Sbdf
         /// </summary>
         public object InvalidValue { get; }
 
+        public string TypeId
+        {
+            get { return _name; }
+        }
+
         public override string ToString()
         {
             return _name;

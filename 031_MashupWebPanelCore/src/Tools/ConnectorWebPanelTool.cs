@@ -1,0 +1,82 @@
+using System;
+using System.Drawing;
+using ClientAutomationCommon.Core;
+using log4net;
+using MashupWebPanel.Core.Presenters;
+using MashupWebPanel.Core.Utils;
+using SeltezoLicensing;
+using Spotfire.Dxp.Application;
+using Spotfire.Dxp.Application.Extension;
+using Spotfire.Dxp.Framework.ApplicationModel;
+using Spotfire.Dxp.Framework.License;
+using Spotfire.Dxp.Framework.Preferences;
+
+namespace MashupWebPanel.Core.Tools
+{
+    /// <summary>
+    /// Shows a web panel once the licence key of its preference is valid and not expired, opening a
+    /// new document when none is open or when the opened one is not to be kept.
+    /// </summary>
+    public abstract class ConnectorWebPanelTool : CustomTool<AnalysisApplication>
+    {
+        private static readonly ILog Logger = LogManager.GetLogger(typeof(ConnectorWebPanelTool));
+        private readonly string m_menuText;
+
+        protected ConnectorWebPanelTool(string menuText, LicensedFunction licensedFunction, Image icon, params string[] menuPath)
+            : base(menuText, licensedFunction, MenuCategory.CreateCustom(menuPath), icon)
+        {
+            m_menuText = menuText;
+        }
+
+        /// <summary>
+        /// The licence project checked; when unset, the one registered for the preference's type.
+        /// </summary>
+        public string LicenseProjectName { get; set; }
+
+        public bool KeepOpenedDocument { get; set; }
+
+        protected override void ExecuteCore(AnalysisApplication context)
+        {
+            PreferenceManager pm = context.GetService<PreferenceManager>();
+            NotificationService notifier = context.GetService<NotificationService>();
+            Preference preference = GetPreference(pm);
+            if (!License.Check(preference.LicenseKey, LicenseProjectName ?? WebPanelHelpers.GetLicenseProjectName(preference.GetType())))
+            {
+                Logger.Warn(m_menuText + ": the licence key is not valid");
+                notifier.AddErrorNotification(m_menuText, "The licence key is not valid.",
+                    $"Please set a valid licence key in the \"{preference.Category} > {preference.SubCategory}\" preferences.");
+                return;
+            }
+            if (CheckLicenseExpired(pm, notifier))
+                return;
+            if (context.Document == null || !KeepOpenedDocument)
+                context.OpenNew();
+            ShowPanel(context);
+        }
+
+        protected abstract void ShowPanel(AnalysisApplication context);
+
+        protected void ShowTypedPanel<T>(AnalysisApplication context) where T : ConnectorWebPanel, new()
+        {
+            new T().Display(context);
+        }
+
+        protected virtual Preference GetPreference(PreferenceManager pm)
+        {
+            return GetPreference<Preference>(pm);
+        }
+
+        protected Preference GetPreference<T>(PreferenceManager pm) where T : Preference
+        {
+            return pm.GetPreference<T>();
+        }
+
+        protected virtual bool CheckLicenseExpired(PreferenceManager pm, NotificationService notifier)
+        {
+            if (CheckLicense.GetLicenseExpirationDate(GetPreference(pm).LicenseKey) > DateTime.Now)
+                return false;
+            notifier.AddErrorNotification(m_menuText, "The licence has expired.", "Please contact your administrator to renew it.");
+            return true;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+// Stands in for the host API: where the open document was loaded from and where a save goes. The
+// stand-in opens and saves analyses in the library only, so the file names stay empty.
+using Spotfire.Dxp.Framework.Library;
+
+namespace Spotfire.Dxp.Application
+{
+    public sealed class DocumentMetadata
+    {
+        internal DocumentMetadata(LibraryItem libraryItem)
+        {
+            LibraryItemUsedBySave = libraryItem;
+        }
+
+        public string LoadedFromLibraryPath
+        {
+            get { return LibraryItemUsedBySave?.Path; }
+        }
+
+        public LibraryItem LibraryItemUsedBySave { get; }
+
+        public string LoadedFromFileName
+        {
+            get { return null; }
+        }
+
+        public string FileNameUsedBySave
+        {
+            get { return null; }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+// Stands in for the host API: library items' dates, description and parent, and searching,
+// creating folders in and deleting from the library folder. A search query is a list of terms:
+// "item_type:folder" or "item_type:dxp" (either matches when several are given, as in
+// "(item_type:folder or item_type:dxp)"), "parent_id:ID" (or "parent_id::ID"), and words the
+// title must contain.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Spotfire.Dxp.Framework.Library
+{
+    public sealed partial class LibraryItem
+    {
+        public DateTime Created
+        {
+            get { return System.IO.File.GetCreationTime(File); }
+        }
+
+        public DateTime LastModified
+        {
+            get { return System.IO.File.GetLastWriteTime(File); }
+        }
+
+        /// <summary>
+        /// Kept beside the item's file, in FILE.description.
+        /// </summary>
+        public string Description
+        {
+            get { return System.IO.File.Exists(File + ".description") ? System.IO.File.ReadAllText(File + ".description") : string.Empty; }
+            internal set { System.IO.File.WriteAllText(File + ".description", value); }
+        }
+
+        public Guid ParentId
+        {
+            get
+            {
+                string path = Path.TrimEnd('/');
+                if (path.Length == 0)
+                    return Guid.Empty;
+                string parent = path.Substring(0, path.LastIndexOf('/'));
+                return new LibraryItem(parent.Length == 0 ? "/" : parent, LibraryItemType.Folder, null).Id;
+            }
+        }
+    }
+
+    public sealed partial class LibraryManager
+    {
+        internal string FileFor(string path, LibraryItemType itemType)
+        {
+            string file = System.IO.Path.Combine(m_root, path.Trim('/').Replace('/', System.IO.Path.DirectorySeparatorChar));
+            return itemType == LibraryItemType.Analysis ? file + ".dxp" : file;
+        }
+
+        public IEnumerable<LibraryItem> Search(string query, params LibraryItemRetrievalOption[] options)
+        {
+            List<string> types = Regex.Matches(query, @"item_type:(\w+)").Cast<Match>().Select(m => m.Groups[1].Value.ToLowerInvariant()).ToList();
+            Match parent = Regex.Match(query, @"parent_id::?([0-9a-fA-F-]+)");
+            List<string> words = Regex.Replace(query, @"\w+::?[^\s()]+|\(|\)|\bor\b", " ").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (!Directory.Exists(m_root))
+                return Enumerable.Empty<LibraryItem>();
+            return Directory.EnumerateFileSystemEntries(m_root, "*", SearchOption.AllDirectories)
+                .Select(ItemFor)
+                .Where(item => item != null
+                    && (types.Count == 0 || types.Contains(item.ItemType == LibraryItemType.Folder ? "folder" : "dxp"))
+                    && (!parent.Success || item.ParentId == Guid.Parse(parent.Groups[1].Value))
+                    && words.All(w => item.Title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
+                .ToList();
+        }
+
+        public LibraryItem CreateFolder(LibraryItem parent, string title, Spotfire.Dxp.Application.LibraryItemMetadataSettings metadata)
+        {
+            string folder = FileFor(parent.Path.TrimEnd('/') + "/" + title, LibraryItemType.Folder);
+            if (Directory.Exists(folder))
+                throw new LibraryException(LibraryExceptionFaultCode.ItemAlreadyExists, "The library already has " + parent.Path.TrimEnd('/') + "/" + title + ".");
+            Directory.CreateDirectory(folder);
+            return ItemFor(folder);
+        }
+
+        public void Delete(LibraryItem item)
+        {
+            if (item.ItemType == LibraryItemType.Folder)
+                Directory.Delete(item.File, true);
+            else
+                System.IO.File.Delete(item.File);
+        }
+    }
+}

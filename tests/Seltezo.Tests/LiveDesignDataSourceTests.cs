@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Linq;
+using LiveDesignStandIn;
+using Newtonsoft.Json.Linq;
+using Seltezo.DataSource.LiveDesign;
+using Seltezo.DataSource.LiveDesign.Models;
+using Seltezo.DataSource.LiveDesign.Preferences;
+using Seltezo.DataSource.LiveDesign.Utils;
+using Spotfire.Dxp.Application;
+using Spotfire.Dxp.Data;
+using Spotfire.Dxp.Data.Exceptions;
+using SpotfireHost;
+using Xunit;
+
+namespace Seltezo.Tests
+{
+    /// <summary>
+    /// J4 (the LiveDesign data source) and J10 (its refresh handler and export tool), in the host
+    /// runner with the LiveDesign add-in, against the LiveDesign stand-in. The licence is refused,
+    /// so the jobs past the check are called the way the code calls them once it has passed.
+    /// </summary>
+    public sealed class LiveDesignDataSourceTests : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ldds-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_data = LiveDesignClientTests.CopySampleData();
+        private readonly LiveDesignServer m_server;
+        private readonly string m_url;
+        private readonly HostRunner m_host;
+
+        public LiveDesignDataSourceTests()
+        {
+            // The freeform column of report 100 becomes a pick list, i.e. a tags column.
+            string freeform = Path.Combine(m_data, "freeform_columns.json");
+            JArray columns = JArray.Parse(File.ReadAllText(freeform));
+            columns[0]["picklist"] = true;
+            columns[0]["values"] = new JArray(new JObject { ["id"] = "1", ["value"] = "resynthesise" }, new JObject { ["id"] = "2", ["value"] = "drop" });
+            File.WriteAllText(freeform, columns.ToString());
+            int port = LiveDesignClientTests.FreePort();
+            m_server = LiveDesignServer.Start(port, m_data);
+            m_url = "http://127.0.0.1:" + port;
+            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
+                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
+            m_host.Application.OpenNew();
+        }
+
+        /// <summary>
+        /// What LiveDesignDataSource.ConnectCore makes once the licence check has passed.
+        /// </summary>
+        private sealed class LicensedLiveDesignDataSource : LiveDesignDataSource
+        {
+            protected override DataSourceConnection ConnectCore(IServiceProvider serviceProvider, DataSourcePromptMode promptMode)
+            {
+                return new LiveDesignDataSourceConnection(this, serviceProvider, promptMode, new object[0]);
+            }
+        }
+
+        private LicensedLiveDesignDataSource Source(string password, bool freeformToTags = false)
+        {
+            var source = new LicensedLiveDesignDataSource();
+            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: password, generateMolFile: true, convertFreeformToTags: freeformToTags));
+            return source;
+        }
+
+        [Fact]
+        public void ImportsTheLiveReportRowsWithStructureAndImageColumns()
+        {
+            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", Source("demo-password"));
+
+            Assert.Equal(3, table.RowCount);
+            Assert.Contains(table.Columns, c => c.Properties.ContentType == "chemical/x-mdl-molfile");
+            Assert.Contains(table.Columns, c => c.Properties.ContentType == "image/seltezo-livedesign-url");
+            Assert.True(table.IsLiveDesignRelatedDataTable());
+        }
+
+        [Fact]
+        public void RefusedLicenceYieldsAnEmptyTable()
+        {
+            var source = new LiveDesignDataSource();
+            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: "demo-password"));
+
+            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", source);
+
+            Assert.Equal(0, table.RowCount);
+            Assert.Empty(table.Columns);
+        }
+
+        [Fact]
+        public void WrongPasswordEndsInAnImportError()
+        {
+            var error = Assert.Throws<ImportException>(() => Source("wrong").Connect(m_host.Application, DataSourcePromptMode.None).ExecuteQuery2());
+
+            Assert.Contains("LiveReport 100", error.Message);
+        }
+
+        [Fact]
+        public void PreferenceExportToolWritesTheJsonProperty()
+        {
+            new ExportToolPastItsCheck().Run(m_host.Application);
+
+            JObject exported = JObject.Parse((string)m_host.Application.Document.Properties["LiveDesign.Extensions.Preferences"]);
+            Assert.False((bool)exported["IsLicensed"]);
+            Assert.Contains("disabled", (string)exported["LicenseMessage"]);
+            Assert.Equal("LiveReport Data", (string)exported["DefaultExportDataTableName"]);
+            Assert.True((bool)exported["GenerateMolFile"]);
+        }
+
+        /// <summary>
+        /// The tool as a script runs it once its IsEnabled check (the licensed function) has passed.
+        /// </summary>
+        private sealed class ExportToolPastItsCheck : LiveDesignDataSourcePreferenceExportTool
+        {
+            public void Run(AnalysisApplication application)
+            {
+                ExecuteCore(application);
+            }
+        }
+
+        [Fact]
+        public void RefreshTurnsFreeformColumnsIntoTags()
+        {
+            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", Source("demo-password", true));
+
+            table.ImportLiveDesignTags(1, 100, m_host.Application, m_url, "demo", "demo-password", "", "");
+
+            DataColumn tags = table.Columns.Single(c => c.IsTagsColumn());
+            Assert.Equal(new[] { "resynthesise", "drop" }, tags.As<TagsColumn>().TagValues);
+            Assert.True(tags.TryGetFreeformColumnId(out string id) && id == "6");
+            DataColumn ids = table.Columns["ID"];
+            var tagged = table.GetRows().Select(r => ((Spotfire.Dxp.Data.Columns.IDataColumn)ids).RowValues[r.Index] + "=" + ((Spotfire.Dxp.Data.Columns.IDataColumn)tags).RowValues[r.Index]);
+            Assert.Equal(new[] { "CPD-1=resynthesise", "CPD-2=", "CPD-3=" }, tagged);
+        }
+
+        public void Dispose()
+        {
+            m_host.Dispose();
+            m_server.Stop();
+            Directory.Delete(m_data, true);
+            if (Directory.Exists(m_folder))
+                Directory.Delete(m_folder, true);
+        }
+    }
+}
