@@ -33,7 +33,7 @@ namespace Seltezo.DataSource.LiveDesign
             Text = "LiveDesign Data Source";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(460, 330);
+            ClientSize = new Size(520, 330);
 
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(8) };
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
@@ -44,8 +44,9 @@ namespace Seltezo.DataSource.LiveDesign
             AddRow(layout, "API token", _apiToken);
             AddRow(layout, "LiveReport id", _reportId);
             AddRow(layout, "Structures", Flow(_molFile, _png, _smiles, _inChi));
-            AddRow(layout, "Images", Flow(_liveReportImage, _freeformToTags));
-            AddRow(layout, "Export", Flow(_allColumns, _allRows));
+            AddRow(layout, "Images", _liveReportImage);
+            AddRow(layout, "Options", Flow(_freeformToTags, _allColumns, _allRows));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             var ok = new Button { Text = "OK" };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
@@ -53,6 +54,7 @@ namespace Seltezo.DataSource.LiveDesign
             var buttons = Flow(cancel, ok);
             buttons.FlowDirection = FlowDirection.RightToLeft;
             buttons.Dock = DockStyle.Bottom;
+            buttons.Height = 40;
             Controls.Add(layout);
             Controls.Add(buttons);
             AcceptButton = ok;
@@ -76,13 +78,14 @@ namespace Seltezo.DataSource.LiveDesign
         private static void AddRow(TableLayoutPanel layout, string label, Control control)
         {
             control.Dock = DockStyle.Fill;
-            layout.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
-            layout.Controls.Add(control);
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
+            layout.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(3, 6, 3, 0) }, 0, layout.RowStyles.Count - 1);
+            layout.Controls.Add(control, 1, layout.RowStyles.Count - 1);
         }
 
         private static FlowLayoutPanel Flow(params Control[] controls)
         {
-            var panel = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+            var panel = new FlowLayoutPanel { Height = 28, WrapContents = false };
             panel.Controls.AddRange(controls);
             return panel;
         }

@@ -14,6 +14,7 @@ namespace Seltezo.DataFunctionCore
             SavePassword = p_preferenceData.SavePassword;
         }
 
+        [JsonConstructor]
         public LoginModel(string p_username, string p_password, string p_serverUrl)
         {
             Username = p_username;

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace Seltezo.Tests
@@ -14,32 +12,11 @@ namespace Seltezo.Tests
     /// </summary>
     public class AuthenticatorTests : IDisposable
     {
-        private readonly string m_dataDir = Path.Combine(Path.GetTempPath(), "workflow-" + Guid.NewGuid().ToString("N"));
-        private readonly WorkflowServer.Server m_server;
-        private readonly string m_url;
-
-        public AuthenticatorTests()
-        {
-            string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WorkflowSampleData");
-            foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-            {
-                string target = m_dataDir + file.Substring(sample.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            m_url = "http://127.0.0.1:" + port;
-            m_server = new WorkflowServer.Server(port, m_dataDir);
-            m_server.Start();
-        }
+        private readonly WorkflowServerFixture m_server = new WorkflowServerFixture();
 
         public void Dispose()
         {
-            m_server.Stop();
-            Directory.Delete(m_dataDir, true);
+            m_server.Dispose();
         }
 
         /// <summary>
@@ -63,16 +40,16 @@ namespace Seltezo.Tests
         [Fact]
         public void LoginAndThenItsSessionIdPrintTheUserAttributes()
         {
-            Assert.Equal("alice;LAB;Alice Martin;alice.martin@example.org", RunAuthenticator("-u", m_url, "-l", "alice", "-p", "alice-pw"));
+            Assert.Equal("alice;LAB;Alice Martin;alice.martin@example.org", RunAuthenticator("-u", m_server.Url, "-l", "alice", "-p", "alice-pw"));
 
-            string sessionId = Path.GetFileName(Directory.GetFiles(Path.Combine(m_dataDir, "sessions")).Single());
-            Assert.Equal("alice;LAB;Alice Martin;alice.martin@example.org", RunAuthenticator("-u", m_url, "-s", sessionId));
+            string sessionId = Path.GetFileName(Directory.GetFiles(Path.Combine(m_server.DataDir, "sessions")).Single());
+            Assert.Equal("alice;LAB;Alice Martin;alice.martin@example.org", RunAuthenticator("-u", m_server.Url, "-s", sessionId));
         }
 
         [Fact]
         public void WrongPasswordPrintsEmptyFields()
         {
-            Assert.Equal(";;;", RunAuthenticator("-u", m_url, "-l", "alice", "-p", "wrong"));
+            Assert.Equal(";;;", RunAuthenticator("-u", m_server.Url, "-l", "alice", "-p", "wrong"));
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Seltezo.Tests
         {
             var error = Assert.Throws<ImportException>(() => Source("wrong").Connect(m_host.Application, DataSourcePromptMode.None).ExecuteQuery2());
 
-            Assert.Contains("LiveReport 100", error.Message);
+            Assert.Contains("Please check server status or credentials", error.Message);
         }
 
         [Fact]

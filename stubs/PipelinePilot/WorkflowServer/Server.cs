@@ -3,7 +3,8 @@
 // global results map, and the /xinfo/api/v1/... and /auth/p/wservice/...?wsdl answers. All from a
 // data folder:
 //   users.json                    [{username, password, domain, userlabel, email}]
-//   xmldb/<folders>/<name>.json   a protocol {guid, description, parameters[], results[], run{op, from, to}}
+//   xmldb/<folders>/<name>.json   a protocol {guid, description, parameters[], results[], run{op, from, to}},
+//                                 op "copy", "rowsum" or "sum" (see RunJob)
 //   sessions/, userdata/<user>/, jobs/<id>/   written while it runs
 // The client library stand-in (com.scitegic.proxy) talks to it in plain JSON.
 using System;
@@ -299,7 +300,8 @@ namespace WorkflowServer
 
         /// <summary>
         /// Runs a protocol on its inputs: "copy" returns the uploaded file named by its "from"
-        /// parameter as the result file "to"; "sum" puts the sum of the "from" values in the global
+        /// parameter as the result file "to"; "rowsum" returns the row sums of that uploaded SBDF
+        /// table as the result table "to"; "sum" puts the sum of the "from" values in the global
         /// result "to". A missing required parameter or a failing step ends the job in error.
         /// </summary>
         private JobState RunJob(string user, JObject protocol, Dictionary<string, string[]> inputs, string jobDir)
@@ -323,6 +325,11 @@ namespace WorkflowServer
                             string name = run["to"] + Path.GetExtension(source);
                             File.Copy(source, Path.Combine(jobDir, name));
                             job.Files.Add(name);
+                            break;
+                        case "rowsum":
+                            string sumName = run["to"] + ".sbdf";
+                            RowSum.Compute(InUserFolder(user, values[0]), Path.Combine(jobDir, sumName));
+                            job.Files.Add(sumName);
                             break;
                         case "sum":
                             job.Globals[(string)run["to"]] = new[] { values.Sum(v => double.Parse(v, CultureInfo.InvariantCulture)).ToString("R", CultureInfo.InvariantCulture) };

@@ -24,6 +24,11 @@ namespace Spotfire.Dxp.Application
             ScriptManager = new Scripting.ScriptManager(this);
         }
 
+        public new class PropertyNames : DocumentNode.PropertyNames
+        {
+            public static readonly PropertyName Styles = CreatePropertyName("Styles");
+        }
+
         public Scripting.ScriptManager ScriptManager { get; }
 
         /// <summary>

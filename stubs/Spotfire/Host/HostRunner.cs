@@ -120,6 +120,10 @@ namespace SpotfireHost
             }
             foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
                 m_out.WriteLine("event handler: " + handler.GetType().FullName);
+            foreach (string executor in m_registry.DataFunctionExecutors.Executors.Keys)
+                m_out.WriteLine("data function executor: " + executor);
+            foreach (IColumnMethod method in m_registry.ColumnMethods.Methods)
+                m_out.WriteLine("column method: " + method.Name + " (" + method.ArgumentTypes.Count + " arguments" + (method.LicensedFunction == null ? "" : ", licensed function " + method.LicensedFunction.Feature) + ")");
             foreach (IValueRendererFactory factory in m_registry.ValueRenderers.Factories)
                 m_out.WriteLine("value renderer: " + factory.TypeIdentifier.Name + " \"" + factory.TypeIdentifier.DisplayName + "\"");
         }
@@ -202,7 +206,8 @@ namespace SpotfireHost
 
         /// <summary>
         /// Serves each panel on the active page at BaseUrl + type id + "/": GET for its resources,
-        /// POST ".../read/METHOD" and ".../modify/METHOD" with the arguments as the body.
+        /// POST ".../read/METHOD" and ".../modify/METHOD" with the arguments as the body, GET
+        /// ".../events" for the client events raised since the last fetch ([{name, argument}]).
         /// </summary>
         public void Serve()
         {
@@ -273,6 +278,14 @@ namespace SpotfireHost
                     else
                         view.Modify(call[1], args);
                     body = Encoding.UTF8.GetBytes(result ?? "");
+                }
+                else if (rest == "events")
+                {
+                    JArray events = new JArray();
+                    Tuple<string, string> clientEvent;
+                    while (view.ClientEvents.TryDequeue(out clientEvent))
+                        events.Add(new JObject { ["name"] = clientEvent.Item1, ["argument"] = clientEvent.Item2 });
+                    body = Encoding.UTF8.GetBytes(events.ToString());
                 }
                 else
                 {

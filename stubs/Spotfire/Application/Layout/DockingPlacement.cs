@@ -5,7 +5,9 @@ namespace Spotfire.Dxp.Application.Layout
     {
         Right,
         Left,
-        TopLeft
+        TopLeft,
+        Center,
+        LeftEdge
     }
 
     public enum PanelState

@@ -147,6 +147,14 @@ namespace Spotfire.Dxp.Data.DataFunctions
         public IDictionary<string, string> Settings { get; }
         public IList<InputParameter> InputParameters { get; }
         public IList<OutputParameter> OutputParameters { get; }
+
+        /// <summary>
+        /// The stand-in's library holds folders and analyses only, no data functions.
+        /// </summary>
+        public static DataFunctionDefinition Load(Spotfire.Dxp.Framework.Library.LibraryItem item, Spotfire.Dxp.Framework.Library.LibraryManager libraryManager)
+        {
+            throw new System.NotSupportedException("The library item " + item.Path + " is not a data function.");
+        }
     }
 
     public sealed class DataFunctionDefinitionBuilder

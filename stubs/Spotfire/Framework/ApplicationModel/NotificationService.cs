@@ -5,7 +5,7 @@ namespace Spotfire.Dxp.Framework.ApplicationModel
 {
     public sealed class NotificationService
     {
-        public void AddErrorNotification(string title, string summary, string details)
+        public void AddErrorNotification(string title, string summary, string details = "")
         {
             Print("error", title, summary, details);
         }

@@ -28,8 +28,13 @@ namespace Spotfire.Dxp.Framework.DocumentModel
             get { return new DocumentNodeContext(this); }
         }
 
+        /// <summary>
+        /// The application's services, and the node's document.
+        /// </summary>
         public T GetService<T>() where T : class
         {
+            if (typeof(T) == typeof(Document))
+                return Context.GetAncestor<Document>() as T;
             IServiceProvider services = (IServiceProvider)Context.GetAncestor<Document>()?.Application ?? Creating;
             return services?.GetService(typeof(T)) as T;
         }

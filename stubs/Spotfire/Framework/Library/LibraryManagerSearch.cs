@@ -53,20 +53,19 @@ namespace Spotfire.Dxp.Framework.Library
             return itemType == LibraryItemType.Analysis ? file + ".dxp" : file;
         }
 
-        public IEnumerable<LibraryItem> Search(string query, params LibraryItemRetrievalOption[] options)
+        public LibraryItemCollection Search(string query, params LibraryItemRetrievalOption[] options)
         {
             List<string> types = Regex.Matches(query, @"item_type:(\w+)").Cast<Match>().Select(m => m.Groups[1].Value.ToLowerInvariant()).ToList();
             Match parent = Regex.Match(query, @"parent_id::?([0-9a-fA-F-]+)");
             List<string> words = Regex.Replace(query, @"\w+::?[^\s()]+|\(|\)|\bor\b", " ").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (!Directory.Exists(m_root))
-                return Enumerable.Empty<LibraryItem>();
-            return Directory.EnumerateFileSystemEntries(m_root, "*", SearchOption.AllDirectories)
+                return new LibraryItemCollection(Enumerable.Empty<LibraryItem>());
+            return new LibraryItemCollection(Directory.EnumerateFileSystemEntries(m_root, "*", SearchOption.AllDirectories)
                 .Select(ItemFor)
                 .Where(item => item != null
                     && (types.Count == 0 || types.Contains(item.ItemType == LibraryItemType.Folder ? "folder" : "dxp"))
                     && (!parent.Success || item.ParentId == Guid.Parse(parent.Groups[1].Value))
-                    && words.All(w => item.Title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
-                .ToList();
+                    && words.All(w => item.Title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
         }
 
         public LibraryItem CreateFolder(LibraryItem parent, string title, Spotfire.Dxp.Application.LibraryItemMetadataSettings metadata)

@@ -6,18 +6,18 @@ namespace Spotfire.Dxp.Framework.Styles
         VisualContent
     }
 
-    public sealed class StyleProperties
+    public sealed partial class StyleProperties
     {
         internal StyleProperties(string backgroundColor, string color, string fontFamily, string fontSize)
         {
             BackgroundColor = backgroundColor;
-            Color = color;
+            Color = new StyleColor(color);
             FontFamily = fontFamily;
             FontSize = fontSize;
         }
 
         internal string BackgroundColor { get; }
-        internal string Color { get; }
+        public StyleColor Color { get; }
         internal string FontFamily { get; }
         internal string FontSize { get; }
 
