@@ -9,10 +9,11 @@ using Seltezo.DataSource.LiveDesign.Images;
 using Seltezo.DataSource.LiveDesign.ThreedViewer;
 using Seltezo.DataSource.LiveDesign.Models;
 using Seltezo.DataSource.LiveDesign.Preferences;
+using Seltezo.DataSource.LiveDesign.Tools;
 
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using Spotfire.Dxp.Application.Tools;
 using Spotfire.Dxp.Application.Visuals;
 using Spotfire.Dxp.Data.Import;

@@ -20,7 +20,6 @@ using ClientAutomationCommon.Core;
 using Seltezo.DataSource.LiveDesign.Web.Properties;
 using Seltezo.Framework.Path;
 using System.Web;
-using Seltezo.Framework.Http.Core;
 
 namespace Seltezo.DataSource.LiveDesign.Web
 {

@@ -14,8 +14,6 @@ using ClientAutomationCommon.Core;
 using Seltezo.DataSource.LiveDesign.Web.Properties;
 using Seltezo.Framework.Path;
 using System.Web;
-using Seltezo.Framework.Http.Core;
-using Seltezo.Framework.Services;
 using Spotfire.Dxp.Framework.ApplicationModel;
 
 namespace Seltezo.DataSource.LiveDesign.Web

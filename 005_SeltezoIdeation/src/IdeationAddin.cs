@@ -24,7 +24,7 @@ namespace Seltezo.Ideation
         {
             // This registers the license project name against the preference type before any tool
             // or panel reads it.
-            WebPanelHelpers.RegisterLicenseProjectName<IdeationPreferences>(Constants.LicenceProjectName);
+            WebPanelHelpers.RegisterLicenseProjectName<IdeationPreferences>(Utils.Constants.LicenceProjectName);
 
             // Add this handler to the AppDomain when your addin gets loaded
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(HandleAssemblyResolve);

@@ -11,7 +11,7 @@ using MashupWebPanel.Core.Presenters;
 using MashupWebPanel.Core.Views;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using System;
 using System.Linq;
 using System.Reflection;

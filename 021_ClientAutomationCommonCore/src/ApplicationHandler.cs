@@ -16,7 +16,11 @@ namespace ClientAutomationCommon.Core
 
         private void ApplicationDocumentChanged(object p_sender, DocumentChangedEventArgs p_event)
         {
-            AnalysisApplication application = (AnalysisApplication)p_sender;
+            CreateRequiredProperties((AnalysisApplication)p_sender);
+        }
+
+        internal void CreateRequiredProperties(AnalysisApplication application)
+        {
             if (application.Document != null)
             {
                 CreateMissingProperty(application, ApplicationContext.ScriptPropertyName);

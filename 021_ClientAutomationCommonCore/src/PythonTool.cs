@@ -141,6 +141,7 @@ namespace ClientAutomationCommon.Core
                 m_logger.Debug("executing python");
                 string script = GetScriptFromProperty(p_document);
                 Dictionary<String, Object> parameters = GetParamFromProperty(p_document);
+                AddScriptParameters(p_document, parameters);
                 Stream output = new MemoryStream();
                 m_logger.Debug(script);
                 bool executed = false;
@@ -193,6 +194,13 @@ namespace ClientAutomationCommon.Core
 
             m_logger.Debug("PythonTool End RunPython");
             return errorMessage;
+        }
+
+        /// <summary>
+        /// Lets a subclass add its own variables to those the script sees.
+        /// </summary>
+        protected virtual void AddScriptParameters(Document p_document, Dictionary<string, object> p_parameters)
+        {
         }
 
         private string GetScriptFromProperty(Document p_document)

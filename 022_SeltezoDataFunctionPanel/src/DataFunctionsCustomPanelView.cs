@@ -82,7 +82,7 @@ namespace Seltezo.DataFunctionPanel
             });
             if (SeltezoDataFunctionLicense.Check(l_preferenceData, notificationService))
             {
-                var reactIndexPath = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "React\\");
+                var reactIndexPath = Path.Combine(Path.GetDirectoryName(base.GetType().Assembly.Location), "React" + Path.DirectorySeparatorChar);
                 Logger.Info("GetType().Assembly.Location:" + base.GetType().Assembly.Location);
                 Logger.Info("Path.GetDirectoryName(GetType().Assembly.Location):" + Path.GetDirectoryName(base.GetType().Assembly.Location));
                 if (string.IsNullOrWhiteSpace(path) || "reset".Equals(path, StringComparison.CurrentCultureIgnoreCase))

@@ -8,3 +8,4 @@ namespace Spotfire.Dxp.Framework.Settings { internal static class NamespaceMarke
 namespace Spotfire.Dxp.Framework.ApplicationModel.Settings { internal static class NamespaceMarker { } }
 namespace Spotfire.Dxp.Data.Import.Excel { internal static class NamespaceMarker { } }
 namespace Spotfire.Dxp.Data.Import.Text { internal static class NamespaceMarker { } }
+namespace Spotfire.Dxp.Framework.Authorization { internal static class NamespaceMarker { } }

@@ -47,7 +47,7 @@ namespace Seltezo.Tests
         /// <summary>
         /// What LiveDesignDataSource.ConnectCore makes once the licence check has passed.
         /// </summary>
-        private sealed class LicensedLiveDesignDataSource : LiveDesignDataSource
+        internal sealed class LicensedLiveDesignDataSource : LiveDesignDataSource
         {
             protected override DataSourceConnection ConnectCore(IServiceProvider serviceProvider, DataSourcePromptMode promptMode)
             {

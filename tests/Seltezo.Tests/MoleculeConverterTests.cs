@@ -135,6 +135,7 @@ namespace Seltezo.Tests
             using (var process = new MoleculeConverterProcess(new SdfReaderInputArgDto { SdfFilePath = m_sdf },
                        new SdfWriterOutputArgDto { SdfFilePath = output }))
             {
+                process.Start().Wait();
                 Assert.Throws<TimeoutException>(() => process.ReadMoleculesSync(1));
             }
             using (var process = new MoleculeConverterProcess(new SdfReaderInputArgDto { SdfFilePath = m_sdf },

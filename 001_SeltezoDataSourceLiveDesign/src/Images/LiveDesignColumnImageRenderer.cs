@@ -479,10 +479,9 @@ namespace Seltezo.DataSource.LiveDesign.Images
 			// Attribute quotes are turned into single quotes for the string that is returned.
 			var sanitizedSvg = htmlDocument.DocumentNode.OuterHtml.Replace("\"", "'");
 			var viewboxRegex = new Regex("view[bB]ox=");
-			// When any viewBox spelling is found, the result is rebuilt from the input text, not
-			// from the sanitized markup.
+			// The HTML parser lower-cases attribute names; the SVG library needs "viewBox".
 			if (viewboxRegex.IsMatch(sanitizedSvg))
-				sanitizedSvg = viewboxRegex.Replace(svgToSanitize, "viewBox=");
+				sanitizedSvg = viewboxRegex.Replace(sanitizedSvg, "viewBox=");
 			return sanitizedSvg;
 		}
 	}

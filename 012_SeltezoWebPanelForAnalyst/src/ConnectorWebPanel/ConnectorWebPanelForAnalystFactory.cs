@@ -5,7 +5,7 @@ using MashupWebPanel.Core.Views;
 using Seltezo.WebPanelForAnalyst.Properties;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using Spotfire.Dxp.Application.Layout;
 using Spotfire.Dxp.Framework.Persistence;
 using System;

@@ -8,7 +8,7 @@ using MashupWebPanel.Core.Presenters;
 using MashupWebPanel.Core.Utils;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using Spotfire.Dxp.Application.Visuals;
 using Spotfire.Dxp.Framework.ApplicationModel;
 using Spotfire.Dxp.Framework.Library;

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.Serialization;
 using MashupWebPanel.Core.Context;
 using Spotfire.Dxp.Application;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using Spotfire.Dxp.Application.Layout;
 using Spotfire.Dxp.Framework.Persistence;
 using MashupWebPanel.Core.Tools;

@@ -2,7 +2,7 @@ using System;
 using log4net;
 using MashupWebPanel.Core.Context;
 using Spotfire.Dxp.Application.Extension;
-using Spotfire.Dxp.Application.Extension.AddIn;
+using static Spotfire.Dxp.Application.Extension.AddIn;
 using Spotfire.Dxp.Application.Layout;
 using Seltezo.WebPanelForWebPlayer.Properties;
 

@@ -14,6 +14,11 @@ namespace MashupWebPanel.Core.Adapters
         protected AnalysisApplication SpotFireApplication { get; }
 
         /// <summary>
+        /// The name the add-in's module goes by in the host.
+        /// </summary>
+        public static string SpotfireModuleLabel { get; set; }
+
+        /// <summary>
         /// Lets a panel add its own entries to the parameters of a script run for its page.
         /// </summary>
         protected virtual void AddScriptParameters(Document document, Dictionary<string, object> jsonParameters)

@@ -2,20 +2,22 @@ using System;
 using System.Drawing;
 using ClientAutomationCommon.Core;
 using log4net;
+using MashupWebPanel.Core.Context;
 using MashupWebPanel.Core.Presenters;
 using MashupWebPanel.Core.Utils;
 using SeltezoLicensing;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
 using Spotfire.Dxp.Framework.ApplicationModel;
+using Spotfire.Dxp.Framework.Library;
 using Spotfire.Dxp.Framework.License;
 using Spotfire.Dxp.Framework.Preferences;
 
 namespace MashupWebPanel.Core.Tools
 {
     /// <summary>
-    /// Shows a web panel once the licence key of its preference is valid and not expired, opening a
-    /// new document when none is open or when the opened one is not to be kept.
+    /// Shows a web panel once the licence key of its preference is valid and not expired, opening the
+    /// start document when none is open or when the opened one is not to be kept.
     /// </summary>
     public abstract class ConnectorWebPanelTool : CustomTool<AnalysisApplication>
     {
@@ -26,6 +28,11 @@ namespace MashupWebPanel.Core.Tools
             : base(menuText, licensedFunction, MenuCategory.CreateCustom(menuPath), icon)
         {
             m_menuText = menuText;
+        }
+
+        protected ConnectorWebPanelTool(string menuText, LicensedFunction licensedFunction, params string[] menuPath)
+            : this(menuText, licensedFunction, MashupWebPanelApplicationContext.GetToolIcon(), menuPath)
+        {
         }
 
         /// <summary>
@@ -49,9 +56,36 @@ namespace MashupWebPanel.Core.Tools
             }
             if (CheckLicenseExpired(pm, notifier))
                 return;
+            OpenDocumentAndShowPanel(context);
+        }
+
+        /// <summary>
+        /// Opens the start document (a library analysis given by id or path, else a new document)
+        /// unless the opened one is kept, then shows the panel.
+        /// </summary>
+        protected void OpenDocumentAndShowPanel(AnalysisApplication context)
+        {
             if (context.Document == null || !KeepOpenedDocument)
-                context.OpenNew();
+            {
+                string start = GetDefaultFilePath(context);
+                LibraryManager library = context.GetService<LibraryManager>();
+                LibraryItem item = null;
+                if (!string.IsNullOrWhiteSpace(start) && !(Guid.TryParse(start, out Guid id) ? library.TryGetItem(id, out item) : library.TryGetItem(start, LibraryItemType.Analysis, out item)))
+                    Logger.Warn(m_menuText + ": no start document " + start + " in the library, a new document is opened");
+                if (item != null)
+                    context.Open(item, new DocumentOpenSettings());
+                else
+                    context.OpenNew();
+            }
             ShowPanel(context);
+        }
+
+        /// <summary>
+        /// The start document preference, null when unset.
+        /// </summary>
+        protected virtual string GetDefaultFilePath(AnalysisApplication app)
+        {
+            return GetPreference(app.GetService<PreferenceManager>()).StartDoc;
         }
 
         protected abstract void ShowPanel(AnalysisApplication context);

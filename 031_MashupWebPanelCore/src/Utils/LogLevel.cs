@@ -6,7 +6,8 @@ namespace MashupWebPanel.Core.Utils
 {
     public enum LogLevel
     {
-        Error
+        Error,
+        Warning
     }
 
     public static class NotificationExtensions
@@ -18,6 +19,12 @@ namespace MashupWebPanel.Core.Utils
         /// </summary>
         public static void Notify(this AnalysisApplication app, LogLevel level, string title, string summary, string details)
         {
+            if (level == LogLevel.Warning)
+            {
+                Logger.Warn(title + ": " + details);
+                app.GetService<NotificationService>().AddWarningNotification(title, summary, details);
+                return;
+            }
             Logger.Error(title + ": " + details);
             app.GetService<NotificationService>().AddErrorNotification(title, summary, details);
         }

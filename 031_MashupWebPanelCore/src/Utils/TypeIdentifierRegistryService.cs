@@ -14,5 +14,10 @@ namespace MashupWebPanel.Core.Utils
         {
             TypeIdentifiers[name] = typeIdentifier;
         }
+
+        internal static CustomTypeIdentifier GetTypeIdentifier(string name)
+        {
+            return TypeIdentifiers.TryGetValue(name, out CustomTypeIdentifier typeIdentifier) ? typeIdentifier : null;
+        }
     }
 }

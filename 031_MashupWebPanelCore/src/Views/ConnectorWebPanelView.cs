@@ -46,6 +46,14 @@ document.getElementById('application').src = preferences.baseUrl;
         protected ConnectorWebPanel Model { get; }
 
         /// <summary>
+        /// Shows panels of type T with this view.
+        /// </summary>
+        public static void Register<T>(AddIn.ViewRegistrar registrar) where T : ConnectorWebPanel
+        {
+            registrar.Register(typeof(CustomPanelView), typeof(T), typeof(ConnectorWebPanelView));
+        }
+
+        /// <summary>
         /// Route name to the method answering it; the argument and the answer are JSON text.
         /// </summary>
         protected Dictionary<string, Func<string, string>> Routes { get; }

@@ -66,8 +66,10 @@ namespace WorkflowServer
                         var context = m_listener.GetContext();
                         ThreadPool.QueueUserWorkItem(_ => Handle(context));
                     }
-                    catch (Exception) when (!m_listener.IsListening)
+                    catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
                     {
+                        // Stop closed the listener (under Mono IsListening may still be true here).
+                        return;
                     }
                 }
             }) { IsBackground = true }.Start();

@@ -110,22 +110,19 @@ namespace Spotfire.Dxp.Application
 
         public DocumentMetadata DocumentMetadata
         {
-            get { return Document == null ? null : new DocumentMetadata(m_libraryItem); }
+            get { return Document == null ? null : new DocumentMetadata(m_libraryItem, IsDirty()); }
         }
 
         /// <summary>
-        /// Writes the document properties back to the library analysis the document was opened from.
+        /// Writes the document properties, and the pages' panels beside them, back to the library
+        /// analysis the document was opened from.
         /// </summary>
         public void Save()
         {
             if (m_documentFile == null)
                 throw new InvalidOperationException("The document has never been saved to the library.");
-            var json = new JObject();
-            foreach (DataProperty property in Document.Data.Properties.GetProperties(DataPropertyClass.Document))
-            {
-                json[property.Name] = property.Value?.ToString();
-            }
-            File.WriteAllText(m_documentFile, json.ToString());
+            File.WriteAllText(m_documentFile, PropertiesJson().ToString());
+            File.WriteAllText(m_documentFile + ".panels", PagesJson().ToString());
         }
 
         /// <summary>
@@ -140,6 +137,7 @@ namespace Spotfire.Dxp.Application
                 document.Data.Properties.AddProperty(DataPropertyClass.Document,
                     DataProperty.CreateCustomPrototype(property.Name, (string)property.Value, DataType.String, DataProperty.DefaultAttributes));
             }
+            OpenPages(document, item.File);
             m_documentFile = item.File;
             m_libraryItem = item;
             SetDocument(document);

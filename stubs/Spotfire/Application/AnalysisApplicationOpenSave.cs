@@ -1,6 +1,7 @@
 // Stands in for the host API: a new document opened on a data source, and saving the document as
 // a new analysis of the library (a "*.dxp" file of document properties, see Save), with its
 // description.
+using System.Collections.Generic;
 using Spotfire.Dxp.Framework.Library;
 
 namespace Spotfire.Dxp.Application
@@ -8,6 +9,13 @@ namespace Spotfire.Dxp.Application
     public sealed class LibraryItemMetadataSettings
     {
         public string Description { get; set; }
+
+        public IList<string> Keywords { get; } = new List<string>();
+
+        /// <summary>
+        /// Item properties by name, each a list of values.
+        /// </summary>
+        public IDictionary<string, IList<string>> Properties { get; } = new Dictionary<string, IList<string>>();
     }
 
     public sealed class DocumentSaveSettings

@@ -43,10 +43,10 @@ namespace Spotfire.Dxp.Application
 
         public DataManager Data { get; } = new DataManager();
 
-        public Page ActivePageReference { get; }
+        public Page ActivePageReference { get; set; }
 
         /// <summary>
-        /// The stand-in's document has one page, the active one.
+        /// A new document has one page, the active one.
         /// </summary>
         public PageCollection Pages { get; }
 
@@ -67,6 +67,13 @@ namespace Spotfire.Dxp.Application
             page = this.FirstOrDefault(p => p.Id == id);
             return page != null;
         }
+
+        public Page AddNew(string title = "Page")
+        {
+            Page page = new Page { Title = title };
+            AddItem(page);
+            return page;
+        }
     }
 
     public sealed class Page : DocumentNode
@@ -84,6 +91,13 @@ namespace Spotfire.Dxp.Application
         public PanelCollection Panels { get; }
 
         public Visuals.VisualCollection Visuals { get; } = new Visuals.VisualCollection();
+
+        /// <summary>
+        /// Lays the page out; the stand-in's pages have no layout.
+        /// </summary>
+        public void AutoConfigure()
+        {
+        }
     }
 
     public sealed class PanelCollection : DocumentNodeListBase<CustomPanel>

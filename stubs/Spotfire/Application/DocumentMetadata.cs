@@ -6,10 +6,16 @@ namespace Spotfire.Dxp.Application
 {
     public sealed class DocumentMetadata
     {
-        internal DocumentMetadata(LibraryItem libraryItem)
+        internal DocumentMetadata(LibraryItem libraryItem, bool isDirty)
         {
             LibraryItemUsedBySave = libraryItem;
+            IsDirty = isDirty;
         }
+
+        /// <summary>
+        /// Whether the document has changes its library analysis does not hold.
+        /// </summary>
+        public bool IsDirty { get; }
 
         public string LoadedFromLibraryPath
         {

@@ -24,7 +24,8 @@ namespace Spotfire.Dxp.Data
         IsPrivate = 8,
         HasDefaultValue = 16,
         IsPropagated = 32,
-        IsXMetadata = 64
+        IsXMetadata = 64,
+        SuggestedDefault = IsVisible | IsEditable | IsPersistent
     }
 
     public sealed class DataProperty

@@ -11,6 +11,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Spotfire.Dxp.Application.Extension;
+using Spotfire.Dxp.Application.Tools;
+using Spotfire.Dxp.Application.Visuals;
 using Spotfire.Dxp.Application.Visuals.ValueRenderers;
 using Spotfire.Dxp.Data;
 using Spotfire.Dxp.Data.Import;
@@ -56,6 +58,28 @@ namespace SpotfireHost
             if (Application.Document == null || !Application.Document.Data.Tables.TryGetValue(name, out table))
                 m_out.WriteLine("no table " + name);
             return table;
+        }
+
+        /// <summary>
+        /// The cell at ROW of COLUMN in the table visualization of TABLE on the active page (made
+        /// when the page has none), or null.
+        /// </summary>
+        private TablePlotCellContext CellContext(string tableName, string columnName, int row)
+        {
+            DataTable table = FindTable(tableName);
+            if (table == null)
+                return null;
+            VisualCollection visuals = Application.Document.ActivePageReference.Visuals;
+            TablePlot plot = visuals.OfType<TablePlot>().FirstOrDefault(p => p.Data.DataTableReference == table);
+            if (plot == null)
+            {
+                plot = visuals.AddNew(VisualTypeIdentifiers.Table).As<TablePlot>();
+                plot.Data.DataTableReference = table;
+            }
+            TableColumn column = plot.TableColumns.FirstOrDefault(c => c.DataColumn.Name == columnName);
+            if (column == null)
+                m_out.WriteLine("no column " + columnName);
+            return column == null ? null : new TablePlotCellContext(plot, column, column.DataColumn.ValueAt(row));
         }
 
         private void PrintTable(string name)

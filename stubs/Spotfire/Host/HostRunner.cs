@@ -12,7 +12,9 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Application.Extension;
+using Spotfire.Dxp.Application.Tools;
 using Spotfire.Dxp.Data;
+using Spotfire.Dxp.Framework.ApplicationModel;
 using Spotfire.Dxp.Framework.License;
 using Spotfire.Dxp.Framework.Preferences;
 
@@ -39,11 +41,13 @@ namespace SpotfireHost
                     {
                         AddIn addIn = (AddIn)Activator.CreateInstance(type);
                         addIn.Register(m_registry);
+                        (addIn as Spotfire.Dxp.Automation.Extension.RegisterTasksAddIn)?.RegisterTasks(m_registry.Tasks);
                         addIns.Add(addIn);
                     }
                 }
             }
             Application = new AnalysisApplication(m_registry, preferencesFile, libraryFolder);
+            Application.GetService<Spotfire.Dxp.Framework.ApplicationModel.PromptService>().WebPort = port;
             foreach (AddIn addIn in addIns)
                 addIn.RaiseAnalysisServicesRegistered(new ServiceProvider(Application));
             foreach (CustomApplicationEventHandler handler in m_registry.ApplicationEventHandlers.Handlers)
@@ -67,15 +71,17 @@ namespace SpotfireHost
                 switch (words[0])
                 {
                     case "list": List(); break;
-                    case "tool": RunTool(Rest(words, 1)); break;
+                    case "tool": RunTool(words); break;
                     case "panel": AddPanel(words[1]); break;
                     case "property": Property(words[1], words.Length > 2 ? Rest(words, 2) : null); break;
+                    case "open": Open(words[1]); break;
                     case "pref": Pref(words[1], words[2], Rest(words, 3)); break;
                     case "serve": Serve(); break;
                     case "open-data": OpenData(words[1], words.Length > 2 ? words[2] : null); break;
                     case "table": PrintTable(words[1]); break;
                     case "render": Render(words[1], words[2], words[3], words[4]); break;
                     case "renderer-settings": EditRendererSettings(words[1]); break;
+                    case "task": RunTask(words); break;
                     case "add-data": AddData(words[1], words.Length > 2 ? words[2] : null); break;
                     default: m_out.WriteLine("unknown command: " + words[0]); break;
                 }
@@ -126,11 +132,23 @@ namespace SpotfireHost
                 m_out.WriteLine("column method: " + method.Name + " (" + method.ArgumentTypes.Count + " arguments" + (method.LicensedFunction == null ? "" : ", licensed function " + method.LicensedFunction.Feature) + ")");
             foreach (IValueRendererFactory factory in m_registry.ValueRenderers.Factories)
                 m_out.WriteLine("value renderer: " + factory.TypeIdentifier.Name + " \"" + factory.TypeIdentifier.DisplayName + "\"");
+            foreach (Spotfire.Dxp.Automation.Framework.Task task in m_registry.Tasks.Tasks)
+                m_out.WriteLine("automation task: " + task.Title);
         }
 
-        private void RunTool(string name)
+        /// <summary>
+        /// tool NAME, or tool "NAME" TABLE COLUMN ROW for a cell tool; each prompt the tool yields is
+        /// shown with its registered view before the tool goes on.
+        /// </summary>
+        private void RunTool(string[] words)
         {
+            string name = Rest(words, 1);
             ITool tool = m_registry.Tools.Tools.FirstOrDefault(t => t.MenuText == name);
+            if (tool == null && words.Length == 5)
+            {
+                name = words[1];
+                tool = m_registry.Tools.Tools.FirstOrDefault(t => t.MenuText == name);
+            }
             if (tool == null)
             {
                 m_out.WriteLine("no tool " + name);
@@ -141,13 +159,27 @@ namespace SpotfireHost
                 m_out.WriteLine("tool " + name + " refused: licensed function " + tool.LicensedFunction.Feature + " is not granted");
                 return;
             }
-            if (tool.ContextType != typeof(AnalysisApplication))
+            object context = Application;
+            if (tool.ContextType == typeof(TablePlotCellContext) && words.Length == 5)
+                context = CellContext(words[2], words[3], int.Parse(words[4]));
+            if (tool.ContextType != context?.GetType())
             {
-                m_out.WriteLine("tool " + name + " runs on " + tool.ContextType.Name + ", which this runner does not give yet");
+                m_out.WriteLine("tool " + name + " runs on " + tool.ContextType.Name + (tool.ContextType == typeof(TablePlotCellContext) ? ": give its cell as TABLE COLUMN ROW" : ", which this runner does not give"));
                 return;
             }
-            foreach (object prompt in tool.Run(Application))
-                m_out.WriteLine("prompt: " + prompt.GetType().FullName);
+            try
+            {
+                foreach (object prompt in tool.Run(context))
+                {
+                    m_out.WriteLine("prompt: " + prompt.GetType().FullName);
+                    Application.GetService<PromptService>().Prompt(prompt);
+                }
+            }
+            catch (PromptCanceledException ex)
+            {
+                m_out.WriteLine(ex.Message);
+                return;
+            }
             m_out.WriteLine("tool " + name + " done");
         }
 
@@ -165,6 +197,25 @@ namespace SpotfireHost
             CustomPanel panel = panels.FirstOrDefault(p => p.GetType() == factory.PanelType) ?? panels.AddNew(factory);
             panel.Visible = true;
             m_out.WriteLine("panel " + typeId + (BaseUrl == null ? "" : " at " + BaseUrl + typeId + "/"));
+        }
+
+        /// <summary>
+        /// Opens the library analysis at PATH; its panels' types, visibility and stand-ins are listed.
+        /// </summary>
+        private void Open(string path)
+        {
+            Spotfire.Dxp.Framework.Library.LibraryItem item;
+            if (!Application.GetService<Spotfire.Dxp.Framework.Library.LibraryManager>().TryGetItem(path, Spotfire.Dxp.Framework.Library.LibraryItemType.Analysis, out item))
+            {
+                m_out.WriteLine("no analysis " + path);
+                return;
+            }
+            Application.Open(item, new DocumentOpenSettings());
+            foreach (Page page in Application.Document.Pages)
+            {
+                foreach (CustomPanel panel in page.Panels)
+                    m_out.WriteLine("page " + page.Title + ": " + (panel is PanelStandIn standIn ? "stand-in for " + standIn.MissingExtensionName : panel.TypeId.Name) + (panel.Visible ? ", shown" : ", hidden"));
+            }
         }
 
         private void Property(string name, string value)
@@ -213,14 +264,7 @@ namespace SpotfireHost
         {
             if (m_listener != null)
                 return;
-            int port = m_port;
-            if (port == 0)
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
+            int port = m_port == 0 ? Spotfire.Dxp.Framework.ApplicationModel.PromptService.FreePort() : m_port;
             BaseUrl = "http://127.0.0.1:" + port + "/";
             Application.GetService<Spotfire.Dxp.Framework.ApplicationModel.ConnectivityService>().ServerPublicUri = new Uri(BaseUrl);
             m_listener = new HttpListener();
@@ -228,7 +272,7 @@ namespace SpotfireHost
             m_listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
             m_out.WriteLine("serving on " + BaseUrl);
-            foreach (CustomPanel panel in Application.Document?.ActivePageReference.Panels ?? Enumerable.Empty<CustomPanel>())
+            foreach (CustomPanel panel in Application.Document?.ActivePageReference.Panels.Where(p => !(p is PanelStandIn)) ?? Enumerable.Empty<CustomPanel>())
                 m_out.WriteLine("panel at " + BaseUrl + m_registry.Panels.Factories.First(f => f.PanelType == panel.GetType()).TypeIdentifier.Name + "/");
         }
 

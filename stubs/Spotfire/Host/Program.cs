@@ -26,8 +26,11 @@ namespace SpotfireHost
                 else if (args[i].EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) addIns.Add(Path.GetFullPath(args[i]));
                 else commandFile = args[i];
             }
+            // The web twins of 001's and 012's add-ins register the same tools, panels and event
+            // handlers, as a web client's host loads them instead: they are loaded only when named.
             if (addIns.Count == 0)
-                addIns.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"));
+                addIns.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll")
+                    .Where(f => Path.GetFileName(f) != "Seltezo.DataSource.LiveDesign.Web.dll" && Path.GetFileName(f) != "Seltezo.WebPanelForWebPlayer.dll"));
 
             using (HostRunner host = new HostRunner(addIns.Select(Assembly.LoadFrom), prefs, library, port, Console.Out))
             {

@@ -13,7 +13,8 @@ namespace Spotfire.Dxp.Application.Extension
         System.Type ContextType { get; }
 
         /// <summary>
-        /// Runs the tool and returns the prompt models it yields.
+        /// Runs the tool and returns the prompt models it yields, one at a time: the tool goes on
+        /// once the caller has shown the prompt.
         /// </summary>
         IEnumerable<object> Run(object context);
     }
@@ -37,6 +38,11 @@ namespace Spotfire.Dxp.Application.Extension
         protected virtual bool IsVisibleCore(T context)
         {
             return true;
+        }
+
+        protected virtual string GetMenuTextCore()
+        {
+            return m_text;
         }
 
         protected virtual bool GetSupportsPromptingCore()
@@ -75,7 +81,7 @@ namespace Spotfire.Dxp.Application.Extension
             if (!IsVisibleCore(typed) || !IsEnabledCore(typed))
                 throw new System.InvalidOperationException("The tool " + m_text + " is not enabled here.");
             if (GetSupportsPromptingCore())
-                return ExecuteAndPromptCore(typed).ToList();
+                return ExecuteAndPromptCore(typed);
             ExecuteCore(typed);
             return Enumerable.Empty<object>();
         }

@@ -137,6 +137,8 @@ namespace Spotfire.Dxp.Data.DataFunctions
         {
             FunctionName = builder.FunctionName;
             ServiceType = builder.ServiceType;
+            Description = builder.Description;
+            AllowCaching = builder.AllowCaching;
             Settings = new Dictionary<string, string>(builder.Settings);
             InputParameters = builder.InputParameters.ToList().AsReadOnly();
             OutputParameters = builder.OutputParameters.ToList().AsReadOnly();
@@ -144,16 +146,27 @@ namespace Spotfire.Dxp.Data.DataFunctions
 
         public string FunctionName { get; }
         public TypeIdentifier ServiceType { get; }
+        public string Description { get; }
+        public bool AllowCaching { get; }
         public IDictionary<string, string> Settings { get; }
         public IList<InputParameter> InputParameters { get; }
         public IList<OutputParameter> OutputParameters { get; }
 
         /// <summary>
-        /// The stand-in's library holds folders and analyses only, no data functions.
+        /// Reads a data function item of the library (see DataFunctionLibrary).
         /// </summary>
         public static DataFunctionDefinition Load(Spotfire.Dxp.Framework.Library.LibraryItem item, Spotfire.Dxp.Framework.Library.LibraryManager libraryManager)
         {
-            throw new System.NotSupportedException("The library item " + item.Path + " is not a data function.");
+            return DataFunctionLibrary.Load(item);
+        }
+
+        /// <summary>
+        /// Saves this definition as the data function TITLE of the library folder, replacing the
+        /// one there, with the item metadata given.
+        /// </summary>
+        public Spotfire.Dxp.Framework.Library.LibraryItem Save(Spotfire.Dxp.Framework.Library.LibraryManager libraryManager, Spotfire.Dxp.Framework.Library.LibraryItem folder, string title, Spotfire.Dxp.Application.LibraryItemMetadataSettings metadata)
+        {
+            return DataFunctionLibrary.Save(this, libraryManager, folder, title, metadata);
         }
     }
 
@@ -167,6 +180,8 @@ namespace Spotfire.Dxp.Data.DataFunctions
 
         public string FunctionName { get; set; }
         public TypeIdentifier ServiceType { get; }
+        public string Description { get; set; }
+        public bool AllowCaching { get; set; }
         public IDictionary<string, string> Settings { get; } = new Dictionary<string, string>();
         public IList<InputParameter> InputParameters { get; } = new List<InputParameter>();
         public IList<OutputParameter> OutputParameters { get; } = new List<OutputParameter>();

@@ -1,6 +1,7 @@
 // Stands in for the host API: the library is a folder on disk. Folders are folders, analyses are
-// "*.dxp" files (the stand-in's document files); an item's path is its place below the folder and
-// its id is computed from that path.
+// "*.dxp" files (the stand-in's document files), data functions "*.datafunction" files (their
+// definition as JSON); an item's path is its place below the folder and its id is computed from
+// that path.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -20,7 +21,8 @@ namespace Spotfire.Dxp.Framework.Library
     public enum LibraryItemType
     {
         Folder,
-        Analysis
+        Analysis,
+        DataFunction
     }
 
     public sealed partial class LibraryItem
@@ -90,6 +92,8 @@ namespace Spotfire.Dxp.Framework.Library
                 return new LibraryItem("/" + relative, LibraryItemType.Folder, entry);
             if (File.Exists(entry) && entry.EndsWith(".dxp", StringComparison.OrdinalIgnoreCase))
                 return new LibraryItem("/" + relative.Substring(0, relative.Length - 4), LibraryItemType.Analysis, entry);
+            if (File.Exists(entry) && entry.EndsWith(DataFunctionExtension, StringComparison.OrdinalIgnoreCase))
+                return new LibraryItem("/" + relative.Substring(0, relative.Length - DataFunctionExtension.Length), LibraryItemType.DataFunction, entry);
             return null;
         }
     }

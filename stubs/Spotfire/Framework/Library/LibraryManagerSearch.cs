@@ -1,8 +1,8 @@
 // Stands in for the host API: library items' dates, description and parent, and searching,
 // creating folders in and deleting from the library folder. A search query is a list of terms:
-// "item_type:folder" or "item_type:dxp" (either matches when several are given, as in
-// "(item_type:folder or item_type:dxp)"), "parent_id:ID" (or "parent_id::ID"), and words the
-// title must contain.
+// "item_type:folder", "item_type:dxp" or "type:datafunction" (any matches when several are given,
+// as in "(item_type:folder or item_type:dxp)"), "parent_id:ID" (or "parent_id::ID"), "id::ID",
+// "keywords:WORD", and words the title must contain ("and"/"or" join terms).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,21 +50,25 @@ namespace Spotfire.Dxp.Framework.Library
         internal string FileFor(string path, LibraryItemType itemType)
         {
             string file = System.IO.Path.Combine(m_root, path.Trim('/').Replace('/', System.IO.Path.DirectorySeparatorChar));
-            return itemType == LibraryItemType.Analysis ? file + ".dxp" : file;
+            return itemType == LibraryItemType.Analysis ? file + ".dxp" : itemType == LibraryItemType.DataFunction ? file + DataFunctionExtension : file;
         }
 
         public LibraryItemCollection Search(string query, params LibraryItemRetrievalOption[] options)
         {
-            List<string> types = Regex.Matches(query, @"item_type:(\w+)").Cast<Match>().Select(m => m.Groups[1].Value.ToLowerInvariant()).ToList();
+            List<string> types = Regex.Matches(query, @"\b(?:item_)?type:(\w+)").Cast<Match>().Select(m => m.Groups[1].Value.ToLowerInvariant()).ToList();
             Match parent = Regex.Match(query, @"parent_id::?([0-9a-fA-F-]+)");
-            List<string> words = Regex.Replace(query, @"\w+::?[^\s()]+|\(|\)|\bor\b", " ").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            Match id = Regex.Match(query, @"\bid::?(\S+)");
+            Match keyword = Regex.Match(query, @"\bkeywords:(\S+)");
+            List<string> words = Regex.Replace(query, @"\w+::?[^\s()]+|\(|\)|\bor\b|\band\b", " ").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (!Directory.Exists(m_root))
                 return new LibraryItemCollection(Enumerable.Empty<LibraryItem>());
             return new LibraryItemCollection(Directory.EnumerateFileSystemEntries(m_root, "*", SearchOption.AllDirectories)
                 .Select(ItemFor)
                 .Where(item => item != null
-                    && (types.Count == 0 || types.Contains(item.ItemType == LibraryItemType.Folder ? "folder" : "dxp"))
+                    && (types.Count == 0 || types.Contains(item.ItemType == LibraryItemType.Folder ? "folder" : item.ItemType == LibraryItemType.DataFunction ? "datafunction" : "dxp"))
                     && (!parent.Success || item.ParentId == Guid.Parse(parent.Groups[1].Value))
+                    && (!id.Success || item.Id.ToString().Equals(id.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
+                    && (!keyword.Success || item.Keywords.Contains(keyword.Groups[1].Value, StringComparer.OrdinalIgnoreCase))
                     && words.All(w => item.Title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)));
         }
 
@@ -82,7 +86,11 @@ namespace Spotfire.Dxp.Framework.Library
             if (item.ItemType == LibraryItemType.Folder)
                 Directory.Delete(item.File, true);
             else
+            {
                 System.IO.File.Delete(item.File);
+                foreach (string metadata in new[] { ".description", ".properties", ".keywords", ".panels" })
+                    System.IO.File.Delete(item.File + metadata);
+            }
         }
     }
 }

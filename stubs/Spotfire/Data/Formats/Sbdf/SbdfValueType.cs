@@ -32,7 +32,7 @@ namespace Spotfire.Dxp.Data.Formats.Sbdf
             _writeEmpty = writeEmpty;
             _write = write;
             _read = read;
-            InvalidValue = new object();
+            InvalidValue = new InvalidHolder();
             All.Add(this);
         }
 
@@ -40,6 +40,13 @@ namespace Spotfire.Dxp.Data.Formats.Sbdf
         /// The missing value of this type; readers hand back this same object for a missing cell.
         /// </summary>
         public object InvalidValue { get; }
+
+        /// <summary>
+        /// The missing value's type, which callers recognise by its name.
+        /// </summary>
+        private sealed class InvalidHolder
+        {
+        }
 
         public string TypeId
         {

@@ -1,0 +1,166 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using LiveDesignStandIn;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Seltezo.DataSource.LiveDesign;
+using Seltezo.DataSource.LiveDesign.Connector;
+using Seltezo.DataSource.LiveDesign.Connector.Data;
+using Seltezo.DataSource.LiveDesign.Models;
+using Seltezo.DataSource.LiveDesign.Utils;
+using Seltezo.LiveDesign.Client;
+using Spotfire.Dxp.Application;
+using Spotfire.Dxp.Data;
+using SpotfireHost;
+using Xunit;
+
+namespace Seltezo.Tests
+{
+    /// <summary>
+    /// J5, the LiveDesign Connector panel: its methods, as its page calls them, against the
+    /// LiveDesign stand-in. The host refuses the panel's licensed function, so the panel is put on
+    /// the page the way the host joins a licensed one.
+    /// </summary>
+    public sealed class ConnectorPanelTests : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ldpanel-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_data = LiveDesignClientTests.CopySampleData();
+        private readonly LiveDesignServer m_server;
+        private readonly string m_url;
+        private readonly HostRunner m_host;
+        private readonly LiveDesignConnectorCustomPanel m_panel = new LiveDesignConnectorCustomPanel();
+
+        public ConnectorPanelTests()
+        {
+            int port = LiveDesignClientTests.FreePort();
+            m_server = LiveDesignServer.Start(port, m_data);
+            m_url = "http://127.0.0.1:" + port;
+            Directory.CreateDirectory(Path.Combine(m_folder, "Library"));
+            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
+                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
+            m_host.Application.OpenNew();
+            m_host.Application.Document.ActivePageReference.Panels.AddItem(m_panel);
+        }
+
+        private LiveDesignLoginInput Login(string password = "demo-password")
+        {
+            return new LiveDesignLoginInput { ServerUrl = m_url, Username = "demo", Password = password };
+        }
+
+        /// <summary>
+        /// A table of LiveReport 100, imported the way the data source does once its licence check
+        /// has passed.
+        /// </summary>
+        private DataTable ImportedTable()
+        {
+            var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
+            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: "demo-password"));
+            return m_host.Application.Document.Data.Tables.Add("LiveReport Data", source);
+        }
+
+        /// <summary>
+        /// As the page signs in: through the panel's served route.
+        /// </summary>
+        [Fact]
+        public void AuthenticatesWithTheRightPasswordOnly()
+        {
+            m_host.Serve();
+            string url = m_host.BaseUrl + "Seltezo.DataSource.LiveDesign.Connector.LiveDesignConnectorCustomPanel/read/authenticate";
+            var client = new WebClient();
+
+            var wrong = JObject.Parse(client.UploadString(url, JsonConvert.SerializeObject(Login("wrong"))));
+            var right = JObject.Parse(client.UploadString(url, JsonConvert.SerializeObject(Login())));
+
+            Assert.False((bool)wrong["authenticated"]);
+            Assert.True((bool)right["authenticated"]);
+            Assert.Equal("", (string)right["loginInput"]["password"]);
+            Assert.Equal("demo-password", right["loginInput"].ToObject<LiveDesignLoginInput>().GetPassword());
+        }
+
+        [Fact]
+        public void PageIsTheLicencePageWhileTheLicenceIsRefused()
+        {
+            m_host.Serve();
+
+            string page = new WebClient().DownloadString(m_host.BaseUrl + "Seltezo.DataSource.LiveDesign.Connector.LiveDesignConnectorCustomPanel/");
+
+            Assert.Contains("<h1>LiveDesign Connector for Spotfire License</h1>", page);
+        }
+
+        [Fact]
+        public void LibraryListsTheProjectsAndTheirLiveReports()
+        {
+            LiveDesignLibraryCacheResult library = m_panel.GetLiveDesignLibrary(Login(), true);
+
+            Assert.Equal(new[] { "Antibacterials", "Kinase inhibitors" }, library.Projects.Select(p => p.Name).OrderBy(n => n));
+            var kinase = library.Projects.Single(p => p.Id == 1);
+            var reports = kinase.LiveReports.Concat(kinase.Folders.SelectMany(f => f.LiveReports)).Select(r => r.Title);
+            Assert.Equal(new[] { "Kinase model scores", "Kinase potency" }, reports.OrderBy(t => t));
+        }
+
+        [Fact]
+        public void ImportIsRefusedAtTheLicenceCheckAndJoinsTheTableAfterIt()
+        {
+            var request = new LiveDesignImportRequest { LoginInput = Login(), ProjectId = 1, ReportId = 100, ReportName = "Kinase potency", DestinationDataTable = "LiveReport Data", GenerateMolFile = true };
+            Assert.False(m_panel.ImportReport(request));
+            Assert.Empty(m_host.Application.Document.Data.Tables);
+
+            // What ImportReport runs past its check.
+            var model = new ImportLiveDesignReportModel(m_host.Application) { LiveDesignServerUrl = m_url, Login = "demo", Password = "demo-password", ProjectId = "1", ReportId = "100", ReportName = "Kinase potency", DestinationDataTable = "LiveReport Data" };
+            Assert.True(m_host.Application.ImportLiveDesignReport(model));
+
+            Assert.Equal("LiveReport Data", m_panel.GetLiveDesignRelatedDataTableMetadata().Single().Name);
+        }
+
+        [Fact]
+        public void AddsThenRemovesAProjectColumn()
+        {
+            var request = new ManageProjectColumnRequest { ReportId = "101", ColumnId = "3", LoginInfo = Login() };
+
+            Assert.True(m_panel.AddProjectColumnToLiveReport(request));
+            Assert.Contains("3", m_panel.GetLiveReportMetadata(101, Login()).AddableColumns);
+            Assert.True(m_panel.RemoveProjectColumnFromLiveReport(request));
+            Assert.DoesNotContain("3", m_panel.GetLiveReportMetadata(101, Login()).AddableColumns);
+        }
+
+        [Fact]
+        public void NewTagsColumnIsCreatedAsAFreeformColumnOfTheLiveReport()
+        {
+            ImportedTable().Columns.AddTagsColumn("Priority", new[] { "high", "low" });
+
+            var tags = m_panel.GetTagsForDataTable(new GetTagsRequest { DataTableName = "LiveReport Data", LoginInput = Login() });
+            Assert.Equal(ActionBeforeSynchronization.Create, tags.Single().ActionBeforeSynchronization);
+            Assert.True(m_panel.SynchronizeTags(new ExportTagsRequest { DataTableName = "LiveReport Data", LiveReportId = "100", LoginInput = Login(), TagsToExport = tags }));
+
+            var freeform = new LiveDesignModel().GetFreeformColumnsForLiveReport(1, 100, m_url, "demo", "demo-password", "", "").Result;
+            var priority = freeform.Single(f => f.Name == "Priority");
+            Assert.Contains(priority.Id, m_panel.GetLiveReportMetadata(100, Login()).AddableColumns);
+        }
+
+        [Fact]
+        public void SavedTemplateIsFoundInTheLibrary()
+        {
+            m_panel.GetPreferences().DefaultLibraryPath = "/LiveDesign";
+            ImportedTable();
+            var request = new SaveTemplateRequest { ProjectId = 1, ReportId = 100, TemplateName = "Potency view", TemplateAccessibility = TemplateAccessibility.LiveReport };
+
+            Assert.True(m_panel.SaveAsNewTemplate(request));
+
+            Assert.True(m_panel.IsTemplateAlreadyExisting(request));
+            SpotfireFolder report = m_panel.GetLiveDesignTemplates(false).Folders.Single(f => f.Title == "Project 1").Folders.Single();
+            Assert.Equal("LiveReport 100", report.Title);
+            Assert.Equal(TemplateAccessibility.LiveReport, report.Templates.Single(t => t.Title == "Potency view").Accessibility);
+        }
+
+        public void Dispose()
+        {
+            m_host.Dispose();
+            m_server.Stop();
+            Directory.Delete(m_data, true);
+            if (Directory.Exists(m_folder))
+                Directory.Delete(m_folder, true);
+        }
+    }
+}

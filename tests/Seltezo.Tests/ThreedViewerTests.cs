@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using LiveDesignStandIn;
+using Newtonsoft.Json.Linq;
+using Seltezo.DataSource.LiveDesign;
+using Seltezo.DataSource.LiveDesign.Models;
+using Seltezo.DataSource.LiveDesign.Preferences;
+using Seltezo.DataSource.LiveDesign.ThreedViewer;
+using Seltezo.DataSource.LiveDesign.Utils;
+using Seltezo.RdkitWrapper;
+using Spotfire.Dxp.Application.Tools;
+using Spotfire.Dxp.Application.Visuals;
+using Spotfire.Dxp.Data;
+using SpotfireHost;
+using Xunit;
+
+namespace Seltezo.Tests
+{
+    /// <summary>
+    /// J9: the 3D viewer of the LiveDesign add-in in the host runner, against the LiveDesign
+    /// stand-in (report 101 has a 3D column; CPD-1's pose pair is two .mae attachments). The
+    /// licence is refused, so the pick-row tool is run the way the host runs it once its checks pass.
+    /// </summary>
+    public sealed class ThreedViewerTests : IDisposable
+    {
+        private const string PanelId = "Seltezo.ThreedViewer.ThreedViewerCustomPanel";
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "threed-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_data = LiveDesignClientTests.CopySampleData();
+        private readonly LiveDesignServer m_server;
+        private readonly string m_url;
+        private readonly HostRunner m_host;
+
+        public ThreedViewerTests()
+        {
+            int port = LiveDesignClientTests.FreePort();
+            m_server = LiveDesignServer.Start(port, m_data);
+            m_url = "http://127.0.0.1:" + port;
+            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
+                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
+            m_host.Application.OpenNew();
+            LiveDesignDataSourcePreferences preferences = LiveDesignDataSourceContext.GetPreferences(m_host.Application);
+            preferences.LiveDesignServerUrl = m_url;
+            preferences.Login = "demo";
+            preferences.SavePassword = true;
+            preferences.Password = "demo-password";
+        }
+
+        /// <summary>
+        /// The cell tool as the host runs it once IsEnabledCore (licence, then the import lock) has passed.
+        /// </summary>
+        private sealed class PickRowPastItsCheck : ThreedViewerPickRowCustomTool
+        {
+            public void Run(TablePlotCellContext cell)
+            {
+                LockImportingMolecule.ReadDisabledImportingState(Environment.UserName);
+                ExecuteCore(cell);
+            }
+        }
+
+        private static string Call(string url, string method)
+        {
+            using (var client = new WebClient())
+                return method == "GET" ? client.DownloadString(url) : client.UploadString(url, method, "{}");
+        }
+
+        [Fact]
+        public void PickRowConvertsThePosePairAndTheViewerPageReceivesIt()
+        {
+            var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
+            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "101", ldLogin: "demo", ldPassword: "demo-password"));
+            DataTable table = m_host.Application.Document.Data.Tables.Add("Docking", source);
+            // The host refuses the panel's licensed function: the panel is put on the page as for a licensed one.
+            m_host.Application.Document.ActivePageReference.Panels.AddItem(new ThreedViewerCustomPanel { TypeId = ThreedViewerTypeIdentifier.ThreedViewerCustomPanelTypeIdentifier });
+            m_host.Serve();
+            string page = m_host.BaseUrl + PanelId + "/";
+            Call(page + "read/spotfireProxyReady", "POST");
+            var plot = m_host.Application.Document.ActivePageReference.Visuals.AddNew(VisualTypeIdentifiers.Table).As<TablePlot>();
+            plot.Data.DataTableReference = table;
+            TableColumn poses = plot.TableColumns.Single(c => c.DataColumn.Properties.ContentType == "image/seltezo-livedesign-threed");
+
+            new PickRowPastItsCheck().Run(new TablePlotCellContext(plot, poses, poses.DataColumn.ValueAt(0)));
+
+            Assert.Equal("updateViewer", (string)JArray.Parse(Call(page + "events", "GET")).Single()["name"]);
+            JObject action = JObject.Parse(Call(page + "read/getActionOnStart", "POST"));
+            var mols = JObject.Parse((string)action["molecules"])["mols"].ToDictionary(m => (string)m["format"], m => (string)m["mol"]);
+            Assert.Contains("  2  1  0  0  0  0  0  0  0  0999 V2000", mols["sdf"]);
+            Assert.Contains("OXT GLY  A   1", mols["pdb"]);
+        }
+
+        [Fact]
+        public void UnreadableMaeFailsTheSanitizerBeforeAnyConversion()
+        {
+            string mae = Path.Combine(m_folder, "LIGAND_1.mae");
+            Directory.CreateDirectory(m_folder);
+            File.WriteAllText(mae, "{\n  not maestro\n}\n");
+
+            var error = Assert.Throws<Exception>(() => new RdkitPythonWrapper().ConvertMaeToMol(mae));
+
+            Assert.Equal("An error occured during the sanitazation of the Maestro file.", error.Message);
+        }
+
+        public void Dispose()
+        {
+            m_host.Dispose();
+            m_server.Stop();
+            Directory.Delete(m_data, true);
+            if (Directory.Exists(m_folder))
+                Directory.Delete(m_folder, true);
+        }
+    }
+}
