@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Seltezo.DataFunctionCore.Util;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Data.DataFunctions;
@@ -267,11 +268,12 @@ namespace Seltezo.DataFunctionCore
         }
 
         /// <summary>
-        /// Throws an ApplicationException when the server does not answer.
+        /// Throws an ApplicationException when the server does not answer. The call runs off the
+        /// caller's synchronization context, so a form's UI thread does not wait on itself.
         /// </summary>
         public void SetProtocolGuidFromProtocolPath(string p_protocolPath)
         {
-            m_protocolGuid = ModelContext.PipelineClient.GetProtocolInfoUsingRest(p_protocolPath).GetAwaiter().GetResult()?.Id?.Guid;
+            m_protocolGuid = Task.Run(() => ModelContext.PipelineClient.GetProtocolInfoUsingRest(p_protocolPath)).GetAwaiter().GetResult()?.Id?.Guid;
         }
 
         /// <summary>
