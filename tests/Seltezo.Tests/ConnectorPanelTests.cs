@@ -23,23 +23,13 @@ namespace Seltezo.Tests
     /// LiveDesign stand-in. The host refuses the panel's licensed function, so the panel is put on
     /// the page the way the host joins a licensed one.
     /// </summary>
-    public sealed class ConnectorPanelTests : IDisposable
+    public sealed class ConnectorPanelTests : LiveDesignHostTest
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ldpanel-" + Guid.NewGuid().ToString("N"));
-        private readonly string m_data = LiveDesignClientTests.CopySampleData();
-        private readonly LiveDesignServer m_server;
-        private readonly string m_url;
-        private readonly HostRunner m_host;
         private readonly LiveDesignConnectorCustomPanel m_panel = new LiveDesignConnectorCustomPanel();
 
         public ConnectorPanelTests()
         {
-            int port = LiveDesignClientTests.FreePort();
-            m_server = LiveDesignServer.Start(port, m_data);
-            m_url = "http://127.0.0.1:" + port;
             Directory.CreateDirectory(Path.Combine(m_folder, "Library"));
-            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
-                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
             m_host.Application.OpenNew();
             m_host.Application.Document.ActivePageReference.Panels.AddItem(m_panel);
         }
@@ -152,15 +142,6 @@ namespace Seltezo.Tests
             SpotfireFolder report = m_panel.GetLiveDesignTemplates(false).Folders.Single(f => f.Title == "Project 1").Folders.Single();
             Assert.Equal("LiveReport 100", report.Title);
             Assert.Equal(TemplateAccessibility.LiveReport, report.Templates.Single(t => t.Title == "Potency view").Accessibility);
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Stop();
-            Directory.Delete(m_data, true);
-            if (Directory.Exists(m_folder))
-                Directory.Delete(m_folder, true);
         }
     }
 }

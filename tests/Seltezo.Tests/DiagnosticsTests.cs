@@ -16,21 +16,11 @@ namespace Seltezo.Tests
     /// J6: the checks of the LiveDesign Connector diagnostic tool for a user who is no administrator,
     /// run as its form's Run button runs them, against the LiveDesign stand-in; then the CSV export.
     /// </summary>
-    public sealed class DiagnosticsTests : IDisposable
+    public sealed class DiagnosticsTests : LiveDesignHostTest
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "diagnostics-" + Guid.NewGuid().ToString("N"));
-        private readonly string m_data = LiveDesignClientTests.CopySampleData();
-        private readonly LiveDesignServer m_server;
-        private readonly string m_url;
-        private readonly HostRunner m_host;
 
         public DiagnosticsTests()
         {
-            int port = LiveDesignClientTests.FreePort();
-            m_server = LiveDesignServer.Start(port, m_data);
-            m_url = "http://127.0.0.1:" + port;
-            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
-                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
             // The host's own address is the server address the gadget must point at.
             m_host.Serve();
         }
@@ -132,15 +122,6 @@ namespace Seltezo.Tests
                 + "DefaultLibraryPath preference is set to /LiveDesign.\nLiveDesignServerUrl preference is set to " + unreachable + ".\";\n", csv);
             Assert.Equal(5, csv.Split(new[] { "\";\"Run\";\"" }, StringSplitOptions.None).Length);
             Assert.Contains("\n\"LiveDesign gadget Check\";\"Run\";\"Ko\";\"You are not authenticated", csv);
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Stop();
-            Directory.Delete(m_data, true);
-            if (Directory.Exists(m_folder))
-                Directory.Delete(m_folder, true);
         }
     }
 }

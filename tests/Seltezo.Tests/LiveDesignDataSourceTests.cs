@@ -20,27 +20,20 @@ namespace Seltezo.Tests
     /// runner with the LiveDesign add-in, against the LiveDesign stand-in. The licence is refused,
     /// so the jobs past the check are called the way the code calls them once it has passed.
     /// </summary>
-    public sealed class LiveDesignDataSourceTests : IDisposable
+    public sealed class LiveDesignDataSourceTests : LiveDesignHostTest
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ldds-" + Guid.NewGuid().ToString("N"));
-        private readonly string m_data = LiveDesignClientTests.CopySampleData();
-        private readonly LiveDesignServer m_server;
-        private readonly string m_url;
-        private readonly HostRunner m_host;
 
         public LiveDesignDataSourceTests()
+            : base(data =>
+            {
+                // The freeform column of report 100 becomes a pick list, i.e. a tags column.
+                string freeform = Path.Combine(data, "freeform_columns.json");
+                JArray columns = JArray.Parse(File.ReadAllText(freeform));
+                columns[0]["picklist"] = true;
+                columns[0]["values"] = new JArray(new JObject { ["id"] = "1", ["value"] = "resynthesise" }, new JObject { ["id"] = "2", ["value"] = "drop" });
+                File.WriteAllText(freeform, columns.ToString());
+            })
         {
-            // The freeform column of report 100 becomes a pick list, i.e. a tags column.
-            string freeform = Path.Combine(m_data, "freeform_columns.json");
-            JArray columns = JArray.Parse(File.ReadAllText(freeform));
-            columns[0]["picklist"] = true;
-            columns[0]["values"] = new JArray(new JObject { ["id"] = "1", ["value"] = "resynthesise" }, new JObject { ["id"] = "2", ["value"] = "drop" });
-            File.WriteAllText(freeform, columns.ToString());
-            int port = LiveDesignClientTests.FreePort();
-            m_server = LiveDesignServer.Start(port, m_data);
-            m_url = "http://127.0.0.1:" + port;
-            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
-                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
             m_host.Application.OpenNew();
         }
 
@@ -129,15 +122,6 @@ namespace Seltezo.Tests
             DataColumn ids = table.Columns["ID"];
             var tagged = table.GetRows().Select(r => ((Spotfire.Dxp.Data.Columns.IDataColumn)ids).RowValues[r.Index] + "=" + ((Spotfire.Dxp.Data.Columns.IDataColumn)tags).RowValues[r.Index]);
             Assert.Equal(new[] { "CPD-1=resynthesise", "CPD-2=", "CPD-3=" }, tagged);
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Stop();
-            Directory.Delete(m_data, true);
-            if (Directory.Exists(m_folder))
-                Directory.Delete(m_folder, true);
         }
     }
 }

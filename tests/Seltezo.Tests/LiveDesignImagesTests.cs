@@ -24,28 +24,20 @@ namespace Seltezo.Tests
     /// by the data source. In the copy of the stand-in's data, CPD-2's plate image is a file the server lacks and
     /// CPD-1's "Chemist notes" cell holds attachment 1.
     /// </summary>
-    public sealed class LiveDesignImagesTests : IDisposable
+    public sealed class LiveDesignImagesTests : LiveDesignHostTest
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ldimages-" + Guid.NewGuid().ToString("N"));
-        private readonly string m_data = LiveDesignClientTests.CopySampleData();
-        private readonly StringWriter m_output = new StringWriter();
-        private readonly LiveDesignServer m_server;
-        private readonly string m_url;
-        private readonly HostRunner m_host;
         private readonly DataTable m_table;
 
         public LiveDesignImagesTests()
+            : base(data =>
+            {
+                string observations = Path.Combine(data, "observations.json");
+                JArray values = JArray.Parse(File.ReadAllText(observations));
+                values.Single(o => (string)o["entity_id"] == "CPD-2" && (string)o["addable_column_id"] == "7")["value"] = "missing.png";
+                values.Single(o => (string)o["entity_id"] == "CPD-1" && (string)o["addable_column_id"] == "6")["value"] = "1";
+                File.WriteAllText(observations, values.ToString());
+            })
         {
-            string observations = Path.Combine(m_data, "observations.json");
-            JArray values = JArray.Parse(File.ReadAllText(observations));
-            values.Single(o => (string)o["entity_id"] == "CPD-2" && (string)o["addable_column_id"] == "7")["value"] = "missing.png";
-            values.Single(o => (string)o["entity_id"] == "CPD-1" && (string)o["addable_column_id"] == "6")["value"] = "1";
-            File.WriteAllText(observations, values.ToString());
-            int port = LiveDesignClientTests.FreePort();
-            m_server = LiveDesignServer.Start(port, m_data);
-            m_url = "http://127.0.0.1:" + port;
-            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
-                Path.Combine(m_folder, "Library"), 0, m_output);
             m_host.Application.OpenNew();
             var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
             source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: "demo-password"));
@@ -137,15 +129,6 @@ namespace Seltezo.Tests
 
             Assert.Null(model.DownloadedFile);
             Assert.Equal(m_url + "/livedesign/api/attachment/1", model.DownloadUrl);
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Stop();
-            Directory.Delete(m_data, true);
-            if (Directory.Exists(m_folder))
-                Directory.Delete(m_folder, true);
         }
     }
 }

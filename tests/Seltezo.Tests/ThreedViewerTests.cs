@@ -23,22 +23,12 @@ namespace Seltezo.Tests
     /// stand-in (report 101 has a 3D column; CPD-1's pose pair is two .mae attachments). The
     /// licence is refused, so the pick-row tool is run the way the host runs it once its checks pass.
     /// </summary>
-    public sealed class ThreedViewerTests : IDisposable
+    public sealed class ThreedViewerTests : LiveDesignHostTest
     {
         private const string PanelId = "Seltezo.ThreedViewer.ThreedViewerCustomPanel";
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "threed-" + Guid.NewGuid().ToString("N"));
-        private readonly string m_data = LiveDesignClientTests.CopySampleData();
-        private readonly LiveDesignServer m_server;
-        private readonly string m_url;
-        private readonly HostRunner m_host;
 
         public ThreedViewerTests()
         {
-            int port = LiveDesignClientTests.FreePort();
-            m_server = LiveDesignServer.Start(port, m_data);
-            m_url = "http://127.0.0.1:" + port;
-            m_host = new HostRunner(new[] { typeof(LiveDesignDataSourceAddin).Assembly }, Path.Combine(m_folder, "preferences.json"),
-                Path.Combine(m_folder, "Library"), 0, TextWriter.Null);
             m_host.Application.OpenNew();
             LiveDesignDataSourcePreferences preferences = LiveDesignDataSourceContext.GetPreferences(m_host.Application);
             preferences.LiveDesignServerUrl = m_url;
@@ -99,15 +89,6 @@ namespace Seltezo.Tests
             var error = Assert.Throws<Exception>(() => new RdkitPythonWrapper().ConvertMaeToMol(mae));
 
             Assert.Equal("An error occured during the sanitazation of the Maestro file.", error.Message);
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Stop();
-            Directory.Delete(m_data, true);
-            if (Directory.Exists(m_folder))
-                Directory.Delete(m_folder, true);
         }
     }
 }
