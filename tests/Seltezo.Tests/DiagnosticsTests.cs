@@ -110,10 +110,19 @@ namespace Seltezo.Tests
             string unreachable = "http://127.0.0.1:" + LiveDesignClientTests.FreePort();
             Configure(unreachable);
             Directory.CreateDirectory(m_folder);
+            // The export folder is read from TMP; it is put back so that processes started by later
+            // tests keep the machine's temp folder, which their named pipes live in.
+            string tmp = Environment.GetEnvironmentVariable("TMP");
             Environment.SetEnvironmentVariable("TMP", m_folder);
-            LiveDesignConnectorDiagnosticToolModel model = RunChecks();
-
-            CheckExportResult result = model.ExportResults();
+            CheckExportResult result;
+            try
+            {
+                result = RunChecks().ExportResults();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMP", tmp);
+            }
 
             Assert.True(result.ExportDone);
             string csv = File.ReadAllText(Path.Combine(m_folder, "LDConnectorCheckExport.csv"));
