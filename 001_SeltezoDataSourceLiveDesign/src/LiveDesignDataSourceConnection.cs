@@ -134,7 +134,7 @@ namespace Seltezo.DataSource.LiveDesign
         /// <summary>
         /// The columns of a reader without its rows.
         /// </summary>
-        private sealed class ColumnsOnlyDataRowReader : CustomDataRowReader
+        private sealed class ColumnsOnlyDataRowReader : EmptyDataRowReader
         {
             private readonly DataRowReader _reader;
 
@@ -146,20 +146,6 @@ namespace Seltezo.DataSource.LiveDesign
             protected override IEnumerable<DataRowReaderColumn> GetColumnsCore()
             {
                 return _reader.Columns;
-            }
-
-            protected override ResultProperties GetResultPropertiesCore()
-            {
-                return new ResultProperties();
-            }
-
-            protected override bool MoveNextCore()
-            {
-                return false;
-            }
-
-            protected override void ResetCore()
-            {
             }
         }
     }

@@ -46,7 +46,7 @@ namespace Seltezo.DataFunctionCore
 
         public DataFunctionModel CreateDataFunctionModel(LibraryModelData p_libraryModelData)
         {
-            return new DataFunctionModel(ModelContext, DataFunctionDefinition.Load(p_libraryModelData.Item, LibraryManager), p_libraryModelData.Item);
+            return new DataFunctionModel(ModelContext, p_libraryModelData.Definition, p_libraryModelData.Item);
         }
 
         public void Delete(LibraryModelData p_libraryModelData)
@@ -104,6 +104,11 @@ namespace Seltezo.DataFunctionCore
 
         internal LibraryItem Item { get; }
 
+        internal DataFunctionDefinition Definition
+        {
+            get { return m_definition.Value; }
+        }
+
         public Guid Id { get; }
         public string Title { get; }
         public string LibraryPath { get; }
@@ -128,7 +133,7 @@ namespace Seltezo.DataFunctionCore
         private string Setting(string p_name)
         {
             string l_value;
-            return m_definition.Value.Settings.TryGetValue(p_name, out l_value) ? l_value : null;
+            return Definition.Settings.TryGetValue(p_name, out l_value) ? l_value : null;
         }
     }
 
@@ -216,10 +221,10 @@ namespace Seltezo.DataFunctionCore
             var l_metadata = new LibraryItemMetadataSettings { Description = Description ?? string.Empty };
             l_metadata.Keywords.Add(KEYWORD);
             Keywords.ForEach(l_metadata.Keywords.Add);
+            l_metadata.Properties[PATH_PROPERTY] = new List<string> { ProtocolPath };
             try
             {
-                LibraryItem l_item = l_builder.Build().Save(l_libraryManager, l_folder, FunctionName, l_metadata);
-                SetProtocolPathInLibraryItemProperty(l_libraryManager, new LibraryItemMetadataSettings(), l_item);
+                l_builder.Build().Save(l_libraryManager, l_folder, FunctionName, l_metadata);
             }
             catch (LibraryException ex)
             {

@@ -80,7 +80,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 ProjectId = report.ProjectId.ToString(),
                 LiveReportId = liveReportId
             }, login.ServerUrl, login.Username, password, "", apiToken).Result;
-            model.AddColumnToLiveReport(reportId, int.Parse(column.Id), login.ServerUrl, login.Username, password, "", apiToken).Wait();
+            // A new column is added to the report by CreateOrUpdateFreeformColumn itself.
             return model.GetLiveReportColumnDescriptors(reportId, login.ServerUrl, login.Username, password, "", apiToken).Result
                 .FirstOrDefault(d => d.AddableColumnId == column.Id);
         }

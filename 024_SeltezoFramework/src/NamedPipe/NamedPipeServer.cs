@@ -63,6 +63,10 @@ namespace Seltezo.Framework.NamedPipe
 		private static readonly PipeTransmissionMode TransmissionMode =
 			Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
 
+		// Where the scan of the request being read stands; the loop adds one byte between calls.
+		private int _depth;
+		private bool _inString, _escaped;
+
 		private bool IsRequestComplete(List<byte> buff)
 		{
 			if (TransmissionMode == PipeTransmissionMode.Message)
@@ -70,17 +74,18 @@ namespace Seltezo.Framework.NamedPipe
 				return _pipeServer.IsMessageComplete;
 			}
 
-			int depth = 0;
-			bool inString = false, escaped = false;
-			foreach (byte b in buff)
+			if (buff.Count == 1)
 			{
-				if (escaped) escaped = false;
-				else if (inString && b == '\\') escaped = true;
-				else if (b == '"') inString = !inString;
-				else if (!inString && b == '{') depth++;
-				else if (!inString && b == '}') depth--;
+				_depth = 0;
+				_inString = _escaped = false;
 			}
-			return depth == 0;
+			byte b = buff[buff.Count - 1];
+			if (_escaped) _escaped = false;
+			else if (_inString && b == '\\') _escaped = true;
+			else if (b == '"') _inString = !_inString;
+			else if (!_inString && b == '{') _depth++;
+			else if (!_inString && b == '}') _depth--;
+			return _depth == 0;
 		}
 
 		/// <summary>
