@@ -76,16 +76,6 @@ namespace Spotfire.Dxp.Application
             get { return new Spotfire.Dxp.Data.DataOperations.ImportContext(this); }
         }
 
-        /// <summary>
-        /// Raised by the host runner when it ends.
-        /// </summary>
-        internal void Exit()
-        {
-            if (Document != null)
-                DocumentClosing?.Invoke(this, new ClosingEventArgs<Document>(Document));
-            Exiting?.Invoke(this, new AnalysisApplicationExitingEventArgs());
-        }
-
         public object GetService(Type serviceType)
         {
             object service;
@@ -100,17 +90,15 @@ namespace Spotfire.Dxp.Application
 
         public void OpenNew()
         {
-            m_documentFile = null;
             m_libraryItem = null;
             SetDocument(new Document(this));
         }
 
-        private string m_documentFile;
         private LibraryItem m_libraryItem;
 
         public DocumentMetadata DocumentMetadata
         {
-            get { return Document == null ? null : new DocumentMetadata(m_libraryItem, IsDirty()); }
+            get { return Document == null ? null : new DocumentMetadata(m_libraryItem, IsDirty); }
         }
 
         /// <summary>
@@ -119,10 +107,15 @@ namespace Spotfire.Dxp.Application
         /// </summary>
         public void Save()
         {
-            if (m_documentFile == null)
+            if (m_libraryItem == null)
                 throw new InvalidOperationException("The document has never been saved to the library.");
-            File.WriteAllText(m_documentFile, PropertiesJson().ToString());
-            File.WriteAllText(m_documentFile + ".panels", PagesJson().ToString());
+            Write(m_libraryItem.File);
+        }
+
+        private void Write(string file)
+        {
+            File.WriteAllText(file, PropertiesJson().ToString());
+            File.WriteAllText(file + ".panels", PagesJson().ToString());
         }
 
         /// <summary>
@@ -138,7 +131,6 @@ namespace Spotfire.Dxp.Application
                     DataProperty.CreateCustomPrototype(property.Name, (string)property.Value, DataType.String, DataProperty.DefaultAttributes));
             }
             OpenPages(document, item.File);
-            m_documentFile = item.File;
             m_libraryItem = item;
             SetDocument(document);
         }

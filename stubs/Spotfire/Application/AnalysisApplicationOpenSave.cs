@@ -36,9 +36,9 @@ namespace Spotfire.Dxp.Application
         public void SaveAs(LibraryItem folder, string title, LibraryItemMetadataSettings metadata, DocumentSaveSettings settings)
         {
             LibraryManager library = GetService<LibraryManager>();
-            m_documentFile = library.FileFor(folder.Path.TrimEnd('/') + "/" + title, LibraryItemType.Analysis);
-            Save();
-            library.TryGetItem(folder.Path.TrimEnd('/') + "/" + title, LibraryItemType.Analysis, out m_libraryItem);
+            string path = folder.Path.TrimEnd('/') + "/" + title;
+            Write(library.FileFor(path, LibraryItemType.Analysis));
+            library.TryGetItem(path, LibraryItemType.Analysis, out m_libraryItem);
             m_libraryItem.Description = metadata?.Description ?? string.Empty;
         }
     }

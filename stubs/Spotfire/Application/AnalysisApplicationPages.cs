@@ -64,9 +64,10 @@ namespace Spotfire.Dxp.Application
         /// </summary>
         private bool IsDirty()
         {
-            return m_documentFile == null || !File.Exists(m_documentFile + ".panels")
-                || !JToken.DeepEquals(JObject.Parse(File.ReadAllText(m_documentFile)), PropertiesJson())
-                || !JToken.DeepEquals(JArray.Parse(File.ReadAllText(m_documentFile + ".panels")), PagesJson());
+            string file = m_libraryItem?.File;
+            return file == null || !File.Exists(file + ".panels")
+                || !JToken.DeepEquals(JObject.Parse(File.ReadAllText(file)), PropertiesJson())
+                || !JToken.DeepEquals(JArray.Parse(File.ReadAllText(file + ".panels")), PagesJson());
         }
     }
 }

@@ -1,21 +1,27 @@
 // Stands in for the host API: where the open document was loaded from and where a save goes. The
 // stand-in opens and saves analyses in the library only, so the file names stay empty.
+using System;
 using Spotfire.Dxp.Framework.Library;
 
 namespace Spotfire.Dxp.Application
 {
     public sealed class DocumentMetadata
     {
-        internal DocumentMetadata(LibraryItem libraryItem, bool isDirty)
+        private readonly Func<bool> m_isDirty;
+
+        internal DocumentMetadata(LibraryItem libraryItem, Func<bool> isDirty)
         {
             LibraryItemUsedBySave = libraryItem;
-            IsDirty = isDirty;
+            m_isDirty = isDirty;
         }
 
         /// <summary>
-        /// Whether the document has changes its library analysis does not hold.
+        /// Whether the document has changes its library analysis does not hold; worked out when read.
         /// </summary>
-        public bool IsDirty { get; }
+        public bool IsDirty
+        {
+            get { return m_isDirty(); }
+        }
 
         public string LoadedFromLibraryPath
         {

@@ -24,6 +24,11 @@ namespace Spotfire.Dxp.Data
             get { return m_bytes.Length; }
         }
 
+        internal byte[] Bytes
+        {
+            get { return m_bytes; }
+        }
+
         public Stream GetByteStream()
         {
             return new MemoryStream(m_bytes, false);

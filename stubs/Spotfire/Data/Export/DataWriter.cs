@@ -43,7 +43,7 @@ namespace Spotfire.Dxp.Data.Export
 
     internal sealed class SbdfDataWriter : DataWriter
     {
-        private static readonly Dictionary<DataType, SbdfValueType> ColumnTypes = new Dictionary<DataType, SbdfValueType>
+        internal static readonly Dictionary<DataType, SbdfValueType> ColumnTypes = new Dictionary<DataType, SbdfValueType>
         {
             [DataType.Boolean] = SbdfValueType.Bool,
             [DataType.Integer] = SbdfValueType.Int,
@@ -72,7 +72,7 @@ namespace Spotfire.Dxp.Data.Export
 
         public override void Write(Stream destination, DataTable table, IndexSet rows, IEnumerable<string> columnNames)
         {
-            List<DataColumn> columns = columnNames.Select(name => table.Columns.First(c => c.Name == name)).ToList();
+            List<DataColumn> columns = columnNames.Select(name => table.Columns[name]).ToList();
             SbdfTableMetadataBuilder builder = new SbdfTableMetadataBuilder();
             foreach (DataColumn column in columns)
             {
@@ -94,13 +94,7 @@ namespace Spotfire.Dxp.Data.Export
                     foreach (DataColumn column in columns)
                     {
                         object value = column.Values[row];
-                        if (value is BinaryLargeObject blob)
-                        {
-                            MemoryStream bytes = new MemoryStream();
-                            blob.GetByteStream().CopyTo(bytes);
-                            value = bytes.ToArray();
-                        }
-                        values.AddValue(value);
+                        values.AddValue(value is BinaryLargeObject blob ? blob.Bytes : value);
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace Spotfire.Dxp.Data.Export
     {
         public override void Write(Stream destination, DataTable table, IndexSet rows, IEnumerable<string> columnNames)
         {
-            List<DataColumn> columns = columnNames.Select(name => table.Columns.First(c => c.Name == name)).ToList();
+            List<DataColumn> columns = columnNames.Select(name => table.Columns[name]).ToList();
             StreamWriter writer = new StreamWriter(destination, new UTF8Encoding(false));
             writer.Write(string.Join("\t", columns.Select(c => Escape(c.Name))) + "\n");
             writer.Write(string.Join("\t", columns.Select(c => c.DataType.Name)) + "\n");
@@ -32,11 +32,7 @@ namespace Spotfire.Dxp.Data.Export
             if (value == null)
                 return "\\N";
             if (value is BinaryLargeObject blob)
-            {
-                MemoryStream bytes = new MemoryStream();
-                blob.GetByteStream().CopyTo(bytes);
-                return Convert.ToBase64String(bytes.ToArray());
-            }
+                return Convert.ToBase64String(blob.Bytes);
             if (value is DateTime time)
                 return time.ToString("o", CultureInfo.InvariantCulture);
             if (value is double || value is float)

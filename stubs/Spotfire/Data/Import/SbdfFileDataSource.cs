@@ -50,19 +50,8 @@ namespace Spotfire.Dxp.Data.Import
         /// </summary>
         private sealed class Reader : DataRowReader
         {
-            private static readonly Dictionary<SbdfValueType, DataType> DataTypes = new Dictionary<SbdfValueType, DataType>
-            {
-                { SbdfValueType.Bool, DataType.Boolean },
-                { SbdfValueType.Int, DataType.Integer },
-                { SbdfValueType.Long, DataType.LongInteger },
-                { SbdfValueType.Float, DataType.SingleReal },
-                { SbdfValueType.Double, DataType.Real },
-                { SbdfValueType.DateTime, DataType.DateTime },
-                { SbdfValueType.Date, DataType.Date },
-                { SbdfValueType.String, DataType.String },
-                { SbdfValueType.Binary, DataType.Binary },
-                { SbdfValueType.Decimal, DataType.Currency }
-            };
+            private static readonly Dictionary<SbdfValueType, DataType> DataTypes =
+                Export.SbdfDataWriter.ColumnTypes.ToDictionary(p => p.Value, p => p.Key);
 
             private readonly List<DataRowReaderColumn> m_columns = new List<DataRowReaderColumn>();
             private readonly List<object[]> m_rows = new List<object[]>();

@@ -29,23 +29,23 @@ namespace Spotfire.Dxp.Data.Import
             string[] names = reader.ReadLine().Split('\t').Select(Unescape).ToArray();
             DataType[] types = reader.ReadLine().Split('\t').Select(DataType.FromName).ToArray();
             Reader rows = new Reader(names.Select((name, i) => new DataRowReaderColumn(name, types[i], DataValueCursor.CreateMutableCursor(types[i]))).ToList());
+            Type[] valueTypes = rows.Columns.Select(c => c.Cursor.GetType().GetGenericArguments()[0]).ToArray();
             string line;
             while ((line = reader.ReadLine()) != null)
-                rows.Rows.Add(line.Split('\t').Select((field, i) => Parse(field, types[i])).ToArray());
+                rows.Rows.Add(line.Split('\t').Select((field, i) => Parse(field, types[i], valueTypes[i])).ToArray());
             return rows;
         }
 
-        private static object Parse(string field, DataType type)
+        private static object Parse(string field, DataType type, Type valueType)
         {
             if (field == "\\N")
                 return null;
             if (type == DataType.Binary)
-                return BinaryLargeObject.Create(new MemoryStream(Convert.FromBase64String(field)));
+                return new BinaryLargeObject(Convert.FromBase64String(field));
             if (type.IsTime)
                 return DateTime.Parse(field, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             if (type == DataType.String)
                 return Unescape(field);
-            Type valueType = DataValueCursor.CreateMutableCursor(type).GetType().GetGenericArguments()[0];
             return Convert.ChangeType(field, valueType, CultureInfo.InvariantCulture);
         }
 

@@ -36,14 +36,13 @@ namespace Spotfire.Dxp.Framework.ApplicationModel
         internal void Prompt(object model)
         {
             Type viewType;
-            if (!m_registry.Views.Views.ContainsKey(Tuple.Create(typeof(Form), model.GetType()))
-                && m_registry.Views.Views.TryGetValue(Tuple.Create(typeof(Spotfire.Dxp.Web.Forms.PromptControl), model.GetType()), out viewType))
+            if (!m_registry.Views.Views.TryGetValue(Tuple.Create(typeof(Form), model.GetType()), out viewType))
             {
+                if (!m_registry.Views.Views.TryGetValue(Tuple.Create(typeof(Spotfire.Dxp.Web.Forms.PromptControl), model.GetType()), out viewType))
+                    throw new InvalidOperationException("No view is registered for the prompt model " + model.GetType().FullName + ".");
                 PromptOnWeb((Spotfire.Dxp.Web.Forms.CustomWizardPromptControl)Activator.CreateInstance(viewType, model));
                 return;
             }
-            if (!m_registry.Views.Views.TryGetValue(Tuple.Create(typeof(Form), model.GetType()), out viewType))
-                throw new InvalidOperationException("No view is registered for the prompt model " + model.GetType().FullName + ".");
             using (Form form = (Form)Activator.CreateInstance(viewType, model))
             {
                 if (form.ShowDialog() != DialogResult.OK)

@@ -76,10 +76,7 @@ namespace Spotfire.Dxp.Framework.Library
 
         public bool TryGetItem(string path, LibraryItemType itemType, out LibraryItem item, params LibraryItemRetrievalOption[] options)
         {
-            string file = Path.Combine(m_root, path.Trim('/').Replace('/', Path.DirectorySeparatorChar));
-            if (itemType == LibraryItemType.Analysis)
-                file += ".dxp";
-            item = ItemFor(file);
+            item = ItemFor(FileFor(path, itemType));
             if (item != null && item.ItemType != itemType)
                 item = null;
             return item != null;
