@@ -58,10 +58,7 @@ namespace Seltezo.Tests
                 SbdfFileHeader.Read(reader);
                 var table = SbdfTableMetadata.Read(reader);
                 var tableReader = new SbdfTableReader(reader, table);
-                var all = new System.Collections.Generic.List<object>();
-                object value;
-                while ((value = tableReader.ReadValue()) != null) all.Add(value);
-                values = all.ToArray();
+                values = tableReader.Values.ToArray();
                 return table;
             }
         }

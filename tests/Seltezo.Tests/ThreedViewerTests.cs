@@ -78,17 +78,31 @@ namespace Seltezo.Tests
             Assert.Contains("  2  1  0  0  0  0  0  0  0  0999 V2000", mols["sdf"]);
             Assert.Contains("OXT GLY  A   1", mols["pdb"]);
         }
+    }
 
+    /// <summary>
+    /// 030's MAE conversion on its own; it needs neither the host nor the LiveDesign stand-in.
+    /// </summary>
+    public sealed class RdkitWrapperTests
+    {
         [Fact]
         public void UnreadableMaeFailsTheSanitizerBeforeAnyConversion()
         {
-            string mae = Path.Combine(m_folder, "LIGAND_1.mae");
-            Directory.CreateDirectory(m_folder);
-            File.WriteAllText(mae, "{\n  not maestro\n}\n");
+            string folder = Path.Combine(Path.GetTempPath(), "mae-" + Guid.NewGuid().ToString("N"));
+            string mae = Path.Combine(folder, "LIGAND_1.mae");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.WriteAllText(mae, "{\n  not maestro\n}\n");
 
-            var error = Assert.Throws<Exception>(() => new RdkitPythonWrapper().ConvertMaeToMol(mae));
+                var error = Assert.Throws<Exception>(() => new RdkitPythonWrapper().ConvertMaeToMol(mae));
 
-            Assert.Equal("An error occured during the sanitazation of the Maestro file.", error.Message);
+                Assert.Equal("An error occured during the sanitazation of the Maestro file.", error.Message);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

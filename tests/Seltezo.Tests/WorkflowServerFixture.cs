@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 
 namespace Seltezo.Tests
 {
@@ -21,10 +19,7 @@ namespace Seltezo.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = LiveDesignClientTests.FreePort();
             Url = "http://127.0.0.1:" + port;
             m_server = new WorkflowServer.Server(port, DataDir);
             m_server.Start();
