@@ -45,9 +45,7 @@ namespace Seltezo.Tests
         /// </summary>
         private DataTable ImportedTable()
         {
-            var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
-            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: "demo-password"));
-            return m_host.Application.Document.Data.Tables.Add("LiveReport Data", source);
+            return m_host.Application.Document.Data.Tables.Add("LiveReport Data", LicensedSource("100"));
         }
 
         /// <summary>

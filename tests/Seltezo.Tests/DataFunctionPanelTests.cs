@@ -12,7 +12,6 @@ using Spotfire.Dxp.Application.Extension;
 using Spotfire.Dxp.Data.DataFunctions;
 using Spotfire.Dxp.Framework.Library;
 using Spotfire.Dxp.Framework.Preferences;
-using SpotfireHost;
 using Xunit;
 
 namespace Seltezo.Tests
@@ -23,20 +22,12 @@ namespace Seltezo.Tests
     /// "/Data Functions". The panel's page and tool sit behind the refused licence; the tests call
     /// the panel's routes and the form the way the page and the host reach them past that check.
     /// </summary>
-    public sealed class DataFunctionPanelTests : IDisposable
+    public sealed class DataFunctionPanelTests : WorkflowHostTest
     {
-        private const string EchoTable = "Protocols/Samples/Echo Table";
-        private readonly WorkflowServerFixture m_server = new WorkflowServerFixture();
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "datafunctionpanel-" + Guid.NewGuid().ToString("N"));
-        private readonly StringWriter m_output = new StringWriter();
-        private readonly HostRunner m_host;
-
         public DataFunctionPanelTests()
+            : base(typeof(DataFunctionsConnectorCustomPanelAddIn).Assembly, typeof(UserLoginTask).Assembly)
         {
             Directory.CreateDirectory(Path.Combine(m_folder, "Library", "Data Functions"));
-            string preferences = Path.Combine(m_folder, "preferences.json");
-            File.WriteAllText(preferences, new JObject { ["SeltezoPipelinePilotDataFunction/Configuration"] = new JObject { ["ServerRoot"] = m_server.Url } }.ToString());
-            m_host = new HostRunner(new[] { typeof(DataFunctionsConnectorCustomPanelAddIn).Assembly, typeof(UserLoginTask).Assembly }, preferences, Path.Combine(m_folder, "Library"), 0, m_output);
         }
 
         private LibraryManager Library
@@ -175,13 +166,6 @@ namespace Seltezo.Tests
                 dialog.Controls.OfType<TextBox>().Last().Text = "Echo";
             }
             ((Button)dialog?.AcceptButton)?.PerformClick();
-        }
-
-        public void Dispose()
-        {
-            m_host.Dispose();
-            m_server.Dispose();
-            Directory.Delete(m_folder, true);
         }
     }
 }

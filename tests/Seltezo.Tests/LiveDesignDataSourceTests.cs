@@ -37,28 +37,10 @@ namespace Seltezo.Tests
             m_host.Application.OpenNew();
         }
 
-        /// <summary>
-        /// What LiveDesignDataSource.ConnectCore makes once the licence check has passed.
-        /// </summary>
-        internal sealed class LicensedLiveDesignDataSource : LiveDesignDataSource
-        {
-            protected override DataSourceConnection ConnectCore(IServiceProvider serviceProvider, DataSourcePromptMode promptMode)
-            {
-                return new LiveDesignDataSourceConnection(this, serviceProvider, promptMode, new object[0]);
-            }
-        }
-
-        private LicensedLiveDesignDataSource Source(string password, bool freeformToTags = false)
-        {
-            var source = new LicensedLiveDesignDataSource();
-            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: password, generateMolFile: true, convertFreeformToTags: freeformToTags));
-            return source;
-        }
-
         [Fact]
         public void ImportsTheLiveReportRowsWithStructureAndImageColumns()
         {
-            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", Source("demo-password"));
+            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", LicensedSource("100", generateMolFile: true));
 
             Assert.Equal(3, table.RowCount);
             Assert.Contains(table.Columns, c => c.Properties.ContentType == "chemical/x-mdl-molfile");
@@ -81,7 +63,7 @@ namespace Seltezo.Tests
         [Fact]
         public void WrongPasswordEndsInAnImportError()
         {
-            var error = Assert.Throws<ImportException>(() => Source("wrong").Connect(m_host.Application, DataSourcePromptMode.None).ExecuteQuery2());
+            var error = Assert.Throws<ImportException>(() => LicensedSource("100", "wrong", generateMolFile: true).Connect(m_host.Application, DataSourcePromptMode.None).ExecuteQuery2());
 
             Assert.Contains("Please check server status or credentials", error.Message);
         }
@@ -112,7 +94,7 @@ namespace Seltezo.Tests
         [Fact]
         public void RefreshTurnsFreeformColumnsIntoTags()
         {
-            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", Source("demo-password", true));
+            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", LicensedSource("100", generateMolFile: true, freeformToTags: true));
 
             table.ImportLiveDesignTags(1, 100, m_host.Application, m_url, "demo", "demo-password", "", "");
 

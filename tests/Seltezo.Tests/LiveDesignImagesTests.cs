@@ -39,8 +39,7 @@ namespace Seltezo.Tests
             })
         {
             m_host.Application.OpenNew();
-            var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
-            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "100", ldLogin: "demo", ldPassword: "demo-password"));
+            var source = LicensedSource("100");
             // What its connection check does once the sign-in works: the user's session is kept.
             source.SetAuthenticationInformationForUser(m_host.Application, new LiveDesignModel(""));
             m_table = m_host.Application.Document.Data.Tables.Add("Report", source);

@@ -5,7 +5,6 @@ using System.Net;
 using LiveDesignStandIn;
 using Newtonsoft.Json.Linq;
 using Seltezo.DataSource.LiveDesign;
-using Seltezo.DataSource.LiveDesign.Models;
 using Seltezo.DataSource.LiveDesign.Preferences;
 using Seltezo.DataSource.LiveDesign.ThreedViewer;
 using Seltezo.DataSource.LiveDesign.Utils;
@@ -58,9 +57,7 @@ namespace Seltezo.Tests
         [Fact]
         public void PickRowConvertsThePosePairAndTheViewerPageReceivesIt()
         {
-            var source = new LiveDesignDataSourceTests.LicensedLiveDesignDataSource();
-            source.ApplyModel(new LiveDesignDataSourceModel(m_url, "101", ldLogin: "demo", ldPassword: "demo-password"));
-            DataTable table = m_host.Application.Document.Data.Tables.Add("Docking", source);
+            DataTable table = m_host.Application.Document.Data.Tables.Add("Docking", LicensedSource("101"));
             // The host refuses the panel's licensed function: the panel is put on the page as for a licensed one.
             m_host.Application.Document.ActivePageReference.Panels.AddItem(new ThreedViewerCustomPanel { TypeId = ThreedViewerTypeIdentifier.ThreedViewerCustomPanelTypeIdentifier });
             m_host.Serve();
