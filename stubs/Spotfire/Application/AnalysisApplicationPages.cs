@@ -50,7 +50,7 @@ namespace Spotfire.Dxp.Application
                     string type = (string)saved["type"];
                     IPanelFactory factory = document.Application.Registry.Panels.Factories.FirstOrDefault(f => f.TypeIdentifier.Name == type);
                     CustomPanel panel;
-                    if (factory != null && (factory.LicensedFunction == null || document.Application.GetService<LicenseManager>().IsEnabled(factory.LicensedFunction)))
+                    if (factory != null && document.Application.GetService<LicenseManager>().IsGranted(factory.LicensedFunction))
                         panel = page.Panels.AddNew(factory);
                     else
                         page.Panels.AddItem(panel = new PanelStandIn(type));

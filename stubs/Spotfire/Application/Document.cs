@@ -140,7 +140,7 @@ namespace Spotfire.Dxp.Application
         internal CustomPanel AddNew(IPanelFactory factory)
         {
             AnalysisApplication application = m_page.Context.GetAncestor<Document>().Application;
-            if (factory.LicensedFunction != null && !application.GetService<LicenseManager>().IsEnabled(factory.LicensedFunction))
+            if (!application.GetService<LicenseManager>().IsGranted(factory.LicensedFunction))
                 throw new InvalidOperationException("The panel " + factory.TypeIdentifier.Name + " is not licensed.");
             CustomPanel panel;
             DocumentNode.Creating = application;

@@ -51,8 +51,7 @@ namespace Spotfire.Dxp.Data
         /// </summary>
         public void ReplaceData(DataSource dataSource)
         {
-            m_operation = new DataSourceOperation(this, new DataFlowBuilder(dataSource, null).Build());
-            LoadFrom(m_operation, DataSourcePromptMode.IfNeeded);
+            Load(dataSource, DataSourcePromptMode.IfNeeded);
         }
 
         public void ReloadAllData()
@@ -61,9 +60,9 @@ namespace Spotfire.Dxp.Data
                 LoadFrom(m_operation, DataSourcePromptMode.None);
         }
 
-        internal void LoadFrom(DataSourceOperation operation)
+        internal void Load(DataSource dataSource, DataSourcePromptMode promptMode)
         {
-            LoadFrom(operation, DataSourcePromptMode.IfNeeded);
+            LoadFrom(new DataSourceOperation(this, new DataFlowBuilder(dataSource, null).Build()), promptMode);
         }
 
         internal void LoadFrom(DataSourceOperation operation, DataSourcePromptMode promptMode)
@@ -104,6 +103,7 @@ namespace Spotfire.Dxp.Data
                 Columns.Add(column);
             RowCount = loaded.RowCount;
         }
+
     }
 
     public sealed class DataTableProperties
@@ -164,8 +164,8 @@ namespace Spotfire.Dxp.Data
             if (!IsValidName(name))
                 throw new ArgumentException("The document already has a table " + name + ".");
             DataTable table = new DataTable(name) { Parent = this };
-            table.LoadFrom(new DataSourceOperation(table, new DataFlowBuilder(dataSource, null).Build()), promptMode);
-            Add(table);
+            table.Load(dataSource, promptMode);
+            AddItem(table);
             return table;
         }
 

@@ -154,7 +154,7 @@ namespace SpotfireHost
                 m_out.WriteLine("no tool " + name);
                 return;
             }
-            if (tool.LicensedFunction != null && !Application.GetService<LicenseManager>().IsEnabled(tool.LicensedFunction))
+            if (!Application.GetService<LicenseManager>().IsGranted(tool.LicensedFunction))
             {
                 m_out.WriteLine("tool " + name + " refused: licensed function " + tool.LicensedFunction.Feature + " is not granted");
                 return;

@@ -100,7 +100,7 @@ namespace Spotfire.Dxp.Data.DataOperations
         public void ReplaceDataFlow(DataFlow dataFlow)
         {
             m_dataFlow = dataFlow;
-            Table.LoadFrom(this);
+            Table.LoadFrom(this, DataSourcePromptMode.IfNeeded);
         }
 
         internal void Loaded()

@@ -35,8 +35,12 @@ namespace Spotfire.Dxp.Framework.DocumentModel
         {
             if (typeof(T) == typeof(Document))
                 return Context.GetAncestor<Document>() as T;
-            IServiceProvider services = (IServiceProvider)Context.GetAncestor<Document>()?.Application ?? Creating;
-            return services?.GetService(typeof(T)) as T;
+            return Services?.GetService(typeof(T)) as T;
+        }
+
+        internal IServiceProvider Services
+        {
+            get { return (IServiceProvider)Context.GetAncestor<Document>()?.Application ?? Creating; }
         }
     }
 

@@ -29,5 +29,13 @@ namespace Spotfire.Dxp.Framework.License
         {
             return false;
         }
+
+        /// <summary>
+        /// Whether a tool or panel with this licensed function, or with none, may run.
+        /// </summary>
+        internal bool IsGranted(LicensedFunction licensedFunction)
+        {
+            return licensedFunction == null || IsEnabled(licensedFunction);
+        }
     }
 }

@@ -21,8 +21,7 @@ namespace Spotfire.Dxp.Application.Visuals.ValueRenderers
 
         object IServiceProvider.GetService(Type serviceType)
         {
-            IServiceProvider services = (IServiceProvider)Context.GetAncestor<Document>()?.Application ?? Creating;
-            return services?.GetService(serviceType);
+            return Services?.GetService(serviceType);
         }
     }
 
