@@ -19,12 +19,12 @@ namespace LiveDesignStandIn
             _folder = folder;
             About = JObject.Parse(File.ReadAllText(Path.Combine(folder, "about.json")));
             string sdfPath = Path.Combine(folder, "structures.sdf");
-            foreach (string record in File.Exists(sdfPath) ? File.ReadAllText(sdfPath).Replace("\r\n", "\n").Split(new[] { "$$$$\n" }, StringSplitOptions.RemoveEmptyEntries) : new string[0])
+            foreach (string record in File.Exists(sdfPath) ? Records(File.ReadAllText(sdfPath)) : new string[0])
             {
                 string molBlock = MolBlock(record);
                 if (molBlock != null)
                 {
-                    Structures[molBlock.Substring(0, molBlock.IndexOf('\n')).Trim()] = molBlock;
+                    Structures[EntityId(molBlock)] = molBlock;
                 }
             }
         }
@@ -93,6 +93,18 @@ namespace LiveDesignStandIn
             {
                 observations.Add(new JObject { ["entity_id"] = entityId, ["addable_column_id"] = columnId, ["value"] = value, ["project_id"] = projectId, ["live_report_id"] = liveReportId });
             }
+        }
+
+        /// <summary>The records of an SDF text.</summary>
+        public static string[] Records(string sdf)
+        {
+            return sdf.Replace("\r\n", "\n").Split(new[] { "$$$$\n" }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>The entity id of a molfile: its title line.</summary>
+        public static string EntityId(string molBlock)
+        {
+            return molBlock?.Substring(0, molBlock.IndexOf('\n')).Trim();
         }
 
         /// <summary>The molfile part of an SDF record (up to "M  END"), or null when there is none.</summary>
