@@ -47,7 +47,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
         /// </summary>
         private List<LiveDesignColumnDescriptor> CreateNewResultProperties(CreateNewResultPropertiesFreeformColumnRequest request)
         {
-            return new List<LiveDesignColumnDescriptor> { CreateFreeformColumnInLiveReport(request.LiveReportId, request.ColumnName, request.LoginInput) };
+            return CreateFreeformColumnsInLiveReport(request.LiveReportId, new[] { request.ColumnName }, request.LoginInput);
         }
 
         /// <summary>
@@ -58,31 +58,33 @@ namespace Seltezo.DataSource.LiveDesign.Connector
         {
             var model = new LiveDesignModel(string.Empty);
             var login = request.LoginInput;
+            string password = GetPassword(login);
+            string apiToken = GetApiToken(login);
             int reportId = int.Parse(request.LiveReportId);
             foreach (var id in request.FreeformColumnIds.Split(',').Where(i => int.TryParse(i, out _)))
             {
-                model.RemoveColumnFromLiveReport(reportId, int.Parse(id), login.ServerUrl, login.Username, GetPassword(login), "", GetApiToken(login)).Wait();
+                model.RemoveColumnFromLiveReport(reportId, int.Parse(id), login.ServerUrl, login.Username, password, "", apiToken).Wait();
             }
-            return request.ColumnName.Split(',').Select(name => CreateFreeformColumnInLiveReport(request.LiveReportId, name, login)).ToList();
+            return CreateFreeformColumnsInLiveReport(request.LiveReportId, request.ColumnName.Split(','), login);
         }
 
-        private LiveDesignColumnDescriptor CreateFreeformColumnInLiveReport(string liveReportId, string columnName, LiveDesignLoginInput login)
+        private List<LiveDesignColumnDescriptor> CreateFreeformColumnsInLiveReport(string liveReportId, IEnumerable<string> columnNames, LiveDesignLoginInput login)
         {
             var model = new LiveDesignModel(string.Empty);
             string password = GetPassword(login);
             string apiToken = GetApiToken(login);
             int reportId = int.Parse(liveReportId);
             var report = model.GetLiveReportMetadata(reportId, login.ServerUrl, login.Username, password, "", apiToken).Result;
-            var column = model.CreateOrUpdateFreeformColumn(new FreeformColumn
+            // A new column is added to the report by CreateOrUpdateFreeformColumn itself.
+            List<string> columnIds = columnNames.Select(name => model.CreateOrUpdateFreeformColumn(new FreeformColumn
             {
-                Name = columnName,
+                Name = name,
                 Type = FreeformColumnDataType.COLUMN_TEXT,
                 ProjectId = report.ProjectId.ToString(),
                 LiveReportId = liveReportId
-            }, login.ServerUrl, login.Username, password, "", apiToken).Result;
-            // A new column is added to the report by CreateOrUpdateFreeformColumn itself.
-            return model.GetLiveReportColumnDescriptors(reportId, login.ServerUrl, login.Username, password, "", apiToken).Result
-                .FirstOrDefault(d => d.AddableColumnId == column.Id);
+            }, login.ServerUrl, login.Username, password, "", apiToken).Result.Id).ToList();
+            var descriptors = model.GetLiveReportColumnDescriptors(reportId, login.ServerUrl, login.Username, password, "", apiToken).Result;
+            return columnIds.Select(id => descriptors.FirstOrDefault(d => d.AddableColumnId == id)).ToList();
         }
 
         /// <summary>
