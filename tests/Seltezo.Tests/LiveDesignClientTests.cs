@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using LiveDesignStandIn;
 using Seltezo.LiveDesign.Client;
 using Seltezo.LiveDesign.Client.LiveDesignColumns.Freeform;
 using Xunit;
@@ -21,17 +20,13 @@ namespace Seltezo.Tests
     {
         private const string Login = "demo";
         private const string Password = "demo-password";
-        private readonly string _dataFolder;
-        private readonly LiveDesignServer _server;
+        private readonly LiveDesignServerFixture _server = new LiveDesignServerFixture();
         private readonly string _url;
         private readonly LiveDesignModel _model = new LiveDesignModel("");
 
         public LiveDesignClientTests()
         {
-            _dataFolder = CopySampleData();
-            int port = FreePort();
-            _server = LiveDesignServer.Start(port, _dataFolder);
-            _url = "http://127.0.0.1:" + port + "/";
+            _url = _server.Url + "/";
         }
 
         /// <summary>
@@ -66,8 +61,7 @@ namespace Seltezo.Tests
 
         public void Dispose()
         {
-            _server.Stop();
-            System.IO.Directory.Delete(_dataFolder, true);
+            _server.Dispose();
         }
 
         [Fact]
@@ -107,7 +101,7 @@ namespace Seltezo.Tests
         [Fact]
         public async Task ExportsHiddenRowsAndTheHiddenIdColumnToSdfThenHidesThemAgain()
         {
-            string sdf = Path.Combine(_dataFolder, "export.sdf");
+            string sdf = Path.Combine(_server.DataDir, "export.sdf");
 
             await _model.ExportLiveDesignReport("200", sdf, _url, Login, Password, "", "", exportAllHiddenRows: true);
 

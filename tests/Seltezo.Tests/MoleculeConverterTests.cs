@@ -90,25 +90,17 @@ namespace Seltezo.Tests
         [Fact]
         public void ConvertsLiveReportToTypedSbdf()
         {
-            string data = LiveDesignClientTests.CopySampleData();
-            int port = LiveDesignClientTests.FreePort();
-            var server = LiveDesignStandIn.LiveDesignServer.Start(port, data);
-            try
+            using (var server = new LiveDesignServerFixture())
             {
                 string sbdf = Path.Combine(m_dir, "report.sbdf");
-                var connection = new LiveDesignReaderInputArgDto { LiveDesignServerUrl = "http://127.0.0.1:" + port, LiveReportId = 100, LiveDesignLogin = "demo", LiveDesignPassword = "demo-password", ExportTimeOut = 60000 };
+                var connection = new LiveDesignReaderInputArgDto { LiveDesignServerUrl = server.Url, LiveReportId = 100, LiveDesignLogin = "demo", LiveDesignPassword = "demo-password", ExportTimeOut = 60000 };
                 RunConverter(connection, new LiveDesignSbdfWriterOutputArgDto { SbdfFilePath = sbdf, LiveDesignServerUrl = connection.LiveDesignServerUrl, LiveReportId = 100, ProjectId = 1, LiveDesignLogin = "demo", LiveDesignPassword = "demo-password" });
 
                 var table = ReadSbdf(sbdf, out object[] values);
                 Assert.True(table.TryGetProperty("OriginatedFromLiveDesign", out bool fromLiveDesign) && fromLiveDesign);
                 Assert.Contains(table.Columns, c => c.DataType == SbdfValueType.Double);
                 Assert.Contains(table.Columns, c => c.TryGetProperty("ContentType", out string type) && type == "image/seltezo-livedesign-url");
-                Assert.Contains(values, v => v is string url && url.StartsWith("http://127.0.0.1:" + port + "/livedesign/api/"));
-            }
-            finally
-            {
-                server.Stop();
-                Directory.Delete(data, true);
+                Assert.Contains(values, v => v is string url && url.StartsWith(server.Url + "/livedesign/api/"));
             }
         }
 
