@@ -142,16 +142,7 @@ namespace Spotfire.Dxp.Application
             AnalysisApplication application = m_page.Context.GetAncestor<Document>().Application;
             if (!application.GetService<LicenseManager>().IsGranted(factory.LicensedFunction))
                 throw new InvalidOperationException("The panel " + factory.TypeIdentifier.Name + " is not licensed.");
-            CustomPanel panel;
-            DocumentNode.Creating = application;
-            try
-            {
-                panel = factory.Create(application);
-            }
-            finally
-            {
-                DocumentNode.Creating = null;
-            }
+            CustomPanel panel = DocumentNode.CreateWith(application, () => factory.Create(application));
             panel.TypeId = factory.TypeIdentifier;
             AddItem(panel);
             panel.DeclareInternalEventHandlers();

@@ -144,16 +144,7 @@ namespace SpotfireHost
                 return;
             }
             DataValueProperties properties = new DataValueProperties(column.DataType, column.Properties.ContentType);
-            float match;
-            DocumentNode.Creating = Application;
-            try
-            {
-                match = factory.GetRendererMatch(properties);
-            }
-            finally
-            {
-                DocumentNode.Creating = null;
-            }
+            float match = DocumentNode.CreateWith(Application, () => factory.GetRendererMatch(properties));
             if (match <= 0)
             {
                 m_out.WriteLine("value renderer " + typeId + " does not render column " + columnName);

@@ -12,6 +12,22 @@ namespace Spotfire.Dxp.Framework.DocumentModel
         [ThreadStatic]
         internal static IServiceProvider Creating;
 
+        /// <summary>
+        /// Runs create with Creating set, so that nodes made outside a document find the services.
+        /// </summary>
+        internal static T CreateWith<T>(IServiceProvider services, Func<T> create)
+        {
+            Creating = services;
+            try
+            {
+                return create();
+            }
+            finally
+            {
+                Creating = null;
+            }
+        }
+
         [NonSerialized]
         internal DocumentNode Parent;
 
