@@ -74,6 +74,19 @@ namespace Seltezo.Tests
             Assert.Equal("echoes", (string)listed["description"]);
         }
 
+        /// <summary>
+        /// J21's page: the runner loads each add-in from its own folder, where the panel's view
+        /// reads its page past the licence check (React/index.html beside its assembly).
+        /// </summary>
+        [Fact]
+        public void RunnerLoadsThePanelBesideItsOwnPage()
+        {
+            string runner = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Seltezo.Tests"), Path.Combine("stubs", "Spotfire", "Host"));
+            string addIn = SpotfireHost.Program.DefaultAddIns(runner).Single(f => Path.GetFileName(f) == typeof(DataFunctionsCustomPanelView).Assembly.GetName().Name + ".dll");
+
+            Assert.Contains("<title>Pipeline Pilot data functions</title>", File.ReadAllText(Path.Combine(Path.GetDirectoryName(addIn), "React", "index.html")));
+        }
+
         [Fact]
         public void PanelEditsADataFunctionToAnotherProtocolAndDeletesIt()
         {

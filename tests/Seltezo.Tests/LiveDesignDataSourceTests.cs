@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using LiveDesignStandIn;
 using Newtonsoft.Json.Linq;
 using Seltezo.DataSource.LiveDesign;
@@ -37,10 +39,32 @@ namespace Seltezo.Tests
             m_host.Application.OpenNew();
         }
 
+        /// <summary>
+        /// As add-data connects it: prompting always, the dialog answered with report 100 and the
+        /// server and credentials of the preferences.
+        /// </summary>
         [Fact]
         public void ImportsTheLiveReportRowsWithStructureAndImageColumns()
         {
-            DataTable table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", LicensedSource("100", generateMolFile: true));
+            LiveDesignDataSourcePreferences preferences = LiveDesignDataSourceContext.GetPreferences(m_host.Application);
+            preferences.LiveDesignServerUrl = m_url;
+            preferences.Login = "demo";
+            preferences.SetPasswordForSession("demo-password");
+            DataTable table;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    LiveDesignDataSourceDialog dialog = Application.OpenForms.OfType<LiveDesignDataSourceDialog>().SingleOrDefault();
+                    if (dialog == null)
+                        return;
+                    timer.Stop();
+                    ((TextBox)typeof(LiveDesignDataSourceDialog).GetField("_reportId", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text = "100";
+                    ((Button)dialog.AcceptButton).PerformClick();
+                };
+                timer.Start();
+                table = m_host.Application.Document.Data.Tables.Add("LiveReport Data", new LicensedLiveDesignDataSource(), DataSourcePromptMode.Always);
+            }
 
             Assert.Equal(3, table.RowCount);
             Assert.Contains(table.Columns, c => c.Properties.ContentType == "chemical/x-mdl-molfile");

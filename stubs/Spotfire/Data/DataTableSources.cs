@@ -72,7 +72,8 @@ namespace Spotfire.Dxp.Data
             Refreshing = true;
             try
             {
-                IServiceProvider services = GetService<AnalysisApplication>();
+                // As the host's import context: the application's services and the document imported into.
+                IServiceProvider services = new Import.ImportContext(GetService<AnalysisApplication>());
                 Fill(Query(operation.GetDataFlow().DataSource, services, promptMode));
                 operation.Loaded();
             }

@@ -26,11 +26,11 @@ namespace SpotfireHost
                 else if (args[i].EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) addIns.Add(Path.GetFullPath(args[i]));
                 else commandFile = args[i];
             }
-            // The web twins of 001's and 012's add-ins register the same tools, panels and event
-            // handlers, as a web client's host loads them instead: they are loaded only when named.
             if (addIns.Count == 0)
-                addIns.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll")
-                    .Where(f => Path.GetFileName(f) != "Seltezo.DataSource.LiveDesign.Web.dll" && Path.GetFileName(f) != "Seltezo.WebPanelForWebPlayer.dll"));
+                addIns.AddRange(DefaultAddIns(AppDomain.CurrentDomain.BaseDirectory));
+            // The host's environment holds TMP, which add-ins read.
+            if (Environment.GetEnvironmentVariable("TMP") == null)
+                Environment.SetEnvironmentVariable("TMP", Path.GetTempPath());
 
             using (HostRunner host = new HostRunner(addIns.Select(Assembly.LoadFrom), prefs, library, port, Console.Out))
             {
@@ -49,6 +49,18 @@ namespace SpotfireHost
                 }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Each add-in of AddIns/NAME/NAME.dll beside the runner, in its own folder with its own
+        /// files. The web twins of 001's and 012's add-ins register the same tools, panels and event
+        /// handlers, as a web client's host loads them instead: they are loaded only when named.
+        /// </summary>
+        public static IEnumerable<string> DefaultAddIns(string runnerFolder)
+        {
+            return Directory.GetDirectories(Path.Combine(runnerFolder, "AddIns"))
+                .Select(folder => Path.Combine(folder, Path.GetFileName(folder) + ".dll"))
+                .Where(f => Path.GetFileName(f) != "Seltezo.DataSource.LiveDesign.Web.dll" && Path.GetFileName(f) != "Seltezo.WebPanelForWebPlayer.dll");
         }
     }
 }

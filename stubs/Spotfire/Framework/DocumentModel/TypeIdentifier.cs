@@ -12,5 +12,18 @@ namespace Spotfire.Dxp.Framework.DocumentModel
         public string Name { get; }
 
         public string DisplayName { get; }
+
+        /// <summary>
+        /// Type identifiers are equal when their names are.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return obj is TypeIdentifier other && other.Name == Name;
+        }
+
+        public override int GetHashCode()
+        {
+            return Name == null ? 0 : Name.GetHashCode();
+        }
     }
 }
