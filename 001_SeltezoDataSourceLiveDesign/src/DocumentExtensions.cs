@@ -149,13 +149,13 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         }
 
         /// <summary>
-        /// The connector's document properties: connection string, execution context and the
-        /// image-import choices, these starting from the current defaults.
+        /// The connector's document properties: execution context and the image-import choices,
+        /// these starting from the current defaults. The connection property is left to be created
+        /// where a model is saved: until then the prompt model reader starts from a new model.
         /// </summary>
         public static void CreateLiveDesignConnectorDocumentProperties(this Document document)
         {
             ImageImportOptions defaults = LiveDesignDataSourceContext.GetDefaultImageImportOptions(document.GetService<AnalysisApplication>());
-            document.GetOrCreateDataProperty(SeltezoLiveDesignConnectionDocumentPropertyName, DataType.String, string.Empty);
             document.CreateLiveDesignDataSourceExecutionContextProperty();
             document.GetOrCreateDataProperty(SeltezoLiveDesignImportMolFilePropertyName, DataType.Boolean, defaults.ImportMolFile);
             document.GetOrCreateDataProperty(SeltezoLiveDesignImportInChiPropertyName, DataType.Boolean, defaults.ImportInChi);

@@ -107,6 +107,14 @@ namespace Seltezo.DataSource.LiveDesign
             };
         }
 
+        /// <summary>
+        /// The defaults taken at the last Init.
+        /// </summary>
+        public static ImageImportOptions GetDefaultImageImportOptions()
+        {
+            return new ImageImportOptions { ImportMolFile = GenerateMolFile, ImportPNG = GeneratePNG, ImportSmiles = GenerateSmiles, ImportInChi = GenerateInChi, ImportLiveReportImage = GenerateLiveReportImage };
+        }
+
         private static bool DocumentChoice(Document document, string propertyName, bool defaultValue)
         {
             var property = document?.GetDataProperty(propertyName, DataType.Boolean);

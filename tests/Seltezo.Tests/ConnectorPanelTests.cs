@@ -67,6 +67,28 @@ namespace Seltezo.Tests
             Assert.Equal("demo-password", right["loginInput"].ToObject<LiveDesignLoginInput>().GetPassword());
         }
 
+        /// <summary>
+        /// The page's edit of a table's name, through the panel's served route; the generated
+        /// columns stay those of the source, so the table is renamed without a new import.
+        /// </summary>
+        [Fact]
+        public void PageRenamesAnImportedTable()
+        {
+            LiveDesignDataSource source = ImportedTable().GetLiveDesignDataSource();
+            m_host.Serve();
+            var request = new EditLiveDesignDataTableRequest
+            {
+                DataTableName = "LiveReport Data", NewDataTableName = "Potency", ReportId = 100, ProjectId = 1, LoginInput = Login(),
+                GenerateMolFile = source.GenerateMolFile, GeneratePNG = source.GeneratePNG, GenerateSmiles = source.GenerateSmiles,
+                GenerateInChi = source.GenerateInChi, GenerateLiveReportImage = source.GenerateLiveReportImage
+            };
+
+            var status = JObject.Parse(new WebClient().UploadString(m_host.BaseUrl + "Seltezo.DataSource.LiveDesign.Connector.LiveDesignConnectorCustomPanel/read/editDataTable", JsonConvert.SerializeObject(request)));
+
+            Assert.Equal("SUCCESS", (string)status["modificationStatus"]);
+            Assert.Equal(new[] { "Potency" }, m_host.Application.Document.Data.Tables.Select(t => t.Name));
+        }
+
         [Fact]
         public void PageIsTheLicencePageWhileTheLicenceIsRefused()
         {

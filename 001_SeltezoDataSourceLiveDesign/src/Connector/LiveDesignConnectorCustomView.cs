@@ -49,6 +49,21 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 { "saveAsNewTemplate", args => ToJson(_model.SaveAsNewTemplate(From<SaveTemplateRequest>(args))) },
                 { "openTemplate", args => { var request = From<OpenTemplateRequest>(args); return ToJson(_model.OpenTemplate(request.SelectedTemplateId, request.LoginInfo)); } },
                 { "deleteTemplate", args => ToJson(_model.DeleteTemplate(From<SpotfireItem>(args))) },
+                { "getCurrentTemplate", args => ToJson(_model.GetCurrentTemplate(From<LiveDesignLoginInput>(args))) },
+                { "getCurrentLiveReportExportMetadata", args => ToJson(_model.GetCurrentLiveReportExportMetadata(From<GetCurrentExportedLiveReportRequest>(args))) },
+                { "getCanSaveAsTemplate", args => ToJson(_model.GetCanSaveAsTemplate()) },
+                { "getCanSave", args => ToJson(_model.GetCanSave()) },
+                { "getDefaultExportPreferences", args => ToJson(_model.GetDefaultExportPreferences()) },
+                { "getTemplatesForLiveReport", args => ToJson(_model.GetTemplatesForLiveReport(From<LiveDesignImportRequest>(args))) },
+                { "isTemplateAlreadyExisting", args => ToJson(_model.IsTemplateAlreadyExisting(From<SaveTemplateRequest>(args))) },
+                { "getProjectMetadata", args => ToJson(_model.GetProjectMetadata(From<GetProjectMetadataRequest>(args))) },
+                { "deleteFolder", args => ToJson(_model.DeleteFolder(From<SpotfireItem>(args))) },
+                { "getSsoEnabled", args => ToJson(_model.GetSsoEnabled(From<LiveDesignLoginInput>(args).ServerUrl)) },
+                { "openThreedViewer", args => { _model.OpenThreedViewer(); return "{}"; } },
+                { "getSaveRequestFromCurrentTemplate", args => ToJson(_model.GetSaveRequestFromCurrentTemplate(From<LiveDesignLoginInput>(args))) },
+                { "editDataTable", args => ToJson(_model.EditDataTable(From<EditLiveDesignDataTableRequest>(args))) },
+                { "getNbOfDataTables", args => ToJson(_model.GetNbOfDataTables()) },
+                { "searchSpotfireLibrary", args => ToJson(_model.SearchSpotfireLibrary(From<SpotfireLibrarySearchRequest>(args))) },
             };
         }
 
