@@ -37,7 +37,7 @@ namespace Seltezo.Tests
         }
 
         /// <summary>
-        /// Structure (SMILES), Libellé (text with accents), Score (real); two rows.
+        /// Structure (SMILES), Libellé (text with accents), Score > 1 (real); two rows.
         /// </summary>
         private string WriteSbdf()
         {
@@ -46,7 +46,7 @@ namespace Seltezo.Tests
             structure.AddProperty("ContentType", "chemical/x-daylight-smiles");
             builder.AddColumn(structure);
             builder.AddColumn(new SbdfColumnMetadata("Libellé", SbdfValueType.String));
-            builder.AddColumn(new SbdfColumnMetadata("Score", SbdfValueType.Double));
+            builder.AddColumn(new SbdfColumnMetadata("Score > 1", SbdfValueType.Double));
             SbdfTableMetadata table = builder.Build();
             string file = Path.Combine(m_folder, "molecules.sbdf");
             using (BinaryWriter writer = new BinaryWriter(File.Create(file)))
@@ -73,7 +73,7 @@ namespace Seltezo.Tests
         {
             PreferenceManager preferences = m_host.Application.GetService<PreferenceManager>();
             IdeationPreferences ideation = preferences.GetPreference<IdeationPreferences>();
-            ideation.ExtraCharactersToEscape = new[] { 'é', 'è' };
+            ideation.ExtraCharactersToEscape = new[] { 'é', 'è', '>' };
             ideation.Save();
 
             string[] records = JsonConvert.DeserializeObject<string>(Export("Molecules", "Structure"))
@@ -83,7 +83,8 @@ namespace Seltezo.Tests
             Assert.Contains("M  V30 COUNTS 3 2", records[0]);
             Assert.Contains("M  V30 COUNTS 6 6", records[1]);
             Assert.All(records, r => Assert.Contains("<Libellé>", r));
-            Assert.All(records, r => Assert.Contains("<Score>", r));
+            // An escaped '>' stays escaped, as it would end the field name.
+            Assert.All(records, r => Assert.Contains("<Score \\u003E 1>", r));
             Assert.Contains("\néthanol\n", records[0]);
             Assert.Contains("\n1.5\n", records[0]);
             Assert.Contains("\nbenzène\n", records[1]);

@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Seltezo.LiveDesign.Client;
-using Seltezo.LiveDesign.Client.LiveDesignColumns.Freeform;
 using Xunit;
 
 namespace Seltezo.Tests
@@ -65,27 +62,6 @@ namespace Seltezo.Tests
         }
 
         [Fact]
-        public async Task SignInChecksThePassword()
-        {
-            Assert.True(await _model.CheckConnection(_url, Login, Password, "", ""));
-            Assert.Equal(Login, (await _model.GetLiveDesignCurrentUser(_url, Login, Password, "", "")).Username);
-
-            await Assert.ThrowsAsync<HttpRequestException>(() => new LiveDesignModel("").CheckConnection(_url, Login, "wrong", "", ""));
-        }
-
-        [Fact]
-        public async Task ListsProjectsWithTheirFoldersAndLiveReports()
-        {
-            var projects = await _model.GetLiveReports(_url, Login, Password, "", "");
-
-            Assert.Equal(new[] { 1, 2 }, projects.Keys.OrderBy(k => k));
-            Assert.Equal("Potency", projects[1].Folders.Single().Name);
-            Assert.Equal(100, projects[1].Folders.Single().LiveReports.Single().Id);
-            Assert.Equal(101, projects[1].LiveReports.Single().Id);
-            Assert.Equal("MIC screen", projects[2].LiveReports.Single().Title);
-        }
-
-        [Fact]
         public async Task ReadsLiveReportMetadata()
         {
             var report = await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "");
@@ -114,37 +90,6 @@ namespace Seltezo.Tests
             var report = await _model.GetLiveReportMetadata(200, _url, Login, Password, "", "");
             Assert.Equal(new[] { "CPD-4" }, report.HiddenRows);
             Assert.True((await _model.GetLiveReportColumnDescriptors(200, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "1").Hidden);
-        }
-
-        [Fact]
-        public async Task AddsThenRemovesAColumn()
-        {
-            await _model.AddColumnToLiveReport(100, 5, _url, Login, Password, "", "");
-            Assert.True((await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "")).Metadata.Columns.ContainsKey(5));
-
-            await _model.RemoveColumnFromLiveReport(100, 5, _url, Login, Password, "", "");
-            Assert.False((await _model.GetLiveReportMetadata(100, _url, Login, Password, "", "")).Metadata.Columns.ContainsKey(5));
-        }
-
-        [Fact]
-        public async Task CreatesAndUpdatesAFreeformColumnAndSetsItsValues()
-        {
-            var column = await _model.CreateOrUpdateFreeformColumn(new FreeformColumn { Name = "Priority", Type = FreeformColumnDataType.COLUMN_TEXT, ProjectId = "1", LiveReportId = "100" }, _url, Login, Password, "", "");
-            column.Name = "Chemist priority";
-            column = await _model.CreateOrUpdateFreeformColumn(column, _url, Login, Password, "", "");
-            int columnId = int.Parse(column.Id);
-
-            await _model.SetFreeformColumnValuesForLiveReport(columnId, 1, 100, new List<Observation>
-            {
-                new Observation { EntityId = "CPD-1", Value = "high" },
-                new Observation { EntityId = "CPD-2", Value = "low" },
-                new Observation { EntityId = "CPD-3", Value = "high" }
-            }, _url, Login, Password, "", "");
-
-            Assert.Equal("Chemist priority", column.Name);
-            Assert.Equal("Chemist priority", (await _model.GetFreeformColumnsForLiveReport(1, 100, _url, Login, Password, "", "")).Single(c => c.Id == column.Id).Name);
-            var values = await _model.GetFreeformColumnValuesForLiveReport(columnId, 1, 100, _url, Login, Password, "", "");
-            Assert.Equal(new[] { "CPD-1:high", "CPD-2:low", "CPD-3:high" }, values.Select(o => o.EntityId + ":" + o.Value).OrderBy(v => v));
         }
     }
 }

@@ -164,7 +164,7 @@ namespace Seltezo.Ideation.Utils
                     int value = Convert.ToInt32(match.Groups[1].Value, 16);
 
                     if (value == '>')
-                        return match.Groups[1].Value;
+                        return match.Value;
 
                     return ((char)value).ToString();
                 });
