@@ -54,9 +54,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             var assembliesInSearchPath = new System.Collections.Generic.Dictionary<Version, string>();
             foreach (var extension in extensions)
             {
-                // Names built from the simple name are lowercased, so lookups rely on the file
-                // system ignoring case.
-                assemblyName = args.Name.EndsWith(extension, true, System.Globalization.CultureInfo.CurrentCulture) ? args.Name : (args.Name.Split(',')[0] + extension).ToLower();
+                assemblyName = args.Name.EndsWith(extension, true, System.Globalization.CultureInfo.CurrentCulture) ? args.Name : args.Name.Split(',')[0] + extension;
                 var paths = new System.Collections.Generic.List<string> { assemblyPath };
                 paths.AddRange(_assembliesSearchPaths);
                 foreach (var path in paths)

@@ -139,5 +139,18 @@ namespace Seltezo.Tests
             }
             Assert.Contains("benzene", File.ReadAllText(output));
         }
+
+        [Fact]
+        public void WorkerDomainResolversFindAFileNamedWithCapitalsInASearchFolder()
+        {
+            File.Copy(typeof(DataSource.LiveDesign.Utils.DomainAssemblyResolver).Assembly.Location, Path.Combine(m_dir, "Seltezo.NotLoaded.dll"));
+            var request = new ResolveEventArgs("Seltezo.NotLoaded, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null");
+            using (var utils = new DataSource.LiveDesign.Utils.DomainAssemblyResolver(new[] { m_dir }))
+            using (var ideation = new Ideation.MoleculeConverters.DomainAssemblyResolver(new[] { m_dir }))
+            {
+                Assert.NotNull(utils.OnAssemblyResolveForInnerDomain(null, request));
+                Assert.NotNull(ideation.OnAssemblyResolveForInnerDomain(null, request));
+            }
+        }
     }
 }

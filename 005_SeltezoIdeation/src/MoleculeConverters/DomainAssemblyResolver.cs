@@ -70,7 +70,7 @@ namespace Seltezo.Ideation.MoleculeConverters
 
             foreach (var ext in exts)
             {
-                assemblyToLoad = args.Name.EndsWith(ext, true, System.Globalization.CultureInfo.CurrentCulture) ? args.Name : (args.Name.Split(',')[0] + ext).ToLower();
+                assemblyToLoad = args.Name.EndsWith(ext, true, System.Globalization.CultureInfo.CurrentCulture) ? args.Name : args.Name.Split(',')[0] + ext;
                 
                 // The domain's own folder always comes first, so on equal file versions its copy
                 // wins over the extra search paths.
