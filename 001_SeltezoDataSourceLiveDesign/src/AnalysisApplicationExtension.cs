@@ -391,14 +391,14 @@ namespace Seltezo.DataSource.LiveDesign
 
 
             // A preference value that parses as a Guid is looked up by id. Otherwise the lookup
-            // goes by DefaultLibraryPath as an analysis item.
+            // goes by DefaultDocumentPathOrId as an analysis item path.
             if (Guid.TryParse(preferences.DefaultDocumentPathOrId,out var id))
             {
                 spotfireLibrary.TryGetItem(id, out libraryItem);
             }
             else
             {
-                spotfireLibrary.TryGetItem(preferences.DefaultLibraryPath, LibraryItemType.Analysis, out libraryItem,LibraryItemRetrievalOption.IncludePath,LibraryItemRetrievalOption.IncludeProperties);
+                spotfireLibrary.TryGetItem(preferences.DefaultDocumentPathOrId, LibraryItemType.Analysis, out libraryItem,LibraryItemRetrievalOption.IncludePath,LibraryItemRetrievalOption.IncludeProperties);
 
             }
             // A missing or inaccessible item is always reported as an exception, never returned as
@@ -417,7 +417,7 @@ namespace Seltezo.DataSource.LiveDesign
             foreach (var dataOperation in table.GenerateSourceView().GetAllOperations<DataOperation>())
             {
                 if (dataOperation is DataSourceOperation dso &&
-                    dso.GetDataFlow().DataSource is LiveDesignDataSource lds2)
+                    dso.GetDataFlow()?.DataSource is LiveDesignDataSource lds2)
                 {
                     return lds2;
                 }
@@ -484,7 +484,7 @@ namespace Seltezo.DataSource.LiveDesign
 
                         LiveReport reportMetadata = null;
 
-                        if (ds.IsValid() && loginInfo.IsValid())
+                        if (ds != null && ds.IsValid() && loginInfo.IsValid())
                         {
                             Exception workerException = null;
                             var manualResetEvent = new ManualResetEvent(false);
@@ -536,7 +536,7 @@ namespace Seltezo.DataSource.LiveDesign
                             toReturn.ProjectName =
                                 LiveDesignDataTablePropertiesHelper.GetLiveDesignDataTablePropertyValue(app.Document, exportDataTable, "ProjectName");
                         }
-                        else
+                        else if (reportMetadata != null)
                         {
                             // Otherwise the details come from the report metadata fetched above,
                             // and they are written back as table properties so later calls can
@@ -727,8 +727,8 @@ namespace Seltezo.DataSource.LiveDesign
                 {
                     try
                     {
-                        ps.ExecuteWithProgress("Saving " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave.Title,
-                            "Saving " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave.Title,
+                        ps.ExecuteWithProgress("Saving " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave?.Title,
+                            "Saving " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave?.Title,
                             () => { analysisApplication.Save(); });
                         isSaved = true;
                     }
@@ -736,7 +736,7 @@ namespace Seltezo.DataSource.LiveDesign
                     {
                         Logger.Error(e);
                         analysisApplication.Notify(NotificationLevel.Error, errorTitle,
-                            "An error occured during " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave.Title +
+                            "An error occured during " + analysisApplication.DocumentMetadata.LibraryItemUsedBySave?.Title +
                             " save.", e.ToString());
                     }
                     finally
