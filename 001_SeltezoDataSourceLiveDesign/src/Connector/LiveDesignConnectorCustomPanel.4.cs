@@ -242,9 +242,9 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 liveReportMetadata = null;
                 reportId = int.Parse(request.LiveReportId);
                 var evt = new System.Threading.ManualResetEvent(false);
-                // The worker has no catch block. If the call fails, the exception stays on the
-                // worker thread, the finally block still sets the event, and the method returns
-                // the null assigned earlier rather than reporting an error.
+                // The worker stores its failure here, and the finally block still sets the event.
+                // The failure is then rethrown on this thread so that it is reported below.
+                Exception exception = null;
                 thread.ExecuteOnWorkerThread($"GetLiveReportMetadata", () =>
                 {
                     try
@@ -259,14 +259,16 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                         task.Wait();
                         liveReportMetadata = task.Result;
                     }
+                    catch (Exception ex) { exception = ex; }
                     finally { evt.Set(); }
                 });
 
-                // Only a real timeout reaches the catch below from inside the worker section.
+                // A timeout or a failure stored by the worker reaches the catch below.
                 if (!evt.WaitOne((advancedPreferences.GetLiveReportMetadataTimeoutInSeconds * 1000)))
                 {
                     throw new TimeoutException($"Getting LiveDesign LiveReport metadata took more than {advancedPreferences.GetLiveReportMetadataTimeoutInSeconds} s.");
                 }
+                if (exception != null) { throw exception; }
 
                 return liveReportMetadata;
             }
@@ -814,11 +816,14 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                         // Expendably re-order the columns to constrain column folders to their expected order
                         if (collectionsToBeAddedToDisplay.Any())
                         {
-                            // Only the node list is reordered, not collectionsToBeAddedToDisplay.
+                            // collectionsToBeAddedToDisplay is reordered to follow the node list.
                             // The failure mapping below relies on the two lists still lining up by
                             // index.
+                            List<ColumnFolderNode> nodesBeforeReorder = columnFolderNodesForTagAdding;
                             columnFolderNodesForTagAdding = model.ReorderColumnFolderNodes(columnFolderNodesForTagAdding, request.LoginInput.ServerUrl,
                                 request.LoginInput.Username, password, "", apiToken).Result.ToList();
+                            collectionsToBeAddedToDisplay = columnFolderNodesForTagAdding.Select(n => collectionsToBeAddedToDisplay[nodesBeforeReorder.FindIndex(o =>
+                                o.AddableColumnsIds.First() == n.AddableColumnsIds.First())]).ToList();
                         }
                     }
 
@@ -938,18 +943,20 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                     }
                     catch (LiveDesignErrorException ex)
                     {
-                        // These catches log and notify but do not change result. A failure thrown
-                        // after a successful add can therefore still return true.
+                        // These catches log, notify and mark the synchronization as failed.
+                        result = false;
                         NotifyColumnSyncError(app, string.Join(", ", request.TagsToExport),
                             $"Error during tags synchronization for tags ({string.Join(", ", request.TagsToExport.Select(t => t.Name))}): the server returned an error", ex);
                     }
                     catch (HttpRequestException ex)
                     {
+                        result = false;
                         NotifyColumnSyncError(app, string.Join(", ", request.TagsToExport),
                             $"Error during tags synchronization for tags ({string.Join(", ", request.TagsToExport.Select(t => t.Name))}): the call to host {request.LoginInput.ServerUrl} failed", ex);
                     }
                     catch (Exception ex)
                     {
+                        result = false;
                         NotifyColumnSyncError(app, string.Join(", ", request.TagsToExport),
                             $"Error during tags synchronization for tags ({string.Join(", ", request.TagsToExport.Select(t => t.Name))})", ex);
                     }
