@@ -461,10 +461,10 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                     
                                     if (dataTableToUpdate != null)
                                     {
-                                        // This assumes the table found has a LiveDesign data
-                                        // source. The id is compared as text with the request's
+                                        // A table without a LiveDesign data source counts as
+                                        // needing a new report. The id is compared as text with the request's
                                         // ReportId.
-                                        var needNewReport = dataTableToUpdate.GetLiveDesignDataSource()
+                                        var needNewReport = dataTableToUpdate.GetLiveDesignDataSource()?
                                             .LiveDesignReport != editLiveDesignDataTableRequest.ReportId.ToString();
                                         var isSameColumnsToGenerate = AreColumnsToGenerateTheSame(dataTableToUpdate,
                                             editLiveDesignDataTableRequest);
