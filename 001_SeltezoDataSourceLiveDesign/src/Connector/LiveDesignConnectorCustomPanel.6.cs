@@ -72,12 +72,14 @@ namespace Seltezo.DataSource.LiveDesign.Connector
         {
             bool result;
             var failedLoginResult = LiveDesignLoginResult.Failure();
+            var successLoginResult = default(LiveDesignLoginResult);
             var async = LongOperationDialog.Run(app, LiveDesignConnectorTitle + ": Authenticating with LiveDesign...", false,
                 delegate ()
                 {
                     var task = Task.Run(() => panelData.Model.AccountService.LoginAsync(panelData.LiveDesignUsername,
                         password, apiToken, panelData.AutoLoginToken));
                     task.WaitAndUnwrapException();
+                    successLoginResult = task.Result;
                     // The model is persisted right after login so the stored session state is
                     // written before any later step reloads it with LoadJson.
                     SeltezoUtilities.SaveJson(app, panelData.Model);
@@ -126,7 +128,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
 
                 }, "Error", "LiveDesign Connector", TaskCreationOptions.None);
             // A failed or cancelled dialog task yields the prepared failure result. Only a task
-            // that completed normally is cast to Task<LiveDesignLoginResult> for its result.
+            // that completed normally yields the result captured from the login call.
             if (async.IsFaulted || async.IsCanceled)
             {
                 loginResult = failedLoginResult;
@@ -134,10 +136,9 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             }
             else
             {
-                // This cast assumes LongOperationDialog.Run hands back a
-                // Task<LiveDesignLoginResult> on success. Its result is whatever the dialog
-                // produced, not the failedLoginResult built above.
-                loginResult = ((Task<LiveDesignLoginResult>)async).Result;
+                // The result is the one returned by the login call inside the dialog, not the
+                // failedLoginResult built above.
+                loginResult = successLoginResult;
                 result = true;
             }
             return result;
@@ -778,15 +779,20 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             var model = LiveDesignModel.GetInstance(SeltezoUtilities.LoadJson(app));
 
             model.FormsState.SpotfireFoldersFolded = false;
+            var newFolderPath = new List<SpotfireFolder>();
             // If the user specifies empty strings, he's effectively reset the folder selection back to the original value.
             model.FormsState.SpotfireFolderPath = string.IsNullOrEmpty(selectedFolder)
                 ? new List<SpotfireFolder>() : selectedFolder.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(s =>
-                    new SpotfireFolder
+                {
+                    var folder = new SpotfireFolder
                     {
                         Name = s,
                         FolderType = SpotfireFolder.SpotfireFolderType.Folder,
-                        Path = ConstructPath(model.FormsState.SpotfireFolderPath, s, SpotfireFolder.SpotfireFolderType.Folder)
-                    }).ToList();
+                        Path = ConstructPath(newFolderPath, s, SpotfireFolder.SpotfireFolderType.Folder)
+                    };
+                    newFolderPath.Add(folder);
+                    return folder;
+                }).ToList();
             model.FormsState.ExportTabForCompound = model.FormsState.ExportTabDefaultForCompound;
             model.FormsState.CustomFields = true;
             model.FormsState.LiveProject = selectedLiveProject;
