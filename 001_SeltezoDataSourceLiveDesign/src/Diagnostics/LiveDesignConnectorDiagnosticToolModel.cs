@@ -121,6 +121,9 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics
             {
                 DiagnosticWorkers.Add(worker);
             }
+
+            // Push the area chosen above to the workers now that they are in the list.
+            SelectedArea = _selectedArea;
         }
 
         public BindingList<DiagnosticWorker> DiagnosticWorkers { get; }
