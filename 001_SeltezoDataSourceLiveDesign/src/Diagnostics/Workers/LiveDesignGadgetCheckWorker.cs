@@ -145,6 +145,11 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics.Workers
                                 messageBuilder.AppendLine("Session endpoint available on LiveDesign server.");
                             }
                         }
+                        else if (result.Status != ResultStatus.Ko)
+                        {
+                            result.Status = ResultStatus.Ko;
+                            messageBuilder.AppendLine("You are not authenticated to LiveDesign. Please authenticate using LiveDesign to Spotfire Connector before running diagnostics tools.");
+                        }
                     }
                 }
                 catch (Exception e)
