@@ -60,7 +60,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                 string deserializedModelString = Encoding.UTF8.GetString(Convert.FromBase64String(serializedExistingModel.ToString()));
                 try
                 {
-                    model = JsonConvert.DeserializeObject<LiveDesignDataSourceModel>(deserializedModelString);
+                    model = JsonConvert.DeserializeObject<LiveDesignDataSourceModel>(deserializedModelString) ?? new LiveDesignDataSourceModel();
                 }
                 catch (Exception e)
                 {
