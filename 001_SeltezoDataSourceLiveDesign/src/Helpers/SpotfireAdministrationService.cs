@@ -140,6 +140,7 @@ namespace Seltezo.DataSource.LiveDesign.Helpers
                     };
 
                     process.Start();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     // The wait only bounds how long to wait for exit; reading to end of stream
                     // afterwards still blocks until the process closes its output.
                     process.WaitForExit(timeoutInMs);
@@ -154,9 +155,8 @@ namespace Seltezo.DataSource.LiveDesign.Helpers
 
                     // Error output comes after standard output in the list, so the last line of a
                     // run may be an error line.
-                    while (!process.StandardError.EndOfStream)
+                    foreach (var line in errorTask.Result.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
                     {
-                        var line = process.StandardError.ReadLine();
                         if (!string.IsNullOrWhiteSpace(line.Trim())) outputLines.Add(line);
                     }
 
@@ -208,7 +208,7 @@ namespace Seltezo.DataSource.LiveDesign.Helpers
 
                 var output = ExecuteConfigToolAndGetOutput("show-deployment", runningSession, $"-s -a \"{area.Name}\"");
 
-                Regex regex = new Regex("^(?<name>.+)[\\s]+(?<version>[0-9]+\\.[0-9]+\\.[0-9]+\\.[0-9])");
+                Regex regex = new Regex("^(?<name>.+)[\\s]+(?<version>[0-9]+\\.[0-9]+\\.[0-9]+\\.[0-9]+)");
                 foreach (var line in output)
                 {
                     Match m = regex.Match(line);
