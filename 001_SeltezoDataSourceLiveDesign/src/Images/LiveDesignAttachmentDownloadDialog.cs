@@ -84,7 +84,9 @@ namespace Seltezo.DataSource.LiveDesign.Images
 
             var image = RenderRotatedSvg(_svgDocument, _rotationAngle, 70, 70);
 
+            var oldImage = pbSpinner.Image;
             pbSpinner.Image = image;
+            oldImage?.Dispose();
         }
         private Bitmap RenderRotatedSvg(SvgDocument svg, float angleInDegree, int width, int height) {
             // make sure the svg document structure is a svggroup.
