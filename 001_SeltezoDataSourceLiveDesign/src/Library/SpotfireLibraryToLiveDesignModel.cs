@@ -147,7 +147,7 @@ namespace Seltezo.DataSource.LiveDesign.Library
                         else if (subFolder.IsLiveReportFolder(out var reportId))
                         {
                             var report = await liveDesignClient.GetLiveReportMetadata(reportId, request.ServerUrl, request.Username, request.Password, request.JSessionId, request.ApiToken);
-                            var liveReportFolderPath = $"{preferences.DefaultLibraryPath}/Project {request.ProjectId}/LiveReport {reportId}";
+                            var liveReportFolderPath = subFolder.Path;
                             var liveReportView = GetLiveReportFolderView(libraryManager, report, liveReportFolderPath, true);
                             if (liveReportView != null)
                             {
