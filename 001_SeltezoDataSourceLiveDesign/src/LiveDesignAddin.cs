@@ -18,7 +18,9 @@ namespace Seltezo.DataSource.LiveDesign
 
 			if (requestingAssembly != null)
 			{
-				var requestingAssemblyPath = Path.GetDirectoryName(requestingAssembly.Location);
+				var requestingAssemblyPath = requestingAssembly.IsDynamic || string.IsNullOrEmpty(requestingAssembly.Location)
+					? null
+					: Path.GetDirectoryName(requestingAssembly.Location);
 				var currentAssemblyPath = Path.GetDirectoryName(typeof(LiveDesignAddin).Assembly.Location);
 
 				// A requester outside this add-in's directory is left to other resolvers; with no
