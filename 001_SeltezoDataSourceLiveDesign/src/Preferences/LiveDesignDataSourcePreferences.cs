@@ -51,6 +51,12 @@ namespace Seltezo.DataSource.LiveDesign.Preferences
 
         private readonly PreferenceProperty<bool> _saveApiToken;
 
+        [NonSerialized]
+        private string _sessionPassword;
+
+        [NonSerialized]
+        private string _sessionApiToken;
+
         private readonly PreferenceProperty<string> _defaultExportDataTableName;
 
         private readonly PreferenceProperty<string> _tempFolder;
@@ -228,18 +234,27 @@ namespace Seltezo.DataSource.LiveDesign.Preferences
         /// </summary>
         public string Password
         {
-            get => EncryptionHelper.Decrypt(_password.Value);
+            get => EncryptionHelper.Decrypt(SavePassword || _sessionPassword == null ? _password.Value : _sessionPassword);
             // When SavePassword is false the stored value is cleared to empty. Set SavePassword
-            // before Password, or the new password is discarded.
-            set => _password.Value = SavePassword ? EncryptionHelper.Encrypt(value) : string.Empty;
+            // before Password, or the new password is discarded. Either way the session's
+            // password is dropped.
+            set
+            {
+                _password.Value = SavePassword ? EncryptionHelper.Encrypt(value) : string.Empty;
+                _sessionPassword = null;
+            }
         }
 
         public string ApiToken
         {
-            get => EncryptionHelper.Decrypt(_apiToken.Value);
+            get => EncryptionHelper.Decrypt(SaveApiToken || _sessionApiToken == null ? _apiToken.Value : _sessionApiToken);
             // Same rule as Password: SaveApiToken must already be true or an empty string is
             // stored.
-            set => _apiToken.Value = SaveApiToken ? EncryptionHelper.Encrypt(value) : string.Empty;
+            set
+            {
+                _apiToken.Value = SaveApiToken ? EncryptionHelper.Encrypt(value) : string.Empty;
+                _sessionApiToken = null;
+            }
         }
 
         public string SessionId
@@ -314,20 +329,27 @@ namespace Seltezo.DataSource.LiveDesign.Preferences
         public override string SubCategory => "Configuration";
 
         /// <summary>
-        /// Stores the password encrypted even when SavePassword is false, so a session can use it
-        /// without the user opting to save it.
+        /// Stores the password encrypted; when SavePassword is false it is kept in memory only, so a
+        /// session can use it without the user opting to save it.
         /// </summary>
         public void SetPasswordForSession(string password)
         {
-            _password.Value = EncryptionHelper.Encrypt(password);
+            if (SavePassword)
+                _password.Value = EncryptionHelper.Encrypt(password);
+            else
+                _sessionPassword = EncryptionHelper.Encrypt(password);
         }
 
         /// <summary>
-        /// Stores the token encrypted regardless of SaveApiToken, matching SetPasswordForSession.
+        /// Stores the token encrypted; when SaveApiToken is false it is kept in memory only,
+        /// matching SetPasswordForSession.
         /// </summary>
         public void SetApiTokenForSession(string apiToken)
         {
-            _apiToken.Value = EncryptionHelper.Encrypt(apiToken);
+            if (SaveApiToken)
+                _apiToken.Value = EncryptionHelper.Encrypt(apiToken);
+            else
+                _sessionApiToken = EncryptionHelper.Encrypt(apiToken);
         }
     }
 }
