@@ -96,14 +96,13 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     
                     foreach (var molecule in _molecules)
                     {
+                        if (molecule == null) continue;
                         foreach (var columnName in molecule.getPropList(false, false))
                         {
                             //We want to manage nulls in SBDF, therefore we need to manage column's type definitely and not optimistically.
                             var doubleRegexp = new Regex(@"^-*[0-9]+[\.,]+[0-9]+$");
-                            // Only a single digit (optionally preceded by '-' signs) matches, so
-                            // "12" falls through to the String branch unless the column already
-                            // exists with another type.
-                            var intRegexp = new Regex(@"^-*[0-9]$");
+                            // One or more digits (optionally preceded by '-' signs) match.
+                            var intRegexp = new Regex(@"^-*[0-9]+$");
                             var val = molecule.getProp(columnName);
                             var column = tableColumns.FirstOrDefault(c => c.Name == columnName);
                             var isDoubleFormat = doubleRegexp.IsMatch(val);
@@ -178,7 +177,7 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                             Parallel.ForEach(_molecules, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, (molecule, state, index) =>
                             {
                                 // A null molecule leaves its slot null; the write loop later
-                                // enumerates that null row.
+                                // skips that null row.
                                 if (molecule != null)
                                 {
                                     var row = new List<string>();
@@ -188,14 +187,15 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                                         // Generator values come first, then the molecule's own
                                         // properties, matching the order in which tableColumns was
                                         // built: generator columns, then property columns in
-                                        // first-seen order. This only lines up when every molecule
-                                        // lists the same properties in the same order.
+                                        // first-seen order. Property values are looked up by column
+                                        // name; a missing property gives a null value.
                                         row.Add(columnGenerator.GetColumnValueForMolecule(molecule));
                                     }
                                 
-                                    foreach (var propertyName in molecule.getPropList(false, false))
+                                    for (var columnIndex = row.Count; columnIndex < tableColumns.Count; columnIndex++)
                                     {
-                                        var value = molecule.getProp(propertyName);
+                                        var propertyName = tableColumns[columnIndex].Name;
+                                        var value = molecule.hasProp(propertyName) ? molecule.getProp(propertyName) : null;
                                         row.Add(value);
                                     }
                                 }
@@ -268,15 +268,18 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     {
                         foreach (var row in tableRows)
                         {
+                            if (row == null) continue;
                             var columnInd = 0;
                             foreach (var v in row)
                             {
                                 var newValue = (object)null;
-                                // Values are matched to columns purely by position in the row; a
-                                // row with more values than columns throws here and ends the whole
-                                // write loop through the outer catch.
+                                // Values are matched to columns by position in the row.
                                 var column = tableColumns[columnInd];
-                                if (column.DataType.Equals(SbdfValueType.Double))
+                                if (v == null)
+                                {
+                                    newValue = column.DataType.InvalidValue;
+                                }
+                                else if (column.DataType.Equals(SbdfValueType.Double))
                                 {
                                     // The fraction part is optional here so whole numbers in a
                                     // Double column still parse; any run of '.' or ',' is treated
@@ -381,6 +384,7 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     catch (Exception e)
                     {
                         Logger.Error("Error while generating SBDF export file", e);
+                        throw;
                     }
                     finally
                     {
@@ -394,6 +398,7 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     
                     stopwatch.Stop();
                     Logger.Debug(String.Format("Step 2 : {0} second(s)", stopwatch.ElapsedMilliseconds / 1000));
+                    result.IsOk = true;
                 }
             }
             catch (Exception e)
