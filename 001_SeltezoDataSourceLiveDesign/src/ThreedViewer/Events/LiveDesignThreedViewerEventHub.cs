@@ -57,13 +57,8 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer.Events
 
         private static ConcurrentQueue<ConnectorAction> GetOnStartActionSessionQueue(string sessionId)
         {
-            // Check-then-set is not atomic; two callers at once can each create a queue and one
-            // enqueue can be lost.
-            if (!OnStartQueueActionBySession.TryGetValue(sessionId, out var queue))
-            {
-                queue = new ConcurrentQueue<ConnectorAction>();
-                OnStartQueueActionBySession[sessionId] = queue;
-            }
+            // All callers for a session receive the same stored queue.
+            var queue = OnStartQueueActionBySession.GetOrAdd(sessionId, _ => new ConcurrentQueue<ConnectorAction>());
 
             return queue;
         }
