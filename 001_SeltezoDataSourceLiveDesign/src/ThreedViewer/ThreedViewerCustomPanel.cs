@@ -420,7 +420,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
             {
                 _logger.Error(e);
 
-                Notifier.AddErrorNotification("Seltezo 3D Viewer [Beta]", ERROR_SUMMARY_MSG, e.Message + Environment.NewLine + e.StackTrace);
+                (Notifier ?? this.GetService<NotificationService>()).AddErrorNotification("Seltezo 3D Viewer [Beta]", ERROR_SUMMARY_MSG, e.Message + Environment.NewLine + e.StackTrace);
             }
             finally
             {
