@@ -95,6 +95,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
                 catch (Exception exception)
                 {
                     Logger.Error(exception);
+                    LockImportingMolecule.WriteDisabledImportingState(userName, false);
                 }
             }
         }
