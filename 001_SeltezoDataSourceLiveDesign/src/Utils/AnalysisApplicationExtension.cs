@@ -549,7 +549,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                 // The server is only queried for report metadata when both the data source and the
                 // login are valid; otherwise currentLiveReport stays null and server-derived
                 // fields are skipped.
-                if (ds.IsValid(app) && loginInfo.IsValid())
+                if (ds != null && ds.IsValid(app) && loginInfo.IsValid())
                 {
                     // The request runs on a separate worker thread with a six-minute limit, and
                     // the calling thread blocks until it finishes.
@@ -577,7 +577,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                         // data source.
                         toReturn.ReportId = reportID;
                     }
-                    else // If we can't parse the property value as an int, we fix it.
+                    else if (ds != null) // If we can't parse the property value as an int, we fix it.
                     {
                         // An unparsable stored report id is overwritten with the data source's
                         // report id, but ReportId is left unset for this call.
