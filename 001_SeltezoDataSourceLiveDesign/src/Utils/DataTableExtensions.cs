@@ -125,7 +125,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             table.SetRefreshing(true);
 
             DataSourceOperation dataSourceOperation = sourceView.GetAllOperations<DataSourceOperation>()
-                .FirstOrDefault(dso => dso.GetDataFlow().DataSource is LiveDesignDataSource);
+                .FirstOrDefault(dso => dso.GetDataFlow()?.DataSource is LiveDesignDataSource);
 
             // When the table has no LiveDesign operation, this default value is what gets written
             // back to any LiveDesign operation found after ReplaceData.
@@ -155,7 +155,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                 //Set parameters to default value as replacing datasource does create a new LiveDesignDataSource
                 foreach (DataSourceOperation dso in table.GenerateSourceView().GetAllOperations<DataSourceOperation>())
                 {
-                    LiveDesignDataSource lds = dso.GetDataFlow().DataSource as LiveDesignDataSource;
+                    LiveDesignDataSource lds = dso.GetDataFlow()?.DataSource as LiveDesignDataSource;
                     if (lds != null)
                     {
                         lds.DisablePrompt = false;
