@@ -62,7 +62,8 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                     var assemblyPathWithName = Path.Combine(path, assemblyName);
                     if (File.Exists(assemblyPathWithName))
                     {
-                        var version = new Version(FileVersionInfo.GetVersionInfo(assemblyPathWithName).FileVersion);
+                        Version version;
+                        if (!Version.TryParse(FileVersionInfo.GetVersionInfo(assemblyPathWithName).FileVersion, out version)) continue;
                         // When two folders hold the same file version, the first path seen wins:
                         // the home folder before the extra folders, and .dll before .exe.
                         if (!assembliesInSearchPath.ContainsKey(version)) assembliesInSearchPath.Add(version, assemblyPathWithName);
