@@ -206,7 +206,7 @@ async function downloadBlob(isRerun = false, downloadTries = 0) {
                 suggestedName: attachmentField.getAttribute('data-filename'),
                 types: [{
                     description: 'LiveDesign attachment',
-                    accept: { [mimeType]: [`.${attachmentField.getAttribute('data-extension')}`] }
+                    accept: { [mimeType]: [attachmentField.getAttribute('data-extension')] }
                 }]             
             };
             const fileHandle = await window.showSaveFilePicker(options);
