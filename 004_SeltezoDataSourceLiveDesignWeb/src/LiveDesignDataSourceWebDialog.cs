@@ -47,11 +47,15 @@ namespace Seltezo.DataSource.LiveDesign.Web
             writer.WriteLine("<table width=\"100%\">");
             writer.WriteLine("<tr><td width=\"20%\">LiveDesign server url:</td><td width=\"80%\"><input style=\"width:75%;\" type=\"text\" name=\"serverUrl\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.LiveDesignServerUrl) + "\"></td></tr>");
             writer.WriteLine("<tr><td width=\"20%\">LiveDesign Report Id:</td><td width=\"80%\"><input style=\"width:75%;\" type=\"text\" name=\"reportId\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.ReportId) + "\"></td></tr>");
-            // The destination table field is shown only when no report id is set. When it is not
-            // rendered, the form returns no value for it on submit.
+            // The destination table field is shown only when no report id is set. Otherwise its
+            // current value is carried in a hidden input so the form still returns it on submit.
             if (string.IsNullOrWhiteSpace(_model.ReportId))
             {
                 writer.WriteLine("<tr><td width=\"20%\">Destination DataTable:</td><td width=\"80%\"><input style=\"width:75%;\" type=\"text\" name=\"destinationDataTable\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.DestinationDataTable) + "\"></td></tr>");
+            }
+            else
+            {
+                writer.WriteLine("<tr style=\"display: none;\"><td><input type=\"hidden\" name=\"destinationDataTable\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.DestinationDataTable) + "\"></td></tr>");
             }
             writer.WriteLine("<tr><td width=\"20%\">Login:</td><td width=\"80%\"><input style=\"width:75%;\" type=\"text\" name=\"login\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.Login) + "\"></td></tr>");
             writer.WriteLine("<tr><td width=\"20%\">Password:</td> <td width=\"80%\"><input style=\"width:75%;\" type=\"password\" name=\"password\" value=\"" + HttpUtility.HtmlAttributeEncode(_model.Password) + "\"></td></tr>");
