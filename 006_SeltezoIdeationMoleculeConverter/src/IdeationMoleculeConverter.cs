@@ -193,9 +193,9 @@ namespace Seltezo.Ideation.MoleculeConverter.Core
                             {
                                 var outputArg = new IdeationSdfWriterOutputArg(_output);
                                 // Wait(timeout) returns false on timeout without throwing, so a
-                                // timed-out write still ends the loop and is reported as IsOk with
-                                // the full molecule count.
-                                writer.WriteMolecules(_molecules, outputArg).Wait(timeout);
+                                // timed-out write is turned into an error here.
+                                if (!writer.WriteMolecules(_molecules, outputArg).Wait(timeout))
+                                    throw new TimeoutException("Writing molecules did not complete within the timeout.");
                             }
                             catch (Exception ex)
                             {
