@@ -150,7 +150,10 @@ namespace Seltezo.Ideation.MoleculeConverter.Core
             Dictionary<string, SbdfColumnMetadata> columnsByName, HashSet<string> imageColumns,
             Dictionary<string, string> sanitizedColumnNames, IdeationSbdfReaderInputArg inputArg)
         {
-            string moleculeAsString = GetSbdfValueAsString(moleculeAsObject, moleculeColumnMetadata, inputArg);
+            string moleculeAsString = Equals(moleculeColumnMetadata.DataType, SbdfValueType.Binary)
+                || moleculeAsObject == moleculeColumnMetadata.DataType.InvalidValue
+                ? GetSbdfValueAsString(moleculeAsObject, moleculeColumnMetadata, inputArg)
+                : moleculeAsObject.ToString();
             RWMol mol = converter(moleculeAsString);
             if (mol == null)
                 return mol;
