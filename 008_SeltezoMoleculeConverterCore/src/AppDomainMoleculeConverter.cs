@@ -176,10 +176,11 @@ namespace Seltezo.MoleculeConverter.Core
                         try
                         {
                             // Wait(timeout) returns false on timeout without throwing, so a write
-                            // that runs past the timeout still ends the thread and is reported as
-                            // success with whatever the stream holds. Timeout is in milliseconds;
+                            // that runs past the timeout is turned into a TimeoutException and
+                            // reported as a failure. Timeout is in milliseconds;
                             // the default 360000 is six minutes.
-                            writer.WriteMolecules(_molecules, GetOutputArgFromDto(), ms).Wait(timeout);
+                            if (!writer.WriteMolecules(_molecules, GetOutputArgFromDto(), ms).Wait(timeout))
+                                throw new TimeoutException($"Writing molecules did not finish within {timeout} ms");
                         }
                         catch (Exception ex)
                         {
@@ -375,7 +376,8 @@ namespace Seltezo.MoleculeConverter.Core
                             // Writes to the target named by the output DTO; no stream is passed,
                             // unlike WriteMoleculesToBytesSync. Success is reported under the same
                             // Wait(timeout) rule.
-                            writer.WriteMolecules(_molecules, GetOutputArgFromDto()).Wait(timeout);
+                            if (!writer.WriteMolecules(_molecules, GetOutputArgFromDto()).Wait(timeout))
+                                throw new TimeoutException($"Writing molecules did not finish within {timeout} ms");
                         }
                         catch (Exception ex)
                         {
