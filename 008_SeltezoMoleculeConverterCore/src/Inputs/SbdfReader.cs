@@ -149,7 +149,8 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 								var moleculeAsObjectInRow = row[moleculeColumnMetadata.Name];
 								var mol = GetMolFromObject(moleculeAsObjectInRow, converter, row, moleculeColumnMetadata, columnLookup);
 
-								molecules.Add(mol);
+								if (mol != null)
+									molecules.Add(mol);
 
 								currentColumn = 0;
 								row = new Dictionary<string, object>();
@@ -161,9 +162,14 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 						}
 
 						// The last row is never followed by another cell, so it is flushed after
-						// the loop. With zero rows the row dictionary is empty and the lookup
-						// throws KeyNotFoundException.
-						molecules.Add(GetMolFromObject(row[moleculeColumnMetadata.Name], converter, row, moleculeColumnMetadata, columnLookup));
+						// the loop. With zero rows the row dictionary is empty and nothing is
+						// flushed.
+						if (row.Count > 0)
+						{
+							var lastMol = GetMolFromObject(row[moleculeColumnMetadata.Name], converter, row, moleculeColumnMetadata, columnLookup);
+							if (lastMol != null)
+								molecules.Add(lastMol);
+						}
 					}
 				}
 			}
@@ -178,9 +184,13 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 		private RWMol GetMolFromObject(object moleculeAsObject, Func<string,RWMol> converter, Dictionary<string, object> row, SbdfColumnMetadata moleculeColumnMetadata, Dictionary<string,SbdfColumnMetadata> columnLookup)
 		{
 			var moleculeString = GetSbdfValueAsString(moleculeAsObject, moleculeColumnMetadata);
-			// Parsers can return null for unparsable input, and this code does not check for null
-			// before setting properties.
+			// Parsers can return null for unparsable input, in which case null is returned
+			// without setting properties.
 			var mol = converter(moleculeString);
+			if (mol == null)
+			{
+				return null;
+			}
 			foreach (var kvp in row.Where(p => p.Key != moleculeColumnMetadata.Name))
 			{
 				SbdfColumnMetadata columnMetadata = columnLookup[kvp.Key];
