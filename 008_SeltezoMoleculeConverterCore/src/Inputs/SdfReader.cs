@@ -231,7 +231,7 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
                 ex = new WrongReaderTypeException("SDF");
             }
 
-            string behindDll = Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), SdfFilePath);
+            string behindDll = Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), SdfFilePath ?? string.Empty);
             if (!File.Exists(SdfFilePath) && !File.Exists(behindDll))
             {
                 ex = new FileNotFoundException("The SDF file " + SdfFilePath + " doesn't exists. Search Paths : " + SdfFilePath + ", " + behindDll);
