@@ -172,9 +172,11 @@ namespace Seltezo.MoleculeConverter.Core
                                      try
                                      {
                                          // Wait(timeout) only bounds how long this thread blocks;
-                                         // when it expires the flag is still set and the run is
-                                         // reported as successful.
-                                         sbdfWriter.WriteMolecules(_molecules, new LiveDesignSbdfWriterOutputArg(_output)).Wait(timeout);
+                                         // when it expires the run is reported as failed.
+                                         if (!sbdfWriter.WriteMolecules(_molecules, new LiveDesignSbdfWriterOutputArg(_output)).Wait(timeout))
+                                         {
+                                             throw new TimeoutException("Writing molecules did not finish within the timeout.");
+                                         }
                                      }
                                     catch (Exception ex)
                                     {
