@@ -115,9 +115,10 @@ namespace Seltezo.MoleculeConverter.Core.Outputs
 						_model.GetExportedColumnName(metadataColumn,
 							_liveReportColumnsDescriptors.FirstOrDefault(l =>
 								l.AddableColumnId == metadataColumn.Id.ToString()));
-						// Hidden columns are kept only when ExportAllColumns is set, or when the
-						// report has no descriptor for the column.
-						if (liveDesignOutputArgs.ExportAllColumns || columnDescriptor == null || !columnDescriptor.Hidden)
+						// Hidden columns are kept only when ExportAllColumns is set, when the
+						// report has no descriptor for the column, or when it is the entity ID column.
+						if (liveDesignOutputArgs.ExportAllColumns || columnDescriptor == null || !columnDescriptor.Hidden
+						    || metadataColumn.Id.ToString() == _entityIdColumn.Key.ToString())
 						{
 							columnsArray[index] = metadataColumn;
 							index++;
