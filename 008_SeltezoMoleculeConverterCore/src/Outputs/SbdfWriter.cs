@@ -443,6 +443,7 @@ namespace Seltezo.MoleculeConverter.Core.Outputs
                     message = "Error while generating SBDF export file";
                     Logger.Error(message, e);
                     Notifier.NotifyError(message, e);
+                    throw;
                 }
                 finally
                 {
