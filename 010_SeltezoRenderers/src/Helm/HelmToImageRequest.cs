@@ -68,9 +68,9 @@ namespace Seltezo.Renderers.Helm
 
         public string GetUrlPart()
         {
-            // The notation goes into the path as it is, and QueryString supplies the leading "?"
+            // The notation goes into the path escaped as one segment, and QueryString supplies the leading "?"
             // when it has parameters.
-            return String.Format("{0}{1}", HelmNotation, GetQueryString());
+            return String.Format("{0}{1}", Uri.EscapeDataString(HelmNotation ?? String.Empty), GetQueryString());
         }
     }
 }
