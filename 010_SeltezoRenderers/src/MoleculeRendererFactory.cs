@@ -58,9 +58,9 @@ namespace Seltezo.Renderers
         /// <returns></returns>
         private bool IsSupportedMoleculeContent(string contentType)
         {
-            // Throws if contentType is null. Trimming and lowercasing make " SMILES " match
+            // A null contentType is not supported. Trimming and lowercasing make " SMILES " match
             // "smiles".
-            return SupportedContentType.Contains(contentType.Trim().ToLower());
+            return contentType != null && SupportedContentType.Contains(contentType.Trim().ToLower());
         }
 
         /// <summary>
