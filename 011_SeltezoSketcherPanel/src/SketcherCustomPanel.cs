@@ -36,7 +36,7 @@ namespace Seltezo.Sketcher.Panel
             return preferences;
         }
 
-        private NotificationService Notifier { get; set; }
+        private NotificationService Notifier => this.GetService<NotificationService>();
 
         /// <summary>
         /// Returns true only when this call added the property; false means a document property of
@@ -103,13 +103,12 @@ namespace Seltezo.Sketcher.Panel
         /// </summary>
         public SketcherCustomPanel()
         {
-            Notifier = this.GetService<NotificationService>();
             CreateDefaultDocProperty();
         }
 
         /// <summary>
-        /// Deserialization constructor used when a saved analysis is loaded; it does not set
-        /// Notifier or create the default properties.
+        /// Deserialization constructor used when a saved analysis is loaded; it does not create
+        /// the default properties.
         /// </summary>
         private SketcherCustomPanel(SerializationInfo info, StreamingContext context)
           : base(info, context)
