@@ -42,7 +42,7 @@ namespace Seltezo.WebPanelForAnalyst
             {
                 // Location is empty for assemblies loaded from bytes, so the whitespace checks
                 // below skip the filter in that case instead of rejecting the request.
-                var requestingAssemblyDirectory = System.IO.Path.GetDirectoryName(requestingAssembly.Location);
+                var requestingAssemblyDirectory = string.IsNullOrEmpty(requestingAssembly.Location) ? null : System.IO.Path.GetDirectoryName(requestingAssembly.Location);
                 var seltezoPath = System.IO.Path.GetDirectoryName(typeof(SeltezoWebPanelForAnalyst).Assembly.Location);
                 if (!string.IsNullOrWhiteSpace(requestingAssemblyDirectory) &&
                     !string.IsNullOrWhiteSpace(seltezoPath) &&
