@@ -23,6 +23,16 @@ public class LibraryView : Form
     private LibraryModelData[] m_libraryCache;
 
     /// <summary>
+    /// True when a reload was requested while the background worker was busy.
+    /// </summary>
+    private bool m_reloadPending;
+
+    /// <summary>
+    /// The data function name to select in the queued reload.
+    /// </summary>
+    private string m_pendingSelection;
+
+    /// <summary>
     /// Used to perform tasks such as refreshing the DataGridView.
     /// </summary>
     private System.Threading.Timer _timer;      
@@ -133,43 +143,47 @@ public class LibraryView : Form
             return string.CompareOrdinal(data.Title, otherData.Title);
         });
 
-        // Detach the handlers from the old items
-        if (m_libraryCache != null && m_libraryCache.Length > 0)
+        // The cache and the grid size are changed together on the UI thread, so the grid never
+        // reads a cache whose length differs from its row count.
+        Action updateCache = () =>
         {
-            foreach (var item in m_libraryCache)
+            // Detach the handlers from the old items
+            if (m_libraryCache != null && m_libraryCache.Length > 0)
             {
-                // Old items are unsubscribed before the cache is replaced. Otherwise they would
-                // keep calling into this form and keep it referenced.
-                item.PropertyChanged -= LibraryModelData_PropertyChanged;
+                foreach (var item in m_libraryCache)
+                {
+                    // Old items are unsubscribed before the cache is replaced. Otherwise they would
+                    // keep calling into this form and keep it referenced.
+                    item.PropertyChanged -= LibraryModelData_PropertyChanged;
+                }
             }
-        }
 
-        // Update the cache
-        m_libraryCache = list.ToArray();
+            // Update the cache
+            m_libraryCache = list.ToArray();
 
-        // Attach the handlers to the new items
-        foreach (LibraryModelData libraryModelData in m_libraryCache)
-        {
-            libraryModelData.PropertyChanged += LibraryModelData_PropertyChanged;
-        }
+            // Attach the handlers to the new items
+            foreach (LibraryModelData libraryModelData in m_libraryCache)
+            {
+                libraryModelData.PropertyChanged += LibraryModelData_PropertyChanged;
+            }
 
-        // Update the size of the grid, taking invoking into account
+            // In virtual mode RowCount decides which row indexes
+            // CellValueNeeded asks for. It must equal the cache
+            // length, or the lookup into m_libraryCache goes out
+            // of range.
+            dataFunctionGridView.RowCount = m_libraryCache.Length;
+        };
+
+        // Update the cache and the size of the grid, taking invoking into account
         if (dataFunctionGridView.InvokeRequired)
         {
             // This method runs on the UI thread from OnFormLoad and on the worker thread from
-            // PopulateDataFunctions, so the grid size is always set through the UI thread.
-            dataFunctionGridView.Invoke(new Action(() =>
-                                                   {
-                                                       // In virtual mode RowCount decides which row indexes
-                                                       // CellValueNeeded asks for. It must equal the cache
-                                                       // length, or the lookup into m_libraryCache goes out
-                                                       // of range.
-                                                       dataFunctionGridView.RowCount = m_libraryCache.Length;
-                                                   }));
+            // PopulateDataFunctions, so the cache and grid size are always set through the UI thread.
+            dataFunctionGridView.Invoke(updateCache);
         }
         else
         {
-            dataFunctionGridView.RowCount = m_libraryCache.Length;
+            updateCache();
         }
     }
 
@@ -198,6 +212,8 @@ public class LibraryView : Form
     private void RefreshOnTick(object p_stateInfo)
     {
         // Refresh the screen
+        try
+        {
         Invoke(new Action(() =>
                           {
                               // The timer callback runs on a thread-pool thread, so the repaint is
@@ -205,6 +221,12 @@ public class LibraryView : Form
                               // Timeout.Infinite for both due time and period.
                               Refresh();
                           }));
+        }
+        catch (Exception ex) when (IsDisposed || !IsHandleCreated)
+        {
+            // The form was closed before the delayed repaint ran.
+            m_logger.Warn("Window was closed before the refresh", ex);
+        }
     }          
 
     /// <summary>
@@ -362,6 +384,11 @@ public class LibraryView : Form
         // Empty segments are dropped, so "/Tools//Stats/Fit" gives ["Tools", "Stats", "Fit"]: two
         // folder levels and the leaf "Fit".
         var parts = p_path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0)
+        {
+            // A path without segments is shown as a single leaf.
+            parts = new[] { p_path };
+        }
         int i;
 
         // The loop stops before the last segment. Afterwards i equals parts.Length - 1 and indexes
@@ -450,7 +477,7 @@ public class LibraryView : Form
                 }
 
                 // Refresh the cache/list
-                backgroundWorker1.RunWorkerAsync(a_DataFunctionModel.FunctionName);
+                StartReload(a_DataFunctionModel.FunctionName);
             }
         }
     }
@@ -464,6 +491,28 @@ public class LibraryView : Form
         // DoWork may have logged in, so the status and the Register button are updated after every
         // background run.
         UpdateLoggedStatus(m_model.ModelContext.PipelineClient.Authenticated);
+
+        // Start a reload that was requested while this run was busy
+        if (m_reloadPending)
+        {
+            m_reloadPending = false;
+            backgroundWorker1.RunWorkerAsync(m_pendingSelection);
+        }
+    }
+
+    /// <summary>
+    /// Starts a background reload, or queues it until the running one completes.
+    /// </summary>
+    private void StartReload(string p_selectedDataFunctionName)
+    {
+        if (backgroundWorker1.IsBusy)
+        {
+            m_reloadPending = true;
+            m_pendingSelection = p_selectedDataFunctionName;
+            return;
+        }
+
+        backgroundWorker1.RunWorkerAsync(p_selectedDataFunctionName);
     }
 
     /// <summary>
@@ -506,7 +555,7 @@ public class LibraryView : Form
                 }
 
                 // Refresh the cache/list
-                backgroundWorker1.RunWorkerAsync(dataFunctionModel.FunctionName);
+                StartReload(dataFunctionModel.FunctionName);
             }
         }
     }
@@ -537,7 +586,7 @@ public class LibraryView : Form
             }
 
             // Update to the cache/grid..
-            backgroundWorker1.RunWorkerAsync();
+            StartReload(null);
         }
     }
 
