@@ -36,6 +36,8 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf.ColumnGenerators
 		
 		private HttpClient _webClient;
 
+		private readonly CookieContainer _cookieContainer = new CookieContainer();
+
 		public LiveReportImageColumnGeneratorFromRdkit(LiveDesignSbdfWriterOutputArgDto outputArgDto) : base("Structure <LiveReport Image>", "image/png", null)
 		{
 			LiveDesignServerUrl = outputArgDto.LiveDesignServerUrl;
@@ -107,25 +109,24 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf.ColumnGenerators
 			var jsessionidCookie = new Cookie("JSESSIONID", GetSessionId(), "/livedesign", myUri.Host);
 			try
 			{
-				// The client is built once, so only the cookie present at that moment goes with
-				// later requests.
+				// The client is built once; the cookie is refreshed in its container on every request.
 				if (_webClient == null)
 				{
 					var handler = new HttpClientHandler();
 					handler.UseCookies = true;
 					handler.UseDefaultCredentials = true;
-					handler.CookieContainer = new CookieContainer();
-					handler.CookieContainer.Add(jsessionidCookie);
+					handler.CookieContainer = _cookieContainer;
 
 					_webClient = new HttpClient(handler);
 				}
+				_cookieContainer.Add(jsessionidCookie);
 				
 				var requestMessage = new HttpRequestMessage(HttpMethod.Get, urlAddress);
 				Task<HttpResponseMessage> t = _webClient.SendAsync(requestMessage);
-				// A response that arrives within ten seconds is returned as base64 of its body,
-				// whatever its status code.
+				// A successful response that arrives within ten seconds is returned as base64 of its body.
 				if (t.Wait(GetImageTimeout))
 				{
+					t.Result.EnsureSuccessStatusCode();
 					Task<Stream> copyToTask = t.Result.Content.ReadAsStreamAsync();
 					copyToTask.Wait();
 
