@@ -149,14 +149,15 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
 
                     foreach (var molecule in _molecules)
                     {
+                        if (molecule == null) continue;
                         foreach (var columnName in molecule.getPropList(false, false))
                         {
                             // Float means digits, one or more '.' or ',' and more digits, with any
                             // number of leading '-'; e.g. "-1,5" and "3.14" match, "1e5" does not.
                             var floatRegex = new Regex("^-*[0-9]+[\\.,]+[0-9]+$");
-                            // Only a single digit matches as an integer, e.g. "7" or "-3"; "12"
-                            // fails this test and becomes a string column.
-                            var intRegex = new Regex("^-*[0-9]$");
+                            // One or more digits with any number of leading '-' match as an
+                            // integer, e.g. "7", "12" or "-3".
+                            var intRegex = new Regex("^-*[0-9]+$");
 
                             var propValue = molecule.getProp(columnName);
                             var existingColumn = columns.FirstOrDefault(c => c.Name == columnName);
@@ -279,7 +280,6 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                         catch (Exception ex)
                         {
                             workerException = ex;
-                            throw;
                         }
                     })
                     { IsBackground = true };
@@ -288,7 +288,7 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
 
                     // This loop busy-waits on the calling thread while the worker runs, reporting
                     // progress about every 10 molecules.
-                    while (worker.IsAlive || workerException != null)
+                    while (worker.IsAlive)
                     {
                         if (step >= restock)
                         {
@@ -338,6 +338,11 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     {
                         foreach (var row in rows)
                         {
+                            if (row == null)
+                            {
+                                continue;
+                            }
+
                             int columnIndex = 0;
 
                             foreach (var cellValue in row)
@@ -448,8 +453,9 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                                 }
                                 catch (Exception ex)
                                 {
-                                    // A value that fails to be written is logged and skipped, so
-                                    // the rest of the row moves on with one cell fewer.
+                                    // A value that fails to be written is logged and replaced by
+                                    // the column's invalid value, so the row keeps one cell per column.
+                                    tableWriter.AddValue(correspondingColumn.DataType.InvalidValue);
                                     this.LogError(string.Format("Error while setting value for {0} with type {1} and for row {2} new value : {3} with type {4}", correspondingColumn.Name, correspondingColumn.DataType, rows.IndexOf(row), newValue, newValue.GetType()), ex);
                                 }
                                 
@@ -459,9 +465,10 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
                     }
                     catch (Exception ex)
                     {
-                        // Errors while writing rows are logged but not rethrown, so result.IsOk
-                        // keeps its default value.
+                        // Errors while writing rows are logged and rethrown, so the caller
+                        // receives the error message.
                         this.LogError("Error while generating SBDF export file", ex);
+                        throw;
                     }
                     finally
                     {
