@@ -232,6 +232,11 @@ namespace Seltezo.DataSource.LiveDesign.Sbdf
 			OnNotification?.Invoke(sender, arg);
 		}
 
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+
 	}
 	public enum LogMessageLevel
 	{
