@@ -195,12 +195,12 @@ namespace Seltezo.MoleculeConverter.Client
         /// </summary>
         public async Task<WriteMoleculesResult> WriteMolecules(int timeout = 360_000)
         {
-            return await _workerDomainLiveDesignInMemoryMoleculeConverter.WriteMolecules(timeout);
+            return await Task.Run(() => WriteMoleculesSync(timeout));
         }
 
         public async Task<ReadMoleculesResult> ReadMolecules(int timeout = 360_000)
         {
-            return await _workerDomainLiveDesignInMemoryMoleculeConverter.ReadMolecules(timeout);
+            return await Task.Run(() => ReadMoleculesSync(timeout));
         }
 
         public WriteMoleculesResult WriteMoleculesSync(
