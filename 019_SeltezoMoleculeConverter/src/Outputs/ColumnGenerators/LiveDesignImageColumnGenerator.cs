@@ -95,7 +95,8 @@ namespace Seltezo.MoleculeConverter.Outputs.ColumnGenerators
                 var done = responseTask.Wait(5 * 1000);
                 if (done)
                 {
-                    // The body is encoded as the cell value whatever the response status is.
+                    // An error status is thrown and caught below; otherwise the body is encoded as the cell value.
+                    responseTask.Result.EnsureSuccessStatusCode();
                     var streamTsk = responseTask.Result.Content.ReadAsStreamAsync();
                     streamTsk.Wait();
                     using (var ms = new MemoryStream())
