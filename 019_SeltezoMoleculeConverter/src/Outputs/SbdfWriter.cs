@@ -121,10 +121,9 @@ namespace Seltezo.MoleculeConverter.Outputs
                                     // Accepts values such as "3.14", "-2,5" or "1..5", with any
                                     // run of leading minus signs and of dot or comma separators.
                                     var decimalRegex = new Regex("^-*[0-9]+[\\.,]+[0-9]+$");
-                                    // Matches only one digit, optionally signed, such as "7" or
-                                    // "-3". "12" does not match and ends up as a String column,
-                                    // unless another row already typed the column.
-                                    var integerRegex = new Regex("^-*[0-9]$");
+                                    // Matches one or more digits, optionally signed, such as "7",
+                                    // "-3" or "12".
+                                    var integerRegex = new Regex("^-*[0-9]+$");
 
 
                                     // A column created on an earlier molecule keeps its name, and
