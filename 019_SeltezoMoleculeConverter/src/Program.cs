@@ -43,7 +43,7 @@ namespace Seltezo.MoleculeConverter
                 Factory.Instance.AddCatalog(Assembly.LoadFile(Path.Combine(_assemblyPath, "Seltezo.MoleculeConverter.Core.dll")));
 
                 // Due time 1000 ms with period -1 makes the callback run once and never repeat.
-                new System.Threading.Timer(state =>
+                var startupTimer = new System.Threading.Timer(state =>
                 {
 
                     Parser.Default.ParseArguments<Options>(args)
@@ -163,6 +163,7 @@ namespace Seltezo.MoleculeConverter
                 }, null, 1000, -1);
 
                 Application.Run();
+                GC.KeepAlive(startupTimer);
             }
             else
             {
