@@ -325,13 +325,13 @@ namespace Seltezo.MoleculeConverter
                 result.IsOk = false;
                 result.ErrorMessage = ex.ToString();
             }
-            //wait here until all notifications and progress are sent
-            while (_progresses.Any())
+            //wait here until all notifications and progress are sent, unless publishing was cancelled
+            while (_progresses.Any() && !_cancelProgressTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
 
-            while (_notifications.Any())
+            while (_notifications.Any() && !_cancelNotificationTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
@@ -369,13 +369,13 @@ namespace Seltezo.MoleculeConverter
                 result.IsOk = false;
                 result.ErrorMessage = ex.ToString();
             }
-            //wait here until all notifications and progress are sent
-            while (_progresses.Any())
+            //wait here until all notifications and progress are sent, unless publishing was cancelled
+            while (_progresses.Any() && !_cancelProgressTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
 
-            while (_notifications.Any())
+            while (_notifications.Any() && !_cancelNotificationTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
