@@ -180,7 +180,7 @@ namespace Seltezo.DataFunctionCore
 			foreach (string v_resultUri in v_pipelineResult.ResultFiles)
 			{
 				String outValue = Uri.UnescapeDataString(v_resultUri).Replace(" ", "-");
-				if (Path.GetFileName(v_resultUri).Equals(v_fileToSearch))
+				if (Path.GetFileName(outValue).Equals(v_fileToSearch))
 				{
 					v_result = v_resultUri;
 					break;
