@@ -49,6 +49,7 @@ namespace Seltezo.DataFunctionCore
             ProgressService l_progressService = p_invocation.ImportContext.GetService<ProgressService>();
 
             PipelineClient l_client = null;
+            LoginModel l_loginModel = null;
             // The lock is static, so concurrent invocations on every executor instance serialize
             // preference reading, root folder setup, license check and login. The later upload,
             // wait and result steps run outside it.
@@ -112,19 +113,8 @@ namespace Seltezo.DataFunctionCore
                     }
                     else if (PromptingAvailable(l_application))
                     {
-                        LoginModel loginModel = new LoginModel(l_preferenceData);
-
-                        // The host shows the login model and resumes here after the user has
-                        // answered. Process then uses the entered values to authenticate l_client.
-                        yield return loginModel;
-
-                        ModelContext modelContext = new ModelContext(l_client, l_application, l_preferenceData);
-                        loginModel.Process(modelContext, false);
-
-                        if (!l_client.Authenticated)
-                        {
-                            LogError($"Log in failed.");
-                        }
+                        // The login model is shown once the lock has been released.
+                        l_loginModel = new LoginModel(l_preferenceData);
                     }
                     else
                     {
@@ -152,6 +142,24 @@ namespace Seltezo.DataFunctionCore
                 }
             }
 
+
+            if (l_loginModel != null)
+            {
+                // The host shows the login model and resumes here after the user has
+                // answered. Process then uses the entered values to authenticate l_client.
+                yield return l_loginModel;
+
+                ModelContext modelContext = new ModelContext(l_client, l_application, l_preferenceData);
+                lock (m_lock)
+                {
+                    l_loginModel.Process(modelContext, false);
+                }
+
+                if (!l_client.Authenticated)
+                {
+                    LogError($"Log in failed.");
+                }
+            }
 
             string l_protocolPath = null;
             string l_protocolGuid = null;
