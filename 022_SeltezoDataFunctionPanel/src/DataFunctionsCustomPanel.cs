@@ -336,7 +336,7 @@ namespace Seltezo.DataFunctionPanel
                             resultDataFunctionModel.ProtocolPath == dto.ProtocolPath &&
                             resultDataFunctionModel.Description == dto.Description &&
                             resultDataFunctionModel.AllowCaching == dto.AllowCache &&
-                            ((dto.Keywords != null && resultDataFunctionModel.Keywords.SequenceEqual(dto.Keywords)) || resultDataFunctionModel.Keywords.Count == 0);
+                            ((dto.Keywords != null && resultDataFunctionModel.Keywords.SequenceEqual(dto.Keywords)) || (dto.Keywords == null && resultDataFunctionModel.Keywords.Count == 0));
                 }
             }
             else
@@ -1194,7 +1194,13 @@ namespace Seltezo.DataFunctionPanel
                                 DataFunctionModel dataFunctionModel =
                                     new DataFunctionModel(modelContext, dataFunctionDefinition, libraryItem);
                                 dataFunctionModel.RefreshInputOutputParameters();
-                                dataFunctionModel.Process();
+                                var processResult = dataFunctionModel.Process();
+                                if (!string.IsNullOrEmpty(processResult))
+                                {
+                                    return processResult.Contains("You do not have sufficient privileges for this action")
+                                        ? HandlePermissionsErrors(processResult)
+                                        : JsonConvert.SerializeObject(new ModificationResponseStatusDTO(false, ModificationStatus.ERROR, processResult), JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                                }
                             }
                         }
                         else
