@@ -41,7 +41,7 @@ namespace Seltezo.DataFunctionPanel
         protected override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("UserName", LoginModel.Username);
-            info.AddValue("Password", LoginModel.Password);
+            info.AddValue("Password", string.Empty);
             info.AddValue("ServerUrl", LoginModel.ServerUrl);
 
             base.GetObjectData(info, context);
