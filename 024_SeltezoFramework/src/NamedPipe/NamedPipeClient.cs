@@ -150,8 +150,8 @@ namespace Seltezo.Framework.NamedPipe
 		}
 
 		/// <summary>
-		/// Reads one byte at a time and decodes the whole buffer after each byte, stopping only
-		/// when the text is exactly "ACK" or "NACK". A -1 from ReadByte adds nothing.
+		/// Reads one byte at a time and decodes the whole buffer after each byte, stopping when
+		/// the text is exactly "ACK" or "NACK", or when ReadByte returns -1 (end of stream).
 		/// </summary>
 		private Task<bool> WaitForEnd()
 		{
@@ -167,6 +167,10 @@ namespace Seltezo.Framework.NamedPipe
 					{
 						buff.Add((byte)read);
 						message = Encoding.UTF8.GetString(buff.ToArray());
+					}
+					else
+					{
+						break;
 					}
 				}
 				while (message != "ACK" && message != "NACK");
@@ -214,16 +218,27 @@ namespace Seltezo.Framework.NamedPipe
 			{
 				string encodedPayload = JsonConvert.SerializeObject(payload);
 
-				// This waits for the ACK first. The server writes ACK before the response, so the
-				// read below starts at the response.
-				var res = SendMessage(new RequestMessage
+				if (!IsConnected())
+				{
+					Connect(_namedPipe, _serverName).Wait();
+				}
+
+				byte[] buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new RequestMessage
 				{
 					Method = method,
 					Payload = encodedPayload,
 					NeedsResponse = true
-				});
+				}));
 
-				res.Wait();
+				// The write, its ACK and the response are all read under _lock, so no other send
+				// can take bytes meant for this call.
+				lock (_lock)
+				{
+				_namedPipeClient.Write(buffer, 0, buffer.Length);
+
+				// This waits for the ACK first. The server writes ACK before the response, so the
+				// read below starts at the response.
+				WaitForEnd().Wait();
 
 				Task<R> value = Task.Run(() =>
 				{
@@ -233,11 +248,12 @@ namespace Seltezo.Framework.NamedPipe
 					do
 					{
 						int read = _namedPipeClient.ReadByte();
-						if (read >= 0)
+						if (read < 0)
 						{
-							buff.Add((byte)read);
-							message = Encoding.UTF8.GetString(buff.ToArray());
+							break;
 						}
+						buff.Add((byte)read);
+						message = Encoding.UTF8.GetString(buff.ToArray());
 					}
 					while (!message.EndsWith("#ENDRESPONSE#"));
 
@@ -254,7 +270,7 @@ namespace Seltezo.Framework.NamedPipe
 					{
 						return JsonConvert.DeserializeObject<R>(response.Payload);
 					}
-					else if (response != null && string.IsNullOrWhiteSpace(response.Payload))
+					else if (response != null && string.IsNullOrWhiteSpace(response.ErrorMessage) && string.IsNullOrWhiteSpace(response.Payload))
 					{
 						throw new ApplicationException(
 							$"Expected result of type {typeof(R).Name} but got nothing");
@@ -269,6 +285,7 @@ namespace Seltezo.Framework.NamedPipe
 
 				value.Wait();
 				return value.Result;
+				}
 			});
 
 			try
