@@ -20,7 +20,7 @@ namespace Seltezo.Framework.NamedPipe
 		private CancellationTokenSource _connexionTokenSource;
 		private bool _disposed;
 		private bool _stopped;
-		private readonly CancellationTokenSource _stopCancellationTokenSource;
+		private CancellationTokenSource _stopCancellationTokenSource;
 		private readonly object _stopLockObject = new object();
 
 		public NamedPipeServer(string pipeName)
@@ -49,6 +49,17 @@ namespace Seltezo.Framework.NamedPipe
 			if (IsConnected)
 			{
 				Stop();
+			}
+
+			// A stopped server gets fresh tokens so that it can listen again.
+			lock (_stopLockObject)
+			{
+				if (_stopped)
+				{
+					_connexionTokenSource = new CancellationTokenSource();
+					_stopCancellationTokenSource = new CancellationTokenSource();
+					_stopped = false;
+				}
 			}
 
 			// Only one server stream with this name can exist. Message mode lets the loop use
@@ -105,6 +116,8 @@ namespace Seltezo.Framework.NamedPipe
 			// This only starts waiting for a client in the background. The loop below does nothing
 			// until IsConnected becomes true.
 			Connect();
+			try
+			{
 			Task.Run(() =>
 			{
 				while (!_stopped)
@@ -183,9 +196,20 @@ namespace Seltezo.Framework.NamedPipe
 								}
 							}
 						}
+						else
+						{
+							// The client has gone; free the pipe and wait for the next one.
+							_pipeServer.Disconnect();
+							Connect();
+						}
 					}
 				}
 			}).Wait(_stopCancellationTokenSource.Token);
+			}
+			catch (OperationCanceledException)
+			{
+				// Stop ends the wait; this is the normal end of listening.
+			}
 		}
 
 		private void Connect()
