@@ -245,6 +245,18 @@ namespace Seltezo.Framework.Workers.Isolated
             }
             finally
             {
+                if (WorkerDomain != null)
+                {
+                    try
+                    {
+                        AppDomain.Unload(WorkerDomain);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(string.Format("Error unloading worker domain {0}", e));
+                    }
+                    WorkerDomain = null;
+                }
                 Sponsor = null;
                 Worker = null;
                 Disposed = true;
