@@ -55,7 +55,10 @@ namespace Seltezo.LiveDesign.Client.Directory
                     if (parentFolder == null)
                     {
                         parentFolder = RawFolders.First(kvp => kvp.Value.Name == parentName).Value;
-                        _folders.Add(parentFolder);
+                        if (!parentFolder.TryGetParentName(out _))
+                        {
+                            _folders.Add(parentFolder);
+                        }
                     }
 
                     // Calling FillFolders again appends children a second time. Only the top-level
