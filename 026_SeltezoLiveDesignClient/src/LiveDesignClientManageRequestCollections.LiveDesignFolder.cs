@@ -67,7 +67,7 @@ namespace Seltezo.LiveDesign.Client
         public List<LiveDesignFolder> Folders { get; set; }
 
         /// <summary>
-        /// Treats the first segment before the __DEBUG__ marker as the parent, e.g. "A__DEBUG__B"
+        /// Treats everything before the last __DEBUG__ marker as the parent, e.g. "A__DEBUG__B"
         /// gives "A". Backslashes in a name are split the same way.
         /// </summary>
         public bool TryGetParentName(out string parentName)
@@ -76,7 +76,10 @@ namespace Seltezo.LiveDesign.Client
             
             if (decomposedNames.Length > 1)
             {
-                parentName = decomposedNames[0];
+                string prefix = RawName.Substring(0, RawName.Length - decomposedNames[decomposedNames.Length - 1].Length);
+                parentName = prefix.EndsWith("__DEBUG__")
+                    ? prefix.Substring(0, prefix.Length - "__DEBUG__".Length)
+                    : prefix.Substring(0, prefix.Length - 1);
                 return true;
             }
             else

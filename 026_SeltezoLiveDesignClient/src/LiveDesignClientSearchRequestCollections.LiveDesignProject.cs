@@ -55,11 +55,11 @@ namespace Seltezo.LiveDesign.Client
                 var folder = folderPair.Value;
                 if (folder.TryGetParentName(out var parentName))
                 {
-                    var parentFolder = _folders.FirstOrDefault(f => f.Name == parentName);
+                    var parentFolder = _folders.FirstOrDefault(f => f.RawName == parentName || f.Name == parentName);
                     if (parentFolder == null)
                     {
                         // First throws when no folder in the map has the parent's name.
-                        parentFolder = RawFolders.First(kvp => kvp.Value.Name == parentName).Value;
+                        parentFolder = RawFolders.First(kvp => kvp.Value.RawName == parentName || kvp.Value.Name == parentName).Value;
                         _folders.Add(parentFolder);
                     }
 
