@@ -454,7 +454,7 @@ namespace Seltezo.LiveDesign.Client
                         followingRequest.NextStartNodeId = response.NextStartNodeId;
                         // Each follow-up page receives the caller's token and the full timeout, so
                         // it starts its own deadline instead of sharing the time left on this one.
-                        var followingResponse = await GetColumnFolderNodes(followingRequest, liveDesignServerUrl, projectId, login, password, jSessionId, apiToken, recursive, timeOutInMs, cancellationToken).ConfigureAwait(false);
+                        var followingResponse = await GetColumnFolderNodes(followingRequest, liveDesignServerUrl, projectId, login, password, jSessionId, apiToken, false, timeOutInMs, cancellationToken).ConfigureAwait(false);
                         response.Results.AddRange(followingResponse.Results);
                         response.NextStartNodeId = followingResponse.NextStartNodeId;
                     }
