@@ -246,10 +246,9 @@ namespace Seltezo.LiveDesign.Client
 
             try
             {
-                // Unlike the other requests, this URL is not passed through
-                // SanitizeLiveDesignServerUrl, so liveDesignUrl must already be the bare server
-                // root.
-                var response = await LiveDesignHttpClient.PostAsync(liveDesignUrl + $@"/livedesign/api/attachment/search",
+                // Like the other requests, this URL is passed through
+                // SanitizeLiveDesignServerUrl before the path is appended.
+                var response = await LiveDesignHttpClient.PostAsync(SanitizeLiveDesignServerUrl(liveDesignUrl) + $@"/livedesign/api/attachment/search",
                         new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, ApplicationJsonMediaTypeName),
                         timeoutToken)
                     .ConfigureAwait(false);
