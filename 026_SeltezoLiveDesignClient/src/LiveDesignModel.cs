@@ -706,6 +706,7 @@ namespace Seltezo.LiveDesign.Client
                 // own StringContent because HttpClient disposes request content after sending.
                 string checkRequestContent = JsonConvert.SerializeObject(statusRequest);
                 int attempt = 0;
+                int maxAttempts = Math.Max(MaxPollingAttempts, timeoutInMs / DefaultPollingIntervalMs);
                 while (!timeoutToken.IsCancellationRequested)
                 {
                     timeoutToken.ThrowIfCancellationRequested();
@@ -765,9 +766,9 @@ namespace Seltezo.LiveDesign.Client
                     // The attempt counter only goes up after the delay. Each failed or
                     // non-terminal poll therefore costs one interval before the limit check.
                     await Task.Delay(DefaultPollingIntervalMs, timeoutToken).ConfigureAwait(false);
-                    if (++attempt >= MaxPollingAttempts)
+                    if (++attempt >= maxAttempts)
                     {
-                        throw new TimeoutException($"Async task {asyncTaskId} did not complete after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts}s).");
+                        throw new TimeoutException($"Async task {asyncTaskId} did not complete after {maxAttempts} polling attempts ({maxAttempts}s).");
                     }
                 }
 
