@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Seltezo.RDKit.Common
@@ -57,9 +58,23 @@ namespace Seltezo.RDKit.Common
 
 		public static Color GetColorFromString( string color )
 		{
-			// Strings failing the pattern go to Color.FromName, which does not throw on an unknown
-			// name.
-			return IsHtmlColor(color) ? ColorTranslator.FromHtml(color) : Color.FromName(color);
+			// rgb()/rgba() passes the pattern but FromHtml cannot read it, so it is read here.
+			// Strings failing the pattern, and names FromHtml rejects, go to Color.FromName, which
+			// does not throw on an unknown name.
+			try
+			{
+				Match rgb = Regex.Match(color, @"^rgba?\(\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*(?:,\s*([\d.]+))?\s*\)$");
+				if (rgb.Success)
+				{
+					int alpha = rgb.Groups[4].Success ? (int)(double.Parse(rgb.Groups[4].Value, CultureInfo.InvariantCulture) * 255) : 255;
+					return Color.FromArgb(alpha, Math.Min(255, int.Parse(rgb.Groups[1].Value)), Math.Min(255, int.Parse(rgb.Groups[2].Value)), Math.Min(255, int.Parse(rgb.Groups[3].Value)));
+				}
+				return IsHtmlColor(color) ? ColorTranslator.FromHtml(color) : Color.FromName(color);
+			}
+			catch (Exception)
+			{
+				return Color.FromName(color);
+			}
 		}
 
 		public static RDKitColor GetRdkitColor(int atomColorAsArgb)
