@@ -771,7 +771,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 // Only the first LiveDesign data source operation is updated. The loop then
                 // breaks, so later LiveDesign operations in the same source view keep their old
                 // credentials.
-                if (dso.GetDataFlow().DataSource is LiveDesignDataSource ds)
+                if (dso.GetDataFlow()?.DataSource is LiveDesignDataSource ds)
                 {
                     // When refreshing is optional and the behavior says no, the whole method
                     // returns at once. No other operation in the view is examined.

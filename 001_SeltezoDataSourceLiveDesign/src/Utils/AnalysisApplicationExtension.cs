@@ -450,9 +450,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             {
                 if (op is DataSourceOperation dso)
                 {
-                    // GetDataFlow is dereferenced without a null check here, unlike in
-                    // CheckGadgetReady.
-                    if (dso.GetDataFlow().DataSource is LiveDesignDataSource ds)
+                    if (dso.GetDataFlow()?.DataSource is LiveDesignDataSource ds)
                     {
                         return ds;
                     }

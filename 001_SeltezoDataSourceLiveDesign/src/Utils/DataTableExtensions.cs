@@ -448,7 +448,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             IEnumerable<DataSourceOperation> dataSourceOperations = sourceView.GetAllOperations<DataSourceOperation>();
             foreach (DataSourceOperation dataSourceOperation in dataSourceOperations)
             {
-                LiveDesignDataSource liveDesignSource = dataSourceOperation.GetDataFlow().DataSource as LiveDesignDataSource;
+                LiveDesignDataSource liveDesignSource = dataSourceOperation.GetDataFlow()?.DataSource as LiveDesignDataSource;
                 if (liveDesignSource != null)
                 {
                     liveDesignSource.LiveDesignLogin = preferences.Login;
@@ -481,7 +481,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             foreach (DataSourceOperation dataSourceOperation in dataSourceOperations)
             {
                 LiveDesignDataSource liveDesignSource =
-                    dataSourceOperation.GetDataFlow().DataSource as LiveDesignDataSource;
+                    dataSourceOperation.GetDataFlow()?.DataSource as LiveDesignDataSource;
                 if (liveDesignSource != null)
                 {
                     liveDesignSource.LiveDesignLogin = preferences.Login;
