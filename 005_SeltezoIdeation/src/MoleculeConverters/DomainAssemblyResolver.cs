@@ -83,8 +83,9 @@ namespace Seltezo.Ideation.MoleculeConverters
                     if (File.Exists(curSeachPath))
                     {
                         // Keyed by file version, not assembly version; a file without a parsable
-                        // file version makes Version throw here.
-                        var version = new Version(FileVersionInfo.GetVersionInfo(curSeachPath).FileVersion);
+                        // file version is skipped.
+                        Version version;
+                        if (!Version.TryParse(FileVersionInfo.GetVersionInfo(curSeachPath).FileVersion, out version)) continue;
                         // Duplicates of the same version keep the first path found, following the
                         // search order above.
                         if (!files.ContainsKey(version))
