@@ -266,12 +266,12 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                 result.IsOk = false;
                 result.ErrorMessage = e.ToString();
             }
-            //Waiting for all progresses and notifications to be send
-            while (_progresses.Any())
+            //Waiting for all progresses and notifications to be send, unless publishing was cancelled
+            while (_progresses.Any() && !_cancelProgressTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
-            while (_notifications.Any())
+            while (_notifications.Any() && !_cancelNotificationTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
@@ -309,12 +309,12 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                 result.IsOk = false;
                 result.ErrorMessage = e.ToString();
             }
-            //Waiting for all progresses and notifications to be send
-            while (_progresses.Any())
+            //Waiting for all progresses and notifications to be send, unless publishing was cancelled
+            while (_progresses.Any() && !_cancelProgressTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
-            while (_notifications.Any())
+            while (_notifications.Any() && !_cancelNotificationTokenSource.IsCancellationRequested)
             {
                 Thread.Sleep(1000);
             }
