@@ -17,14 +17,13 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
         }
 
         /// <summary>
-        /// Exact, case-sensitive content type match; a null ContentType on a string column would
-        /// throw here.
+        /// Exact, case-sensitive content type match; a null ContentType does not match.
         /// </summary>
         protected override float GetRendererMatchCore(DataValueProperties dataValueProperties)
         {
             // only activate if the name is our special name threed
             if (dataValueProperties.DataType == DataType.String &&  
-                dataValueProperties.ContentType.Equals(MoleculeRenderer.ThreeDContentType))
+                MoleculeRenderer.ThreeDContentType.Equals(dataValueProperties.ContentType))
             {
                 return 100;
             }
