@@ -62,7 +62,7 @@ namespace Seltezo.WebPanelForWebPlayer
             // folder check and falls through to the lookup below.
             if (requestingAssembly != null)
             {
-                var requestingDirectory = Path.GetDirectoryName(requestingAssembly.Location);
+                var requestingDirectory = string.IsNullOrEmpty(requestingAssembly.Location) ? null : Path.GetDirectoryName(requestingAssembly.Location);
                 var currentDirectory = Path.GetDirectoryName(typeof(AddIn).Assembly.Location);
                 // StartsWith is an ordinal, case-sensitive prefix test, so a directory such as
                 // "C:\AddinsOther" also passes for "C:\Addins". Requests from other folders are
