@@ -137,8 +137,17 @@ namespace Seltezo.Framework.NamedPipe
 
 							while (!IsRequestComplete(buff))
 							{
-								// Reading byte by byte
-								buff.Add((byte)_pipeServer.ReadByte());
+								// Reading byte by byte; when the client goes mid-request, the partial
+								// request is dropped and the pipe waits for the next one.
+								int next = _pipeServer.ReadByte();
+								if (next < 0)
+								{
+									buff.Clear();
+									_pipeServer.Disconnect();
+									Connect();
+									break;
+								}
+								buff.Add((byte)next);
 							}
 
 							// If there are actual messages (count > 1)
