@@ -52,13 +52,16 @@ namespace Seltezo.LiveDesign.Client.Directory
 
         public bool TryGetParentName(out string parentName)
         {
-            // "__DEBUG__" and backslash both count as separators. Only the first segment is the
-            // parent. A null RawName throws an exception here.
+            // "__DEBUG__" and backslash both count as separators. Everything before the last one
+            // is the parent. A null RawName throws an exception here.
             var splitNameArray = RawName.Replace("__DEBUG__", "\\")
                 .Split(new[] { '\\' });
             if (splitNameArray.Length > 1)
             {
-                parentName = splitNameArray[0];
+                string prefix = RawName.Substring(0, RawName.Length - splitNameArray[splitNameArray.Length - 1].Length);
+                parentName = prefix.EndsWith("__DEBUG__")
+                    ? prefix.Substring(0, prefix.Length - "__DEBUG__".Length)
+                    : prefix.Substring(0, prefix.Length - 1);
                 return true;
             }
 

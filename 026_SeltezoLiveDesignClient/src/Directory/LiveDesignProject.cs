@@ -49,12 +49,12 @@ namespace Seltezo.LiveDesign.Client.Directory
                 var folder = rawFolder.Value;
                 if (folder.TryGetParentName(out string parentName))
                 {
-                    // Parents are matched by their computed Name and not by RawName. The First
-                    // call throws an exception if no folder in the map has that name.
-                    var parentFolder = _folders.FirstOrDefault(f => f.Name == parentName);
+                    // Parents are matched by RawName or by their computed Name. The First call
+                    // throws an exception if no folder in the map has that name.
+                    var parentFolder = _folders.FirstOrDefault(f => f.RawName == parentName || f.Name == parentName);
                     if (parentFolder == null)
                     {
-                        parentFolder = RawFolders.First(kvp => kvp.Value.Name == parentName).Value;
+                        parentFolder = RawFolders.First(kvp => kvp.Value.RawName == parentName || kvp.Value.Name == parentName).Value;
                         if (!parentFolder.TryGetParentName(out _))
                         {
                             _folders.Add(parentFolder);
