@@ -388,6 +388,7 @@ namespace Seltezo.LiveDesign.Client
                         .ConfigureAwait(false);
 
                     var attempt = 0;
+                    int maxAttempts = Math.Max(MaxPollingAttempts, timeOutInMs / DefaultPollingIntervalMs);
 
                     // The first read happens before the loop, so values already visible skip the
                     // wait; each retry reads, then sleeps, so the last read before the timeout is
@@ -411,10 +412,10 @@ namespace Seltezo.LiveDesign.Client
 
                         await Task.Delay(DefaultPollingIntervalMs, timeoutToken).ConfigureAwait(false);
 
-                        // Polling stops after MaxPollingAttempts waits of DefaultPollingIntervalMs
-                        // each; the outer timeout token can end it earlier with a cancellation
-                        // instead of a TimeoutException.
-                        if (++attempt < MaxPollingAttempts) continue;
+                        // Polling stops after maxAttempts waits of DefaultPollingIntervalMs each,
+                        // following timeOutInMs; the outer timeout token can end it earlier with a
+                        // cancellation instead of a TimeoutException.
+                        if (++attempt < maxAttempts) continue;
 
                         // Only the first five pending entities are logged to keep the message
                         // short; a missing entity prints as "<absent>".
@@ -427,7 +428,7 @@ namespace Seltezo.LiveDesign.Client
                                 $"{cv.EntityId}: expected='{cv.Value}' actual='{(currentValues.FirstOrDefault(o => o.EntityId == cv.EntityId)?.Value ?? "<absent>")}'")));
 
                         throw new TimeoutException(
-                            $"Freeform column values not propagated after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts}s).");
+                            $"Freeform column values not propagated after {maxAttempts} polling attempts ({maxAttempts}s).");
                     }
                 }
             }

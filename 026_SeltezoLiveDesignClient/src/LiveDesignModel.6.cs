@@ -220,6 +220,7 @@ namespace Seltezo.LiveDesign.Client
             {
                 var resultsGenerationOk = false;
                 var attempt = 0;
+                int maxAttempts = Math.Max(MaxPollingAttempts, timeoutInMs / DefaultPollingIntervalMs);
                 while (!timeOutToken.IsCancellationRequested)
                 {
                     try
@@ -251,11 +252,11 @@ namespace Seltezo.LiveDesign.Client
                     // The delay comes before the attempt count, so even a failed attempt waits one
                     // interval before the next request.
                     await Task.Delay(DefaultPollingIntervalMs, timeOutToken).ConfigureAwait(false);
-                    // The attempt cap bounds the loop even when timeoutInMs is large; the message
-                    // assumes each attempt takes about one second.
-                    if (++attempt >= MaxPollingAttempts)
+                    // The attempt cap follows timeoutInMs, with MaxPollingAttempts at least; the
+                    // message assumes each attempt takes about one second.
+                    if (++attempt >= maxAttempts)
                     {
-                        throw new System.TimeoutException($"Results generation for column {columnId} on report {reportId} not complete after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts}s).");
+                        throw new System.TimeoutException($"Results generation for column {columnId} on report {reportId} not complete after {maxAttempts} polling attempts ({maxAttempts}s).");
                     }
                 }
                 // This is reached only through the break above; if the timeout fires, the delay
