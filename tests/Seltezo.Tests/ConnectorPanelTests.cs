@@ -13,6 +13,7 @@ using Seltezo.DataSource.LiveDesign.Utils;
 using Seltezo.LiveDesign.Client;
 using Spotfire.Dxp.Application;
 using Spotfire.Dxp.Data;
+using Spotfire.Dxp.Data.Formats.Sbdf;
 using SpotfireHost;
 using Xunit;
 
@@ -87,6 +88,49 @@ namespace Seltezo.Tests
 
             Assert.Equal("SUCCESS", (string)status["modificationStatus"]);
             Assert.Equal(new[] { "Potency" }, m_host.Application.Document.Data.Tables.Select(t => t.Name));
+        }
+
+        /// <summary>
+        /// The page's edit of a table that holds no LiveDesign data source imports the LiveReport
+        /// into it.
+        /// </summary>
+        [Fact]
+        public void EditOfATableWithoutALiveDesignSourceReimportsIt()
+        {
+            string file = Path.Combine(m_folder, "plain.sbdf");
+            using (var writer = new BinaryWriter(File.Create(file)))
+            {
+                var builder = new SbdfTableMetadataBuilder();
+                builder.AddColumn(new SbdfColumnMetadata("ID", SbdfValueType.String));
+                SbdfTableMetadata table = builder.Build();
+                SbdfFileHeader.WriteCurrentVersion(writer);
+                table.Write(writer);
+                using (var rows = new SbdfTableWriter(writer, table))
+                    rows.AddValue("CPD-1");
+            }
+            m_host.Execute("open-data \"" + file + "\" \"LiveReport Data\"");
+
+            var status = m_panel.EditDataTable(new EditLiveDesignDataTableRequest { DataTableName = "LiveReport Data", ReportId = 100, ProjectId = 1, ReportName = "Kinase potency", LoginInput = Login() });
+
+            Assert.Equal(ModificationStatus.SUCCESS, status.ModificationStatus);
+            Assert.NotNull(m_host.Application.Document.Data.Tables.Single(t => t.Name == "LiveReport Data").GetLiveDesignDataSource());
+        }
+
+        /// <summary>
+        /// A password the user does not save serves the session: it is not written with the
+        /// preferences, and signing out drops it.
+        /// </summary>
+        [Fact]
+        public void UnsavedPasswordServesTheSessionUntilSignOut()
+        {
+            Assert.True(m_panel.Authenticate(Login()).IsAuthenticated);
+            var preferences = m_panel.GetPreferences();
+            preferences.Save();
+
+            Assert.Equal("demo-password", preferences.Password);
+            Assert.DoesNotContain(EncryptionHelper.Encrypt("demo-password"), File.ReadAllText(Path.Combine(m_folder, "preferences.json")));
+            m_panel.LogoutFromLiveDesign();
+            Assert.Equal("", preferences.Password);
         }
 
         [Fact]

@@ -32,6 +32,45 @@ namespace Seltezo.Tests
             Assert.Equal("ECHO:MOLECULE", result);
         }
 
+        [Fact]
+        public async Task NamedPipeServerServesAClientThatReconnects()
+        {
+            var server = new NamedPipeServer(Guid.NewGuid().ToString("N"));
+            server.SubscribeToRequests(new UpperCaseListener());
+            server.StartAsync();
+
+            var first = new NamedPipeClient(server.Name);
+            await first.Connect();
+            Assert.Equal("ECHO:A", await first.MakeRemoteProcedureCall<string, string>("ECHO", "a", 5000));
+            await first.Disconnect();
+
+            var second = new NamedPipeClient(server.Name);
+            await second.Connect("", "", 3000);
+            Assert.Equal("ECHO:B", await second.MakeRemoteProcedureCall<string, string>("ECHO", "b", 5000));
+            await second.Disconnect(true);
+        }
+
+        [Fact]
+        public async Task NamedPipeConcurrentCallsEachGetTheirOwnResponse()
+        {
+            var server = new NamedPipeServer(Guid.NewGuid().ToString("N"));
+            server.SubscribeToRequests(new UpperCaseListener());
+            server.StartAsync();
+            var client = new NamedPipeClient(server.Name);
+            await client.Connect();
+
+            var calls = new Task<string>[4];
+            for (int i = 0; i < calls.Length; i++)
+            {
+                string payload = "m" + i;
+                calls[i] = Task.Run(() => client.MakeRemoteProcedureCall<string, string>("ECHO", payload, 10000));
+            }
+            string[] results = await Task.WhenAll(calls);
+            await client.Disconnect(true);
+
+            Assert.Equal(new[] { "ECHO:M0", "ECHO:M1", "ECHO:M2", "ECHO:M3" }, results);
+        }
+
         public class CountingWorker : MarshalByRefObject, ICrossDomainWorker, IDisposable
         {
             public ICustomLogger Logger { get; set; }

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Seltezo.Ideation.MoleculeConverter.Core;
 using Seltezo.MoleculeConverter.Client;
 using Seltezo.MoleculeConverter.Common.Inputs;
 using Seltezo.MoleculeConverter.Common.Outputs;
+using Seltezo.MoleculeConverter.Core.Inputs;
 using Seltezo.MoleculeConverter.LiveDesign.Common;
 using Spotfire.Dxp.Data.Formats.Sbdf;
 using Xunit;
@@ -102,6 +105,43 @@ namespace Seltezo.Tests
                 Assert.Contains(table.Columns, c => c.TryGetProperty("ContentType", out string type) && type == "image/seltezo-livedesign-url");
                 Assert.Contains(values, v => v is string url && url.StartsWith(server.Url + "/livedesign/api/"));
             }
+        }
+
+        /// <summary>
+        /// Structure (SMILES) and Name columns, filled row by row from cells.
+        /// </summary>
+        private string WriteSmilesSbdf(params object[] cells)
+        {
+            var builder = new SbdfTableMetadataBuilder();
+            var structure = new SbdfColumnMetadata("Structure", SbdfValueType.String);
+            structure.AddProperty("ContentType", "chemical/x-daylight-smiles");
+            builder.AddColumn(structure);
+            builder.AddColumn(new SbdfColumnMetadata("Name", SbdfValueType.String));
+            SbdfTableMetadata table = builder.Build();
+            string file = Path.Combine(m_dir, Guid.NewGuid().ToString("N") + ".sbdf");
+            using (var writer = new BinaryWriter(File.Create(file)))
+            {
+                SbdfFileHeader.WriteCurrentVersion(writer);
+                table.Write(writer);
+                using (var rows = new SbdfTableWriter(writer, table))
+                    cells.ToList().ForEach(rows.AddValue);
+            }
+            return file;
+        }
+
+        [Fact]
+        public void SbdfReaderReadsAnEmptyTableAndSkipsARowWhoseStructureDoesNotParse()
+        {
+            var reader = new SbdfReader();
+            Assert.Empty(reader.ReadMolecules(new SbdfReaderInputArg { SbdfFilePath = WriteSmilesSbdf(), MoleculeColumnName = "Structure" }).Result);
+            Assert.Single(reader.ReadMolecules(new SbdfReaderInputArg { SbdfFilePath = WriteSmilesSbdf("not a smiles", "bad", "CCO", "ethanol"), MoleculeColumnName = "Structure" }).Result);
+        }
+
+        [Fact]
+        public void IdeationSbdfReaderParsesAStructureHoldingAnEscapedCharacter()
+        {
+            var input = new IdeationSbdfReaderInputArg { SbdfFilePath = WriteSmilesSbdf("C#N", "hydrogen cyanide", "CCO", "ethanol"), MoleculeColumnName = "Structure", ExtraCharactersToEscape = new List<char> { '#' } };
+            Assert.Equal(2, new IdeationSbdfReader().ReadMolecules(input).Result.Count);
         }
 
         [Fact]

@@ -57,5 +57,11 @@ namespace Seltezo.Tests
                 Assert.Equal(0, image.GetPixel(0, 0).A);
             }
         }
+
+        [Fact]
+        public void RgbHighlightColourIsReadAsThatColour()
+        {
+            Assert.Equal(Color.FromArgb(255, 255, 0, 255).ToArgb(), HighlightGroup.GetColorFromString("rgb(255, 0, 255)").ToArgb());
+        }
     }
 }

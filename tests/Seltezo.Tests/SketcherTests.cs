@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Seltezo.Sketcher.Panel;
@@ -64,6 +66,21 @@ namespace Seltezo.Tests
             Assert.False((bool)status["isOk"]);
             Assert.Equal("ERROR", (string)status["status"]);
             Assert.False(m_host.Application.Document.Data.Properties.ContainsProperty(DataPropertyClass.Document, "NoSuchProperty"));
+        }
+
+        /// <summary>
+        /// A panel restored from a saved analysis answers a failed call without a status, as a new
+        /// panel does.
+        /// </summary>
+        [Fact]
+        public void RestoredPanelAnswersAFailedCall()
+        {
+            var panel = (SketcherCustomPanel)typeof(SketcherCustomPanel).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new[] { typeof(SerializationInfo), typeof(StreamingContext) }, null)
+                .Invoke(new object[] { new SerializationInfo(typeof(SketcherCustomPanel), new FormatterConverter()), new StreamingContext() });
+            m_host.Application.Document.ActivePageReference.Panels.AddItem(panel);
+
+            Assert.Null(panel.CreateDocProp("{"));
         }
 
         [Fact]
