@@ -63,7 +63,7 @@ namespace Seltezo.DataSource.LiveDesign
                     // Invoke runs the delegate on the application thread. If the ApplicationThread
                     // service is missing, the null-conditional skips all per-document setup
                     // without logging anything.
-                    currentApplication.GetService<ApplicationThread>()?.Invoke((ApplicationInvocation)delegate
+                    currentApplication.GetService<ApplicationThread>()?.Invoke(delegate
                     {
                         try
                         {
@@ -238,7 +238,7 @@ namespace Seltezo.DataSource.LiveDesign
             // The work is queued asynchronously on the application thread, so this method returns
             // before tags are imported or renderers are redrawn. A failure in the queued work is
             // logged and does not reach the caller.
-            applicationThread.InvokeAsynchronously((ApplicationInvocation)delegate
+            applicationThread.InvokeAsynchronously(delegate
             {
                 try
                 {
@@ -355,7 +355,7 @@ namespace Seltezo.DataSource.LiveDesign
 
         private void SubscribeOnDataTableCollectionChanged(AnalysisApplication currentApplication)
         {
-            currentApplication.GetService<ApplicationThread>().Invoke((ApplicationInvocation)delegate
+            currentApplication.GetService<ApplicationThread>().Invoke(delegate
             {
                 try
                 {
@@ -499,7 +499,7 @@ namespace Seltezo.DataSource.LiveDesign
                 // The panel is hidden asynchronously. When that happens after the Visible trigger
                 // below has been registered, the change can fire OnThreedPanelVisibilityChanged
                 // and trigger a purge.
-                applicationThread.InvokeAsynchronously((ApplicationInvocation)delegate
+                applicationThread.InvokeAsynchronously(delegate
                 {
                     threedViewerCustomPanel.Visible = false;
                 });

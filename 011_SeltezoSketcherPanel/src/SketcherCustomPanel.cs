@@ -28,10 +28,10 @@ namespace Seltezo.Sketcher.Panel
             SketcherPreference preferences = null;
             // The preference manager is read on the application thread; the lambda assigns the
             // captured local, so the value is available once Invoke returns.
-            this.GetService<ApplicationThread>().Invoke((ApplicationInvocation)(() =>
+            this.GetService<ApplicationThread>().Invoke(() =>
             {
                 preferences = this.GetService<Spotfire.Dxp.Framework.Preferences.PreferenceManager>().GetPreference<SketcherPreference>();
-            }));
+            });
 
             return preferences;
         }
@@ -49,7 +49,7 @@ namespace Seltezo.Sketcher.Panel
 
             bool isPropertyCreated = false;
 
-            _applicationThread.Invoke((ApplicationInvocation)(() =>
+            _applicationThread.Invoke(() =>
             {
                 DataPropertyRegistry properties = app.Document.Data.Properties;
                 // The existence check and the add run inside one application-thread invocation, so
@@ -66,7 +66,7 @@ namespace Seltezo.Sketcher.Panel
                 {
                     isPropertyCreated = false;
                 }
-            }));
+            });
 
             return isPropertyCreated;
         }
@@ -144,7 +144,7 @@ namespace Seltezo.Sketcher.Panel
 
                 // Serialization happens only on the success path, so after an exception the method
                 // returns null rather than an error status.
-                result = JsonConvert.SerializeObject((object)status, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(status, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -165,7 +165,7 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                result = JsonConvert.SerializeObject((object)this.GetSketcherPreference().MarvinUrl, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(this.GetSketcherPreference().MarvinUrl, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -181,7 +181,7 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                result = JsonConvert.SerializeObject(base.GetType().Assembly.GetName().Version, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(base.GetType().Assembly.GetName().Version, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -210,7 +210,7 @@ namespace Seltezo.Sketcher.Panel
 
                 // Property values are changed on the application thread, where document
                 // modifications are expected to occur.
-                this.GetService<ApplicationThread>().Invoke((ApplicationInvocation)(() =>
+                this.GetService<ApplicationThread>().Invoke(() =>
                 {
                     Document document = service.Document;
                     if (document != null)
@@ -237,7 +237,7 @@ namespace Seltezo.Sketcher.Panel
                         status.Status = Seltezo.Sketcher.Panel.DTO.ResponseStatus.ERROR;
                         status.Message = "No active document found.";
                     }
-                }));
+                });
             }
             catch (Exception ex)
             {
@@ -248,7 +248,7 @@ namespace Seltezo.Sketcher.Panel
                 _logger.Error(ex);
                 Notifier.AddErrorNotification(Constants.NotificationTitle, "An error occurred while saving the sketch into the document property.", ex.Message);
             }
-            return JsonConvert.SerializeObject((object)status, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+            return JsonConvert.SerializeObject(status, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
         }
 
         public string GetDefaultMolPropertyName()
@@ -256,7 +256,7 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                result = JsonConvert.SerializeObject((object)this.GetSketcherPreference().DefaultMolDocPropName, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(this.GetSketcherPreference().DefaultMolDocPropName, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -285,7 +285,7 @@ namespace Seltezo.Sketcher.Panel
 
                 ArrayList propertiesNames = new ArrayList();
 
-                _applicationThread.Invoke((ApplicationInvocation)(() =>
+                _applicationThread.Invoke(() =>
                 {
                     Document document = service.Document;
                     if (document != null)
@@ -300,9 +300,9 @@ namespace Seltezo.Sketcher.Panel
                             docProp.Value = property2.Value.ToString();
                         }
                     }
-                }));
+                });
 
-                result = JsonConvert.SerializeObject((object)docProp, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(docProp, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -330,7 +330,7 @@ namespace Seltezo.Sketcher.Panel
 
                 ArrayList propertiesNames = new ArrayList();
 
-                _applicationThread.Invoke((ApplicationInvocation)(() =>
+                _applicationThread.Invoke(() =>
                 {
                     Document document = service.Document;
                     if (document != null)
@@ -343,9 +343,9 @@ namespace Seltezo.Sketcher.Panel
                             docProp.Value = property2.Value.ToString();
                         }
                     }
-                }));
+                });
 
-                result = JsonConvert.SerializeObject((object)docProp, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(docProp, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -361,7 +361,7 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                result = JsonConvert.SerializeObject((object)this.GetSketcherPreference().DefaultReactDocPropName, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(this.GetSketcherPreference().DefaultReactDocPropName, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -387,7 +387,7 @@ namespace Seltezo.Sketcher.Panel
 
                 ArrayList propertiesNames = new ArrayList();
 
-                _applicationThread.Invoke((ApplicationInvocation)(() =>
+                _applicationThread.Invoke(() =>
                 {
                     Document document = service.Document;
                     if (document != null)
@@ -400,9 +400,9 @@ namespace Seltezo.Sketcher.Panel
                             docProp.Value = property2.Value.ToString();
                         }
                     }
-                }));
+                });
 
-                result = JsonConvert.SerializeObject((object)docProp, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(docProp, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -430,7 +430,7 @@ namespace Seltezo.Sketcher.Panel
 
                 ArrayList propertiesNames = new ArrayList();
 
-                _applicationThread.Invoke((ApplicationInvocation)(() =>
+                _applicationThread.Invoke(() =>
                 {
                     Document document = service.Document;
                     if (document != null)
@@ -452,8 +452,8 @@ namespace Seltezo.Sketcher.Panel
                             }
                         }
                     }
-                }));
-                result = JsonConvert.SerializeObject((object)propertiesNames, (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                });
+                result = JsonConvert.SerializeObject(propertiesNames, JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {
@@ -472,7 +472,7 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                result = JsonConvert.SerializeObject((object)this.GetSketcherPreference().SketcherToUse.ToString().ToLower(), (JsonSerializerSettings)JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
+                result = JsonConvert.SerializeObject(this.GetSketcherPreference().SketcherToUse.ToString().ToLower(), JsonSerializerCustomSettings.GetJsonSerializerCustomSettings());
             }
             catch (Exception ex)
             {

@@ -208,7 +208,7 @@ namespace ClientAutomationCommon.Core
             DataProperty scriptBase64;
             if (p_document.Data.Properties.TryGetProperty(DataPropertyClass.Document, m_scriptPropertyName, out scriptBase64))
             {
-                string scriptBase64Value = ((Object)scriptBase64.Value).ToString();
+                string scriptBase64Value = scriptBase64.Value.ToString();
                 return Encoding.UTF8.GetString(Convert.FromBase64String(scriptBase64Value));
             }
             throw new Exception("Script property " + m_scriptPropertyName + " not found");
@@ -221,7 +221,7 @@ namespace ClientAutomationCommon.Core
             {
                 Dictionary<String, Object> parameters = new Dictionary<String, Object>();
                 JavaScriptSerializer jSerialise = new JavaScriptSerializer();
-                Object pPar = jSerialise.DeserializeObject(((Object)scriptParameters.Value).ToString());
+                Object pPar = jSerialise.DeserializeObject(scriptParameters.Value.ToString());
                 if (pPar == null || !(pPar is Dictionary<String, Object>))
                 {
                     pPar = new Dictionary<String, Object>();

@@ -129,7 +129,7 @@ namespace Seltezo.Framework.Workers.Isolated
                         new object[] { GetAppDomainSearchPaths() },
                         CultureInfo.CurrentCulture, null);
 
-                ((ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)WorkerDomainAssembliesResolver)).
+                ((ILease)RemotingServices.GetLifetimeService(WorkerDomainAssembliesResolver)).
                     Register(Sponsor);
 
                 // Set after the constructor has run, so messages logged during construction go to
@@ -233,7 +233,7 @@ namespace Seltezo.Framework.Workers.Isolated
                 // the finally still marks the proxy disposed.
                 Worker.Logger.OnLogMessage -= WorkerLogger_OnLogMessage;
                 ((ILease)RemotingServices.GetLifetimeService(Worker as MarshalByRefObject))?.Unregister(Sponsor);
-                ((ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)WorkerDomainAssembliesResolver))?.Unregister(Sponsor);
+                ((ILease)RemotingServices.GetLifetimeService(WorkerDomainAssembliesResolver))?.Unregister(Sponsor);
                 Worker?.Dispose();
                 // After disposal the sponsor returns zero on renewal, so remaining leases expire
                 // and the remote objects can be collected.

@@ -182,7 +182,7 @@ namespace Seltezo.RDKit.Client
                 {
                     try
                     {
-                        ((ICrossDomainWorker)Worker).Logger.OnLogMessage -= WorkerLogger_OnLogMessage;
+                        Worker.Logger.OnLogMessage -= WorkerLogger_OnLogMessage;
                         // Only the per-instance worker lease is released; the shared domain and
                         // its global sponsor are left for other instances.
                         System.Runtime.Remoting.Lifetime.ILease lease = System.Runtime.Remoting.RemotingServices.GetLifetimeService(Worker as MarshalByRefObject) as System.Runtime.Remoting.Lifetime.ILease;
@@ -193,7 +193,7 @@ namespace Seltezo.RDKit.Client
                         // The worker is disposed only if it implements IDisposable.
                         if (Worker is IDisposable)
                         {
-                            ((IDisposable)Worker).Dispose();
+                            Worker.Dispose();
                         }
                         // Checked because the finally block may already have set Sponsor to null.
                         if (Sponsor != null)

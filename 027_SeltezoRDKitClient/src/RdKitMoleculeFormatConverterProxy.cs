@@ -98,7 +98,7 @@ namespace Seltezo.RDKit.Client
                 {
                     try
                     {
-                        ((ICrossDomainWorker)Worker).Logger.OnLogMessage -= WorkerLogger_OnLogMessage;
+                        Worker.Logger.OnLogMessage -= WorkerLogger_OnLogMessage;
                         // The worker lives in the other domain, so its lease must be released
                         // before the proxy drops it.
                         System.Runtime.Remoting.Lifetime.ILease lease = System.Runtime.Remoting.RemotingServices.GetLifetimeService(Worker as MarshalByRefObject) as System.Runtime.Remoting.Lifetime.ILease;
@@ -108,7 +108,7 @@ namespace Seltezo.RDKit.Client
                         }
                         if (Worker is IDisposable)
                         {
-                            ((IDisposable)Worker).Dispose();
+                            Worker.Dispose();
                         }
                         Sponsor.Dispose();
                     }

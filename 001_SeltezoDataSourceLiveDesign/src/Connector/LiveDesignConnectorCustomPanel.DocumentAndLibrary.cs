@@ -121,7 +121,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                     {
                         // The update is queued asynchronously, so preferences may still hold the
                         // old values when this method returns.
-                        applicationThread.InvokeAsynchronously((ApplicationInvocation)(() => changeUserPreferences.Invoke()));
+                        applicationThread.InvokeAsynchronously(() => changeUserPreferences.Invoke());
                     }
                 }
             }
@@ -281,7 +281,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             var app = this.GetService<AnalysisApplication>();
             // This runs synchronously on the application thread. An existing viewer panel on the
             // active page is reused, so repeated calls never add a second one.
-            this.GetService<ApplicationThread>().Invoke((ApplicationInvocation)(() =>
+            this.GetService<ApplicationThread>().Invoke(() =>
             {
 
                 if (!app.Document.ActivePageReference.Panels.TryGetPanel<ThreedViewerCustomPanel>(out var panel))
@@ -293,7 +293,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                     panel.Visible = true;
                 }
 
-            }));
+            });
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
 
 
             var app = this.GetService<AnalysisApplication>();
-            this.GetService<ApplicationThread>().Invoke((ApplicationInvocation)(() =>
+            this.GetService<ApplicationThread>().Invoke(() =>
             {
                 var lm = this.GetService<LibraryManager>();
                 if (app.Document.TryGetLiveReportDataSourceForTemplate(app, out LiveDesignDataSource? liveReport))
@@ -364,7 +364,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                         }
                     }
                 }
-            }));
+            });
 
             return request;
         }
@@ -380,17 +380,17 @@ namespace Seltezo.DataSource.LiveDesign.Connector
 
             // Each change of the panel's Visible property makes sure the connector document
             // properties exist. The work is queued, and it is skipped when no document is open.
-            eventManager.AddEventHandler((InternalEventHandler)((node, name) =>
+            eventManager.AddEventHandler((node, name) =>
             {
                 AnalysisApplication app = node.GetService<AnalysisApplication>();
-                node.GetService<ApplicationThread>().InvokeAsynchronously((ApplicationInvocation)(() =>
+                node.GetService<ApplicationThread>().InvokeAsynchronously(() =>
                 {
                     if (app.Document != null)
                     {
                         app.Document.CreateLiveDesignConnectorDocumentProperties();
                     }
-                }));
-            }), panelVisibilityTrigger);
+                });
+            }, panelVisibilityTrigger);
         }
         #endregion
 
@@ -436,7 +436,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 // This lets the cancellation and library catches below handle them. Any other
                 // exception type leaves this method.
                 Exception? exceptionDuringProcess = null;
-                thread.Invoke((ApplicationInvocation)(() =>
+                thread.Invoke(() =>
                     {
                         ps.ExecuteWithProgress("Editing data table " + editLiveDesignDataTableRequest.DataTableName,
                             "Editing data table " + editLiveDesignDataTableRequest.DataTableName, () =>
@@ -525,7 +525,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                                 }
                             });
                     }
-                ));
+                );
                 if (exceptionDuringProcess != null)
                 {
                     throw exceptionDuringProcess;
@@ -560,7 +560,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             // -1 stays as the result only when a document exists but its Data or Tables is null.
             // With no document the result is 0.
             int nbOfDataTables = -1;
-            thread.Invoke((ApplicationInvocation)(() =>
+            thread.Invoke(() =>
             {
                 if (app.Document == null)
                 {
@@ -570,7 +570,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 {
                     nbOfDataTables = app.Document.Data.Tables.Count;
                 }
-            }));
+            });
             return nbOfDataTables;
         }
 

@@ -836,7 +836,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                         if (collectionsToBeAddedToDisplay.Any())
                         {
                             // Do the call to AddColumnFolderNode, passing in all the data collected
-                            ((List<TagsCollection>)collectionsToBeAddedToDisplay).ForEach(c => c.SynchronizationResult = FreeformColumnSynchronizationResult.Success);
+                            collectionsToBeAddedToDisplay.ForEach(c => c.SynchronizationResult = FreeformColumnSynchronizationResult.Success);
 
                             AddColumnFolderNodeWithMetadataRequest columnFolderRequest = new AddColumnFolderNodeWithMetadataRequest()
                             {
@@ -901,7 +901,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                         }
                         if (collectionsToBeRemovedFromDisplay.Any())
                         {
-                            ((List<TagsCollection>)collectionsToBeRemovedFromDisplay).ForEach(c => c.SynchronizationResult = FreeformColumnSynchronizationResult.Success);
+                            collectionsToBeRemovedFromDisplay.ForEach(c => c.SynchronizationResult = FreeformColumnSynchronizationResult.Success);
                             RemoveColumnFolderNodeRequest columnFolderRequest = new RemoveColumnFolderNodeRequest()
                             {
                                 Console = "jsonExecutableDefault",

@@ -145,7 +145,7 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics
             string threadName = System.Threading.Thread.CurrentThread.Name;
             // Workers may raise PropertyChanged off the UI thread, so the grid update is
             // marshalled with Invoke, which blocks the worker until the UI thread has run it.
-            Invoke((Action) (() =>
+            Invoke(() =>
             {
                 threadName = System.Threading.Thread.CurrentThread.Name;
                 DiagnosticWorker diagnostic = sender as DiagnosticWorker;
@@ -198,7 +198,7 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics
                         }
                     }
                 }
-            }));
+            });
         }
 
         private void btnRun_Click(object sender, EventArgs e)
@@ -232,7 +232,7 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics
                 // adds it again on every run, and without this the handlers would pile up and fire
                 // more than once.
                 e.Worker.WorkFinished -= Diagnostic_WorkFinished;
-                Invoke((Action) (() =>
+                Invoke(() =>
                 {
                     e.Worker.ApplyResult(e.Result);
                     // Run is re-enabled only once every worker has reached Run. Only the last
@@ -244,7 +244,7 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics
                         _model.EndCheck(_runningSession);
                         btnExport.Enabled = true;
                     }
-                }));
+                });
             }
             catch (Exception ex)
             {

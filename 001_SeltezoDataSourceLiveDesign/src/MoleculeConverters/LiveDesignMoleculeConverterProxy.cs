@@ -172,7 +172,7 @@ namespace Seltezo.DataSource.LiveDesign.MoleculeConverters
 
 				Logger.Debug(
 					$"{InMemoryCapableWorkerTypeName} does not expose the in-memory capability, falling back to {LegacyWorkerTypeName}.");
-				((IDisposable)matchingWorker).Dispose();
+				matchingWorker.Dispose();
 			}
 			catch (Exception exception)
 			{

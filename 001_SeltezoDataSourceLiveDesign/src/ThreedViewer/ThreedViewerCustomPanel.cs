@@ -182,7 +182,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
 
             Document doc = app.Document;
 
-            var ldDataSource = ((Spotfire.Dxp.Application.Visuals.Visualization)tablePlotCellContext.TablePlot).Data.DataTableReference.GetLiveDesignDataSource();
+            var ldDataSource = tablePlotCellContext.TablePlot.Data.DataTableReference.GetLiveDesignDataSource();
 
             // Both the null-conditional chain and a column without the property end up as null
             // here, and both lead to the same exception below.
@@ -229,7 +229,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
                     // we need to get the entityId
 
                     //Alternative getting the id from the underlying data table
-                    var rDataTable = ((Spotfire.Dxp.Application.Visuals.Visualization)tablePlotCellContext.TablePlot).Data.DataTableReference;
+                    var rDataTable = tablePlotCellContext.TablePlot.Data.DataTableReference;
 
                     DataColumn dataColumnMolId = null;
                     DataColumn mainColumn = tablePlotCellContext.TableColumn.DataColumn;

@@ -724,7 +724,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             {
                 ps.ExecuteWithProgress("Saving Seltezo LiveDesign Gadget template " + model.TemplatePath,
                     "Saving Seltezo LiveDesign Gadget template " + model.TemplatePath,
-                    (ProgressOperation)(() =>
+                    () =>
                     {
                         try
                         {
@@ -751,7 +751,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                             // still runs.
                             onError?.Invoke();
                         }
-                    }));
+                    });
             }));
 
             // A one-second pause between preparation and saving.
@@ -761,7 +761,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             {
                 ps.ExecuteWithProgress("Saving Seltezo LiveDesign Gadget template " + model.TemplatePath,
                     "Saving Seltezo LiveDesign Gadget template " + model.TemplatePath,
-                    (ProgressOperation)(() =>
+                    () =>
                     {
                         try
                         {
@@ -878,7 +878,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                                 onError?.Invoke();
                             }
                         }
-                    }));
+                    });
             }));
 
             return saveAsGadgetTemplate;

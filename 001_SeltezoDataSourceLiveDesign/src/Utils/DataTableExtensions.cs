@@ -435,7 +435,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         public static void RefreshDataSourceView(this DataTable dataTable, bool disableNotification = false)
         {
             SourceView sourceView = dataTable.GenerateSourceView();
-            AnalysisApplication application = (AnalysisApplication)dataTable.GetService<AnalysisApplication>();
+            AnalysisApplication application = dataTable.GetService<AnalysisApplication>();
             LiveDesignDataSourcePreferences preferences = LiveDesignDataSourceContext.GetPreferences(application);
             // The source view and preferences are obtained before this check, but they are only
             // used on the LiveDesign path.
@@ -473,7 +473,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
             if (!dataTable.IsLiveDesignRelatedDataTable())
                 return;
 
-            AnalysisApplication application = (AnalysisApplication)dataTable.GetService<AnalysisApplication>();
+            AnalysisApplication application = dataTable.GetService<AnalysisApplication>();
             LiveDesignDataSourcePreferences preferences = LiveDesignDataSourceContext.GetPreferences(application);
 
             IEnumerable<DataSourceOperation> dataSourceOperations =
@@ -502,7 +502,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         {
             try
             {
-                AnalysisApplication application = (AnalysisApplication)dataTable.GetService<AnalysisApplication>();
+                AnalysisApplication application = dataTable.GetService<AnalysisApplication>();
 
                 if (application.Document != null)
                 {

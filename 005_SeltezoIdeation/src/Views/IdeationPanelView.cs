@@ -72,7 +72,7 @@ namespace Seltezo.Ideation.Views
         {
             try
             {
-                var model = this.Model as ConnectorWebPanel;
+                var model = this.Model;
                 var request = JsonConvert.DeserializeObject<GetDataTableDataSdfRequest>(arg);
 
                 if (model != null && request!=null)
