@@ -20,9 +20,9 @@ namespace Seltezo.DataSource.LiveDesign
         {
             // The replaced manager is disposed before the new one is stored, so the old document's
             // listeners and page states are released.
-            if (DocumentStateManagersByDocument.TryRemove(document, out DocumentStateManager oldDsm))
+            if (DocumentStateManagersByDocument.TryRemove(document, out DocumentStateManager oldDocumentStateManager))
             {
-                oldDsm.Dispose();
+                oldDocumentStateManager.Dispose();
             }
             DocumentStateManagersByDocument.TryAdd(document, documentStateManager);
         }
@@ -44,10 +44,10 @@ namespace Seltezo.DataSource.LiveDesign
 
             if (disposing)
             {
-                foreach (var sm in this.DocumentStateManagersByDocument.Values)
+                foreach (var documentStateManager in this.DocumentStateManagersByDocument.Values)
                 {
                     // Null entries are skipped.
-                    sm?.Dispose();
+                    documentStateManager?.Dispose();
                 }
                 DocumentStateManagersByDocument.Clear();
                 // The dictionary is null after disposal, so this manager cannot take documents
@@ -86,7 +86,7 @@ namespace Seltezo.DataSource.LiveDesign
         /// <summary>
         /// Contains all the page state manager associated in the document
         /// </summary>
-        public Dictionary<Guid, PageStateManager> ExternalEventManagersByPage { get; set; } = new Dictionary<Guid, PageStateManager>();
+        public Dictionary<Guid, PageStateManager> PageStateManagersByPage { get; set; } = new Dictionary<Guid, PageStateManager>();
 
         /// <summary>
         /// All page state manager associated by their Id
@@ -99,13 +99,13 @@ namespace Seltezo.DataSource.LiveDesign
         /// <returns>return the state manager for the page</returns>
         public PageStateManager AddPageStateManagerForAPage(Guid pageId)
         {
-            PageStateManager psm = new PageStateManager();
+            PageStateManager pageStateManager = new PageStateManager();
             // Dictionary.Add throws on a page id that is already registered, before PageStates is
             // touched, so the two collections stay in step. Remove the old state first to replace
             // it.
-            this.ExternalEventManagersByPage.Add(pageId, psm);
+            this.PageStateManagersByPage.Add(pageId, pageStateManager);
             this.PageStates.Add(pageId);
-            return psm;
+            return pageStateManager;
         }
 
         /// <summary>
@@ -116,10 +116,10 @@ namespace Seltezo.DataSource.LiveDesign
         {
             // Does nothing when the page id is unknown. Otherwise the state is disposed and
             // dropped from both collections.
-            if (this.ExternalEventManagersByPage.TryGetValue(removedPageId, out PageStateManager oldDsm))
+            if (this.PageStateManagersByPage.TryGetValue(removedPageId, out PageStateManager oldPageStateManager))
             {
-                oldDsm.Dispose();
-                this.ExternalEventManagersByPage.Remove(removedPageId);
+                oldPageStateManager.Dispose();
+                this.PageStateManagersByPage.Remove(removedPageId);
                 this.PageStates.Remove(removedPageId);
             }
         }
@@ -148,12 +148,12 @@ namespace Seltezo.DataSource.LiveDesign
                     page.Value?.Dispose();
                 }
                 ExternalEventManagersByDataTable = null;
-                foreach (KeyValuePair<Guid, PageStateManager> page in this.ExternalEventManagersByPage)
+                foreach (KeyValuePair<Guid, PageStateManager> page in this.PageStateManagersByPage)
                 {
                     page.Value?.Dispose();
                 }
-                this.ExternalEventManagersByPage.Clear();
-                this.ExternalEventManagersByPage = null;
+                this.PageStateManagersByPage.Clear();
+                this.PageStateManagersByPage = null;
             }
 
             _disposed = true;

@@ -115,7 +115,7 @@ namespace Seltezo.DataSource.LiveDesign
                     // A page that already has a PageStateManager reuses it.
                     // SubscribeOnAllPanelsOfAPage is still called for that page and adds one more
                     // panels-collection handler to it.
-                    if (!documentStateManager.ExternalEventManagersByPage.TryGetValue(page.Id, out var pageStateManager))
+                    if (!documentStateManager.PageStateManagersByPage.TryGetValue(page.Id, out var pageStateManager))
                     {
                         pageStateManager = documentStateManager.AddPageStateManagerForAPage(page.Id);
                     }
@@ -450,7 +450,7 @@ namespace Seltezo.DataSource.LiveDesign
         {
             PageCollection currentPages = currentApplication.Document.Pages;
             // The diff is taken against PageStates, not against the keys of
-            // ExternalEventManagersByPage.
+            // PageStateManagersByPage.
             List<Guid> pageStates = documentStateManager.PageStates;
             List<Guid> pagesAdded = currentPages.Select(p => p.Id).Except(pageStates).ToList();
             List<Guid> pagesRemoved = pageStates.Except(currentPages.Select(p => p.Id)).ToList();
@@ -458,7 +458,7 @@ namespace Seltezo.DataSource.LiveDesign
             foreach (Guid guid in pagesAdded)
             {
                 // A page that already has a state manager is not subscribed again.
-                if (!documentStateManager.ExternalEventManagersByPage.TryGetValue(guid, out pageStateManager))
+                if (!documentStateManager.PageStateManagersByPage.TryGetValue(guid, out pageStateManager))
                 {
                     pageStateManager = documentStateManager.AddPageStateManagerForAPage(guid);
                     if (currentPages.TryGetPage(guid, out Page newPage))

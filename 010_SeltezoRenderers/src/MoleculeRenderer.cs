@@ -285,12 +285,12 @@ namespace Seltezo.Renderers
                 {
                     var valueHolder = args.DataValue.ValidValue;
                     string raw;
-                    if (args.DataValue.DataType == DataType.Binary && valueHolder is BinaryLargeObject blo)
+                    if (args.DataValue.DataType == DataType.Binary && valueHolder is BinaryLargeObject blob)
                     {
                         // The blob is decoded as text by StreamReader, using UTF-8 unless a
                         // byte-order mark says otherwise, so binary columns must hold a textual
                         // molecule format.
-                        using (Stream blobStream = blo.GetByteStream())
+                        using (Stream blobStream = blob.GetByteStream())
                         using (var streamReader = new StreamReader(blobStream))
                         {
                             raw = streamReader.ReadToEnd();

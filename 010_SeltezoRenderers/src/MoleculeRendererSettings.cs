@@ -76,9 +76,9 @@ namespace Seltezo.Renderers
             var deserializedFields = new List<string>();
             // Fields stored by the base class are gathered too; only presence by name matters
             // here.
-            foreach (var tnDeserializedField in info)
+            foreach (var entry in info)
             {
-                deserializedFields.Add(tnDeserializedField.Name);
+                deserializedFields.Add(entry.Name);
             }//used to handle missing fields
             // Documents saved before a property existed lack its field, so it is created with its
             // default instead of failing to load.

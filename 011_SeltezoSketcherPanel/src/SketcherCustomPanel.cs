@@ -125,10 +125,10 @@ namespace Seltezo.Sketcher.Panel
             string result = null;
             try
             {
-                JObject result2 = JObject.Parse(args);
+                JObject argsJson = JObject.Parse(args);
                 // A missing "docProp" key makes the indexer return null and the call throw, which
                 // lands in the catch below.
-                DocPropDTO docProp = result2["docProp"].ToObject<DocPropDTO>();
+                DocPropDTO docProp = argsJson["docProp"].ToObject<DocPropDTO>();
 
                 if (this.CreateAndAddDocProp(docProp.Name))
                 {

@@ -534,12 +534,12 @@ public class LibraryView : Form
         var dataFunctionModel = m_model.CreateDataFunctionModel();
 
         // Select the PP protocol first so we have something valid to go on...
-        PipelinePilotProtocolsView ppview = new PipelinePilotProtocolsView(dataFunctionModel);
+        PipelinePilotProtocolsView protocolsView = new PipelinePilotProtocolsView(dataFunctionModel);
         // The protocol is chosen before the function details, and cancelling here registers
         // nothing.
-        ppview.ShowDialog(this);
+        protocolsView.ShowDialog(this);
 
-        if (ppview.DialogResult == DialogResult.OK)
+        if (protocolsView.DialogResult == DialogResult.OK)
         {
             // And register/update...
             DataFunctionView addDataFunction = new DataFunctionView(dataFunctionModel, false);

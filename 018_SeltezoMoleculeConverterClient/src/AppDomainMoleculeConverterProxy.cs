@@ -33,21 +33,21 @@ namespace Seltezo.MoleculeConverter.Client
 				// if dxp is not loaded we create a new appdomain to avoid dll locking 
 				// used to avoid loading of multiple spotfire instances and locking of dlls when using LoadFrom
 
-				var sfAss = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains("Spotfire.Dxp,")); //spotfire, including in worker mode
+				var spotfireAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains("Spotfire.Dxp,")); //spotfire, including in worker mode
 				// Lookup order: the Spotfire.Dxp assembly, then the worker host assembly, then the
 				// entry assembly. The first match sets the worker's ApplicationBase.
-				if (sfAss == null)
+				if (spotfireAssembly == null)
 				{
-					sfAss = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains("Spotfire.Dxp.Worker.Host,")); //fallback accessor
+					spotfireAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName.Contains("Spotfire.Dxp.Worker.Host,")); //fallback accessor
 				}
-				if (sfAss == null)
+				if (spotfireAssembly == null)
 				{
-					sfAss = Assembly.GetEntryAssembly(); //if no Spotfire dll is already loaded, we load from the entry assembly folder to get all dependency dlls
+					spotfireAssembly = Assembly.GetEntryAssembly(); //if no Spotfire dll is already loaded, we load from the entry assembly folder to get all dependency dlls
 				}
 
 				// Assembly.GetEntryAssembly can be null when hosted from unmanaged code. In that
 				// case the current directory is the base instead.
-				var sfPath = sfAss != null ? Path.GetDirectoryName(sfAss.Location) : Environment.CurrentDirectory;
+				var sfPath = spotfireAssembly != null ? Path.GetDirectoryName(spotfireAssembly.Location) : Environment.CurrentDirectory;
 
 				var appDomainSetup = new AppDomainSetup
 				{

@@ -145,19 +145,19 @@ namespace ClientAutomationCommon.Core
                 Stream output = new MemoryStream();
                 m_logger.Debug(script);
                 bool executed = false;
-                object parW;
-                if (parameters.TryGetValue(DICTIONARY_PARAM_KEY, out parW))
+                object parametersValue;
+                if (parameters.TryGetValue(DICTIONARY_PARAM_KEY, out parametersValue))
                 {
-                    var param = parW as Dictionary<String, Object>;
+                    var param = parametersValue as Dictionary<String, Object>;
                     if (param != null)
                     {
-                        object objIE;
-                        if (param.TryGetValue("executeInTransaction", out objIE))
+                        object executeInTransactionValue;
+                        if (param.TryGetValue("executeInTransaction", out executeInTransactionValue))
                         {
-                            if (objIE is bool)
+                            if (executeInTransactionValue is bool)
                             {
-                                bool requestIE = (bool)objIE;
-                                p_document.ScriptManager.ExecuteScript(script, ScriptLanguage.IronPython202, parameters, output, requestIE);
+                                bool executeInTransaction = (bool)executeInTransactionValue;
+                                p_document.ScriptManager.ExecuteScript(script, ScriptLanguage.IronPython202, parameters, output, executeInTransaction);
                                 executed = true;
                             }
                         }

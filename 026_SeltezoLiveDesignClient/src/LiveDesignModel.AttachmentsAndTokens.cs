@@ -44,14 +44,14 @@ namespace Seltezo.LiveDesign.Client
         };
 
         public static readonly string HideGlobalProjectConfigLabel = "HIDE_GLOBAL_PROJECT";
-        public static readonly string EnableSs36610ConfigLabel =
+        public static readonly string BackendReadsHideGlobalProjectFlagConfigLabel =
             "ENABLE_IMPROVEMENT_FOR_SS_36610_MAKE_BACKEND_READ_HIDE_GLOBAL_PROJECT_FLAG";
         public static readonly string DefaultColumnId = "ID";
         
         public static readonly string ApplicationJsonMediaTypeName = "application/json";
 
-        protected static int ManageColumnTimeoutInMs = 1000;
-        protected static int UpdateLiveReportTimeoutInMs = 1000;
+        protected static int ManageColumnPollIntervalInMs = 1000;
+        protected static int UpdateLiveReportPollIntervalInMs = 1000;
 
         /// <summary>
         /// Returns the response content undisposed; the caller owns it and must read it before the

@@ -532,7 +532,7 @@ namespace Seltezo.LiveDesign.Client
                     timeOutToken.ThrowIfCancellationRequested();
                     // The method waits once before the first read, giving the server time to apply
                     // the change.
-                    await Task.Delay(ManageColumnTimeoutInMs, timeOutToken).ConfigureAwait(false);
+                    await Task.Delay(ManageColumnPollIntervalInMs, timeOutToken).ConfigureAwait(false);
                     LiveReport metadata = await GetLiveReportMetadata(reportId, liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, timeOutToken).ConfigureAwait(false);
                     int attempt = 0;
                     // Polling continues until the column id shows up among the report's metadata
@@ -542,12 +542,12 @@ namespace Seltezo.LiveDesign.Client
                     {
                         timeOutToken.ThrowIfCancellationRequested();
                         metadata = await GetLiveReportMetadata(reportId, liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, timeOutToken).ConfigureAwait(false);
-                        await Task.Delay(ManageColumnTimeoutInMs, timeOutToken).ConfigureAwait(false);
+                        await Task.Delay(ManageColumnPollIntervalInMs, timeOutToken).ConfigureAwait(false);
                         // The attempt count bounds the loop even when the timeout is long. The
                         // seconds shown in the message are derived from the constants. For
                         // example, 10 attempts at 1000 ms divided by 1000 gives 10s.
                         if (++attempt >= MaxPollingAttempts)
-                            throw new TimeoutException($"Column {columnToAdd} not visible in report {reportId} after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * ManageColumnTimeoutInMs / DefaultPollingIntervalMs}s).");
+                            throw new TimeoutException($"Column {columnToAdd} not visible in report {reportId} after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * ManageColumnPollIntervalInMs / DefaultPollingIntervalMs}s).");
                     }
                 }
                 finally
@@ -594,7 +594,7 @@ namespace Seltezo.LiveDesign.Client
                     timeOutToken.ThrowIfCancellationRequested();
                     // The method waits once before the first read so the server can apply the
                     // removal.
-                    await Task.Delay(ManageColumnTimeoutInMs, timeOutToken).ConfigureAwait(false);
+                    await Task.Delay(ManageColumnPollIntervalInMs, timeOutToken).ConfigureAwait(false);
                     LiveReport metadata = await GetLiveReportMetadata(reportId, liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, timeOutToken).ConfigureAwait(false);
                     int attempt = 0;
                     // Polling continues until the column id is no longer among the metadata
@@ -603,12 +603,12 @@ namespace Seltezo.LiveDesign.Client
                     {
                         timeOutToken.ThrowIfCancellationRequested();
                         metadata = await GetLiveReportMetadata(reportId, liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, timeOutToken).ConfigureAwait(false);
-                        await Task.Delay(ManageColumnTimeoutInMs, timeOutToken).ConfigureAwait(false);
+                        await Task.Delay(ManageColumnPollIntervalInMs, timeOutToken).ConfigureAwait(false);
                         // This caps the number of polls no matter how long the timeout is. The
                         // seconds in the message come from the constants, in the same way as for
                         // adding a column.
                         if (++attempt >= MaxPollingAttempts)
-                            throw new TimeoutException($"Column {columnToRemove} still present in report {reportId} after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * ManageColumnTimeoutInMs / DefaultPollingIntervalMs}s).");
+                            throw new TimeoutException($"Column {columnToRemove} still present in report {reportId} after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * ManageColumnPollIntervalInMs / DefaultPollingIntervalMs}s).");
                     }
                 }
                 finally

@@ -85,7 +85,7 @@ namespace Seltezo.LiveDesign.Client
                                                               System.Threading.CancellationToken cancellationToken = default)
         {
             var hideGlobalProject = false;
-            var enableSs36610= false;
+            var backendReadsHideGlobalProjectFlag= false;
             var liveDesignUser = await GetLiveDesignCurrentUser(liveDesignServerUrl, login, password, jSessionId,
                     apiToken, timeoutInMs, cancellationToken).ConfigureAwait(false);
 
@@ -93,7 +93,7 @@ namespace Seltezo.LiveDesign.Client
             {
                 // Both labels are fetched in a single search, so each lookup below reads from the
                 // same response.
-                var propertySearchRequest = new LiveDesignPropertySearchRequest(new List<string>() { HideGlobalProjectConfigLabel, EnableSs36610ConfigLabel });
+                var propertySearchRequest = new LiveDesignPropertySearchRequest(new List<string>() { HideGlobalProjectConfigLabel, BackendReadsHideGlobalProjectFlagConfigLabel });
                 var searchResponse = await SearchLiveDesignConfigurationProperties(propertySearchRequest, liveDesignServerUrl, login, password,
                     jSessionId, apiToken, timeoutInMs, cancellationToken).ConfigureAwait(false);
 
@@ -106,14 +106,14 @@ namespace Seltezo.LiveDesign.Client
                     bool.TryParse(confProp.Value, out hideGlobalProject);
                 }
 
-                var ssProp = searchResponse.Results.FirstOrDefault(p => p.Key == EnableSs36610ConfigLabel);
-                if (ssProp != null)
+                var backendReadsFlagProp = searchResponse.Results.FirstOrDefault(p => p.Key == BackendReadsHideGlobalProjectFlagConfigLabel);
+                if (backendReadsFlagProp != null)
                 {
-                    bool.TryParse(ssProp.Value, out enableSs36610);
+                    bool.TryParse(backendReadsFlagProp.Value, out backendReadsHideGlobalProjectFlag);
                 }
             }
             // There can be no configuration settings defined, in this case global project is not hidden
-            return hideGlobalProject && enableSs36610;
+            return hideGlobalProject && backendReadsHideGlobalProjectFlag;
         }
 
         public virtual async Task<List<LiveDesignFolder>> GetFolders(string liveDesignServerUrl,
@@ -461,10 +461,10 @@ namespace Seltezo.LiveDesign.Client
                         {
                             timeoutToken.ThrowIfCancellationRequested();
 
-                            // The poll waits UpdateLiveReportTimeoutInMs between reads. The delay
+                            // The poll waits UpdateLiveReportPollIntervalInMs between reads. The delay
                             // and each read honour timeoutToken, so the overall timeout can end
                             // polling before MaxPollingAttempts is reached.
-                            await Task.Delay(UpdateLiveReportTimeoutInMs, timeoutToken).ConfigureAwait(false);
+                            await Task.Delay(UpdateLiveReportPollIntervalInMs, timeoutToken).ConfigureAwait(false);
 
                             updatedMetadata = await GetLiveReportMetadata(int.Parse(reportId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
                             updatedColumnDescriptors = await GetLiveReportColumnDescriptors(reportIdAsInt, liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
@@ -473,7 +473,7 @@ namespace Seltezo.LiveDesign.Client
                             // delays and re-reads occur before the TimeoutException.
                             if (++attempt >= MaxPollingAttempts)
                             {
-                                throw new TimeoutException($"Report not ready for export after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * UpdateLiveReportTimeoutInMs / DefaultPollingIntervalMs}s).");
+                                throw new TimeoutException($"Report not ready for export after {MaxPollingAttempts} polling attempts ({MaxPollingAttempts * UpdateLiveReportPollIntervalInMs / DefaultPollingIntervalMs}s).");
                             }
                         }
                     }

@@ -136,9 +136,9 @@ namespace Seltezo.LiveDesign.Client
                         UseCookies = true,
                         PreAuthenticate = true,
                         ServerCertificateCustomValidationCallback = (HttpRequestMessage message,
-                            X509Certificate2 certificate2,
-                            X509Chain arg3,
-                            System.Net.Security.SslPolicyErrors arg4) => arg4 == System.Net.Security.SslPolicyErrors.None,
+                            X509Certificate2 certificate,
+                            X509Chain chain,
+                            System.Net.Security.SslPolicyErrors sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None,
                         AllowAutoRedirect = false
                     };
                     LiveDesignHttpClient = new HttpClient(LiveDesignHttpHandler);

@@ -416,24 +416,24 @@ namespace Seltezo.RDKit.Core
 
                         // Matches eight hex digits, #RRGGBBAA; the plain six-digit form does not
                         // match and is left as it is.
-                        Regex denaturedRdKitColors = new Regex("#(?<r>[0-9a-fA-F]{2})(?<g>[0-9a-fA-F]{2})(?<b>[0-9a-fA-F]{2})(?<a>[0-9a-fA-F]{2})");
+                        Regex rgbaHexColorRegex = new Regex("#(?<r>[0-9a-fA-F]{2})(?<g>[0-9a-fA-F]{2})(?<b>[0-9a-fA-F]{2})(?<a>[0-9a-fA-F]{2})");
 
                         if (fillColorMatch.Success)
                         {
                             // Now we will separate the Alpha (A) bit from the Color (RGB) bits, to use the fill-opacity which is not supported by RDKit.
                             string color = fillColorMatch.Groups["color"].Value;
 
-                            Match denaturedRdKitColor = denaturedRdKitColors.Match(color);
-                            if (denaturedRdKitColor.Success)
+                            Match rgbaMatch = rgbaHexColorRegex.Match(color);
+                            if (rgbaMatch.Success)
                             {
-                                Color rightColor = ColorTranslator.FromHtml(
-                                    $"#{denaturedRdKitColor.Groups["r"].Value}{denaturedRdKitColor.Groups["g"].Value}{denaturedRdKitColor.Groups["b"].Value}");
+                                Color rgbColor = ColorTranslator.FromHtml(
+                                    $"#{rgbaMatch.Groups["r"].Value}{rgbaMatch.Groups["g"].Value}{rgbaMatch.Groups["b"].Value}");
                                 // The number is written with the current culture and its decimal
                                 // separator is then changed to a dot, so CSS always gets a dot.
-                                double opacity = (Convert.ToInt32(denaturedRdKitColor.Groups["a"].Value, 16) / 255.0);
+                                double opacity = (Convert.ToInt32(rgbaMatch.Groups["a"].Value, 16) / 255.0);
 
                                 string newStyleProp =
-                                    $"fill:{ColorTranslator.ToHtml(rightColor)};fill-opacity:{opacity.ToString(CultureInfo.CurrentCulture).Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".")};";
+                                    $"fill:{ColorTranslator.ToHtml(rgbColor)};fill-opacity:{opacity.ToString(CultureInfo.CurrentCulture).Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".")};";
 
                                 // The pattern needs a trailing semicolon, so a fill that ends the
                                 // style string without one is not rewritten.
@@ -447,15 +447,15 @@ namespace Seltezo.RDKit.Core
                         {
                             string color = strokeColorMatch.Groups["color"].Value;
 
-                            Match denaturedRdKitColor = denaturedRdKitColors.Match(color);
-                            if (denaturedRdKitColor.Success)
+                            Match rgbaMatch = rgbaHexColorRegex.Match(color);
+                            if (rgbaMatch.Success)
                             {
-                                Color rightColor = ColorTranslator.FromHtml(
-                                    $"#{denaturedRdKitColor.Groups["r"].Value}{denaturedRdKitColor.Groups["g"].Value}{denaturedRdKitColor.Groups["b"].Value}");
+                                Color rgbColor = ColorTranslator.FromHtml(
+                                    $"#{rgbaMatch.Groups["r"].Value}{rgbaMatch.Groups["g"].Value}{rgbaMatch.Groups["b"].Value}");
 
                                 // The stroke alpha is dropped here; unlike fill, no stroke-opacity
                                 // is written.
-                                string newStyleProp = $"stroke:{ColorTranslator.ToHtml(rightColor)};";
+                                string newStyleProp = $"stroke:{ColorTranslator.ToHtml(rgbColor)};";
 
                                 styleProp = strokeColor.Replace(styleProp, newStyleProp);
                             }

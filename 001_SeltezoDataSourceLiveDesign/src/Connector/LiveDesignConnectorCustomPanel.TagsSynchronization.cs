@@ -77,7 +77,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
             string password = GetPassword(request.LoginInput);
             string apiToken = GetApiToken(request.LoginInput);
-            LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
+            LiveDesignModel liveDesignModel = new LiveDesignModel(string.Empty);
 
             try
             {
@@ -96,7 +96,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 {
                     try
                     {
-                        var task = LiveDesignModel.GetProjectMetadata(
+                        var task = liveDesignModel.GetProjectMetadata(
                             projectId, 
                             request.LoginInput.ServerUrl, 
                             request.LoginInput.Username, 
@@ -173,7 +173,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
             string password = GetPassword(request.LoginInput);
             string apiToken = GetApiToken(request.LoginInput);
-            LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
+            LiveDesignModel liveDesignModel = new LiveDesignModel(string.Empty);
 
             try
             {
@@ -185,7 +185,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 {
                     try
                     {
-                        var task = LiveDesignModel.GetLiveReportMetadata(
+                        var task = liveDesignModel.GetLiveReportMetadata(
                             reportId,
                             request.LoginInput.ServerUrl,
                             request.LoginInput.Username,
@@ -235,7 +235,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             AdvancedConfigurationPreferences advancedPreferences = this.GetAdvancedPreferences();
             string password = GetPassword(request.LoginInput);
             string apiToken = GetApiToken(request.LoginInput);
-            LiveDesignModel LiveDesignModel = new LiveDesignModel(string.Empty);
+            LiveDesignModel liveDesignModel = new LiveDesignModel(string.Empty);
 
             try
             {
@@ -249,7 +249,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 {
                     try
                     {
-                        var task = LiveDesignModel.GetLiveReportMetadata(
+                        var task = liveDesignModel.GetLiveReportMetadata(
                             reportId,
                             request.LoginInput.ServerUrl,
                             request.LoginInput.Username,
@@ -784,13 +784,13 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                             };
 
                             // This request returns a list of LiveDesignColumnDescriptors whose order correspond to the order in which tags to be removed and created are passed to this request's ColumnTitlePerIndex field
-                            List<LiveDesignColumnDescriptor> LiveDesignColumnDescriptors = CreateNewResultPropertiesFreeformColumnMassive(rncRequest);
+                            List<LiveDesignColumnDescriptor> columnDescriptors = CreateNewResultPropertiesFreeformColumnMassive(rncRequest);
 
                             // Register corresponding column folder nodes for removal to the other filled-in ones
                             for (int i = 0; i < collectionsToBeRemovedAndCreated.Count; i++)
                             {
                                 TagsCollection currentTagsCollection = collectionsToBeRemovedAndCreated[i];
-                                LiveDesignColumnDescriptor correspondingColumnDescriptor = LiveDesignColumnDescriptors[i];
+                                LiveDesignColumnDescriptor correspondingColumnDescriptor = columnDescriptors[i];
                                 
                                 collectionsToBeRemovedFromDisplay.Add(currentTagsCollection);
                                 // A removal node with no parent id. Only the old freeform id

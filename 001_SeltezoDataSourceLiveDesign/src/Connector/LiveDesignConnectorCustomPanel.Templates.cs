@@ -549,7 +549,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
             var app = this.GetService<AnalysisApplication>();
             try
             {
-                var lq = new LiveDesignModel("");
+                var liveDesignModel = new LiveDesignModel("");
 
                 var queryParams = new ColumnFolderNodeSearchRequest
                 {
@@ -567,7 +567,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 queryParams.ValueTypes = request.ValueTypes != null && request.ValueTypes.Any() ? request.ValueTypes : queryParams.ValueTypes;
                 var password = GetPassword(request.LoginInfo);
                 var apiToken = GetApiToken(request.LoginInfo);
-                var getColumnFolderNodes = lq.GetColumnFolderNodes(queryParams, request.LoginInfo.ServerUrl, request.ProjectId, request.LoginInfo.Username, password, string.Empty, apiToken);
+                var getColumnFolderNodes = liveDesignModel.GetColumnFolderNodes(queryParams, request.LoginInfo.ServerUrl, request.ProjectId, request.LoginInfo.Username, password, string.Empty, apiToken);
                 // Blocks on the asynchronous call, so a failure surfaces here wrapped in an
                 // AggregateException and is then caught below.
                 var columnFolderNodes = getColumnFolderNodes.Result.Results;

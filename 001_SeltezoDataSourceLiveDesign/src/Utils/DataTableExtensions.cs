@@ -263,7 +263,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                     ProgressService.CurrentProgress.ExecuteSubtask("Getting observations for freeform " +
                                                                    freeformColumn.Name + " from LiveReport " +
                                                                    metadata.Title);
-                    var fv = app.GetValueFromWorkerThread("GetFreeformColumnValuesForLiveReport",
+                    var freeformValues = app.GetValueFromWorkerThread("GetFreeformColumnValuesForLiveReport",
                         () =>
                         {
                             // The freeform column ID is parsed as an integer here. A non-numeric
@@ -295,7 +295,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                             // Only entities whose observation equals this tag are kept. An entity
                             // carrying several tags is matched once per tag, so a later Tag call
                             // does not depend on an earlier one having run.
-                            var ids = fv.Where(o => o.Value == tag).Select(o => o.EntityId).ToList();
+                            var ids = freeformValues.Where(o => o.Value == tag).Select(o => o.EntityId).ToList();
                             // IDs are grouped into OR filters of at most 300 terms, so each Select
                             // expression stays bounded. For example, 650 matching IDs give two
                             // full batches of 300 and a final batch of 50.
@@ -365,9 +365,9 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                     string message = String.Format(
                         "Some freeform columns used as tags are missing in the LiveReport \"{0}\" (ID : {1}) : ",
                         metadata.Title, reportId);
-                    missingFreeformColumns.ForEach(mfr =>
+                    missingFreeformColumns.ForEach(missingColumn =>
                     {
-                        message += "\n- " + mfr.Name;
+                        message += "\n- " + missingColumn.Name;
                     });
 
                     app.Notify(NotificationLevel.Warning, "Importing tags",

@@ -188,17 +188,17 @@ namespace Seltezo.Ideation.Panels
         {
             // Adapters are cached per AdapterInstanceId. If the document is missing, null is
             // returned and nothing is cached, so a later call tries again.
-            if (!SpotfireApplicationAdapterFactory.TryGetAdapter(this.AdapterInstanceId, out var adapterAddicts))
+            if (!SpotfireApplicationAdapterFactory.TryGetAdapter(this.AdapterInstanceId, out var adapter))
             {
                 var app = this.GetService<AnalysisApplication>();
                 if (app != null && app.Document != null)
                 {
-                    adapterAddicts = new IdeationSpotfireApplicationAdapter(app, CallbackWrapperCreationStrategies.NativeWebview, false);
-                    SpotfireApplicationAdapterFactory.SetAdapter(this.AdapterInstanceId, adapterAddicts);
+                    adapter = new IdeationSpotfireApplicationAdapter(app, CallbackWrapperCreationStrategies.NativeWebview, false);
+                    SpotfireApplicationAdapterFactory.SetAdapter(this.AdapterInstanceId, adapter);
                 }
             }
 
-            return adapterAddicts;
+            return adapter;
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 			Logger.Debug("File will be exported to " + exportSdfFilePath);
 
 			// Test that args are valid
-			if (inputArgs.TryValidate(out var ex2))
+			if (inputArgs.TryValidate(out var validationError))
 			{
 				try
 				{
@@ -126,9 +126,9 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 						// not throw.
 						if (totalMolecules <= 0)
 						{
-							var ex3 = "No molecule in SDF file " + exportSdfFilePath + " after export";
-							Logger.Warn(ex3);
-							Notifier.NotifyWarning(ex3);
+							var message = "No molecule in SDF file " + exportSdfFilePath + " after export";
+							Logger.Warn(message);
+							Notifier.NotifyWarning(message);
 						}
 						else
 						{
@@ -200,16 +200,16 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 					}
 					else
 					{
-						var ex3 = $"{exportSdfFilePath} does not exist after export";
-						Logger.Warn(ex3);
-						Notifier.NotifyWarning(ex3);
+						var message = $"{exportSdfFilePath} does not exist after export";
+						Logger.Warn(message);
+						Notifier.NotifyWarning(message);
 					}
 				}
 				catch (Exception ex)
 				{
-					var ex2Message = "An error occured during reading of " + exportSdfFilePath;
-					Logger.Error(ex2Message, ex);
-					Notifier.NotifyError(ex2Message, ex);
+					var errorMessage = "An error occured during reading of " + exportSdfFilePath;
+					Logger.Error(errorMessage, ex);
+					Notifier.NotifyError(errorMessage, ex);
 					// Rethrowing preserves the stack trace. The finally block below still deletes
 					// the export file.
 					throw;
@@ -228,20 +228,20 @@ namespace Seltezo.MoleculeConverter.Core.Inputs
 						}
 						catch (Exception ex)
 						{
-							var ex2Message = "Error while deleting temporary file " + exportSdfFilePath;
-							Logger.Warn(ex2Message, ex);
-							Notifier.NotifyWarning(ex2Message, ex);
+							var errorMessage = "Error while deleting temporary file " + exportSdfFilePath;
+							Logger.Warn(errorMessage, ex);
+							Notifier.NotifyWarning(errorMessage, ex);
 						}
 					}
 				}
 			}
 			else
 			{
-				var ex3 = "Input args is invalid. No Molecules Read";
-				Logger.Error(ex3, ex2);
-				Notifier.NotifyError(ex3, ex2);
+				var message = "Input args is invalid. No Molecules Read";
+				Logger.Error(message, validationError);
+				Notifier.NotifyError(message, validationError);
 				// The exception from TryValidate is rethrown as the reader's error.
-				throw ex2;
+				throw validationError;
 			}
 			
 			string finishMessage = $"Finish reading {molecules.Count} molecules from LiveReport {inputArgs.LiveReportId}";

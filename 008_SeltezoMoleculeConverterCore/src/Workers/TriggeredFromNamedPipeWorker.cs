@@ -260,9 +260,9 @@ namespace Seltezo.MoleculeConverter.Core.Workers
             }
             catch (Exception e)
             {
-                var mes = "Error while writing molecules";
-                Logger.Error(mes, e);
-                Notifier.NotifyError(mes, e);
+                var message = "Error while writing molecules";
+                Logger.Error(message, e);
+                Notifier.NotifyError(message, e);
                 result.IsOk = false;
                 result.ErrorMessage = e.ToString();
             }
@@ -303,9 +303,9 @@ namespace Seltezo.MoleculeConverter.Core.Workers
             }
             catch (Exception e)
             {
-                var mes = "Error during reading molecules";
-                Logger.Error(mes, e);
-                Notifier.NotifyError(mes, e);
+                var message = "Error during reading molecules";
+                Logger.Error(message, e);
+                Notifier.NotifyError(message, e);
                 result.IsOk = false;
                 result.ErrorMessage = e.ToString();
             }
@@ -358,9 +358,9 @@ namespace Seltezo.MoleculeConverter.Core.Workers
 
                     try
                     {
-                        var cs = "Connecting to notification pipe " + configuration.NotificationPipe + " as notification producer.";
-                        Logger.Debug(cs);
-                        Notifier.NotifyInfo(cs);
+                        var statusMessage = "Connecting to notification pipe " + configuration.NotificationPipe + " as notification producer.";
+                        Logger.Debug(statusMessage);
+                        Notifier.NotifyInfo(statusMessage);
 
                         //Init notification/progress/heartbeat  communication to client
                         try
@@ -371,7 +371,7 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                             // aborting.
                             await _notifierToClient.Connect(configuration.NotificationPipe, "", 2000);
 
-                            cs = "Connected to notification pipe " + configuration.NotificationPipe;
+                            statusMessage = "Connected to notification pipe " + configuration.NotificationPipe;
                         }
                         catch (Exception e)
                         {
@@ -382,18 +382,18 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                         // drains the queue.
                         Notifier.NotificationDone += OnNotificationDone;
 
-                        cs = "Start beating the heart on named pipe " + configuration.HeartBeatPipe;
-                        Logger.Debug(cs);
-                        Notifier.NotifyInfo(cs);
+                        statusMessage = "Start beating the heart on named pipe " + configuration.HeartBeatPipe;
+                        Logger.Debug(statusMessage);
+                        Notifier.NotifyInfo(statusMessage);
                         _heartBeatServer = new NamedPipeServer(configuration.HeartBeatPipe);
                         _heartBeatServer.SubscribeToRequests(this);
                         // Not awaited, so the heartbeat pipe keeps serving while Process waits on
                         // the process pipe below.
                         _heartBeatServer.StartAsync();
 
-                        cs = "Start Listening for work " + configuration.ProcessNamedPipe;
-                        Logger.Debug(cs);
-                        Notifier.NotifyInfo(cs);
+                        statusMessage = "Start Listening for work " + configuration.ProcessNamedPipe;
+                        Logger.Debug(statusMessage);
+                        Notifier.NotifyInfo(statusMessage);
                         _processServer = new NamedPipeServer(configuration.ProcessNamedPipe);
                         _processServer.SubscribeToRequests(this);
 
@@ -417,15 +417,15 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                         // missed-heartbeat dispose, ends this wait.
                         await _processServer.Start();
 
-                        cs = "Stop Listening " + configuration.ProcessNamedPipe;
-                        Logger.Debug(cs);
-                        Notifier.NotifyInfo(cs);
+                        statusMessage = "Stop Listening " + configuration.ProcessNamedPipe;
+                        Logger.Debug(statusMessage);
+                        Notifier.NotifyInfo(statusMessage);
                     }
                     catch (Exception e)
                     {
-                        var mes = "Error during process";
-                        Logger.Error(mes, e);
-                        Notifier.NotifyError(mes, e);
+                        var message = "Error during process";
+                        Logger.Error(message, e);
+                        Notifier.NotifyError(message, e);
                         throw;
                     }
                     finally
@@ -440,16 +440,16 @@ namespace Seltezo.MoleculeConverter.Core.Workers
                     // is only a fallback.
                     if (exValidation != null)
                     {
-                        var mes = @"Error on validate argument";
-                        Logger.Error(mes, exValidation);
-                        Notifier.NotifyError(mes, exValidation);
+                        var message = @"Error on validate argument";
+                        Logger.Error(message, exValidation);
+                        Notifier.NotifyError(message, exValidation);
                         throw exValidation;
                     }
 
-                    var me = @"No configuration send to the TriggeredFromNamedPipeWorker. Needs configuration to start listening server.";
-                    var ex = new ArgumentException(me);
-                    Logger.Error(me, ex);
-                    Notifier.NotifyError(me, ex);
+                    var noConfigurationMessage = @"No configuration send to the TriggeredFromNamedPipeWorker. Needs configuration to start listening server.";
+                    var ex = new ArgumentException(noConfigurationMessage);
+                    Logger.Error(noConfigurationMessage, ex);
+                    Notifier.NotifyError(noConfigurationMessage, ex);
                     throw ex;
                 }
             }
@@ -606,22 +606,22 @@ namespace Seltezo.MoleculeConverter.Core.Workers
 
             if (disposing)
             {
-                var cs = "Canceling notification and progress thread";
-                Logger.Debug(cs);
+                var statusMessage = "Canceling notification and progress thread";
+                Logger.Debug(statusMessage);
                 // Only signals the publisher loops. They are aborted below if they are still
                 // sleeping.
                 _cancelNotificationTokenSource.Cancel();
                 _cancelProgressTokenSource.Cancel();
 
-                cs = "Disposing heartbeat";
-                Logger.Debug(cs);
-                Notifier.NotifyInfo(cs);
+                statusMessage = "Disposing heartbeat";
+                Logger.Debug(statusMessage);
+                Notifier.NotifyInfo(statusMessage);
                 _heartBeatServer?.Stop();
                 _heartBeatServer?.Dispose();
 
-                cs = "Disposing process";
-                Logger.Debug(cs);
-                Notifier.NotifyInfo(cs);
+                statusMessage = "Disposing process";
+                Logger.Debug(statusMessage);
+                Notifier.NotifyInfo(statusMessage);
                 _processServer?.Stop();
                 _processServer?.Dispose();
 

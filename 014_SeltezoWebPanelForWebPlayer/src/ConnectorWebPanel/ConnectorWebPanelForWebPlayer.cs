@@ -50,15 +50,15 @@ namespace Seltezo.WebPanelForWebPlayer.ConnectorWebPanel
             Page page = app.Document.ActivePageReference ?? app.Document.Pages[0];
             // The panel is reused if one exists and created only when it is missing, so the page
             // never gets two of these panels.
-            if (!page.Panels.TryGetPanel(out ConnectorWebPanelForWebPlayer cwp))
+            if (!page.Panels.TryGetPanel(out ConnectorWebPanelForWebPlayer panel))
             {
-                cwp = page.Panels.AddNew<ConnectorWebPanelForWebPlayer>();
+                panel = page.Panels.AddNew<ConnectorWebPanelForWebPlayer>();
             }
             // Setting Visible only when it is false avoids a needless change being recorded for
             // panels that are already shown.
-            if(cwp.Visible == false)
+            if(panel.Visible == false)
             {
-                cwp.Visible = true;
+                panel.Visible = true;
             }
         }
     }

@@ -92,16 +92,16 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics.Workers
 
                             var configurationFileUrl = $"{gadgetUrl}/config/config.json";
 
-                            var response2 = liveDesignModel.GetAsync(configurationFileUrl, HttpCompletionOption.ResponseContentRead,
+                            var configResponse = liveDesignModel.GetAsync(configurationFileUrl, HttpCompletionOption.ResponseContentRead,
                                 prefs.Login, prefs.Password, prefs.SessionId, prefs.ApiToken).Result;
 
                             LiveDesignGadgetConfig configObj = null;
 
-                            if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                            if (configResponse.StatusCode == System.Net.HttpStatusCode.OK)
                             {
-                                var result2 = response2.Content.ReadAsStringAsync().Result;
-                                configObj = JsonConvert.DeserializeObject<LiveDesignGadgetConfig>(result2);
-                                messageBuilder.Append($"\nConfig file content:\n{result2}\n");
+                                var configJson = configResponse.Content.ReadAsStringAsync().Result;
+                                configObj = JsonConvert.DeserializeObject<LiveDesignGadgetConfig>(configJson);
+                                messageBuilder.Append($"\nConfig file content:\n{configJson}\n");
                                 if (configObj.Visualizer.Url.TrimEnd('/') != connectivityService.ServerUri.ToString().TrimEnd('/'))
                                 {
                                     result.Status = ResultStatus.Ko;
