@@ -144,22 +144,58 @@ namespace Seltezo.Tests
             var preference = m_host.Application.GetService<PreferenceManager>().GetPreference<DataFunctionConnectorPreference>();
             var context = new ModelContext(new PipelineClient(), m_host.Application, new DataFunctionConnectorPreference.Data(preference, m_host.Application));
             context.PipelineClient.Login(m_server.Url, "alice", "alice-pw");
-            using (var form = new LibraryView(new LibraryModel(context)))
-            using (var timer = new Timer { Interval = 100 })
+            // The form's worker reports back through the context current when it starts. Under Mono
+            // a Windows Forms context posts to the thread that first made one, which need not be
+            // this test's thread, so the reports go to a context this thread pumps, as the host's UI
+            // thread pumps its own.
+            var previous = System.Threading.SynchronizationContext.Current;
+            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            var reports = new PumpedContext();
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(reports);
+            try
             {
-                timer.Tick += (sender, e) => AnswerDialog();
-                timer.Start();
-                form.Show();
-                var worker = (System.ComponentModel.BackgroundWorker)typeof(LibraryView).GetField("backgroundWorker1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                Action settle = () => { while (worker.IsBusy) Application.DoEvents(); };
-                settle();
-                typeof(LibraryView).GetMethod("registerNewButton_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
-                settle();
+                using (var form = new LibraryView(new LibraryModel(context)))
+                using (var timer = new Timer { Interval = 100 })
+                {
+                    timer.Tick += (sender, e) => AnswerDialog();
+                    timer.Start();
+                    form.Show();
+                    var worker = (System.ComponentModel.BackgroundWorker)typeof(LibraryView).GetField("backgroundWorker1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    Action settle = () => { while (worker.IsBusy) { Application.DoEvents(); reports.Pump(); } };
+                    settle();
+                    typeof(LibraryView).GetMethod("registerNewButton_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                    settle();
+                }
+            }
+            finally
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
             }
 
             DataFunctionDefinition stored = Stored();
             Assert.Equal("Echo", stored.FunctionName);
             Assert.Equal(EchoTable, stored.Settings["Path"]);
+        }
+
+        /// <summary>
+        /// Holds what is posted to it until the thread that pumps it runs it.
+        /// </summary>
+        private sealed class PumpedContext : System.Threading.SynchronizationContext
+        {
+            private readonly System.Collections.Concurrent.ConcurrentQueue<Action> m_posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+
+            public override void Post(System.Threading.SendOrPostCallback callback, object state)
+            {
+                m_posted.Enqueue(() => callback(state));
+            }
+
+            public void Pump()
+            {
+                while (m_posted.TryDequeue(out Action posted))
+                    posted();
+            }
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace Seltezo.Tests
             for (int i = 0; i < calls.Length; i++)
             {
                 string payload = "m" + i;
-                calls[i] = Task.Run(() => client.MakeRemoteProcedureCall<string, string>("ECHO", payload, 10000));
+                calls[i] = Task.Factory.StartNew(() => client.MakeRemoteProcedureCall<string, string>("ECHO", payload, 10000), TaskCreationOptions.LongRunning).Unwrap();
             }
             string[] results = await Task.WhenAll(calls);
             await client.Disconnect(true);
