@@ -7,7 +7,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J3: the authenticator program against the workflow server stand-in, started on a free port
+    /// The authenticator program against the workflow server stand-in, started on a free port
     /// with a copy of its sample data.
     /// </summary>
     public class AuthenticatorTests : IDisposable

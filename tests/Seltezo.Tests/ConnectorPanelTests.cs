@@ -20,7 +20,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J5, the LiveDesign Connector panel: its methods, as its page calls them, against the
+    /// The LiveDesign Connector panel: its methods, as its page calls them, against the
     /// LiveDesign stand-in. The host refuses the panel's licensed function, so the panel is put on
     /// the page the way the host joins a licensed one.
     /// </summary>

@@ -17,7 +17,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J21 (data functions panel), J23 (automation tasks), J24 (library form) against the workflow
+    /// The data functions panel, the automation tasks and the library form against the workflow
     /// server stand-in, with 022 and 013 loaded in the host runner and the library folder holding
     /// "/Data Functions". The panel's page and tool sit behind the refused licence; the tests call
     /// the panel's routes and the form the way the page and the host reach them past that check.
@@ -54,7 +54,7 @@ namespace Seltezo.Tests
         }
 
         /// <summary>
-        /// J21: the page's create call stores a data function of the protocol in the host library,
+        /// The page's create call stores a data function of the protocol in the host library,
         /// run by the workflow executor, and the list shows it.
         /// </summary>
         [Fact]
@@ -75,7 +75,7 @@ namespace Seltezo.Tests
         }
 
         /// <summary>
-        /// J21's page: the runner loads each add-in from its own folder, where the panel's view
+        /// The panel's page: the runner loads each add-in from its own folder, where the panel's view
         /// reads its page past the licence check (React/index.html beside its assembly).
         /// </summary>
         [Fact]
@@ -118,7 +118,7 @@ namespace Seltezo.Tests
         }
 
         /// <summary>
-        /// J23: the user-login automation task, run by the host's task runner, stores a session for
+        /// The user-login automation task, run by the host's task runner, stores a session for
         /// the data functions; a wrong password fails the task with the server's refusal.
         /// </summary>
         [Fact]
@@ -135,7 +135,7 @@ namespace Seltezo.Tests
         }
 
         /// <summary>
-        /// J24: nothing opens LibraryView; followed through its code, Register new picks a protocol,
+        /// Nothing opens LibraryView; followed through its code, Register new picks a protocol,
         /// takes the function's details and stores it in the library.
         /// </summary>
         [Fact]

@@ -13,7 +13,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J6: the checks of the LiveDesign Connector diagnostic tool for a user who is no administrator,
+    /// The checks of the LiveDesign Connector diagnostic tool for a user who is no administrator,
     /// run as its form's Run button runs them, against the LiveDesign stand-in; then the CSV export.
     /// </summary>
     public sealed class DiagnosticsTests : LiveDesignHostTest

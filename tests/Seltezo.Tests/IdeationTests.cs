@@ -15,7 +15,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J16: the Ideation panel's routes on a table opened in the host runner. The host refuses the
+    /// The Ideation panel's routes on a table opened in the host runner. The host refuses the
     /// panel's licensed function, so the tests start behind that check: the panel is joined to the
     /// page the way the host joins a licensed one, and its view is called the way its page calls it.
     /// </summary>

@@ -18,7 +18,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J4 (the LiveDesign data source) and J10 (its refresh handler and export tool), in the host
+    /// The LiveDesign data source and its refresh handler and export tool, in the host
     /// runner with the LiveDesign add-in, against the LiveDesign stand-in. The licence is refused,
     /// so the jobs past the check are called the way the code calls them once it has passed.
     /// </summary>

@@ -19,7 +19,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J7 (the LiveDesign image/attachment renderer) and J8 (the attachment download tool) on report
+    /// The LiveDesign image/attachment renderer and the attachment download tool on report
     /// 100 imported from the LiveDesign stand-in past the licence check, the user signed in
     /// by the data source. In the copy of the stand-in's data, CPD-2's plate image is a file the server lacks and
     /// CPD-1's "Chemist notes" cell holds attachment 1.

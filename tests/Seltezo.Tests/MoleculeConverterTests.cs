@@ -16,7 +16,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J1 and J2: the converter program, run from its command line and driven over named pipes.
+    /// The converter program, run from its command line and driven over named pipes.
     /// </summary>
     public class MoleculeConverterTests : IDisposable
     {

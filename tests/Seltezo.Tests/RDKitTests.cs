@@ -8,7 +8,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J14 drawing: 027's proxy as the molecule renderer calls it (a new proxy, Init, then one
+    /// Molecule drawing: 027's proxy as the molecule renderer calls it (a new proxy, Init, then one
     /// From*ToPng call), running 029 in its worker domain over the GraphMolWrap stand-in, for the
     /// structure formats RendererTests does not draw.
     /// </summary>

@@ -12,7 +12,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J14: the molecule renderer add-in as the host runner joins it: a one-cell table opened from
+    /// The molecule renderer add-in as the host runner joins it: a one-cell table opened from
     /// an SBDF file, drawn through the registered factory and renderer (RenderCore).
     /// </summary>
     public sealed class RendererTests : IDisposable

@@ -13,7 +13,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J15: the sketcher add-in as the host runner joins it: its tool opens the panel, whose view
+    /// The sketcher add-in as the host runner joins it: its tool opens the panel, whose view
     /// is then served on 127.0.0.1 and called the way its page calls it.
     /// </summary>
     public sealed class SketcherTests : IDisposable

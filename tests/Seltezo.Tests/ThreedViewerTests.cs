@@ -18,7 +18,7 @@ using Xunit;
 namespace Seltezo.Tests
 {
     /// <summary>
-    /// J9: the 3D viewer of the LiveDesign add-in in the host runner, against the LiveDesign
+    /// The 3D viewer of the LiveDesign add-in in the host runner, against the LiveDesign
     /// stand-in (report 101 has a 3D column; CPD-1's pose pair is two .mae attachments). The
     /// licence is refused, so the pick-row tool is run the way the host runs it once its checks pass.
     /// </summary>
