@@ -33,7 +33,7 @@ namespace Seltezo.RDKit.Common
 		/// Stored as an ARGB int rather than a Color so the option stays serializable; PowderBlue
 		/// forced to full opacity.
 		/// </summary>
-		public int DefaultColorAsArgb { get; set; } = Color.FromArgb(255, Color.PowderBlue).ToArgb();
+		public int DefaultColorAsArgb { get; set; } = HighlightGroup.DefaultColor;
 
 		public List<HighlightGroup> HighlightedAtoms { get; set; } = new List<HighlightGroup>();
 
