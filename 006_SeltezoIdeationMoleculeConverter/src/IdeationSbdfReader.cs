@@ -248,8 +248,7 @@ namespace Seltezo.Ideation.MoleculeConverter.Core
             {"smiles", RWMol.MolFromSmiles},
             {"chemical/x-inchi", s => {
                 var extraInchiReturnValues = new ExtraInchiReturnValues();
-                var mol = RDKFuncs.InchiToMol(s, extraInchiReturnValues);
-                    return mol;
+                return RDKFuncs.InchiToMol(s, extraInchiReturnValues);
             }},
         };
     }

@@ -293,14 +293,12 @@ namespace Seltezo.MoleculeConverter.Client
 
 		public async Task<WriteMoleculesResult> WriteMolecules(int timeout = 6 * 1000 * 60/*6 min*/)
 		{
-			var result = await _workerDomainAppDomainMoleculeConverter.WriteMolecules(timeout);
-			return result;
+			return await _workerDomainAppDomainMoleculeConverter.WriteMolecules(timeout);
 		}
 
 		public async Task<ReadMoleculesResult> ReadMolecules(int timeout = 6 * 1000 * 60/*6 min*/)
 		{
-			var result = await _workerDomainAppDomainMoleculeConverter.ReadMolecules( timeout);
-			return result;
+			return await _workerDomainAppDomainMoleculeConverter.ReadMolecules( timeout);
 		}
 
 		/// <summary>

@@ -129,8 +129,7 @@ namespace Seltezo.DataFunctionCore
                 }
             }
 
-            PipelineRestProtocolInfo pipelineRestProtocolInfo = JObject.Parse(jsonString).ToObject<PipelineRestProtocolInfo>();
-            return pipelineRestProtocolInfo;
+            return JObject.Parse(jsonString).ToObject<PipelineRestProtocolInfo>();
         }
 
         public PipelineProtocolInfo GetProtocolInfo(string p_fullProtocolPath)

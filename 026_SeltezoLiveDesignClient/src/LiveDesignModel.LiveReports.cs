@@ -69,8 +69,7 @@ namespace Seltezo.LiveDesign.Client
                 var response = await LiveDesignHttpClient.PostAsync(dataUrl, new StringContent(requestContent, Encoding.UTF8, ApplicationJsonMediaTypeName), timeoutToken).ConfigureAwait(false);
                 await response.EnsureSuccessStatusCodeAndGetErrorContent($"Creation of LiveReport has failed").ConfigureAwait(false);
                 var responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var result = JsonConvert.DeserializeObject<LiveDesignReport>(responseContent, LiveDesignReportJsonSettings);
-                return result;
+                return JsonConvert.DeserializeObject<LiveDesignReport>(responseContent, LiveDesignReportJsonSettings);
             }
             finally
             {
@@ -218,8 +217,7 @@ namespace Seltezo.LiveDesign.Client
         public async virtual Task<Directory.LiveReport> GetLiveReportMetadata(int reportId, string liveDesignUrl, string login, string password, string jSessionId, string apiToken, int timeOutInMs = 360000, CancellationToken cancellationToken = default)
         {
             //get the report
-            var report = await GetLiveReportMetadata(string.Format("{0}", reportId), liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, cancellationToken).ConfigureAwait(false);
-            return report;
+            return await GetLiveReportMetadata(string.Format("{0}", reportId), liveDesignUrl, login, password, jSessionId, apiToken, timeOutInMs, cancellationToken).ConfigureAwait(false);
         }
 
         public async virtual Task<Directory.LiveReport> GetLiveReportMetadata(string reportId, string liveDesignUrl, string login, string password, string jSessionId, string apiToken, int timeOutInMs = 360000, CancellationToken cancellationToken = default)
@@ -273,8 +271,7 @@ namespace Seltezo.LiveDesign.Client
 
                 var progress = await getResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                var liveReportResult = JsonConvert.DeserializeObject<LiveReportResult>(progress);
-                return liveReportResult;
+                return JsonConvert.DeserializeObject<LiveReportResult>(progress);
             }
             finally
             {

@@ -438,8 +438,7 @@ namespace Seltezo.LiveDesign.Client
         {
             // The poseIds mapping is handed on unchanged; the attachment is built from all of its
             // entries.
-            var result = await HandleLiveDesignThreedIDs(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await HandleLiveDesignThreedIDs(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -103,8 +103,7 @@ namespace Seltezo.LiveDesign.Client
         /// <returns>A Task representing the asynchronous operation. The result is a ParsedStructureAttachment object containing the retrieved structure attachments.</returns>
         public virtual async Task<ParsedStructureAttachment> GetStructureAttachmentsForProteins(string liveDesignServerUrl, string login, string password, string jSessionId, string apiToken, Dictionary<string, string> poseIds, int timeoutInMs = 360 * 1000, CancellationToken cancellationToken = default)
         {
-            var liveDesignThreedStructuresResult = await GetStructuresOfTheProteinFromPoses(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
-            return liveDesignThreedStructuresResult;
+            return await GetStructuresOfTheProteinFromPoses(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
         }
 
 
@@ -125,8 +124,7 @@ namespace Seltezo.LiveDesign.Client
             string apiToken, Dictionary<string, string> poseIds, int timeoutInMs = 360 * 1000, CancellationToken cancellationToken = default)
         {
 
-            var liveDesignThreedStructuresResult = await GetStructuresOfTheligandFromPoses(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
-            return liveDesignThreedStructuresResult;
+            return await GetStructuresOfTheligandFromPoses(liveDesignServerUrl, login, password, jSessionId, apiToken, poseIds, timeoutInMs, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -806,8 +804,7 @@ namespace Seltezo.LiveDesign.Client
                 var dataResponseString = await dataResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 var dataResponseWellFormatted = JsonConvert.DeserializeObject<LiveDesignThreedStructureDTO>(dataResponseString);
-                var dataStructure = LiveDesignThreedStructureMapper.MapToDomain(dataResponseWellFormatted);
-                return dataStructure;
+                return LiveDesignThreedStructureMapper.MapToDomain(dataResponseWellFormatted);
             }
             finally
             {

@@ -413,8 +413,7 @@ namespace Seltezo.LiveDesign.Client
                     .ReadAsStringAsync().ConfigureAwait(false);
                 // A body of JSON "null" gives a null project. Unlike the configuration methods,
                 // this method does not throw in that case.
-                LiveDesignProject liveDesignProject = JsonConvert.DeserializeObject<LiveDesignProject>(jsonProjectObject);
-                return liveDesignProject;
+                return JsonConvert.DeserializeObject<LiveDesignProject>(jsonProjectObject);
             }
         }
 

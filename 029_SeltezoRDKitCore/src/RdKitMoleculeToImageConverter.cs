@@ -84,66 +84,50 @@ namespace Seltezo.RDKit.Core
             }
 
             RWMol molecule = RWMol.MolFromMolBlock(moleculeInMolBlockFormat);
-            string outputSvgAsString = ConvertMoleculeToSvg(options, molecule);
-
-            return outputSvgAsString;
+            return ConvertMoleculeToSvg(options, molecule);
         }
 
         public string FromSmilesToSvg(string moleculeInSmilesFormat, ConverterOption options = null)
         {
             RWMol molecule = RWMol.MolFromSmiles(moleculeInSmilesFormat);
-            string outputSvgAsString = ConvertMoleculeToSvg(options, molecule);
-
-            return outputSvgAsString;
+            return ConvertMoleculeToSvg(options, molecule);
         }
 
         public string FromSmilesToPng(string moleculeInSmilesFormat, ConverterOption options = null)
         {
             string resultInSvg = FromSmilesToSvg(moleculeInSmilesFormat, options);
-            string outputBase64 = ConvertSvgToPng(resultInSvg, options);
-
-            return outputBase64;
+            return ConvertSvgToPng(resultInSvg, options);
         }
 
         public string FromMolToPng(string moleculeInMolBlockFormat, ConverterOption options)
         {
             string resultInSvg = FromMolToSvg(moleculeInMolBlockFormat, options);
-            string outputBase64 = ConvertSvgToPng(resultInSvg, options);
-
-            return outputBase64;
+            return ConvertSvgToPng(resultInSvg, options);
         }
 
         public string FromInChiToSvg(string moleculeInInChiFormat, ConverterOption options = null)
         {
             ExtraInchiReturnValues ret = new ExtraInchiReturnValues();
             RWMol molecule = RDKFuncs.InchiToMol(moleculeInInChiFormat, ret);
-            string outputSvgAsString = ConvertMoleculeToSvg(options, molecule);
-
-            return outputSvgAsString;
+            return ConvertMoleculeToSvg(options, molecule);
         }
 
         public string FromInChiToPng(string moleculeInInchiFormat, ConverterOption options)
         {
             string resultInSvg = FromInChiToSvg(moleculeInInchiFormat, options);
-            string outputBase64 = ConvertSvgToPng(resultInSvg, options);
-
-            return outputBase64;
+            return ConvertSvgToPng(resultInSvg, options);
         }
 
         public string FromHelmToSvg(string moleculeInHELMFormat, ConverterOption options = null)
         {
             RWMol molecule = RWMol.MolFromHELM(moleculeInHELMFormat);
-            string outputSvgAsString = ConvertMoleculeToSvg(options, molecule);
-
-            return outputSvgAsString;
+            return ConvertMoleculeToSvg(options, molecule);
         }
 
         public string FromHelmToPng(string moleculeInHELMFormat, ConverterOption options = null)
         {
             string resultInSvg = FromHelmToSvg(moleculeInHELMFormat, options);
-            string outputBase64 = ConvertSvgToPng(resultInSvg, options);
-
-            return outputBase64;
+            return ConvertSvgToPng(resultInSvg, options);
         }
 
         private static string ConvertMoleculeToSvg(ConverterOption options, RWMol molecule)

@@ -570,8 +570,7 @@ namespace Seltezo.DataSource.LiveDesign.Connector
                 var getColumnFolderNodes = liveDesignModel.GetColumnFolderNodes(queryParams, request.LoginInfo.ServerUrl, request.ProjectId, request.LoginInfo.Username, password, string.Empty, apiToken);
                 // Blocks on the asynchronous call, so a failure surfaces here wrapped in an
                 // AggregateException and is then caught below.
-                var columnFolderNodes = getColumnFolderNodes.Result.Results;
-                return columnFolderNodes;
+                return getColumnFolderNodes.Result.Results;
 
             }
             catch (Exception e)

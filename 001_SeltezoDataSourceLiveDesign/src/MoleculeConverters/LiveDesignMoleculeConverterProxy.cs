@@ -312,9 +312,7 @@ namespace Seltezo.DataSource.LiveDesign.MoleculeConverters
 			notifier.OnProgress += progressHandler;
 			notifier.OnNotification += notificationHandler;
 
-			var writeMoleculesResult = _workerDomainLiveDesignInMemoryMoleculeConverter.WriteMoleculesSync(timeout, notifier.ExecuteOnNotification, notifier.ExecuteOnProgress);
-
-			return writeMoleculesResult;
+			return _workerDomainLiveDesignInMemoryMoleculeConverter.WriteMoleculesSync(timeout, notifier.ExecuteOnNotification, notifier.ExecuteOnProgress);
 		}
 
 		/// <summary>

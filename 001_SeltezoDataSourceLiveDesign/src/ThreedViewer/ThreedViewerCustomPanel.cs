@@ -544,9 +544,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer
             {
                 // Get folders paths in the current directory
                 string[] folders = Directory.GetDirectories(directoryPath);
-                var foldersList = new List<string>(folders);
-
-                return foldersList;
+                return new List<string>(folders);
             }
             else
             {

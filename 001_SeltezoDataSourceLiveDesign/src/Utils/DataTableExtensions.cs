@@ -69,8 +69,7 @@ namespace Seltezo.DataSource.LiveDesign.Utils
                         LiveDesignDataSource liveDesignSource = dataFlow.DataSource as LiveDesignDataSource;
                         if (liveDesignSource != null)
                         {
-                            DataLoadingBehavior loadingBehavior = dataSourceOperation.DataLoadingBehavior;
-                            return loadingBehavior;
+                            return dataSourceOperation.DataLoadingBehavior;
                         }
                     }
                 }

@@ -62,8 +62,7 @@ namespace Seltezo.MoleculeConverter.Common.Utils
 			var forbiddenCharacters = characterToUse.ToArray();
 			Func<string, bool> checkFieldNameForbiddenCharacters = (fieldName) => fieldName.IndexOfAny(forbiddenCharacters) != -1;
 			fieldsToSanitize = fieldNames.Where(checkFieldNameForbiddenCharacters).ToList(); //check if there is any forbidden characters
-			bool executeSanitize = fieldsToSanitize.Any();
-			return executeSanitize;
+			return fieldsToSanitize.Any();
 		}
 
 		public static string SanitizeContent(string content, List<string> fieldNames, List<char> inputArgsExtraCharactersToEscape)

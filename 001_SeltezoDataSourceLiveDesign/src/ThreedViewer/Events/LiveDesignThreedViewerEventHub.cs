@@ -58,9 +58,7 @@ namespace Seltezo.DataSource.LiveDesign.ThreedViewer.Events
         private static ConcurrentQueue<ConnectorAction> GetOnStartActionSessionQueue(string sessionId)
         {
             // All callers for a session receive the same stored queue.
-            var queue = OnStartQueueActionBySession.GetOrAdd(sessionId, _ => new ConcurrentQueue<ConnectorAction>());
-
-            return queue;
+            return OnStartQueueActionBySession.GetOrAdd(sessionId, _ => new ConcurrentQueue<ConnectorAction>());
         }
 
         /// <summary>

@@ -28,8 +28,7 @@ namespace Seltezo.MoleculeConverter.Core.Outputs.ColumnGenerators
 
                 using (var image = drawer.getImage())
                 {
-                    var pngBinaryString = Convert.ToBase64String(image.ToArray());
-                    return pngBinaryString;
+                    return Convert.ToBase64String(image.ToArray());
                 }
             }
         }
