@@ -48,8 +48,6 @@ namespace Seltezo.DataSource.LiveDesign.Utils
         {
             LiveDesignDataSourceContext.Init(document);
 
-            AnalysisApplication ap = document.GetService<AnalysisApplication>();
-
             LiveDesignDataSourceModel model = null;
             // Check if a Connection url and id is stored in Current Document Properties
             if (document.HasProperty(SeltezoLiveDesignConnectionDocumentPropertyName, DataPropertyClass.Document))

@@ -64,8 +64,7 @@ namespace Seltezo.WebPanelForAnalyst
 
 
             // builds path if only name is provided
-            var assemblyName = string.Empty;
-            assemblyName = args.Name.EndsWith(".dll") ? args.Name : (args.Name.Split(',')[0] + ".dll").ToLower();
+            var assemblyName = args.Name.EndsWith(".dll") ? args.Name : (args.Name.Split(',')[0] + ".dll").ToLower();
             // These two libraries are never resolved from this directory and are left to the
             // host's own binding.
             if (assemblyName.ToLower().StartsWith("rdkit") || assemblyName.ToLower().StartsWith("log4net"))

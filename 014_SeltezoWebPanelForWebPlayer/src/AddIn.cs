@@ -81,8 +81,7 @@ namespace Seltezo.WebPanelForWebPlayer
                 return alreadyLoadedAssembly;
             }
 
-            var assemblyName = string.Empty;
-            assemblyName = args.Name.EndsWith(".dll") ? args.Name : $"{args.Name.Split(new[] { ',' })[0]}.dll".ToLower();
+            var assemblyName = args.Name.EndsWith(".dll") ? args.Name : $"{args.Name.Split(new[] { ',' })[0]}.dll".ToLower();
 
             // These libraries are never resolved from this folder, so their resolution stays with
             // the host or other handlers.
