@@ -388,7 +388,7 @@ namespace Seltezo.LiveDesign.Client
                         .ConfigureAwait(false);
 
                     var attempt = 0;
-                    int maxAttempts = Math.Max(MaxPollingAttempts, timeOutInMs / DefaultPollingIntervalMs);
+                    int maxAttempts = PollingAttemptsFor(timeOutInMs);
 
                     // The first read happens before the loop, so values already visible skip the
                     // wait; each retry reads, then sleeps, so the last read before the timeout is

@@ -220,7 +220,7 @@ namespace Seltezo.LiveDesign.Client
             {
                 var resultsGenerationOk = false;
                 var attempt = 0;
-                int maxAttempts = Math.Max(MaxPollingAttempts, timeoutInMs / DefaultPollingIntervalMs);
+                int maxAttempts = PollingAttemptsFor(timeoutInMs);
                 while (!timeOutToken.IsCancellationRequested)
                 {
                     try

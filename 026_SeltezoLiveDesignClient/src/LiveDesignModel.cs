@@ -38,6 +38,11 @@ namespace Seltezo.LiveDesign.Client
 
         private const int DefaultPollingIntervalMs = 1000;
         private const int MaxPollingAttempts = 60; // 60 seconds default
+
+        /// <summary>
+        /// Polls of DefaultPollingIntervalMs that fit in the caller's timeout, MaxPollingAttempts at least.
+        /// </summary>
+        private static int PollingAttemptsFor(int timeoutInMs) => Math.Max(MaxPollingAttempts, timeoutInMs / DefaultPollingIntervalMs);
         public virtual Version LiveDesignServerVersion { get; set; } = new Version();
 
         protected readonly object
@@ -705,7 +710,7 @@ namespace Seltezo.LiveDesign.Client
                 // own StringContent because HttpClient disposes request content after sending.
                 string checkRequestContent = JsonConvert.SerializeObject(statusRequest);
                 int attempt = 0;
-                int maxAttempts = Math.Max(MaxPollingAttempts, timeoutInMs / DefaultPollingIntervalMs);
+                int maxAttempts = PollingAttemptsFor(timeoutInMs);
                 while (!timeoutToken.IsCancellationRequested)
                 {
                     timeoutToken.ThrowIfCancellationRequested();
