@@ -67,7 +67,8 @@ namespace Seltezo.RDKit.Common
 				if (rgb.Success)
 				{
 					int alpha = rgb.Groups[4].Success ? (int)(double.Parse(rgb.Groups[4].Value, CultureInfo.InvariantCulture) * 255) : 255;
-					return Color.FromArgb(alpha, Math.Min(255, int.Parse(rgb.Groups[1].Value)), Math.Min(255, int.Parse(rgb.Groups[2].Value)), Math.Min(255, int.Parse(rgb.Groups[3].Value)));
+					Func<int, int> channel = group => Math.Min(255, int.Parse(rgb.Groups[group].Value));
+					return Color.FromArgb(alpha, channel(1), channel(2), channel(3));
 				}
 				return IsHtmlColor(color) ? ColorTranslator.FromHtml(color) : Color.FromName(color);
 			}
