@@ -499,16 +499,15 @@ namespace Seltezo.LiveDesign.Client
                     // We need to really hide columns since hiding is done server side
                     if (entityIdColumnDescriptor.Hidden)
                     {
-                        // The restore calls use the same timeoutToken. If that token has already
-                        // been cancelled, these calls can fail and leave the report in its
-                        // revealed state.
-                        await HideColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
+                        // The restore calls do not use timeoutToken: after a timeout or a cancel
+                        // they must still run, or the report would stay in its revealed state.
+                        await HideColumn(reportIdAsInt, int.Parse(entityIdColumnDescriptor.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: CancellationToken.None).ConfigureAwait(false);
                     }
                     if (exportAllHiddenColumns)
                     {
                         foreach (var hiddenColumn in hiddenColumns)
                         {
-                            await HideColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: timeoutToken).ConfigureAwait(false);
+                            await HideColumn(reportIdAsInt, int.Parse(hiddenColumn.AddableColumnId), liveDesignServerUrl, login, password, jSessionId, apiToken, cancellationToken: CancellationToken.None).ConfigureAwait(false);
                         }
                     }
                     if (exportAllHiddenRows)
@@ -517,7 +516,7 @@ namespace Seltezo.LiveDesign.Client
                         // only the rows and the filter flag put back.
                         metadata.HiddenRows = hiddenRows;
                         metadata.DisableFilters = previousDisableFilter;
-                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, cancellationToken: timeoutToken).ConfigureAwait(false);
+                        await UpdateLiveReport(reportIdAsInt, metadata, liveDesignServerUrl, login, password, jSessionId, apiToken, exportTimeOut, cancellationToken: CancellationToken.None).ConfigureAwait(false);
                     }
                 }
             }

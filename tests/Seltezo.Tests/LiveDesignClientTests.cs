@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Seltezo.LiveDesign.Client;
+using Seltezo.LiveDesign.Client.Directory;
+using Seltezo.LiveDesign.Client.LiveDesignColumns;
 using Xunit;
 
 namespace Seltezo.Tests
@@ -87,6 +91,34 @@ namespace Seltezo.Tests
             Assert.Equal(new[] { " 10 10", "  6  6" }, records.Select(r => r.Split('\n')[3].Substring(0, 6)));
             Assert.Contains("> <ID>\nCPD-4\n", records[1]);
             Assert.Contains("> <MIC [ug/mL]>\n64\n", records[1]);
+            var report = await _model.GetLiveReportMetadata(200, _url, Login, Password, "", "");
+            Assert.Equal(new[] { "CPD-4" }, report.HiddenRows);
+            Assert.True((await _model.GetLiveReportColumnDescriptors(200, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "1").Hidden);
+        }
+
+        /// <summary>
+        /// Cancels the export the first time it checks whether the report is ready, as the user or
+        /// the export's timeout would while it polls.
+        /// </summary>
+        private sealed class CancelledWhilePolling : LiveDesignModel
+        {
+            public readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
+
+            protected override bool IsLiveReportReadyForExport(LiveReport metadata, List<LiveDesignColumnDescriptor> columnDescriptors, ref bool exportAllHiddenColumns, ref bool exportAllHiddenRows)
+            {
+                Cancellation.Cancel();
+                return false;
+            }
+        }
+
+        [Fact]
+        public async Task ExportCancelledWhilePollingHidesTheRowsAndTheIdColumnAgain()
+        {
+            var model = new CancelledWhilePolling();
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => model.ExportLiveDesignReport("200", Path.Combine(_server.DataDir, "export.sdf"),
+                _url, Login, Password, "", "", exportAllHiddenRows: true, cancellationToken: model.Cancellation.Token));
+
             var report = await _model.GetLiveReportMetadata(200, _url, Login, Password, "", "");
             Assert.Equal(new[] { "CPD-4" }, report.HiddenRows);
             Assert.True((await _model.GetLiveReportColumnDescriptors(200, _url, Login, Password, "", "")).Single(d => d.AddableColumnId == "1").Hidden);
