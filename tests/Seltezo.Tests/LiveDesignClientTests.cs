@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Seltezo.LiveDesign.Client;
 using Seltezo.LiveDesign.Client.Directory;
 using Seltezo.LiveDesign.Client.LiveDesignColumns;
@@ -109,6 +110,14 @@ namespace Seltezo.Tests
                 Cancellation.Cancel();
                 return false;
             }
+        }
+
+        [Fact]
+        public void ColumnFolderNodeKeepsACompoundAttributeTypeThroughItsWireName()
+        {
+            string json = JsonConvert.SerializeObject(new ColumnFolderNode { AddableColumnType = AddableColumnType.CompoundAttribute });
+
+            Assert.Equal(AddableColumnType.CompoundAttribute, JsonConvert.DeserializeObject<ColumnFolderNode>(json).AddableColumnType);
         }
 
         [Fact]

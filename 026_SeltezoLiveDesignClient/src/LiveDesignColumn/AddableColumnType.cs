@@ -34,7 +34,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// <summary>
         /// A compound Attribute addable column
         /// </summary>
-        [Description("database")]
+        [Description("compound_attribute")]
         CompoundAttribute,
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumn
         /// <summary>
         /// A scaffold attribute addable column
         /// </summary>
-        [Description("scaffold")]
+        [Description("scaffold_attribute")]
         ScaffoldAttribute,
 
         /// <summary>

@@ -3,9 +3,7 @@ using System.ComponentModel;
 namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 {
     /// <summary>
-    /// The text is the platform code. CompoundAttribute and Database both map to "database", and
-    /// Scaffold and ScaffoldAttribute both map to "scaffold", so reading a code back cannot tell
-    /// those pairs apart.
+    /// The text is the platform code.
     /// </summary>
     public enum AddableColumnType
     {
@@ -21,7 +19,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
         [Description("assay_limited_do_not_aggregate")]
         AssayLimitedDoNotAggregate,
 
-        [Description("database")]
+        [Description("compound_attribute")]
         CompoundAttribute,
 
         [Description("compound")]
@@ -66,7 +64,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
         [Description("scaffold")]
         Scaffold,
 
-        [Description("scaffold")]
+        [Description("scaffold_attribute")]
         ScaffoldAttribute,
 
         [Description("similarity_score")]

@@ -19,8 +19,6 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
             this.ExcludeAddAll = true;
             this.ExcludeParameterizableModels = true;
             // By default the search covers only database and model addable columns.
-            // AddableColumnType.Database and CompoundAttribute share the text "database", so each
-            // of them is sent as the same code.
             this.AddableColumnTypes = new HashSet<AddableColumnType>() { AddableColumnType.Database, AddableColumnType.Model };
             // By default the search is limited to database and computational model display
             // columns.

@@ -51,9 +51,7 @@ namespace Seltezo.LiveDesign.Client.LiveDesignColumns
 
                 if(descriptionAttribute != null)
                 {
-                    // When two members share a description, the later member wins. For
-                    // AddableColumnType, "database" maps to Database, not CompoundAttribute, and
-                    // "scaffold" maps to ScaffoldAttribute, not Scaffold.
+                    // When two members share a description, the later member wins.
                     descriptionToEmum[descriptionAttribute.Description] = (T)fieldInfo.GetValue(item);
                 }
             }
