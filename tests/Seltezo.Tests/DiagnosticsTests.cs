@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -6,6 +8,7 @@ using LiveDesignStandIn;
 using Newtonsoft.Json.Linq;
 using Seltezo.DataSource.LiveDesign;
 using Seltezo.DataSource.LiveDesign.Diagnostics;
+using Seltezo.DataSource.LiveDesign.Diagnostics.Workers;
 using Seltezo.DataSource.LiveDesign.Preferences;
 using SpotfireHost;
 using Xunit;
@@ -131,6 +134,25 @@ namespace Seltezo.Tests
                 + "DefaultLibraryPath preference is set to /LiveDesign.\nLiveDesignServerUrl preference is set to " + unreachable + ".\";\n", csv);
             Assert.Equal(5, csv.Split(new[] { "\";\"Run\";\"" }, StringSplitOptions.None).Length);
             Assert.Contains("\n\"LiveDesign gadget Check\";\"Run\";\"Ko\";\"You are not authenticated", csv);
+        }
+
+        /// <summary>
+        /// An administrator's web player config check, in an area that the server tool (not on this
+        /// machine) does not list. The form takes a check's first result as its result.
+        /// </summary>
+        [Fact]
+        public void WebPlayerConfigCheckReportsItsOwnResultOnce()
+        {
+            var check = new WebPlayerInAreaCheckConfigNotDefault(m_host.Application, new List<string> { "Seltezo.DataSource.LiveDesign.Web" }, "Production");
+            using (var results = new BlockingCollection<string>())
+            {
+                check.WorkFinished += (sender, e) => results.Add(e.Result.Message);
+                check.Run(Guid.NewGuid());
+
+                Assert.True(results.TryTake(out string first, TimeSpan.FromMinutes(1)));
+                Assert.Equal("Area \"Production\" does not exist.\n", first);
+                Assert.False(results.TryTake(out string second, TimeSpan.FromSeconds(5)), second);
+            }
         }
     }
 }

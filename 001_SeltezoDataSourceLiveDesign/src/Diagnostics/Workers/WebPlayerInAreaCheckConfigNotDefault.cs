@@ -27,9 +27,6 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics.Workers
 
         public override void Run(Guid runningSession)
         {
-            // Also runs the base version check, which raises its own result on its own worker
-            // thread. This worker then queues a second task and raises a second result.
-            base.Run(runningSession);
             if (_serviceProvider.GetService(typeof(AnalysisApplication)) is AnalysisApplication application)
             {
                 var applicationThread = application.GetService<ApplicationThread>();

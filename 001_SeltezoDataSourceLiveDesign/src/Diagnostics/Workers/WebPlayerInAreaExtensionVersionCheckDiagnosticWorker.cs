@@ -24,9 +24,6 @@ namespace Seltezo.DataSource.LiveDesign.Diagnostics.Workers
 
         public override void Run(Guid runningSession)
         {
-            // The base area check runs first as a separate asynchronous task, so two results are
-            // raised for one run.
-            base.Run(runningSession);
             if (_serviceProvider.GetService(typeof(AnalysisApplication)) is AnalysisApplication application)
             {
                 var applicationThread = application.GetService<ApplicationThread>();
