@@ -17,19 +17,20 @@ namespace Seltezo.MoleculeConverter
 	{
 		/// <summary>
 		/// One-shot run: both arguments are paths to files whose text is the reader and writer
-		/// argument JSON, read from disk before each step. workerArgs is not used.
+		/// argument JSON, read from disk before each step; a null path reads the reader's or writer's
+		/// default arg file. workerArgs is not used.
 		/// </summary>
 		public override async Task Process(string inputArgs, string outputArgs, string workerArgs = "")
 		{
 			Notifier.NotifyInfo("Start Reading Molecules");
 			Stopwatch watch = Stopwatch.StartNew();
-			string inputArgFileContent = System.IO.File.ReadAllText(inputArgs);
+			string inputArgFileContent = System.IO.File.ReadAllText(inputArgs ?? Inputs.MoleculesReader.DefaultArgFile);
 			var moleculesRead = await MoleculesReader.ReadMolecules(inputArgFileContent);
 			watch.Stop();
 			Notifier.NotifyInfo($"{moleculesRead.Count} Molecule(s) read in {watch.ElapsedMilliseconds} ms. Start writing operation");
 			// The output argument file is read only after reading finishes, so a missing output
 			// file is found only after all molecules are loaded.
-			string outArgs = System.IO.File.ReadAllText(outputArgs);
+			string outArgs = System.IO.File.ReadAllText(outputArgs ?? Outputs.MoleculesWriter.DefaultArgFile);
 			watch = Stopwatch.StartNew();
 			await MoleculesWriter.WriteMolecules(moleculesRead, outArgs);
 			watch.Stop();

@@ -7,8 +7,11 @@ using Newtonsoft.Json;
 using Seltezo.Ideation.MoleculeConverter.Core;
 using Seltezo.MoleculeConverter.Client;
 using Seltezo.MoleculeConverter.Common.Inputs;
+using Seltezo.MoleculeConverter.Common.Notifiers;
 using Seltezo.MoleculeConverter.Common.Outputs;
+using Seltezo.MoleculeConverter.Core.Factories;
 using Seltezo.MoleculeConverter.Core.Inputs;
+using Seltezo.MoleculeConverter.Core.Outputs;
 using Seltezo.MoleculeConverter.LiveDesign.Common;
 using Spotfire.Dxp.Data.Formats.Sbdf;
 using Xunit;
@@ -40,7 +43,12 @@ namespace Seltezo.Tests
         {
             File.WriteAllText(Path.Combine(m_dir, "i.json"), JsonConvert.SerializeObject(input));
             File.WriteAllText(Path.Combine(m_dir, "o.json"), JsonConvert.SerializeObject(output));
-            var start = new ProcessStartInfo("mono", Path.Combine(ConverterFolder, "Seltezo.MoleculeConverter.exe") + " -i i.json -o o.json")
+            return RunConverter("-i i.json -o o.json");
+        }
+
+        private string RunConverter(string arguments)
+        {
+            var start = new ProcessStartInfo("mono", Path.Combine(ConverterFolder, "Seltezo.MoleculeConverter.exe") + " " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -142,6 +150,36 @@ namespace Seltezo.Tests
         {
             var input = new IdeationSbdfReaderInputArg { SbdfFilePath = WriteSmilesSbdf("C#N", "hydrogen cyanide", "CCO", "ethanol"), MoleculeColumnName = "Structure", ExtraCharactersToEscape = new List<char> { '#' } };
             Assert.Equal(2, new IdeationSbdfReader().ReadMolecules(input).Result.Count);
+        }
+
+        [Fact]
+        public void GeneratedNotifierArgFileNamesThePassThroughNotifier()
+        {
+            RunConverter("--generateNotifierArgFileFor PassThrough");
+
+            Assert.Equal("PassThrough", JsonConvert.DeserializeObject<NotifierArg>(File.ReadAllText(Path.Combine(m_dir, NotifierBase.DefaultArgFile))).NotifierType);
+        }
+
+        [Fact]
+        public void AutomaticFromFilesWorkerGivenNoPathsReadsTheDefaultArgFiles()
+        {
+            string sbdf = Path.Combine(m_dir, "default.sbdf");
+            File.WriteAllText(MoleculesReader.DefaultArgFile, JsonConvert.SerializeObject(new SdfReaderInputArgDto { SdfFilePath = m_sdf }));
+            File.WriteAllText(MoleculesWriter.DefaultArgFile, JsonConvert.SerializeObject(new SbdfWriterOutputArgDto { SbdfFilePath = sbdf, FromSdf = true }));
+            // The notifiers' assembly is added as the converter program adds it.
+            Factory.Instance.AddCatalog(typeof(ConsoleNotifier).Assembly);
+            try
+            {
+                Factory.Instance.CreateWorker("SDF", "SBDF").Process(null, (string)null).Wait();
+            }
+            finally
+            {
+                File.Delete(MoleculesReader.DefaultArgFile);
+                File.Delete(MoleculesWriter.DefaultArgFile);
+            }
+
+            ReadSbdf(sbdf, out object[] values);
+            Assert.Contains("benzene", values);
         }
 
         [Fact]

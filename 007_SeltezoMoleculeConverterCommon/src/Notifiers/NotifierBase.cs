@@ -1,7 +1,10 @@
 using System;
 using Newtonsoft.Json;
+using System.ComponentModel.Composition;
 using System.IO;
 using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace Seltezo.MoleculeConverter.Common.Notifiers
@@ -55,7 +58,9 @@ namespace Seltezo.MoleculeConverter.Common.Notifiers
 			{
 				File.Delete(DefaultArgFile);
 			}
-			File.WriteAllText(DefaultArgFile, JsonConvert.SerializeObject(new NotifierArg(), Formatting.Indented), Encoding.UTF8);
+			// The notifier is recorded under the name it is exported by, so it can be created again.
+			var notifierType = GetType().GetCustomAttributes<ExportAttribute>().Select(e => e.ContractName).FirstOrDefault(name => name != null);
+			File.WriteAllText(DefaultArgFile, JsonConvert.SerializeObject(new NotifierArg { NotifierType = notifierType }, Formatting.Indented), Encoding.UTF8);
 		}
 
 		/// <summary>

@@ -24,22 +24,22 @@ namespace Seltezo.MoleculeConverter.Core.Workers
 
         /// <summary>
         /// The arguments are paths to files holding the reader and writer arguments; the file
-        /// contents are passed on as text. Unlike the overload below, any exception reaches the
-        /// caller.
+        /// contents are passed on as text. A null path reads the reader's or writer's default arg
+        /// file. Unlike the overload below, any exception reaches the caller.
         /// </summary>
         public override async Task Process(string inputArgs, string outputArgs, string workerArgs = "")
         {
             
             Notifier.NotifyInfo("Start Reading Molecules");
             var watch = Stopwatch.StartNew();
-            var input = File.ReadAllText(inputArgs);
+            var input = File.ReadAllText(inputArgs ?? Inputs.MoleculesReader.DefaultArgFile);
             var moleculesRead =  await MoleculesReader.ReadMolecules(input);
             watch.Stop();
             
             Notifier.NotifyInfo($"{moleculesRead.Count} Molecule(s) read in {watch.ElapsedMilliseconds} ms. Start writing operation");
             // The output argument file is read only after reading finishes, so a missing output
             // file fails only after all input has been read.
-            var output = File.ReadAllText(outputArgs);
+            var output = File.ReadAllText(outputArgs ?? Outputs.MoleculesWriter.DefaultArgFile);
             watch = Stopwatch.StartNew();
             await MoleculesWriter.WriteMolecules(moleculesRead, output);
             watch.Stop();
