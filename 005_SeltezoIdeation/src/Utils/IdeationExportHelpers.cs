@@ -25,8 +25,8 @@ namespace Seltezo.Ideation.Utils
 
         /// <summary>
         /// This method exports the table to a temporary sbdf file, converts it to SDF through the
-        /// converter proxy, and returns the file text with escapes decoded. When the table name is
-        /// not found, no sbdf file is written, yet conversion is still attempted.
+        /// converter proxy, and returns the file text with escapes decoded. A table name that is not
+        /// found throws an ApplicationException.
         /// </summary>
         public static string WriteMoleculesToSdf(
             GetDataTableDataSdfRequest request,
@@ -57,6 +57,10 @@ namespace Seltezo.Ideation.Utils
                             var datasRows = new IndexSet(table.RowCount, true);
                             writer.Write(fs, table, datasRows, allsDataColumnNames);
                         }
+                    }
+                    else
+                    {
+                        throw new ApplicationException("Data table " + request.DataTableName + " was not found.");
                     }
 
                     // A null preference value becomes an empty list, so the converter always
